@@ -1,0 +1,15 @@
+using System.Runtime.Serialization;
+using Camera.Common;
+using Camera.UI.Model;
+
+namespace Camera.UI
+{
+    /// <summary>
+    /// Serialized with DataContract, so only members marked DataMember are persisted.
+    /// </summary>
+    [DataContract]
+    public class CameraInstanceSettings
+    {
+        [DataMember] public CameraInstanceMode Mode { get; set; }
+    }
+}

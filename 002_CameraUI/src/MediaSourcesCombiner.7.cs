@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder;
+using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
+using log4net;
+using StreamingConfiguration = Camera.GstLiveStreamerAndEncoder.MediaConfiguration.StreamingConfiguration;
+
+namespace Camera.UI
+{
+    internal partial class MediaSourcesCombiner : INotifyPropertyChanged, IMediaSourcesCombiner
+    {
+        private void MigrateDirect(MediaSource live, IMediaSource savedRow, ISet<IMediaSource> consumed,
+            ISet<MediaSource> unmatched, UpdateResult result, string rule)
+        {
+            // The old GDI name is read before migration so the map in the result links it to the
+            // new slot name for later area lookups.
+            var oldGdi = savedRow.VideoSource.UniqueName;
+            ApplySavedConfiguration(live, savedRow, oldGdi, live.VideoSource.UniqueName);
+            // Marking the row consumed and the live source matched keeps later rules from pairing
+            // either again.
+            consumed.Add(savedRow);
+            unmatched.Remove(live);
+            result.GdiToSlot[oldGdi] = live.VideoSource.UniqueName;
+            result.MigratedDirectCount++;
+            Log.Info("Migrated direct saved row " + rule + ": gdi=" + oldGdi + " slot=" + live.VideoSource.UniqueName +
+                     " (area=" + ((ScreenVideoSource) live.VideoSource).IsArea + ")");
+        }
+
+        private void ApplySavedConfiguration(MediaSource item,
+            IMediaSource savedItem, string oldGdi, string slotName)
+        {
+            item.RecordEnabled = savedItem.RecordEnabled;
+            item.GeometrySource = savedItem.GeometrySource;
+            item.SavedCrop = savedItem.SavedCrop;
+            item.AudioSource = GetActualAudioSource(savedItem);
+            if (savedItem.Alias != null)
+                item.Alias = savedItem.Alias;
+            if (savedItem.Description != null)
+                item.Description = savedItem.Description;
+            if (savedItem.StreamingConfiguration?.StreamingControllerType == null)
+                return;
+            if (savedItem.StreamingConfiguration.SessionConfiguration == null)
+                return;
+            var listeners = savedItem.StreamingConfiguration.SessionConfiguration.EncoderConfigurationsForVideoListeners;
+            // A session that lists the source itself among its own listeners is dropped whole, so
+            // the source keeps its newly defaulted streaming state.
+            if (listeners != null && listeners.Any(listener => ReferenceEquals(listener, savedItem)))
+            {
+                Log.Error("Saved streaming session of a source listens to the source itself; configuration skipped");
+                return;
+            }
+
+            try
+            {
+                // The interface test above is repeated on the concrete type because the cast can
+                // yield null for another implementation, which is then skipped quietly.
+                var streaming = savedItem.StreamingConfiguration as StreamingConfiguration;
+                if (streaming?.StreamingControllerType == null)
+                    return;
+                if (streaming.SessionConfiguration == null)
+                    return;
+                item.StreamingConfiguration = streaming.StreamingControllerType
+                    .CreateStreamingConfiguration(item, cameraLaunchingSettings);
+                var restored = (StreamingConfiguration) item.StreamingConfiguration;
+                restored.FfmpegArgs = streaming.FfmpegArgs;
+                restored.ParentArgs = streaming.ParentArgs;
+                var video = streaming.VideoMode;
+                // Only screen sources check the saved mode against the controller's supported
+                // list; a null list means no check, so the saved mode is kept.
+                if (item.VideoSource.VideoDeviceType == VideoDeviceType.Screen)
+                {
+                    var streams = restored.StreamingControllerType.GetSupportedVideoModes(item);
+                    if (streams != null && !streams.Contains(video))
+                    {
+                        var nextVideo = restored.StreamingControllerType.GetDefaultVideoMode(item);
+                        Log.Info(string.Format("Saved video mode of {0} ({1}) is not supported, using {2}",
+                            item.Name, video, nextVideo));
+                        video = nextVideo;
+                    }
+                }
+
+                restored.VideoMode = video;
+                // Without an old GDI name there is nothing to rename, so the saved session object
+                // is shared as it is.
+                restored.SessionConfiguration = oldGdi == null
+                    ? streaming.SessionConfiguration
+                    : RewriteMigratedSession(streaming.SessionConfiguration, oldGdi, slotName);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+            }
+        }
+
+        /// <summary>
+        /// Re-key migrated preview + sender sessions onto the resolved
+        /// slot GDI string so squash templates (token-keyed) actually find their source.
+        /// </summary>
+        private IStreamingSessionConfiguration RewriteMigratedSession(
+            IStreamingSessionConfiguration savedSession, string oldGdi, string slotName)
+        {
+            // A null saved session stays null; callers keep it as absent rather than building an
+            // empty session.
+            if (savedSession == null)
+                return null;
+            var recognizedCopies = new Dictionary<string, IEncoderConfigurationForVideo>(StringComparer.Ordinal);
+            var senderListeners = new List<IEncoderConfigurationForVideo>();
+            // Missing listener or profile arrays count as empty, so the rebuilt session has no
+            // listeners or profiles instead of failing.
+            var listeners = savedSession.EncoderConfigurationsForVideoListeners ?? new IEncoderConfigurationForVideo[0];
+            foreach (var savedListener in listeners)
+            {
+                var key = savedListener.UID;
+                bool nameRecognized = !string.IsNullOrEmpty(savedListener.Name) &&
+                                      string.Equals(savedListener.Name, "Camera_" + oldGdi,
+                                          StringComparison.OrdinalIgnoreCase);
+                bool tokenRecognized = IsFactoryToken(key, savedListener.Name + "Camera_Preview");
+                var copy = savedListener;
+                // A listener is re-keyed only when both its name is "Camera_" plus the old GDI
+                // name (case-insensitive) and its UID is the factory token for that name; anything
+                // else is kept as saved, even if only one test matches.
+                if (nameRecognized && tokenRecognized)
+                {
+                    var newName = RewriteBaseName(savedListener.Name, oldGdi, slotName);
+                    copy = new EncoderConfigurationForVideo(newName, EnsureLen(newName + "Camera_Preview"),
+                        savedListener.Width, savedListener.Height, savedListener.Fps,
+                        savedListener.Format, savedListener.BitrateKiloBitPerSecond, savedListener.Encoding,
+                        savedListener.OutputUrl, savedListener.KeyframeInterval);
+                    Log.Info("Re-keyed recognized listener " + key + " -> " + copy.UID + ".");
+                }
+                else
+                {
+                    Log.Info("Kept saved listener " + key + " unchanged");
+                }
+
+                // Only the first listener per UID is kept for profile lookup; later duplicates
+                // still go to the sender list but profiles bind to the first copy.
+                if (key != null && !recognizedCopies.ContainsKey(key))
+                    recognizedCopies.Add(key, copy);
+
+                senderListeners.Add(copy);
+            }
+
+            var profiles = savedSession.Profiles ?? new IMediaProfile[0];
+            var rewrittenProfiles = new List<IMediaProfile>();
+            for (var i = 0; i < profiles.Length; ++i)
+            {
+                var profile = profiles[i];
+                // Profiles are migrated only for recognized default roles whose UID equals the
+                // factory token built from the old GDI name; custom profiles keep their saved UID.
+                var recognized = IsRecognizedDefaultRole(profile.Name) &&
+                                 IsFactoryToken(profile.UID, oldGdi + "_" + profile.Name + "Camera_Preview");
+                var newRole = recognized
+                    ? EnsureLen(slotName + "Camera_" + profile.Name + "_")
+                    : profile.UID;
+                if (recognized)
+                    Log.Info("Migrated controller profile " + profile.UID + " -> " + newRole + ".");
+                else
+                    Log.Info("Kept controller profile " + profile.UID + " as saved");
+
+                var rewrittenProfile = new MediaProfile(profile.Name, newRole, profile.StreamingUrl, profile.VideoType);
+                rewrittenProfile.SetQualityAvailable(profile.IsQualityAvailable);
+                rewrittenProfile.SetRecordAvailable(profile.IsRecordAvailable);
+                rewrittenProfile.SetStreams(profile.Streams);
+                // Profiles point at the rebuilt listener copies by the saved UID, so a re-keyed
+                // stream is followed; a profile whose stream UID matches no listener keeps no
+                // stream.
+                if (profile.UsesStream && profile.Stream?.UID != null &&
+                    recognizedCopies.TryGetValue(profile.Stream.UID, out var s))
+                    rewrittenProfile.SetStream(s);
+                rewrittenProfiles.Add(rewrittenProfile);
+            }
+            return new StreamingSessionConfiguration(senderListeners, savedSession.UID, rewrittenProfiles);
+        }
+
+        private bool TryResolveAreaParent(ScreenAreaVideoSource area, bool slotBoot, bool protectThisLoad,
+            IDictionary<string, string> gdiToSlot, out ScreenVideoSource parent, out bool forbiddenSlotReference)
+        {
+            parent = null;
+            forbiddenSlotReference = false;
+            // Only real screens can be parents; other screen-type sources are filtered out by
+            // device type.
+            var screens = VideoSources.OfType<ScreenVideoSource>().Where(s => s.VideoDeviceType == VideoDeviceType.Screen).ToList();
+            // Outside slot boot, a saved slot reference (Left) is either refused when this load is
+            // protected, or logged and ignored so the parent is matched by source type.
+            if (!slotBoot)
+            {
+                if (area.Left.HasValue && protectThisLoad)
+                {
+                    forbiddenSlotReference = true;
+                    return false;
+                }
+                if (area.Left.HasValue)
+                    Log.Error("Ignored slot reference of area " + area.UniqueName + " outside slot boot");
+                parent = screens.FirstOrDefault(d => string.Equals(d.SourceType, area.SourceType, StringComparison.Ordinal));
+                return parent != null;
+            }
+            // In slot boot a saved slot position wins over the source type; areas without one go
+            // through the GDI-to-slot map.
+            if (area.Left.HasValue)
+            {
+                parent = screens.FirstOrDefault(d => d.Left == area.Left);
+            }
+            else if (!string.IsNullOrEmpty(area.SourceType) && gdiToSlot.TryGetValue(area.SourceType, out var slotName))
+            {
+                parent = screens.FirstOrDefault(d => string.Equals(d.SourceType, slotName, StringComparison.Ordinal));
+                if (parent != null)
+                {
+                    Log.Info("Resolved area parent " + area.SourceType + " -> " + slotName + ".");
+                    // Returns early so a successful mapped match skips the error log below.
+                    return true;
+                }
+            }
+            if (parent == null)
+                Log.Error("No matching live parent for " + area.UniqueName + " (expected " + area.SourceType + ")");
+            return parent != null;
+        }
+
+        private static bool IsDirectSavedScreen(IMediaSource item)
+        {
+            return item != null && item.IsMediaSource &&
+                   item.VideoSource?.VideoDeviceType == VideoDeviceType.Screen;
+        }
+
+        /// <summary>
+        /// Rebuilds streaming configuration for the source's current controller while keeping the
+        /// saved arguments and session unchanged; unlike migration, the video mode is not carried
+        /// over.
+        /// </summary>
+        private void UpdateStreamingConfigurationIfAny(MediaSource savedMediaSource)
+        {
+            try
+            {
+                // Both the controller type and a session must be present; otherwise the saved
+                // configuration is left untouched.
+                if (savedMediaSource.StreamingConfiguration?.StreamingControllerType != null &&
+                    savedMediaSource.StreamingConfiguration?.SessionConfiguration != null)
+                {
+                    var configuration = savedMediaSource.StreamingConfiguration;
+                    savedMediaSource.StreamingConfiguration = configuration.StreamingControllerType
+                        .CreateStreamingConfiguration(savedMediaSource, cameraLaunchingSettings);
+
+                    var siteStreamingConfiguration =
+                        (StreamingConfiguration) savedMediaSource.StreamingConfiguration;
+                    siteStreamingConfiguration.FfmpegArgs = configuration.FfmpegArgs;
+                    siteStreamingConfiguration.ParentArgs = configuration.ParentArgs;
+                    siteStreamingConfiguration.SessionConfiguration = configuration.SessionConfiguration;
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+            }
+        }
+    }
+}
