@@ -263,6 +263,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
             {
                 this.stableStream.Seek(0, SeekOrigin.Begin);
                 this.stableStream.Write(bytes, 0, bytes.Length);
+                this.stableStream.SetLength(bytes.Length);
                 this.stableStream.Flush();
                 return true;
             }
