@@ -106,13 +106,13 @@ namespace Camera.GstLiveStreamerAndEncoder
 
             name = name.ToLowerInvariant();
 
-            if (name.Contains("h264") || name.Contains("x264"))
+            if (name.Contains("h264") || name.Contains("h.264") || name.Contains("x264"))
             {
                 value = EncodingType.H264;
                 return true;
             }
 
-            if (name.Contains("h265") || name.Contains("x265") || name.Contains("hevc"))
+            if (name.Contains("h265") || name.Contains("h.265") || name.Contains("x265") || name.Contains("hevc"))
             {
                 value = EncodingType.H265;
                 return true;

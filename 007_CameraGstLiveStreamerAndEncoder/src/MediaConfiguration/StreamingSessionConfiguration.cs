@@ -26,7 +26,8 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
         public StreamingSessionConfiguration(
             IEnumerable<IEncoderConfigurationForVideo> videoEncoderConfigurations, 
             IEnumerable<IEncoderConfigurationForAudio> audioEncoderConfigurations,
-            IEnumerable<IMediaProfile> profiles
+            IEnumerable<IMediaProfile> profiles,
+            VideoModeEx sourceConnectionMode = null
            )
         {
             lockObject = new object();

@@ -96,7 +96,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                     // A back end is tried only if its own controller type accepts this
                     // controller's media source.
                     var isSameMediaSource =
-                        _mfController.StreamingConfiguration.ControllerType.IsMediaSourceSupported(StreamingConfiguration.MediaSource);
+                        new MfScreenFallbackStreamingControllerType().IsMediaSourceSupported(StreamingConfiguration.MediaSource);
 
                     // Media Foundation checks the profile with true, while UWP checks it with
                     // false. Any exception from this path is caught inside, so a failure leaves
@@ -112,7 +112,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                 if (result == null && !hasHwAcceleratedProfile && _uwpController != null)
                 {
                     var isSameMediaSource =
-                        _uwpController.StreamingConfiguration.ControllerType.IsMediaSourceSupported(StreamingConfiguration.MediaSource);
+                        new MfUwpStreamingControllerType().IsMediaSourceSupported(StreamingConfiguration.MediaSource);
 
                     if (isSameMediaSource && _uwpController.IsProfileSupported(profile, false))
                     {
@@ -124,7 +124,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                 if (result == null && _gdiScreenController != null)
                 {
                     var isSameMediaSource =
-                        _gdiScreenController.StreamingConfiguration.ControllerType.IsMediaSourceSupported(StreamingConfiguration.MediaSource);
+                        new GdiScreenStreamingControllerType().IsMediaSourceSupported(StreamingConfiguration.MediaSource);
 
                     if (isSameMediaSource && _gdiScreenController.IsProfileSupported(profile, true))
                     {
@@ -288,7 +288,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
         public override void Flush()
         {
             _mfController?.Flush();
-            _mfController?.Flush();
+            _uwpController?.Flush();
             base.Flush();
         }
 

@@ -149,7 +149,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 return sb1.ToString();
             }
 
-            throw new StreamerException(string.Concat("source is not grouped in wall 2x1 video source ", videoSource.Name));
+            throw new StreamerException(string.Concat("source is not grouped in wall 2x2 video source ", videoSource.Name));
 
         }
 

@@ -88,12 +88,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 				int screenNum = StreamingConfiguration.MediaSource.VideoSource.SourceNumber;
 				var accelerationType = profile.RuntimeInfo.AccelerationType;
 				// Only profiles whose runtime info reports Software or Hardware drop their screen
-				// from the set; any other acceleration type goes to the base stop instead, and the
-				// set is left unchanged.
-				if (accelerationType != HwAccelerationType.Software && accelerationType != HwAccelerationType.Hardware)
-					base.StopStreaming(profile, streamName);
-				else
+				// from the set; every profile's mount is removed by the base stop.
+				if (accelerationType == HwAccelerationType.Software || accelerationType == HwAccelerationType.Hardware)
 					CurrentHwAcceleratedScreensNums.Remove(screenNum);
+				base.StopStreaming(profile, streamName);
 			}
 		}
 
