@@ -82,12 +82,13 @@ namespace Camera.UI
             {
                 WindowsIdentity me  = WindowsIdentity.GetCurrent();
                 var meSid = me?.User;
-                string userUid = meSid != null ? meSid.Value : "anon";
+                string userUid = meSid != null ? meSid.Value : "auth";
 
                 int sessionId = Process.GetCurrentProcess().SessionId;
                 // The name contains the user SID and the session id, so each user and logon
-                // session reaches its own guard. A null SID gives "anon" in its place.
-                pipeName = $@"Local\SMDGuard-{userUid}-Session{sessionId}";
+                // session reaches its own guard. A null SID gives "auth" in its place, as in the
+                // guard's own pipe name.
+                pipeName = $"Guard.{userUid}.{sessionId}.pi";
 
                 this.pingIntervalMs    = pingIntervalMs;
                 this.connectTimeoutMs  = connectTimeoutMs;
@@ -240,14 +241,14 @@ namespace Camera.UI
                         if (isDisposed || isStopped)
                             return;
 
-                        // Any reply containing "Status":"Pong", with any spacing and in any letter
+                        // Any reply containing "ok":true, with any spacing and in any letter
                         // case, counts as connected. A null reply from a failed send counts as
                         // disconnected.
                         IsConnectedToGuard
                             = !string.IsNullOrWhiteSpace(response) &&
-                              Regex.IsMatch(response, @"""Status""\s*:\s*""Pong""", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                              Regex.IsMatch(response, @"""ok""\s*:\s*true", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-                        // A missing or non-Pong reply makes the guard forget this process, so the
+                        // A missing or not-ok reply makes the guard forget this process, so the
                         // unregister and register pair goes through the same queue as Start and
                         // Stop and cannot interleave with them.
                         if (!IsConnectedToGuard && !isDisposed && !isStopped)
@@ -320,8 +321,8 @@ namespace Camera.UI
                             {
                                 var responseRaw = Encoding.UTF8.GetString(buffer, 0, read);
                                 var newLineIndex = responseRaw.IndexOf('\n');
-                                // Only the first line is kept. For example, {"Status":"Pong"}\r\n
-                                // becomes {"Status":"Pong"}.
+                                // Only the first line is kept. For example, {"ok":true}\r\n
+                                // becomes {"ok":true}.
                                 responseString = newLineIndex >= 0 
                                     ? responseRaw.Substring(0,newLineIndex).TrimEnd('\r') 
                                     : responseRaw.TrimEnd('\r');

@@ -74,7 +74,9 @@ namespace KeepAliveGuard
 
             guard = new Guard();
 
-            guardTask = guard.RunGuardAsync(
+            // RunGuardAsync blocks in WaitForConnection until the first client connects, so it
+            // runs on the thread pool and OnStartup returns to the dispatcher at once.
+            guardTask = Task.Run(() => guard.RunGuardAsync(
                 checkPeriod,
                 pingAbsenceTolerance,
                 allowRelaunch: () =>
@@ -89,7 +91,7 @@ namespace KeepAliveGuard
 
                     return gapTicks > allowRelaunchGap.Ticks;
                 },
-                stopCts.Token);
+                stopCts.Token));
 
             base.OnStartup(e);
         }

@@ -204,6 +204,6 @@ namespace Camera.UI.ViewModel
             return result;
         }
 
-        public GuardClient GuardClient { get; private set; }
+        public GuardClient GuardClient { get; private set; } = new GuardClient();
     }
 }
