@@ -67,15 +67,22 @@ namespace KeepAliveGuard.Tests
         private static void Serve(string pipeName, string pingReply, List<GuardMessage> received, NamedPipeServerStream[] current)
         {
             var read = typeof(Guard).GetMethod("DeserializeFromJson", BindingFlags.Static | BindingFlags.NonPublic);
-            var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+            NamedPipeServerStream Listen()
+            {
+                lock (current)
+                {
+                    return current[0] = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                }
+            }
+
             try
             {
+                var server = Listen();
                 while (true)
                 {
-                    lock (current) { current[0] = server; }
                     server.WaitForConnection();
                     var connection = server;
-                    server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                    server = Listen();
                     using (var reader = new StreamReader(connection))
                     using (var writer = new StreamWriter(connection) { AutoFlush = true })
                     {

@@ -66,7 +66,6 @@ namespace KeepAliveGuard.Tests
         {
             return new GuardMessage
             {
-                Operation = "register",
                 ExeProcessId = pid,
                 ExeFullPath = path,
                 ExeLaunchArgs = args,
