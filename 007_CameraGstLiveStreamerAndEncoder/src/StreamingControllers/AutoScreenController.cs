@@ -200,7 +200,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                      profile.VideoEncoderConfiguration.Encoding == EncodingType.H265))
                 {
                     var logMessagePrefix = "Profile.StreamName[" + streamName + "].StreamingControllerType[" + 
-                                           MediaFoundationStreamingControllerType.DefaultName + "]" + " - ";
+                                           new MfScreenFallbackStreamingControllerType().Name + "]" + " - ";
                     try
                     {
                         return _mfController.StartStreamingInternal(profile, streamName, rtspInformationProvider);

@@ -39,7 +39,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 pipeLineString =
                     GPipelineUtils.BuildPipelineWithEncoder(StreamingConfiguration.MediaSource,
                         GetCombinedCapturePipeline(profile.VideoEncoderConfiguration.Fps, !profile.HasAudioSource),
-                        profile, IsTrial, "video", true, rtspInformationProvider.AggregationMode,
+                        profile, IsTrial, "videoconvert", true, rtspInformationProvider.AggregationMode,
 
                         CameraLaunchingSettings.UseOpenh264enc);
 

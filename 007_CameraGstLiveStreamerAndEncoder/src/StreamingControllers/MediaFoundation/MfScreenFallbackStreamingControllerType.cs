@@ -10,6 +10,11 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 	[KnownType(typeof(MfScreenFallbackStreamingControllerType))]
 	[DataContract]
 	class MfScreenFallbackStreamingControllerType : GStreamingControllerTypeBase {
+		/// <summary>
+		/// Prefix of the type name, telling Media Foundation back ends apart from GStreamer ones.
+		/// </summary>
+		private const string internalNameNamespace = "MediaFoundation.";
+
 		private AudioEncoderCapability[] audioEncoderCapabilities;
 		private VideoEncoderCapability[] videoEncoderCapabilities;
 

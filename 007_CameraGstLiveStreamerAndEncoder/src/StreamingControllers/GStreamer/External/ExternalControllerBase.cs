@@ -10,6 +10,11 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 {
     internal abstract class ExternalControllerBase : PipelineControllerBase, IConnectionTestable
     {
+        /// <summary>
+        /// Decoder ({0}) followed by a rate change to the profile's frame rate ({1}).
+        /// </summary>
+        private const string DecoderPipeline = "{0} ! videorate ! video/x-raw,framerate={1}/1";
+
         protected ExternalControllerBase(string cameraName,
             Common.IStreamingConfiguration streamingConfiguration,
             IRtspInformationProvider rtspInformationProvider,

@@ -34,7 +34,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen
         {
             return GPipelineUtils.GetSoftwareScreenCapturePipeline(StreamingConfiguration.MediaSource,
                                                                     mediaProfile,
-                                                                    "SCREEN_CAPTURE_ELEMENT ",
+                                                                    "gdiscreencapsrc ",
                                                                     true);
         }
 

@@ -28,8 +28,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
 
             var videoSource = (WebcamVideoSource)mediaSource.VideoSource;
 
-            if (videoSource.Name.IsEqual("SPECIAL_DEVICE_NAME"))
-                return videoSource.AdditionalDevicePaths.ContainsKey("SPECIAL_DEVICE_PATH_KEY");
+            if (videoSource.Name.IsEqual(MediaFoundationOnlyDevicePath))
+                return videoSource.AdditionalDevicePaths.ContainsKey(MediaFoundationOnlyDevicePath);
 
             return videoSource.AdditionalDevicePaths.ContainsKey(MediaFoundationSymbolicLink);
         }

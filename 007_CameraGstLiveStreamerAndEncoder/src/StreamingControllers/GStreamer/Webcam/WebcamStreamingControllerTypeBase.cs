@@ -8,6 +8,24 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
     [DataContract]
     internal abstract class WebcamStreamingControllerTypeBase : GStreamingControllerTypeBase
     {
+        /// <summary>
+        /// Keys of WebcamVideoSource.AdditionalDevicePaths: the device's path as each capture API
+        /// names it. "DS" is the DirectShow device path, which Media Foundation uses as the
+        /// symbolic link; "MF" is the path of a device found by Media Foundation only.
+        /// </summary>
+        internal const string KernelStreamingDevicePath = "KS";
+        internal const string DirectShowDevicePathCleaned = "DSCleaned";
+        internal const string MediaFoundationSymbolicLink = "DS";
+        internal const string MediaFoundationOnlyDevicePath = "MF";
+        internal const string VendorSource = "Vendor";
+
+        /// <summary>
+        /// Tags of VideoModeWebcam: where the mode was enumerated, and the preference hint for
+        /// picking the default MJPEG mode.
+        /// </summary>
+        internal const string MJpegTag = "DirectShow";
+        internal const string Width2048Tag = "2048";
+
         private VideoResolution[] webcamAllVideoResolutions;
 
         protected VideoResolution[] WebcamAllVideoResolutions
