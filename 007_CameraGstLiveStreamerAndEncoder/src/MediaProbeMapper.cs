@@ -126,7 +126,7 @@ namespace Camera.GstLiveStreamerAndEncoder
 
             if (name.Contains("mpeg4") || name.Contains("mp4v"))
             {
-                value = EncodingType.MPEG4;
+                value = EncodingType.Mpeg4;
                 return true;
             }
 

@@ -43,7 +43,7 @@ namespace Camera.GstLiveStreamerAndEncoder
         {
             VideoEncoderConfiguration = videoEncoderConfiguration;
             AudioEncoderConfiguration = audioEncoderConfiguration;
-            IsFixed = source.IsFixed;
+            IsFixed = (source as MediaProfile)?.IsFixed ?? false;
             RtspUrlNaming = source.RtspUrlNaming;
         }
 

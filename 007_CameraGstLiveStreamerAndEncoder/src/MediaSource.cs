@@ -80,7 +80,7 @@ namespace Camera.GstLiveStreamerAndEncoder
       get
       {
         if (this.VideoSource != null)
-          return this.VideoSource.DeviceType != VideoDeviceType.Unset;
+          return this.VideoSource.DeviceType != VideoDeviceType.NoVideo;
         return false;
       }
     }

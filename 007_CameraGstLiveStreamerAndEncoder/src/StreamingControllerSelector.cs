@@ -22,7 +22,7 @@ namespace Camera.GstLiveStreamerAndEncoder
         // A missing video source becomes an empty nullable; GetValueOrDefault then compares the
         // enum's default value.
         VideoDeviceType? nullable = videoSource != null ? new VideoDeviceType?(videoSource.DeviceType) : new VideoDeviceType?();
-        if (nullable.GetValueOrDefault() == VideoDeviceType.LinuxArgusCamera)
+        if (nullable.GetValueOrDefault() == VideoDeviceType.Other)
         {
           IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>((System.Func<IStreamingControllerType, bool>) (controller => controller is GstMFVideoSrcWebcamStreamingControllerType));
           if (webcamController != null)

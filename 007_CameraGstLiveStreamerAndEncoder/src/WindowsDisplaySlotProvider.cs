@@ -224,6 +224,50 @@ namespace Camera.GstLiveStreamerAndEncoder
         { string reason; return QueryWithRetry(attempt, out error, out effectiveFlags, out reason); }
 
         /// <summary>
+        /// Queries with the newest flags first; a Windows that does not know a flag refuses it
+        /// with ERROR_INVALID_PARAMETER and the next older set is tried. A display change between
+        /// sizing and query (ERROR_INSUFFICIENT_BUFFER) is retried with the same flags. Null rows
+        /// come with the last error and failure reason.
+        /// </summary>
+        internal static IList<RawPathRow> QueryWithRetry(Func<uint, NativeQueryAttempt> attempt,
+            out int error, out uint effectiveFlags, out string reason)
+        {
+            const int maxBufferRetries = 3;
+            uint[] flagSets = { AllPaths | VirtualModeAware | VirtualRefreshRateAware, AllPaths | VirtualModeAware, AllPaths };
+            error = 0;
+            reason = null;
+            effectiveFlags = flagSets[0];
+            foreach (var flags in flagSets)
+            {
+                effectiveFlags = flags;
+                for (var i = 0; i < maxBufferRetries; i++)
+                {
+                    var result = attempt(flags);
+                    if (result != null && result.Error == 0 && result.Rows != null)
+                    {
+                        error = 0;
+                        reason = null;
+                        return result.Rows;
+                    }
+
+                    error = result == null ? -1 : result.Error;
+                    reason = result == null ? "no_query_result" : result.FailureReason;
+                    if (error != ErrorInsufficientBuffer)
+                    {
+                        break;
+                    }
+                }
+
+                if (error != ErrorInvalidParameter)
+                {
+                    return null;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// With no usable map, this returns true with the trimmed raw name and no slot. With an
         /// available map that lacks the name, it returns false so the screen is not used.
         /// </summary>

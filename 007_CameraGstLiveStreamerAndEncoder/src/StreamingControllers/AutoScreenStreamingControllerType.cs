@@ -49,8 +49,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
             {
                 return audioEncoderCapabilities ?? (audioEncoderCapabilities = new AudioEncoderCapability[]
                 {
-                    new AudioEncoderCapability(AudioEncodingType.ALaw, new int[]{64}, new int[]{8}),
-                    new AudioEncoderCapability(AudioEncodingType.Aac, new int[]{64}, new int[]{48}),
+                    new AudioEncoderCapability(AudioEncodingType.G711, new int[]{64}, new int[]{8}),
+                    new AudioEncoderCapability(AudioEncodingType.AAC, new int[]{64}, new int[]{48}),
                 });
             }
         }

@@ -534,12 +534,12 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
         private string CreateStreamName(IMediaProfile profile)
         {
             var strategy = profile.RtspUrlNaming;
-            if (strategy == RtspUrlNamingStrategy.DefaultNew)
+            if (strategy == RtspUrlNamingStrategy.Default)
             {
                 return "/" + this.cameraName + "/" + profile.Token;
             }
 
-            if ((strategy != RtspUrlNamingStrategy.DefaultLegacy) && (strategy != RtspUrlNamingStrategy.IncrementLastOne))
+            if ((strategy != RtspUrlNamingStrategy.DevicePath) && (strategy != RtspUrlNamingStrategy.Numeric))
             {
                 throw new NotImplementedException(string.Format("Not implemented naming strategy: {0}", profile.RtspUrlNaming));
             }
@@ -552,7 +552,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
             var videoSource = this.StreamingConfiguration.MediaSource.VideoSource;
             var deviceType = videoSource.DeviceType;
-            if ((deviceType != VideoDeviceType.VideoDevice) && (deviceType != VideoDeviceType.RemoteDisplay))
+            if ((deviceType != VideoDeviceType.Webcam) && (deviceType != VideoDeviceType.Screen))
             {
                 throw new StreamingConfigurationException(
                     "Couldn't create stream name for profile " + profile.Token + " while its video device type is not supported");
@@ -562,12 +562,12 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
             // baseIndex is set only for VideoDevice sources. It comes from RemoteDisplayOrdinal,
             // and a null value leaves it unset.
-            if (videoSource.DeviceType == VideoDeviceType.VideoDevice)
+            if (videoSource.DeviceType == VideoDeviceType.Webcam)
             {
                 baseIndex = this.StreamingConfiguration.MediaSource.RemoteDisplayOrdinal;
             }
 
-            if (profile.RtspUrlNaming == RtspUrlNamingStrategy.IncrementLastOne)
+            if (profile.RtspUrlNaming == RtspUrlNamingStrategy.Numeric)
             {
                 if (baseIndex.HasValue)
                 {
@@ -577,7 +577,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                 // Without a base index, device numbers are shifted by one. VideoDevice source 0
                 // gives "..._videodevice_1", while a remote display keeps its own number.
                 int sourceNumber = videoSource.SourceNumber;
-                if (videoSource.DeviceType == VideoDeviceType.VideoDevice)
+                if (videoSource.DeviceType == VideoDeviceType.Webcam)
                 {
                     sourceNumber++;
                 }

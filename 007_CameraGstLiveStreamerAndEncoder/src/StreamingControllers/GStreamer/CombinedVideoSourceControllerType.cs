@@ -20,8 +20,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
             {
                 return audioEncoderCapabilities ?? (audioEncoderCapabilities = new[]
                 {
-                    new AudioEncoderCapability(AudioEncodingType.RawPcm, new[] {64}, new[] {8}),
-                    new AudioEncoderCapability(AudioEncodingType.AdtsAaclc, new[] {64}, new[] {48}),
+                    new AudioEncoderCapability(AudioEncodingType.OTHER, new[] {64}, new[] {8}),
+                    new AudioEncoderCapability(AudioEncodingType.AAC, new[] {64}, new[] {48}),
                 });
             }
         }
@@ -65,13 +65,13 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
             // touching VideoSource, so a source without video is rejected without dereferencing
             // VideoSource.
             return
-                (!mediaSource.HasAudio || mediaSource.AudioSource.DeviceType == AudioDeviceType.NoAudio) &
+                (!mediaSource.HasAudio || mediaSource.AudioSource.DeviceType == AudioDeviceType.None) &
                 (mediaSource.HasVideo && IsCompatibleVideoDeviceType(mediaSource.VideoSource.DeviceType));
         }
 
         public override bool IsCompatibleVideoDeviceType(Camera.Common.VideoDeviceType videoDeviceType)
         {
-            if (videoDeviceType == VideoDeviceType.CombinedVideo)
+            if (videoDeviceType == VideoDeviceType.VideoMixer)
             {
                 return true;
             }

@@ -95,7 +95,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                     return GetWall2X2Source(videoSource, fps, doTimestamp);
                 case CombinedVideoSourceType.Wall2X1:
                     return GetWall2X1Source(videoSource, fps, doTimestamp);
-                case CombinedVideoSourceType.PicInPicVideoAudio:
+                case CombinedVideoSourceType.PicInPic:
                     return GetPicInPicSource((PicInPicCombinedVideoSource) videoSource, fps, doTimestamp);
                 case CombinedVideoSourceType.Wall1X1V:
                     return GetWall1X1VSource(videoSource, fps, doTimestamp);
@@ -338,7 +338,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
 
             {
                 case VideoDeviceType.Screen:
-                case VideoDeviceType.Kernel:
+                case VideoDeviceType.ScreenArea:
                 {
                     // The cursor is drawn only when the overall media source has an overlay whose
                     // IsCursor is set.

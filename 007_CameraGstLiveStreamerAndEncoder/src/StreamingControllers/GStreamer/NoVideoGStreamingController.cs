@@ -26,8 +26,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 // does not run field initializers.
                 return audioEncoderCapabilities ?? (audioEncoderCapabilities = new[]
                 {
-                    new AudioEncoderCapability(AudioEncodingType.RawPcm, new[] {64}, new[] {8}),
-                    new AudioEncoderCapability(AudioEncodingType.AdtsAaclc, new[] {64}, new[] {48}),
+                    new AudioEncoderCapability(AudioEncodingType.OTHER, new[] {64}, new[] {8}),
+                    new AudioEncoderCapability(AudioEncodingType.AAC, new[] {64}, new[] {48}),
                 });
             }
         }
@@ -142,7 +142,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
 
         protected override HwAccelerationType HwAccelerationType
         {
-            get { return HwAccelerationType.Disabled; }
+            get { return HwAccelerationType.None; }
         }
         /// <summary>
         /// No capture pipeline is produced because there is no video to capture.

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Camera.Common;
-using Camera.Common.Utils;
-using Camera.DomainModel;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils;
 
 namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
@@ -14,7 +12,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
     /// </summary>
     internal abstract class PipelineControllerBase : GStreamingControllerBase
     {
-        private const string DecoderInsertionMarker = "<decoder-marker>";
+        internal const string DecoderInsertionMarker = "<decoder-marker>";
         private const string AudioInsertionMarker = "<audio-marker>";
         private const string UrlAudioDecodePrefix = "<url-audio-prefix>";
         private const string UrlAudioDecodeSuffix = "<url-audio-suffix>";
@@ -59,16 +57,14 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 bool shoudEncodePipeline = ShoudEncodePipeline(profile);
                 if (shoudEncodePipeline)
                 {
-                    // The decoder piece is appended after the whole capture string, not spliced in
-                    // at the marker; the marker only decides whether a decoder is added at all.
+                    // The decoder piece is spliced in at the marker, which ends the captured video
+                    // chain; a pass-through pipeline drops the marker instead.
                     if (capturePipeline.Contains(DecoderInsertionMarker))
                     {
                         string decoderPipeline = GetDecoderPipeline(profile);
-                        // A null or blank decoder pipeline is replaced by an empty string, leaving
-                        // only the surrounding spaces.
-                        string decoderPart = String.IsNullOrWhiteSpace(decoderPipeline) ? "" : decoderPipeline;
-                        // a trailing space keeps the following element separated when the gst string is parsed
-                        whenCapturedPipelineParts.Append($" {decoderPart} ");
+                        // A null or blank decoder pipeline just removes the marker.
+                        string decoderPart = String.IsNullOrWhiteSpace(decoderPipeline) ? "" : $" ! {decoderPipeline} ";
+                        whenCapturedPipelineParts.Replace(DecoderInsertionMarker, decoderPart);
                     }
 
                     // Audio decoding is chosen in priority order: audio carried by a URL video

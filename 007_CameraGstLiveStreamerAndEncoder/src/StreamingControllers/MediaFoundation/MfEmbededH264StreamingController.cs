@@ -51,7 +51,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 // GetSupportedConnectionModes, which yields only webcam modes.
                 var videoMode         = (VideoModeWebcam)StreamingConfiguration.SourceConnectionMode;
 
-                streamSetupParams.DeviceType           = VideoDeviceType.Dshow;
+                streamSetupParams.DeviceType           = VideoDeviceType.Webcam;
                 // The camera's own H.264 output is used as is, so no software encoder is inserted
                 // below.
                 streamSetupParams.WebcamDevicePath     = webcamVideoSource.AdditionalDevicePaths[__DsDevice.DS_DEVICE_MONIKER_STRING_KEY];
@@ -75,7 +75,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
 
                 // Reported as Hybrid: the video is encoded by the camera while audio, if any,
                 // passes through the GStreamer pipeline.
-                return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, GetControllerType(), HwAccelerationType.Hybrid);
+                return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, GetControllerType(), HwAccelerationType.Partial);
             }
 
             // Audio-only profile: a plain pipeline stream, reported under a no-video controller
@@ -85,7 +85,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 GstRtspServerWrapper.AddStreamSafe(
                     streamName,
                     GPipelineUtils.BuildAudioPipelineString(StreamingConfiguration.MediaSource, profile, CameraLaunchingSettings));
-                return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, new NoVideoControllerType(), HwAccelerationType.NotApplicable);
+                return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, new NoVideoControllerType(), HwAccelerationType.None);
             }
 
             throw new StreamingConfigurationException("Profile has not encoder. Token: " + profile.Token);

@@ -31,7 +31,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return this.audioEncoderCapabilities ??
                        (this.audioEncoderCapabilities = new[]
                        {
-                           new AudioEncoderCapability(AudioEncodingType.Aac, new[] { 64 }, new[] { 8 }),
+                           new AudioEncoderCapability(AudioEncodingType.AAC, new[] { 64 }, new[] { 8 }),
                            new AudioEncoderCapability(AudioEncodingType.G711, new[] { 64 }, new[] { 48 })
                        });
             }
@@ -46,8 +46,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return this.webcamAllVideoResolutions ??
                        (this.webcamAllVideoResolutions = Constants.AllVideoResolutions.Union(new[]
                            {
-                               new VideoResolution("Webcam", 10000, 10000, VideoSourceOrientation.None),
-                               new VideoResolution("Screen", 10000, 10000, VideoSourceOrientation.MirrorX)
+                               new VideoResolution("Webcam", 10000, 10000, VideoSourceOrientation.Landscape),
+                               new VideoResolution("Screen", 10000, 10000, VideoSourceOrientation.Landscape)
                            }).ToArray());
             }
         }
@@ -87,7 +87,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
 
             // A source without audio does not block support.
             var isAudioSupported = mediaSource.HasAudio
-                                       ? mediaSource.AudioSource.DeviceType == AudioDeviceType.DirectShowDevice
+                                       ? mediaSource.AudioSource.DeviceType == AudioDeviceType.Mic
                                        : true;
             var isEncodingTypeSupported = videoSource.AdditionalDevicePaths.ContainsKey(__DsDevice.DS_DEVICE_MONIKER_STRING_KEY)
                                           && videoSource.VideoModes.Cast<VideoModeWebcam>().Any(item => null != item && item.Tag.IsEqual(__DsDevice.DS_DEVICE_MONIKER_STRING_KEY) && EncodingType.H264 == item.EncodingType);
@@ -97,7 +97,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
 
         public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType)
         {
-            return VideoDeviceType.Dshow == videoDeviceType;
+            return VideoDeviceType.Webcam == videoDeviceType;
         }
 
         /// <summary>

@@ -21,8 +21,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 		public override AudioEncoderCapability[] AudioEncoderCapabilities {
 			// Built once on first read and cached; only A-law at 64 and 8, and AAC at 64 and 48.
 			get { return audioEncoderCapabilities ?? (audioEncoderCapabilities = new[] {
-				new AudioEncoderCapability(AudioEncodingType.Alaw, new []{64}, new []{ 8 }),
-				new AudioEncoderCapability(AudioEncodingType.Aac, new []{64}, new []{ 48 })
+				new AudioEncoderCapability(AudioEncodingType.G711, new []{64}, new []{ 8 }),
+				new AudioEncoderCapability(AudioEncodingType.AAC, new []{64}, new []{ 48 })
 			}); }
 		}
 
@@ -60,7 +60,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 		/// 320x200.
 		/// </summary>
 		public override bool IsMediaSourceSupported(IMediaSource mediaSource) {
-			bool hasCompatibleAudioDevice = !mediaSource.HasAudio || mediaSource.AudioSource.DeviceType == AudioDeviceType.FakeDevice;
+			bool hasCompatibleAudioDevice = !mediaSource.HasAudio || mediaSource.AudioSource.DeviceType == AudioDeviceType.None;
 
 			bool hasVideo = mediaSource.HasVideo && IsCompatibleVideoDeviceType(mediaSource.VideoSource.DeviceType);
 
@@ -72,7 +72,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 		}
 
 		public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType) {
-			return videoDeviceType == VideoDeviceType.Screen || videoDeviceType == VideoDeviceType.Window;
+			return videoDeviceType == VideoDeviceType.Screen || videoDeviceType == VideoDeviceType.ScreenArea;
 		}
 
 		public override bool CanChangeResolution(VideoEncoderCapability capability, VideoModeEx videoMode) {

@@ -80,7 +80,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
 
                 return new MediaProfileRuntimeInfo(
                     streamName, rtspInformationProvider, this.GetControllerType(),
-                    errorCode == 0 ? HwAccelerationType.Full : HwAccelerationType.None);
+                    errorCode == 0 ? HwAccelerationType.Hardware : HwAccelerationType.None);
             }
 
             // Audio-only profiles are not handled by this controller.

@@ -24,7 +24,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return audioEncoderCapabilities ?? (audioEncoderCapabilities = new AudioEncoderCapability[]
                 {
                     new AudioEncoderCapability(AudioEncodingType.AAC, new[] {64}, new[] {8}),
-                    new AudioEncoderCapability(AudioEncodingType.Opus, new[] {64}, new[] {48})
+                    new AudioEncoderCapability(AudioEncodingType.OTHER, new[] {64}, new[] {48})
                 });
             }
         }
@@ -39,7 +39,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
         public override bool IsMediaSourceSupported(IMediaSource mediaSource)
         {
             // Audio is optional, but when present it must come from an input device.
-            if (mediaSource.HasAudio && mediaSource.AudioSource.DeviceType != AudioDeviceType.Input)
+            if (mediaSource.HasAudio && mediaSource.AudioSource.DeviceType != AudioDeviceType.Mic)
                 return false;
 
             if (!mediaSource.HasVideo)
@@ -63,7 +63,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
 
         public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType)
         {
-            if (videoDeviceType == VideoDeviceType.ScreenCapture || videoDeviceType == VideoDeviceType.IpCamera)
+            if (videoDeviceType == VideoDeviceType.ScreenArea || videoDeviceType == VideoDeviceType.Rtsp)
                 return false;
 
             return true;
@@ -78,8 +78,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return appAllVideoResolutions ?? (appAllVideoResolutions = Constants.AllVideoResolutions
                     .Union(new[]
                     {
-                        new VideoResolution(Gs_Cs_MfUwpStreamingControllerType.AppDynamicAll, 10000, 10000, VideoSourceOrientation.Auto),
-                        new VideoResolution(Gs_Cs_MfUwpStreamingControllerType.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Custom)
+                        new VideoResolution(Gs_Cs_MfUwpStreamingControllerType.AppDynamicAll, 10000, 10000, VideoSourceOrientation.Landscape),
+                        new VideoResolution(Gs_Cs_MfUwpStreamingControllerType.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Landscape)
                     }).ToArray());
             }
         }

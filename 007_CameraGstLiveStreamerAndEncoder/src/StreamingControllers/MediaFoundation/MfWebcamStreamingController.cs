@@ -29,7 +29,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 				GstRtspServerWrapper.AddStreamSafe(streamName, GPipelineUtils.BuildAudioPipelineString(StreamingConfiguration.MediaSource, profile, CameraLaunchingSettings));
 				// The audio-only run reports NoVideo and a NoVideoControllerType, not this
 				// controller's type.
-				return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, new NoVideoControllerType(), HwAccelerationType.NoVideo);
+				return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, new NoVideoControllerType(), HwAccelerationType.None);
 			}
 
 			var videoSource = StreamingConfiguration.MediaSource.HasVideo

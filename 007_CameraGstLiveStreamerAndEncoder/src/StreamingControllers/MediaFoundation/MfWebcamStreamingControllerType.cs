@@ -22,7 +22,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return audioEncoderCapabilities ?? (audioEncoderCapabilities = new AudioEncoderCapability[]
                 {
                     new AudioEncoderCapability(AudioEncodingType.AAC, new[] {64}, new[] {8}),
-                    new AudioEncoderCapability(AudioEncodingType.Opus, new[] {64}, new[] {48})
+                    new AudioEncoderCapability(AudioEncodingType.OTHER, new[] {64}, new[] {48})
                 });
             }
         }
@@ -36,8 +36,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return webcamAllVideoResolutions ?? (webcamAllVideoResolutions = Constants.AllVideoResolutions
                    .Union(new[]
                    {
-                        new VideoResolution(Gs_Cs_MfWebcamStreamingControllerType.WebcamDynamicAll, 10000, 10000, VideoSourceOrientation.Auto),
-                        new VideoResolution(Gs_Cs_MfWebcamStreamingControllerType.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Custom)
+                        new VideoResolution(Gs_Cs_MfWebcamStreamingControllerType.WebcamDynamicAll, 10000, 10000, VideoSourceOrientation.Landscape),
+                        new VideoResolution(Gs_Cs_MfWebcamStreamingControllerType.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Landscape)
                    }).ToArray());
             }
         }
@@ -57,7 +57,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
             if (!(mediaSource.VideoSource is WebcamVideoSource webcamDevice))
                 return false;
 
-            if (mediaSource.HasAudio && mediaSource.AudioSource.DeviceType != AudioDeviceType.Input)
+            if (mediaSource.HasAudio && mediaSource.AudioSource.DeviceType != AudioDeviceType.Mic)
                 return false;
 
             // The device must expose a DirectShow capture path under this key, otherwise none of
@@ -73,7 +73,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 {
                     // Null entries are skipped, so a mode list containing nulls does not throw
                     // here.
-                    if (item != null && item.Tag.IsEqual(Constants.GstWebcamSrcDirectshowDeviceVideoCapKey) && (!item.EncodingType.HasValue || item.EncodingType == EncodingType.Raw))
+                    if (item != null && item.Tag.IsEqual(Constants.GstWebcamSrcDirectshowDeviceVideoCapKey) && (!item.EncodingType.HasValue))
                         return true;
                     return false;
                 }) == false)
@@ -120,7 +120,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 })
                 .Where(item =>
                 {
-                    if (!item.EncodingType.HasValue || item.EncodingType == EncodingType.Raw)
+                    if (!item.EncodingType.HasValue)
                         return true;
                     return false;
                 })

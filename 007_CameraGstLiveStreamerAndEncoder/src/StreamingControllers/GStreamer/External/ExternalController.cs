@@ -11,7 +11,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 
 		protected override HwAccelerationType HwAccelerationType
 		{
-			get { return HwAccelerationType.NativeUsbHardware; }
+			get { return HwAccelerationType.Software; }
 		}
 
 		/// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using Camera.Common;
-using Camera.Common.Hardware;
-using Camera.Common.Streaming.GStreamer;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils;
 using log4net;
 
@@ -30,7 +28,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
         {
             // Pass-through applies only when the video source is an RtspVideoSource. Any other
             // source falls through to the base pipeline, even in pass-through mode.
-            if (HwAccelerationType == HwAccelerationType.HwAccelerationTypeRtspPassThrough)
+            if (HwAccelerationType == HwAccelerationType.Direct)
             {
                 Common.RtspVideoSource rtspSource = StreamingConfiguration.MediaSource.VideoSource as Common.RtspVideoSource;
 
@@ -151,13 +149,13 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 
             switch (sourceType)
             {
-                case VideoDeviceType.VideoDeviceTypeUrl:
+                case VideoDeviceType.File:
                     Common.UrlVideoSource urlVideoSource = (Common.UrlVideoSource)StreamingConfiguration.MediaSource.VideoSource;
 
                     return GPipelineUtils.GetFileCapturePipeline(
                         urlVideoSource,
                         true);
-                case VideoDeviceType.VideoDeviceTypeImage:
+                case VideoDeviceType.Image:
                     // A null path tells the image capture builder to use the configured URL of the
                     // source.
                     string streamPath = GetImageOverridePath();
@@ -169,14 +167,14 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
                         mediaProfile?.VideoEncoderConfiguration?.Resolution?.Width,
                         mediaProfile?.VideoEncoderConfiguration?.Resolution?.Height,
                         streamPath);
-                case VideoDeviceType.VideoDeviceTypeHttp:
+                case VideoDeviceType.Http:
                     Common.HttpVideoSource httpVideoSource = (Common.HttpVideoSource)StreamingConfiguration.MediaSource.VideoSource;
                     return GPipelineUtils.GetHttpCapturePipeline(
                         httpVideoSource,
                         httpVideoSource.DefaultVideoMode,
                         ShouldCaptureSourceAudio(mediaProfile),
                         true);
-                case VideoDeviceType.VideoDeviceTypeRtsp:
+                case VideoDeviceType.Rtsp:
                     Common.RtspVideoSource rtspVideoSource = (Common.RtspVideoSource)StreamingConfiguration.MediaSource.VideoSource;
                     return GPipelineUtils.GetRtspCapturePipeline(
                         rtspVideoSource,

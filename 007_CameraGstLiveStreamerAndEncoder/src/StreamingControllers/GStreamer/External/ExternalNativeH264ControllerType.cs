@@ -101,8 +101,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 
 		public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType)
 		{
-			return videoDeviceType == VideoDeviceType.UsbNative ||
-				videoDeviceType == VideoDeviceType.UvcNative;
+			return videoDeviceType == VideoDeviceType.Rtsp ||
+				videoDeviceType == VideoDeviceType.Http;
 		}
 
 		public override VideoEncoderCapability[] VideoEncoderCapabilities

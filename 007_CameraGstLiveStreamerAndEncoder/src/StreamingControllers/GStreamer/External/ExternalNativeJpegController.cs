@@ -12,7 +12,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 
 		protected override HwAccelerationType HwAccelerationType
 		{
-			get { return HwAccelerationType.NativeUsbProcessor; }
+			get { return HwAccelerationType.Direct; }
 		}
 
 		/// <summary>

@@ -79,7 +79,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 			// is rejected even if it also offers Mjpeg.
 			var videoEncodingTypeIsNotMjpeg =
 				mediaSource.HasVideo &&
-					mediaSource.VideoSource.DefaultVideoMode.EncodingType != EncodingType.Mjpeg;
+					mediaSource.VideoSource.DefaultVideoMode.EncodingType != EncodingType.Jpeg;
 
 			// A source with no video is always rejected, and only native USB or UVC devices pass.
 			return
@@ -92,8 +92,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 
 		public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType)
 		{
-			return videoDeviceType == VideoDeviceType.UsbNative ||
-				videoDeviceType == VideoDeviceType.UvcNative;
+			return videoDeviceType == VideoDeviceType.Rtsp ||
+				videoDeviceType == VideoDeviceType.Http;
 		}
 
 		public override VideoEncoderCapability[] VideoEncoderCapabilities
@@ -105,7 +105,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 				return videoEncoderCapabilities ??
 					(videoEncoderCapabilities = new[] {
 							new VideoEncoderCapability(
-								EncodingType.Mjpeg,
+								EncodingType.Jpeg,
 								new MaxMinRange(1, 30), // StandardFrameRateRange
 								new MaxMinRange(2048, 2048), // StandardBitratesRange
 								new MaxMinRange(30, 30), // StandardKeyFrameDistancesRange

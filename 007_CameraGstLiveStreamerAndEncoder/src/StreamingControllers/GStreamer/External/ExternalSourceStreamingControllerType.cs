@@ -87,9 +87,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Extern
 
 		public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType)
 		{
-			return videoDeviceType == VideoDeviceType.UsbNative ||
-				videoDeviceType == VideoDeviceType.UvcNative ||
-				videoDeviceType == VideoDeviceType.External;
+			return videoDeviceType == VideoDeviceType.Rtsp ||
+				videoDeviceType == VideoDeviceType.Http ||
+				videoDeviceType == VideoDeviceType.File ||
+				videoDeviceType == VideoDeviceType.Image;
 		}
 
 		public override VideoEncoderCapability[] VideoEncoderCapabilities

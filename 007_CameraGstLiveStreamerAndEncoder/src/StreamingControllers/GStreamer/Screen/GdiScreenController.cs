@@ -22,7 +22,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen
 
         protected override HwAccelerationType HwAccelerationType
         {
-            get { return HwAccelerationType.Cpu; }
+            get { return HwAccelerationType.Software; }
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen
                 return audioEncoderCapabilities
                     ?? (audioEncoderCapabilities = new[]
                        {
-                           new AudioEncoderCapability(AudioEncodingType.WAV, new[] {64}, new[] {8}),
+                           new AudioEncoderCapability(AudioEncodingType.OTHER, new[] {64}, new[] {8}),
                            new AudioEncoderCapability(AudioEncodingType.MP3, new[] {64}, new[] { 48 })
                        });
             }
@@ -52,7 +52,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen
 
         public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType)
         {
-            return videoDeviceType == VideoDeviceType.Screen || videoDeviceType == VideoDeviceType.Window;
+            return videoDeviceType == VideoDeviceType.Screen || videoDeviceType == VideoDeviceType.ScreenArea;
         }
 
         /// <summary>

@@ -8,7 +8,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
 {
     /// <summary>
     /// Builds the gst-launch strings the RTSP server mounts. A capture piece ends with its last
-    /// element (no trailing link); the builders link it to the encoder and the RTP payloaders,
+    /// element (no trailing link). Asked with markers, an encoded capture ends with
+    /// PipelineControllerBase.DecoderInsertionMarker, where the controller splices its decoder
+    /// when it re-encodes; without markers the caller decodes. The builders link the capture to
+    /// the encoder and the RTP payloaders,
     /// named pay0 (video, or audio when there is no video) and pay1 (audio beside video). A source
     /// whose own audio is streamed is named "src", and its audio branch starts at "src.".
     /// Codecs are matched by enum name, so JPEG/Jpeg/MJPEG and AAC/Aac read the same.
@@ -26,7 +29,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
             string beforeEncoderPipelinePiece, bool addFpsToEncoderCaps, RtpAggregationMode aggregationMode, bool useOpenh264)
         {
             var video = profile.VideoEncoderConfiguration;
-            var sb = new StringBuilder(capturePipeline.TrimEnd());
+            var sb = new StringBuilder(capturePipeline.Replace(PipelineControllerBase.DecoderInsertionMarker, string.Empty).TrimEnd());
             if (!string.IsNullOrWhiteSpace(beforeEncoderPipelinePiece))
             {
                 Link(sb, beforeEncoderPipelinePiece.Trim());
@@ -77,7 +80,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         public static string BuildPipelineNoTranscoding(IMediaSource mediaSource, string capturePipeline, IMediaProfile profile, RtpAggregationMode aggregationMode)
         {
             var encoding = profile.VideoEncoderConfiguration.Encoding;
-            var sb = new StringBuilder(capturePipeline.TrimEnd());
+            var sb = new StringBuilder(capturePipeline.Replace(PipelineControllerBase.DecoderInsertionMarker, string.Empty).TrimEnd());
             var parser = GetVideoParser(encoding);
             if (parser != null)
             {
@@ -147,11 +150,11 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         }
 
         /// <summary>
-        /// Webcam capture in the connection mode. With decode, an encoded mode is decoded when the
-        /// pipeline will re-encode; otherwise the mode's own stream is returned for the caller.
+        /// Webcam capture in the connection mode; an encoded mode that will be re-encoded gets the
+        /// decoder marker.
         /// </summary>
         public static string GetWebcamCapturePipeline(WebcamVideoSource webcamVideoSource, VideoModeEx videoMode, bool useModeCaps,
-            string captureElement, bool shouldEncode, bool decode)
+            string captureElement, bool shouldEncode, bool withMarkers)
         {
             var sb = new StringBuilder(captureElement.TrimEnd());
             if (captureElement.Contains("decodebin"))
@@ -166,22 +169,21 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
                 Link(sb, GetModeCaps(videoMode));
             }
 
-            var decoder = GetVideoDecodePipeline(videoMode?.EncodingType);
-            if (decode && shouldEncode && decoder.Length > 0)
+            if (withMarkers && shouldEncode && videoMode?.EncodingType != null)
             {
-                Link(sb, decoder);
+                sb.Append(PipelineControllerBase.DecoderInsertionMarker);
             }
 
             return sb.ToString();
         }
 
-        public static string GetSoftwareScreenCapturePipeline(IMediaSource mediaSource, IMediaProfile mediaProfile, string captureElement, bool decode)
+        public static string GetSoftwareScreenCapturePipeline(IMediaSource mediaSource, IMediaProfile mediaProfile, string captureElement, bool withMarkers)
         {
             var screen = (ScreenVideoSource)mediaSource.VideoSource;
             var fps = mediaProfile?.VideoEncoderConfiguration?.Fps ?? screen.DefaultVideoMode?.Fps ?? 0;
             var isCursor = mediaSource.VideoOverlay != null && mediaSource.VideoOverlay.IsCursor;
             var doTimestamp = mediaProfile == null || !mediaProfile.HasAudioSource;
-            return GetSoftwareScreenCapturePipeline(screen, screen.DefaultVideoMode?.Resolution, isCursor, fps, doTimestamp, captureElement, decode);
+            return GetSoftwareScreenCapturePipeline(screen, screen.DefaultVideoMode?.Resolution, isCursor, fps, doTimestamp, captureElement, withMarkers);
         }
 
         /// <summary>
@@ -189,7 +191,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         /// the given resolution. The GDI and Direct3D 11 elements name their properties differently.
         /// </summary>
         public static string GetSoftwareScreenCapturePipeline(ScreenVideoSource screenVideoSource, VideoResolution resolution, bool isCursor, int fps,
-            bool doTimestamp, string captureElement, bool decode)
+            bool doTimestamp, string captureElement, bool withMarkers)
         {
             var element = captureElement.Trim();
             var isD3D11 = element.StartsWith("d3d11", StringComparison.Ordinal);
@@ -219,9 +221,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         }
 
         /// <summary>
-        /// A media file played in a loop-free decode; only its video is taken.
+        /// A media file decoded by uridecodebin; only its video is taken.
         /// </summary>
-        public static string GetFileCapturePipeline(UrlVideoSource urlVideoSource, bool decode)
+        public static string GetFileCapturePipeline(UrlVideoSource urlVideoSource, bool withMarkers)
         {
             return "uridecodebin uri=\"" + Escape(ToUri(urlVideoSource.Url)) + "\" caps=video/x-raw name=" + SourceName + " ! videoconvert";
         }
@@ -230,7 +232,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         /// A still image repeated at the frame rate; a watched image is read from its stable mirror
         /// (overridePath) on every frame, so replacements show.
         /// </summary>
-        public static string GetImageCapturePipeline(UrlVideoSource urlVideoSource, bool decode, int? fps, int? width, int? height, string overridePath)
+        public static string GetImageCapturePipeline(UrlVideoSource urlVideoSource, bool withMarkers, int? fps, int? width, int? height, string overridePath)
         {
             var path = string.IsNullOrEmpty(overridePath) ? urlVideoSource.Url : overridePath;
             var rate = fps.HasValue && fps.Value > 0 ? fps.Value : 1;
@@ -258,9 +260,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
 
         /// <summary>
         /// HTTP camera: a multipart (MJPEG) stream is split by multipartdemux, any other stream is
-        /// parsed; with decode the video is decoded for re-encoding.
+        /// parsed; the video stays encoded.
         /// </summary>
-        public static string GetHttpCapturePipeline(HttpVideoSource httpVideoSource, VideoModeEx videoMode, bool captureAudio, bool decode)
+        public static string GetHttpCapturePipeline(HttpVideoSource httpVideoSource, VideoModeEx videoMode, bool captureAudio, bool withMarkers)
         {
             var sb = new StringBuilder("souphttpsrc location=\"" + Escape(httpVideoSource.Url) + "\" is-live=true do-timestamp=true");
             AppendCredentials(sb, httpVideoSource.UserName, httpVideoSource.Password);
@@ -274,20 +276,20 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
                 Link(sb, "parsebin name=" + SourceName + " " + SourceName + ". ! queue");
             }
 
-            AppendDecoder(sb, videoMode, decode);
+            AppendDecoderMarker(sb, withMarkers);
             return sb.ToString();
         }
 
         /// <summary>
-        /// RTSP camera: its video RTP stream depayloaded (decoded with decode); the source is named
-        /// so an audio branch can follow.
+        /// RTSP camera: its video RTP stream depayloaded, still encoded; the source is named so an
+        /// audio branch can follow.
         /// </summary>
-        public static string GetRtspCapturePipeline(RtspVideoSource rtspVideoSource, VideoModeEx videoMode, bool captureAudio, bool decode)
+        public static string GetRtspCapturePipeline(RtspVideoSource rtspVideoSource, VideoModeEx videoMode, bool captureAudio, bool withMarkers)
         {
             var sb = new StringBuilder(GetRtspSource(rtspVideoSource));
             Link(sb, "application/x-rtp,media=video");
             Link(sb, GetVideoDepayloader(videoMode?.EncodingType));
-            AppendDecoder(sb, videoMode, decode);
+            AppendDecoderMarker(sb, withMarkers);
             return sb.ToString();
         }
 
@@ -348,15 +350,12 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
             }
         }
 
-        private static void AppendDecoder(StringBuilder sb, VideoModeEx videoMode, bool decode)
+        private static void AppendDecoderMarker(StringBuilder sb, bool withMarkers)
         {
-            if (!decode)
+            if (withMarkers)
             {
-                return;
+                sb.Append(PipelineControllerBase.DecoderInsertionMarker);
             }
-
-            var decoder = GetVideoDecodePipeline(videoMode?.EncodingType);
-            Link(sb, decoder.Length > 0 ? decoder : "decodebin");
         }
 
         private static string GetVideoEncoder(IEncoderConfigurationForVideo video, bool useOpenh264)

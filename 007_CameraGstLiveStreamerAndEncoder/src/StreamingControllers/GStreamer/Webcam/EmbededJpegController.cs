@@ -33,7 +33,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
         /// </summary>
         protected override HwAccelerationType HwAccelerationType
         {
-            get { return HwAccelerationType.Cpu | HwAccelerationType.Gpu; }
+            get { return HwAccelerationType.Software | HwAccelerationType.Hardware; }
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
         /// <inheritdoc />
         protected override HwAccelerationType HwAccelerationType
         {
-            get { return HwAccelerationType.Nvidia; }
+            get { return HwAccelerationType.Hardware; }
         }
 
         /// <inheritdoc />

@@ -19,7 +19,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
 
         protected override HwAccelerationType HwAccelerationType
         {
-            get { return HwAccelerationType.Cpu; }
+            get { return HwAccelerationType.Software; }
         }
 
         protected override string GetCaptureElement(WebcamVideoSource webcamVideoSource)

@@ -39,9 +39,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
                            Constants.AllVideoResolutions.Union(new[]
                                                                {
                                                                    new VideoResolution("Super High Resolution",
-                                                                                       10000, 10000, VideoSourceOrientation.Portrait_90_Degree)
+                                                                                       10000, 10000, VideoSourceOrientation.Portrait)
                                                                    , new VideoResolution("Super High Resolution2",
-                                                                                       10000, 10000, VideoSourceOrientation.Portrait_90_Degree_Flipped)
+                                                                                       10000, 10000, VideoSourceOrientation.Portrait)
                                                                }).ToArray());
             }
         }
@@ -58,10 +58,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
                                      ?? (audioEncoderCapabilities = new[]
                                                                 {
                                                                     new AudioEncoderCapability(
-                                                                        AudioEncodingType.PCM_MULAW, new[] { 64 },
+                                                                        AudioEncodingType.G711, new[] { 64 },
                                                                         new[] { 8 }), 
                                                                     new AudioEncoderCapability(
-                                                                        AudioEncodingType.PCM_ALWAW, new[] { 64 },
+                                                                        AudioEncodingType.G711, new[] { 64 },
                                                                         new[] { 48 }) 
                                                                 });
             }
@@ -93,7 +93,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
 
             // Audio is accepted only when it comes from the webcam itself; a source with no audio
             // passes this check.
-            if (mediaSource.HasAudio && mediaSource.AudioSource.DeviceType != AudioDeviceType.Webcam)
+            if (mediaSource.HasAudio && mediaSource.AudioSource.DeviceType != AudioDeviceType.Mic)
             {
                 return false;
             }
@@ -101,7 +101,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
             // the same filter GetSupportedConnectionModes applies.
             return !string.IsNullOrWhiteSpace(webcamVideoSource.DevicePath)
                    && webcamVideoSource.VideoModes.Cast<VideoModeWebcam>()
-                                       .Any(item => item != null && item.Tag.IsEqual("MF") && (!item.EncodingType.HasValue || item.EncodingType.Value == EncodingType.JPEG));
+                                       .Any(item => item != null && item.Tag.IsEqual("MF") && (!item.EncodingType.HasValue || item.EncodingType.Value == EncodingType.Jpeg));
         }
 
 
@@ -127,7 +127,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
             // remain. The result may be empty.
             return mediaSource.VideoSource.VideoModes.Cast<VideoModeWebcam>()
                                               .Where(item => item != null && item.Tag.IsEqual("MF"))
-                                              .Where(item => !item.EncodingType.HasValue || item.EncodingType.Value == EncodingType.JPEG)
+                                              .Where(item => !item.EncodingType.HasValue || item.EncodingType.Value == EncodingType.Jpeg)
                                               .Cast<VideoModeEx>()
                                               .ToArray();
         }
@@ -160,7 +160,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
                                                                                      new MaxMinRange(0, 10),
                                                                                      new MaxMinRange(2, 2),
                                                                                      this.WebcamAllVideoResolutions), 
-                                                          new VideoEncoderCapability(EncodingType.JPEG,
+                                                          new VideoEncoderCapability(EncodingType.Jpeg,
                                                                                      new MaxMinRange(3, 30),
                                                                                      new MaxMinRange(0, 0),
                                                                                      new MaxMinRange(1, 1),

@@ -99,20 +99,20 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation.
                         streamSetupParams.IsRotation = true;
                         streamSetupParams.RotationAngle = 90;
                         break;
-                    case VideoRotation.R270:
+                    case VideoRotation.L90:
                         streamSetupParams.IsRotation = true;
                         streamSetupParams.RotationAngle = 270;
                         break;
-                    case VideoRotation.R180:
+                    case VideoRotation.RL180:
                     // Vertical flip is expressed as a 180 degree rotation plus a flip; the two
                     // together mirror top to bottom.
-                    case VideoRotation.VerticalFlip:
+                    case VideoRotation.FlipV:
                         streamSetupParams.IsRotation = true;
                         streamSetupParams.RotationAngle = 180;
 
-                        streamSetupParams.IsFlip = mediaSource.Rotation == VideoRotation.VerticalFlip;
+                        streamSetupParams.IsFlip = mediaSource.Rotation == VideoRotation.FlipV;
                         break;
-                    case VideoRotation.HorizontalFlip:
+                    case VideoRotation.FlipH:
                         streamSetupParams.IsRotation = false;
                         streamSetupParams.IsFlip = true;
                         break;
