@@ -21,6 +21,27 @@ namespace Camera.Common
         public const string RdpDisplaySourceName = "RDPDisplay";
 
         /// <summary>
+        /// The key of a webcam's DirectShow device path in AdditionalDevicePaths, also the tag of the
+        /// video modes found through DirectShow (tags compare ignoring case).
+        /// </summary>
+        public const string GstWebcamSrcDirectshowDeviceVideoCapKey = "directshow";
+
+        /// <summary>
+        /// The frame rate a webcam's default streaming mode aims for.
+        /// </summary>
+        public const int WebcamStreamingVideoModeFps = 30;
+
+        /// <summary>
+        /// Appended to a source token to make the token of its ONVIF source configuration.
+        /// </summary>
+        public const string Video_Source_Configuration_Token_Postfix = "_Configuration";
+
+        /// <summary>
+        /// The host a new UDP source listens on.
+        /// </summary>
+        public const string UDP_DEFAULT_HOST = "127.0.0.1";
+
+        /// <summary>
         /// Ordinal 1 keeps the bare name "RDPDisplay"; later displays append the number, e.g. 2
         /// gives "RDPDisplay2". Zero or a negative ordinal throws.
         /// </summary>

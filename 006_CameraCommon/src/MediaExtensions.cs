@@ -92,7 +92,7 @@ namespace Camera.Common
             return Constants.AllVideoResolutions.Where(item => item.Width + item.Height <= videoResolution.Width + videoResolution.Height).ToArray();
         }
 
-        public static VideoResolution GetResolution(int width, int height)
+        public static VideoResolution GetResolution(this int width, int height)
         {
             VideoResolution video = Constants.AllVideoResolutions.FirstOrDefault(item => item.Height == height && item.Width == width);
 
@@ -108,17 +108,17 @@ namespace Camera.Common
         }
 
         /// <summary>
-        /// For Rotate0 the result is always landscape. For 180 and 270 the sides are always
-        /// swapped. Any other rotation leaves the resolution as it is.
+        /// For Auto the result is always landscape. For a quarter turn (R90, L90) the sides are
+        /// always swapped. Any other rotation leaves the resolution as it is.
         /// </summary>
         public static VideoResolution RotateIfNeeded(this VideoResolution original, VideoRotation rotation)
         {
-            if (rotation == VideoRotation.Rotate0)
+            if (rotation == VideoRotation.Auto)
             {
                 return original.Orientation == VideoSourceOrientation.Landscape ? original : original.Rotate();
             }
 
-            if (rotation == VideoRotation.Rotate180 || rotation == VideoRotation.Rotate270)
+            if (rotation == VideoRotation.R90 || rotation == VideoRotation.L90)
             {
                 return original.Rotate();
             }

@@ -43,7 +43,7 @@ namespace Camera.Common
 
         private static string RegistryPath
         {
-            get { return (@"ProgramData\Ixrolia Technologies\Video Visitation - Attendant Console\ports.json").GetFullPath(); }
+            get { return Constants.PortReservationsFileName.GetFullPath(); }
         }
 
         // ------------------------------------------------------------------

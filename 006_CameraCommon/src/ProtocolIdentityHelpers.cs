@@ -10,7 +10,7 @@ namespace Camera.Common
 		/// <summary>
 		/// Name as exposed in onvif protocols
 		/// </summary>
-		public static string GetProtocolIdentityName(IMediaSource mediaSource)
+		public static string GetProtocolIdentityName(this IMediaSource mediaSource)
 		{
 			if (mediaSource == null)
 				return null;
@@ -32,7 +32,7 @@ namespace Camera.Common
 		/// Transient RDP aliases get a token generated from their name
 		/// </summary>
 		/// <param name="limitOnvifTokenLength">Reduces the max lenght to 30, as often used by onvif code</param>
-		public static string GetProtocolVideoSourceToken(IMediaSource mediaSource, bool limitOnvifTokenLength)
+		public static string GetProtocolVideoSourceToken(this IMediaSource mediaSource, bool limitOnvifTokenLength)
 		{
 			// Non-alias sources use their video source token as is, never truncated; null when
 			// there is no video source.

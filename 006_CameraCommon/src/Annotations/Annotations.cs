@@ -127,4 +127,26 @@ namespace Camera.Common.Annotations
 	/// </code></example>
 	[AttributeUsage(AttributeTargets.Method)]
 	public sealed class PureAttribute : Attribute { }
+
+	/// <summary>
+	/// Indicates that the value of the marked element could never be <c>null</c>.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+		AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Event)]
+	public sealed class NotNullAttribute : Attribute { }
+
+	/// <summary>
+	/// Indicates that the marked symbol is used implicitly (e.g. via reflection, in external
+	/// library), so this symbol will not be marked as unused.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.All)]
+	public sealed class UsedImplicitlyAttribute : Attribute { }
+
+	/// <summary>
+	/// Indicates that the method is contained in a type that implements
+	/// <see cref="System.ComponentModel.INotifyPropertyChanged"/> and is used to notify that some
+	/// property value changed.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Method)]
+	public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute { }
 }

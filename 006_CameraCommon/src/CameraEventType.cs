@@ -1,0 +1,7 @@
+namespace Camera.Common
+{
+    public enum CameraEventType
+    {
+        MotionAlarm = 0,
+    }
+}
