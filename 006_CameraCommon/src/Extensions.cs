@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using log4net;
@@ -232,6 +233,46 @@ namespace Camera.Common
             return knownTypes == null ? new DataContractSerializer(type) : new DataContractSerializer(type, knownTypes);
         }
 
+        /// <summary>
+        /// Reads one settings file into two contracts of the same data (the current settings and
+        /// their legacy form): the shared file (a name in WorkingFolder) when the mode routes to
+        /// ProgramData, else the per-user path. With a key the file is AES encrypted, its first 16
+        /// bytes being the IV. A missing file gives new instances.
+        /// </summary>
+        public static void LoadTwoFromModeAwarePath<TCurrent, TLegacy>(bool routesToProgramData, string sharedFileName,
+            string perUserPath, byte[] encryptionKey, out TCurrent current, out TLegacy legacy)
+            where TCurrent : new()
+            where TLegacy : new()
+        {
+            var path = routesToProgramData ? sharedFileName.GetFullPath() : perUserPath;
+            if (!File.Exists(path))
+            {
+                current = new TCurrent();
+                legacy = new TLegacy();
+                return;
+            }
+
+            var bytes = Decrypt(path.ReadAllBytesAllowingReplace(), encryptionKey);
+            current = Deserialize<TCurrent>(bytes);
+            legacy = Deserialize<TLegacy>(bytes);
+        }
+
+        private static byte[] Decrypt(byte[] bytes, byte[] key)
+        {
+            if (key == null)
+                return bytes;
+
+            using (var aes = Aes.Create())
+            using (var decryptor = aes.CreateDecryptor(key, bytes.Take(16).ToArray()))
+                return decryptor.TransformFinalBlock(bytes, 16, bytes.Length - 16);
+        }
+
+        private static T Deserialize<T>(byte[] bytes)
+        {
+            using (var stream = new MemoryStream(bytes))
+                return (T)new DataContractSerializer(typeof(T)).ReadObject(stream);
+        }
+
         // ------------------------------------------------------------------
         // Atomic files
         // ------------------------------------------------------------------
@@ -392,6 +433,24 @@ namespace Camera.Common
         private static int GetPrefixLength(System.Net.IPAddress mask)
         {
             return mask == null ? 0 : mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(bit => bit == '1'));
+        }
+
+        /// <summary>
+        /// Names this client program to the licence server: the program's name and version.
+        /// </summary>
+        public static string GetClientCode()
+        {
+            var name = (Assembly.GetEntryAssembly() ?? typeof(Extensions).Assembly).GetName();
+            return name.Name + "/" + name.Version;
+        }
+
+        /// <summary>
+        /// A subscription licence is one that carries a licence version (the subscription service
+        /// checks its format); trial licences never are.
+        /// </summary>
+        public static bool IsSubscription(LicenseInformation license)
+        {
+            return !license.IsTrial && !string.IsNullOrEmpty(license.Version);
         }
 
         /// <summary>

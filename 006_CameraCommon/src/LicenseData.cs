@@ -43,6 +43,12 @@ namespace Camera.Common
                 result.Migrated = true;
             }
 
+            result.Migrated |= result.UseDynamicRtspPort != input.UseDynamicRtspPort
+                || result.StaticRtspPort != input.StaticRtspPort
+                || result.UseDynamicOnvifPort != input.UseDynamicOnvifPort
+                || result.StaticOnvifPort != input.StaticOnvifPort
+                || result.LaunchMode != input.LaunchMode;
+
             return result;
         }
     }
