@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace Camera.Common
@@ -34,6 +35,17 @@ namespace Camera.Common
 
         [DataMember]
         public CombinedVideoSourceDivider Divider { get; private set; }
+
+        /// <summary>
+        /// The controller type chosen for a tile, by tile name (set while the program runs, not
+        /// stored); null when none was chosen.
+        /// </summary>
+        public IDictionary<string, IStreamingControllerType> TileControllerTypes { get; private set; }
+
+        public void SetTileControllerTypes(IDictionary<string, IStreamingControllerType> tileControllerTypes)
+        {
+            TileControllerTypes = tileControllerTypes;
+        }
 
         public override bool MultipleConnectionsSupported
         {
