@@ -36,8 +36,9 @@ namespace Camera.Common
         private static string workingFolder;
 
         /// <summary>
-        /// The folder relative file names are resolved against (the program sets it at start); the
-        /// program's own folder until set.
+        /// The folder relative file names are resolved against (the program sets it at start from
+        /// its theme); the program's own folder until set. A relative folder lies in the common
+        /// application data folder (ProgramData).
         /// </summary>
         public static string WorkingFolder
         {
@@ -50,7 +51,13 @@ namespace Camera.Common
         /// </summary>
         public static string GetFullPath(this string path)
         {
-            return Path.IsPathRooted(path) ? path : Path.GetFullPath(Path.Combine(WorkingFolder, path));
+            if (Path.IsPathRooted(path))
+                return path;
+
+            var folder = Path.IsPathRooted(WorkingFolder)
+                ? WorkingFolder
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), WorkingFolder);
+            return Path.GetFullPath(Path.Combine(folder, path));
         }
 
         /// <summary>
