@@ -10,6 +10,7 @@ using Camera.GstLiveStreamerAndEncoder.StreamingControllers;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.External;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen;
+using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation;
 using log4net;
@@ -242,7 +243,7 @@ namespace Camera.GstLiveStreamerAndEncoder
                 throw new StreamerException("The controller " + configuration.ControllerType?.Name + " has no connection test");
             }
 
-            var pipeline = testable.GetTestPipeline().Replace(PipelineControllerBase.DecoderInsertionMarker, " ! decodebin").TrimEnd();
+            var pipeline = testable.GetTestPipeline().Replace(GPipelineUtils.DecoderInsertionMarker, " ! decodebin").TrimEnd();
             (controller as IDisposable)?.Dispose();
             if (!pipeline.EndsWith("sink", StringComparison.Ordinal))
             {

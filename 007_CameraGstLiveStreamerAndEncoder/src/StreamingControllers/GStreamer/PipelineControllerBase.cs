@@ -12,7 +12,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
     /// </summary>
     internal abstract class PipelineControllerBase : GStreamingControllerBase
     {
-        internal const string DecoderInsertionMarker = "<decoder-marker>";
+        private const string DecoderInsertionMarker = GPipelineUtils.DecoderInsertionMarker;
         private const string AudioInsertionMarker = "<audio-marker>";
         private const string UrlAudioDecodePrefix = "<url-audio-prefix>";
         private const string UrlAudioDecodeSuffix = "<url-audio-suffix>";

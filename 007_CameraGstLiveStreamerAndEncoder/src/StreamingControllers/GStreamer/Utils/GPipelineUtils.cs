@@ -9,7 +9,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
     /// <summary>
     /// Builds the gst-launch strings the RTSP server mounts. A capture piece ends with its last
     /// element (no trailing link). Asked with markers, an encoded capture ends with
-    /// PipelineControllerBase.DecoderInsertionMarker, where the controller splices its decoder
+    /// DecoderInsertionMarker, where the controller splices its decoder
     /// when it re-encodes; without markers the caller decodes. The builders link the capture to
     /// the encoder and the RTP payloaders,
     /// named pay0 (video, or audio when there is no video) and pay1 (audio beside video). A source
@@ -21,6 +21,12 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         internal const string SourceName = "src";
 
         /// <summary>
+        /// Ends an encoded capture asked with markers: the controller puts its decoder here or
+        /// drops the marker.
+        /// </summary>
+        internal const string DecoderInsertionMarker = "<decoder-marker>";
+
+        /// <summary>
         /// Video pipeline: capture, scaling to the encoder resolution, rotation, overlay, trial
         /// mark, encoder and payloader; the source's own audio branch follows when the profile
         /// streams it.
@@ -29,7 +35,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
             string beforeEncoderPipelinePiece, bool addFpsToEncoderCaps, RtpAggregationMode aggregationMode, bool useOpenh264)
         {
             var video = profile.VideoEncoderConfiguration;
-            var sb = new StringBuilder(capturePipeline.Replace(PipelineControllerBase.DecoderInsertionMarker, string.Empty).TrimEnd());
+            var sb = new StringBuilder(capturePipeline.Replace(DecoderInsertionMarker, string.Empty).TrimEnd());
             if (!string.IsNullOrWhiteSpace(beforeEncoderPipelinePiece))
             {
                 Link(sb, beforeEncoderPipelinePiece.Trim());
@@ -80,7 +86,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         public static string BuildPipelineNoTranscoding(IMediaSource mediaSource, string capturePipeline, IMediaProfile profile, RtpAggregationMode aggregationMode)
         {
             var encoding = profile.VideoEncoderConfiguration.Encoding;
-            var sb = new StringBuilder(capturePipeline.Replace(PipelineControllerBase.DecoderInsertionMarker, string.Empty).TrimEnd());
+            var sb = new StringBuilder(capturePipeline.Replace(DecoderInsertionMarker, string.Empty).TrimEnd());
             var parser = GetVideoParser(encoding);
             if (parser != null)
             {
@@ -171,7 +177,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
 
             if (withMarkers && shouldEncode && videoMode?.EncodingType != null)
             {
-                sb.Append(PipelineControllerBase.DecoderInsertionMarker);
+                sb.Append(DecoderInsertionMarker);
             }
 
             return sb.ToString();
@@ -354,7 +360,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils
         {
             if (withMarkers)
             {
-                sb.Append(PipelineControllerBase.DecoderInsertionMarker);
+                sb.Append(DecoderInsertionMarker);
             }
         }
 
