@@ -17,7 +17,7 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
     [KnownType(typeof(StreamingSessionConfiguration))]
     internal class StreamingSessionConfiguration : INotifyPropertyChanged, IStreamingSessionConfiguration
     {
-        private readonly object lockObject;
+        private object lockObject;
         private IMediaProfile[] profiles;
         private VideoModeEx sourceConnectionMode;
 
@@ -342,6 +342,15 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
                  OnPropertyChanged(nameof(SourceConnectionMode));
              }
          }
+
+        /// <summary>
+        /// The serializer runs no constructor, so a loaded session gets its lock here.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            lockObject = new object();
+        }
 
         [NotifyPropertyChangedInvocator]
         protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
