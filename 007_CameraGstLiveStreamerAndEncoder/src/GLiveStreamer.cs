@@ -210,7 +210,7 @@ namespace Camera.GstLiveStreamerAndEncoder
         /// </summary>
         public int GetViewersCount()
         {
-            return tracker.Current.Clients.Select(client => client.IpAddress + ":" + client.Port).Distinct().Count();
+            return (tracker.Current.Clients ?? new ConnectedCient[0]).Select(client => client.IpAddress + ":" + client.Port).Distinct().Count();
         }
 
         /// <summary>
