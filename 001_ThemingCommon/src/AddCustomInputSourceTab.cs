@@ -76,6 +76,7 @@ namespace Theming.Common
         [XmlElement] public string Media3Tooltip { get; set; }
         [XmlElement] public string Media4Text { get; set; }
         [XmlElement] public string Media4Tooltip { get; set; }
+        [XmlElement] public string DialogPickVideoSourceTitle { get; set; }
         [XmlElement] public string PicPositionText { get; set; }
         [XmlElement] public string PicPositionTooltip { get; set; }
         [XmlElement] public string PicSizeText { get; set; }

@@ -26,6 +26,9 @@ namespace Theming.Common
         [XmlElement] public string HelpText { get; set; }
         [XmlElement] public string HelpWebsiteLink { get; set; }
         [XmlElement] public string OfflineActivationReadmeFileText { get; set; }
+        [XmlElement] public string LicenseDialog_OfflineActivationFolderPath { get; set; }
+        [XmlElement] public string LicenseDialog_FileFilter { get; set; }
+        [XmlElement] public string LicenseDialog_OpenFileFilter { get; set; }
         /// <summary>
         /// Each tab object is null when its element is missing, so a partial theme file yields null
         /// tabs, not empty ones.

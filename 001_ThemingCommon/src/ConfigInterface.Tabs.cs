@@ -192,7 +192,7 @@ namespace Theming.Common
         /// back to the English text here, while every message above is null when missing.
         /// </summary>
         [XmlElement] public string PortInUseByAnotherCamera { get; set; } = "Port already in use by another camera";
-        [XmlElement] public string PortInUseByAnotherProgram { get; set; } = "Port already in use by another camera";
+        [XmlElement] public string PortInUseByAnotherProgram { get; set; } = "Port already in use by another program";
         [XmlElement] public string PortAlreadyAssignedInCamera { get; set; } = "Port already assigned within camera ranges";
         [XmlElement] public string PortRangeExhausted { get; set; } = "No available port for selected channel";
     }
