@@ -1,6 +1,5 @@
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
-using FirstFloor.ModernUI.Commands;
 using log4net;
 using System.Collections.Generic;
 using System.ComponentModel;

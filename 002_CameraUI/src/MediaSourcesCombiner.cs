@@ -4,7 +4,6 @@ using log4net;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
 using FirstFloor.ModernUI;
-using Gma.System.MouseKeyHook.HotKeys;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
@@ -21,8 +20,6 @@ using System.Xml.Serialization;
 using Shared;
 using FirstFloor.ModernUI.Presentation;
 using FirstFloor.ModernUI.Windows.Controls;
-using FirstFloor.ModernUI.Windows.Dialogs;
-using Gma.System.MouseKeyHook;
 using Camera.UI.LocalControl;
 
 

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using FirstFloor.ModernUI.Windows.Controls;
 using Camera.UI.ViewModel;
 using System.Linq;
-using FirstFloor.ModernUI.Windows.Media;
 using FirstFloor.ModernUI.Presentation;
 
 namespace Camera.UI.CustomInputSource

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using Camera.UI.LocalControl;
-using FirstFloor.ModernUI.Windows.Navigation;
 using log4net;
 using System.Timers;
 using Autofac;
@@ -25,7 +24,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Automation;
 using System.Windows.Forms;
 using AutoUpdaterDotNET;
-using Gma.System.MouseKeyHook;
 
 namespace Camera.UI.ViewModel
 {
