@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using Camera.Common;
@@ -48,6 +49,15 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
 
             var probe = streamer.ProbeExternalUrl("rtsp://127.0.0.1:1/none");
             Assert.False(probe.HasVideo || probe.HasAudio);
+        }
+
+        [Fact]
+        public void ControllersAreRefusedWithoutALicence()
+        {
+            var streamer = new GLiveStreamer(new TestLaunchingSettings(), null, null);
+            var configuration = new ExternalSourceStreamingControllerType().CreateStreamingConfiguration(TestSources.Rtsp(), new TestLaunchingSettings());
+
+            Assert.Throws<LicenseException>(() => streamer.CreateStreamingController("cam", configuration));
         }
 
         [Theory]

@@ -3,7 +3,10 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
+using Camera.GstLiveStreamerAndEncoder.StreamingControllers;
+using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.External;
+using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen;
 using Xunit;
 
@@ -11,22 +14,46 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
 {
     public class StreamingConfigurationTests
     {
-        [Fact]
-        public void ControllerTypesTakeTheirSourcesAndRefuseOthers()
+        private static IMediaSource Source(string kind)
         {
-            var rtsp = TestSources.Rtsp();
-            var screen = TestSources.Screen();
-            var external = new ExternalSourceStreamingControllerType();
-            var gdi = new GdiScreenStreamingControllerType();
+            var jpeg = MediaExtensions.CreateVideoMode(1280, 720, 15, EncodingType.Jpeg);
+            switch (kind)
+            {
+                case "screen": return TestSources.Screen();
+                case "rtsp": return TestSources.Rtsp();
+                case "file": return new MediaSource("f") { VideoSource = new UrlVideoSource("f", "clip.mp4", VideoDeviceType.File, null, null, TestSources.Hd, null) };
+                case "image": return new MediaSource("i") { VideoSource = new UrlVideoSource("i", "still.png", VideoDeviceType.Image, null, null, jpeg, null) };
+                case "mjpeg": return new MediaSource("h") { VideoSource = new HttpVideoSource("h", "http://127.0.0.1/video", null, null, jpeg, true) };
+                case "novideo": return new MediaSource("n") { VideoSource = new NoVideoVideoSource("n") };
+                case "wall": return new MediaSource("w") { VideoSource = new CombinedVideoSource("w", CombinedVideoSourceType.Wall2X1, new VideoSource[0], TestSources.Hd, CombinedVideoSourceDivider.Transparent) };
+                default:
+                    var mode = new VideoModeWebcam(MediaExtensions.GetResolution(640, 480), 30, 0, 0, System.Guid.Empty, "MF");
+                    var paths = new System.Collections.Generic.Dictionary<string, string> { { "KS", "ks-path" }, { "DSCleaned", "ds-path" } };
+                    return new MediaSource("c") { VideoSource = new WebcamVideoSource("c", "c", "ds-path", paths, 0, mode, new[] { mode }) };
+            }
+        }
 
-            Assert.True(external.IsMediaSourceSupported(rtsp));
-            Assert.False(external.IsMediaSourceSupported(screen));
-            Assert.True(gdi.IsMediaSourceSupported(screen));
-            Assert.False(gdi.IsMediaSourceSupported(rtsp));
+        [Theory]
+        [InlineData(typeof(AutoScreenStreamingControllerType), "screen", "rtsp")]
+        [InlineData(typeof(GdiScreenStreamingControllerType), "screen", "webcam")]
+        [InlineData(typeof(ExternalSourceStreamingControllerType), "rtsp", "screen")]
+        [InlineData(typeof(ExternalSourceStreamingControllerType), "file", "novideo")]
+        [InlineData(typeof(ExternalSourceStreamingControllerType), "image", "webcam")]
+        [InlineData(typeof(ExternalNativeH264ControllerType), "rtsp", "file")]
+        [InlineData(typeof(ExternalNativeJpegControllerType), "mjpeg", "rtsp")]
+        [InlineData(typeof(KernelWebcamStreamingControllerType), "webcam", "screen")]
+        [InlineData(typeof(DshowWebcamStreamingControllerType), "webcam", "image")]
+        [InlineData(typeof(CombinedVideoSourceControllerType), "wall", "screen")]
+        public void ControllerTypeTakesItsSourceAndRefusesAnother(System.Type typeClass, string supported, string refused)
+        {
+            var type = (IStreamingControllerType)System.Activator.CreateInstance(typeClass);
+            var source = Source(supported);
 
-            var configuration = external.CreateStreamingConfiguration(rtsp, new TestLaunchingSettings());
-            Assert.Same(rtsp, configuration.MediaSource);
-            Assert.Equal(TestSources.Hd, configuration.SourceConnectionMode);
+            Assert.True(type.IsMediaSourceSupported(source));
+            Assert.False(type.IsMediaSourceSupported(Source(refused)));
+            var configuration = type.CreateStreamingConfiguration(source, new TestLaunchingSettings());
+            Assert.Same(source, configuration.MediaSource);
+            Assert.Same(type, configuration.ControllerType);
         }
 
         [Fact]

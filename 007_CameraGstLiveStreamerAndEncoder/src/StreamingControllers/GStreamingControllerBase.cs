@@ -67,7 +67,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
             // License validation happens in the constructor, so creating a controller throws when
             // the license check fails.
-            var licenseObject = (DeskCameraLicense)LicenseManager.Validate(this.GetType(), this);
+            var licenseObject = (DeskCameraLicense)System.ComponentModel.LicenseManager.Validate(this.GetType(), this);
             this.IsTrial = licenseObject.LicenseInformation.IsTrial;
 
             // When monitoring is off, connections are read once here and never refreshed
