@@ -46,6 +46,7 @@ namespace Camera.Common
         private object lockObject = new object();
 
         private bool isInitialized = false;
+        private volatile bool holdStatusChanged;
         private ICameraSettings settings;
 
         public void Initialize(ICameraSettings cameraSettings, string appSetupId, IDictionary<string, PublicKeysHolder> holders)
@@ -190,7 +191,7 @@ namespace Camera.Common
         {
             // Importing is only allowed while no license is set. Callers must delete the current
             // one first.
-            if (LicenseStatus.State != LicenseState.Notset) throw new InvalidOperationException(Resources.LicenseManager_ImportActivated_NotActivated);
+            if (LicenseStatus.State != LicenseState.NoLicense) throw new InvalidOperationException(Resources.LicenseManager_ImportActivated_NotActivated);
             internalSignature.CheckCallerIsTrusted(Assembly.GetCallingAssembly().GetName().GetPublicKeyToken());
             var license = filePath.LoadFromFile<LicenseInformationWithTrustedDateTime>(dataContractSerializerSettings: null, checkSign: false, safe: true);
             ImportFromLicenseWithDate(license);
@@ -229,7 +230,7 @@ namespace Camera.Common
         {
             // The renewal comparison applies only when renewal was requested and an activated
             // license with a current license object is installed.
-            return requireRenewal && status != null && status.State == LicenseState.Activated && status.CurrentLicense != null;
+            return requireRenewal && status != null && status.State == LicenseState.Ok && status.CurrentLicense != null;
         }
 
         internal static ActivatedLicenseCheck GetRenewalRejection(LicenseInformation license, LicenseInformation installedLicense)
@@ -247,7 +248,7 @@ namespace Camera.Common
         {
             // Only an installed status in the Activated state counts. With any other state, or no
             // activation data on either side, the result is false.
-            var installedLicense = (installedStatus != null && installedStatus.State == LicenseState.Activated) ? installedStatus.CurrentLicense : null;
+            var installedLicense = (installedStatus != null && installedStatus.State == LicenseState.Ok) ? installedStatus.CurrentLicense : null;
             var installedActivation = installedLicense?.ActivationData;
             return installedActivation != null
                 && license.ActivationData != null
@@ -263,17 +264,17 @@ namespace Camera.Common
             internalSignature.CheckCallerIsTrusted(Assembly.GetCallingAssembly().GetName().GetPublicKeyToken());
             if (acceptedCheck == null || !acceptedCheck.IsAccepted || acceptedCheck.AcceptedLicense.License == null || acceptedCheck.AcceptedLicense.TrustedDateTime == null)
                 throw new ArgumentException(Module1.cz<string>(80448151u), Module1.da<string>(921573204u));
-            // Replacing is refused while any handler is attached to LicenseStatusChanged. Swapping
-            // files through DeleteLicense and the reloads would otherwise raise several change
-            // events in the middle of the replacement.
-            if (LicenseStatusChanged != null)
-                throw new InvalidOperationException(Module1.cy<string>(548750816u));
-
             if (!WaitForPeriodicCheckGuard(ReplaceWaitTimeout))
             {
                 throw new TimeoutException(string.Format(Module1.dc<string>(1872682109u), ReplaceWaitTimeout));
             }
 
+            // Change events are held back while the files are swapped: DeleteLicense and the
+            // reloads would otherwise raise several of them in the middle of the replacement (and
+            // every camera stops on the passing NoLicense state). One event is raised at the end
+            // when the status differs from the one before.
+            var statusBefore = LicenseStatus;
+            holdStatusChanged = true;
             try
             {
                 var status = LicenseStatus;
@@ -324,7 +325,9 @@ namespace Camera.Common
                 // This method takes the guard through WaitForPeriodicCheckGuard and releases it
                 // here on every path, including the early return and the exceptions. No timer
                 // check can then reload the license files while they are being swapped.
+                holdStatusChanged = false;
                 Interlocked.Exchange(ref periodicCheckStartedAt, 0);
+                if (!ReferenceEquals(statusBefore, LicenseStatus)) OnLicenseStatusChanged();
             }
         }
 
@@ -514,12 +517,12 @@ namespace Camera.Common
 
             // A refused seat removes any installed license, so the client cannot keep running on a
             // license whose seat was not granted.
-            if (assignment.Status == SeatAssignmentStatus.Accepted)
+            if (assignment.Status == SeatAssignmentStatus.Assigned)
             {
                 ImportFromLicenseWithDate(assignment.License);
                 LoadCurrentLicense(allowExceptions: false, logErrors: true);
             }
-            else if (this.LicenseStatus.State != LicenseState.Notset)
+            else if (this.LicenseStatus.State != LicenseState.NoLicense)
             {
                 DeleteLicense();
             }
@@ -545,7 +548,7 @@ namespace Camera.Common
         public void ImportActivatedLicenseFromLocalServer(string serverAddress, Func<string> getRequestId, Action<string> setRequestId, string comment)
         {
             internalSignature.CheckCallerIsTrusted(Assembly.GetCallingAssembly().GetName().GetPublicKeyToken());
-            if (this.LicenseStatus.State != LicenseState.Notset)
+            if (this.LicenseStatus.State != LicenseState.NoLicense)
                 throw new InvalidOperationException(Module1.cz<string>(3251612546u));
 
             LicenseInformationWithTrustedDateTime licenseWithDate = null;
@@ -575,14 +578,15 @@ namespace Camera.Common
 
         public void ImportLicense(string fileName)
         {
-            if (LicenseStatus.State != LicenseState.Notset) throw new InvalidOperationException(Resources.LicenseManager_ImportActivated_NotActivated);
+            if (LicenseStatus.State != LicenseState.NoLicense) throw new InvalidOperationException(Resources.LicenseManager_ImportActivated_NotActivated);
             internalSignature.CheckCallerIsTrusted(Assembly.GetCallingAssembly().GetName().GetPublicKeyToken());
 
             var license = fileName.LoadFromFile<LicenseInformation>(dataContractSerializerSettings: null, checkSign: false, safe: true);
 
-            // The signature is checked with the verifier left from the last load, not one built
-            // for the imported file's supplier. The verifier is rebuilt for that supplier
-            // afterwards.
+            // The signature is checked with a verifier built for the imported file's supplier (the
+            // one left from the last load is null or disposed when no license is installed).
+            this.DisposeSignatureVerifier(signatureVerifier);
+            signatureVerifier = CreateSignatureVerifier(license);
             ValidateLicenseSign(license, signatureVerifier);
 
             if (license.IsActivated)
@@ -592,8 +596,6 @@ namespace Camera.Common
                 throw new LicenseValidationException(msg);
             }
 
-            this.DisposeSignatureVerifier(signatureVerifier);
-            signatureVerifier = CreateSignatureVerifier(license);
             license.SaveToFile(Module1.cz<string>(474190756u));
             LoadCurrentLicense(allowExceptions: true, logErrors: true);
         }
@@ -829,30 +831,30 @@ namespace Camera.Common
                         ValidateLicenseSign(license, signatureVerifier);
                     },
                     null,
-                    LicenseState.Notset, allowExceptions: allowExceptions, logErrors: logErrors)) return;
+                    LicenseState.NoLicense, allowExceptions: allowExceptions, logErrors: logErrors)) return;
 
                 if (!license.IsActivated)
                 {
-                    LicenseStatus = new LicenseStatus(license, LicenseState.NotActivated);
+                    LicenseStatus = new LicenseStatus(license, LicenseState.NoActivation);
                     return;
                 }
 
                 if (!ValidateLicenseSetStatusAndThrow(
                     () => ValidateActivation(license, signatureVerifier, Shared.Extensions.GetDeviceId, setupId),
-                    license, LicenseState.ActivationInvalid, allowExceptions: allowExceptions, logErrors: logErrors)) return;
+                    license, LicenseState.CorruptedActivation, allowExceptions: allowExceptions, logErrors: logErrors)) return;
 
                 if (!ValidateLicenseSetStatusAndThrow(
                     () => ValidateExpiring(license),
                     license, LicenseState.Expired, allowExceptions: allowExceptions, logErrors: logErrors)) return;
 
-                LicenseStatus = new LicenseStatus(license, LicenseState.Activated);
+                LicenseStatus = new LicenseStatus(license, LicenseState.Ok);
             }
         }
 
         private void OnLicenseStatusChanged()
         {
             var invoker = LicenseStatusChanged;
-            if (invoker != null)
+            if (invoker != null && !holdStatusChanged)
             {
                 invoker(this, EventArgs.Empty);
             }
@@ -922,7 +924,7 @@ namespace Camera.Common
         {
             if (LicenseStatus == null) return false;
             var state = LicenseStatus.State;
-            if (state == LicenseState.Notset || state == LicenseState.NotActivated) return false;
+            if (state == LicenseState.NoLicense || state == LicenseState.NoActivation) return false;
             if (settings.LicenseImportOption == LicenseImportOption.Subscription)
             {
                 try
@@ -1026,7 +1028,7 @@ namespace Camera.Common
         private void UpdateDate()
         {
             if (LicenseStatus == null) return;
-            if (LicenseStatus.State == LicenseState.Notset) return;
+            if (LicenseStatus.State == LicenseState.NoLicense) return;
             // Keep-alive failures fall back to advancing the stored date locally. Timeouts and
             // missing endpoints are logged without a stack trace because they are routine when
             // offline.
@@ -1100,7 +1102,7 @@ namespace Camera.Common
             // currently Activated. No stored date is written in that case.
             if (!response.IsAlive)
             {
-                if (LicenseStatus != null && LicenseStatus.State == LicenseState.Activated)
+                if (LicenseStatus != null && LicenseStatus.State == LicenseState.Ok)
                 {
                     Log.Warn(Module1.cz<string>(2816423351u) + license.Serial + Module1.cz<string>(975294287u));
                     DeleteLicense();
@@ -1128,7 +1130,7 @@ namespace Camera.Common
 
             // A license with the AnyDevice flag skips the device and setup id binding. Serial,
             // supplier and the service signature are still checked before this.
-            if (license.Features.HasFlag(LicenseFeatures.AnyDevice))
+            if (license.Features.HasFlag(LicenseFeatures.IgnoreDeviceId))
                 return;
 
             if (license.ActivationData.DeviceId != getDeviceId()) throw new LicenseActivationException();
