@@ -27,15 +27,6 @@ namespace Camera.Common
         }
 
         /// <summary>
-        /// True when the data carries the signature <see cref="Sign"/> gives for its present
-        /// values.
-        /// </summary>
-        public static bool IsSigned(SignedData data)
-        {
-            return data != null && data.Signature != null && data.Signature == ComputeSignature(data);
-        }
-
-        /// <summary>
         /// Throws unless the token is the project key's: an assembly that is not strong-named with
         /// it (or not strong-named at all) is refused.
         /// </summary>
