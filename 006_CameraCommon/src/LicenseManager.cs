@@ -1128,7 +1128,7 @@ namespace Camera.Common
 
             if (!verifier.CheckServiceSignature(license.ActivationData)) throw new LicenseActivationException();
 
-            // A license with the AnyDevice flag skips the device and setup id binding. Serial,
+            // A license with the IgnoreDeviceId flag skips the device and setup id binding. Serial,
             // supplier and the service signature are still checked before this.
             if (license.Features.HasFlag(LicenseFeatures.IgnoreDeviceId))
                 return;

@@ -79,6 +79,35 @@ namespace Camera.Licence.Tests
             Assert.Equal(LicenseState.NoLicense, manager.LicenseStatus.State);
         }
 
+        [Fact]
+        public void ImportedLicenceIsCheckedWithItsOwnSuppliersKeys()
+        {
+            // On a fresh install no verifier is left from an earlier load.
+            var manager = CreateInitializedManager();
+            var file = Path.Combine(folder, "import.lic");
+            CreateLicense("Unknown supplier", activated: false).SaveToFile(file);
+
+            Assert.Throws<LicenseValidationException>(() => manager.ImportLicense(file));
+            Assert.Equal(LicenseState.NoLicense, manager.LicenseStatus.State);
+        }
+
+        [Fact]
+        public void ReplacingIsNotBlockedByStatusHandlersAndStillRefusesAnUnknownSupplier()
+        {
+            // A running camera listens to status changes; the replacement goes ahead, reaches the
+            // supplier check, rolls back and raises no change event.
+            var manager = CreateInitializedManager();
+            int changes = 0;
+            manager.LicenseStatusChanged += (sender, e) => changes++;
+            var license = new LicenseInformationWithTrustedDateTime(CreateLicense("Unknown supplier", activated: true), new TrustedDateTime(DateTime.UtcNow, "SERIAL-1"));
+            var check = new ActivatedLicenseCheck(ActivatedLicenseRejection.None, "", license);
+
+            Assert.Throws<LicenseValidationException>(() => manager.ReplaceWithActivatedLicense(check, null));
+
+            Assert.Equal(LicenseState.NoLicense, manager.LicenseStatus.State);
+            Assert.Equal(0, changes);
+        }
+
         [LicenseProvider(typeof(AppLicenseProvider))]
         private sealed class LicensedComponent
         {
