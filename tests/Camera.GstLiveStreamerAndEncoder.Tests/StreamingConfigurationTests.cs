@@ -62,6 +62,7 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
             var configuration = (StreamingConfiguration)new ExternalSourceStreamingControllerType()
                 .CreateStreamingConfiguration(TestSources.Rtsp(), new TestLaunchingSettings());
             var session = configuration.StreamingSessionConfiguration;
+            Assert.Equal(TestSources.Hd, configuration.SourceConnectionMode);
 
             var profile = session.AddProfile("main", "t1");
             Assert.Equal(new[] { "t1" }, session.Profiles.Select(p => p.Token));
