@@ -83,8 +83,11 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
             var configuration = (StreamingConfiguration)new ExternalSourceStreamingControllerType()
                 .CreateStreamingConfiguration(source, new TestLaunchingSettings());
             var audio = new EncoderConfigurationForAudio("a", "a1", AudioEncodingType.AAC, 64, 48, 60);
-            configuration.SetStreamingSessionConfiguration(new StreamingSessionConfiguration(new IEncoderConfigurationForVideo[0], new[] { audio }, new IMediaProfile[0]));
+            var video = new EncoderConfigurationForVideo("v", "v1", EncodingType.H264, 60, 2048, 1, 25, 50,
+                EncodingQuality.Level5, MediaExtensions.GetResolution(640, 360));
+            configuration.SetStreamingSessionConfiguration(new StreamingSessionConfiguration(new IEncoderConfigurationForVideo[] { video }, new[] { audio }, new IMediaProfile[0]));
             configuration.StreamingSessionConfiguration.AddProfile("main", "t1");
+            configuration.StreamingSessionConfiguration.AssignVideoEncoderConfiguration("t1", "v1");
             configuration.StreamingSessionConfiguration.AssignAudioEncoderConfiguration("t1", "a1");
             configuration.LockNvrChanges = true;
             source.StreamingConfiguration = configuration;
@@ -106,6 +109,7 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
             Assert.IsType<ExternalSourceStreamingControllerType>(copiedConfiguration.ControllerType);
             Assert.Equal("t1", copiedProfile.Token);
             Assert.Equal(AudioEncodingType.AAC, copiedProfile.AudioEncoderConfiguration.Encoding);
+            Assert.Equal(EncodingQuality.Level5, copiedProfile.VideoEncoderConfiguration.Quality);
             Assert.Throws<StreamingConfigurationException>(() => copiedConfiguration.StreamingSessionConfiguration.AddProfile("second", "t2"));
         }
     }
