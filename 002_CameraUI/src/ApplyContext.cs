@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Camera.Common;
 using Microsoft.Win32;
 using log4net;
-using Camera.UI.Model;
 
 namespace Camera.UI
 {
@@ -23,8 +22,8 @@ namespace Camera.UI
             int maxAttempts = 1,
             bool forceApplyIgnoringMarker = false)
         {
-            // Unknown is rejected because the migration depends on which mode is running.
-            if (currentMode != CameraInstanceMode.Unknown) CurrentMode = currentMode;
+            // A value outside the enum is rejected because the migration depends on which mode is running.
+            if (Enum.IsDefined(typeof(CameraInstanceMode), currentMode)) CurrentMode = currentMode;
             else throw new ArgumentException("Current mode must be known to apply a migration.", nameof(currentMode));
             
             if (string.IsNullOrWhiteSpace(snapshotPath)) throw new ArgumentException("Snapshot path must be provided.", nameof(snapshotPath));

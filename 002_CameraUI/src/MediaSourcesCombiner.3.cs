@@ -8,7 +8,6 @@ using System.Runtime.Serialization;
 using System.Windows;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
-using Camera.OnvifProtocol.ValueObjects;
 
 namespace Camera.UI
 {

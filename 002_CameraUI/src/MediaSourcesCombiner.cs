@@ -41,7 +41,6 @@ namespace Camera.UI
         private volatile bool rdpAliasEditable;
         private volatile RemoteFileSnapshot remoteFileSnapshot;
         internal const int ConsistentSnapshotBudgetMs = 200;
-        public event PropertyChangedEventHandler PropertyChanged;
         public bool AnyTransientRdpAliasPresent { get { return anyTransientRdpAliasPresent; } }
         public bool MediaSourcesReadOnly { get { return mediaSourcesReadOnly; } }
         public bool RdpAliasEditable { get { return rdpAliasEditable; } }

@@ -265,4 +265,28 @@ namespace Camera.UI
             }
         }
     }
+
+    internal static class MediaSourcesStreamExtensions
+    {
+        /// <summary>
+        /// The fallback read of a list whose first read failed: the stream is read again from its
+        /// start without checking characters, so a file carrying a character XML does not allow (a
+        /// stray control character in a name) still gives its rows. Recovered only when that read
+        /// gives an object of type T.
+        /// </summary>
+        internal static T ReadEcInfoFallback<T>(this Stream stream, DataContractSerializer serializer, out EcInfoFallbackResult result)
+            where T : class
+        {
+            result = EcInfoFallbackResult.NotRecovered;
+            stream.Position = 0;
+            var settings = new System.Xml.XmlReaderSettings { CheckCharacters = false };
+            using (var reader = System.Xml.XmlReader.Create(stream, settings))
+            {
+                var value = serializer.ReadObject(reader) as T;
+                if (value != null)
+                    result = EcInfoFallbackResult.Recovered;
+                return value;
+            }
+        }
+    }
 }
