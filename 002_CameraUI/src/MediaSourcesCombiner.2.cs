@@ -42,7 +42,7 @@ namespace Camera.UI
             lock (saveLockObject)
             {
                 CameraInstanceMode cameraInstanceMode = cameraLaunchingSettings.CameraInstanceMode;
-                bool isSharedModeForSave = cameraInstanceMode == CameraInstanceMode.Exclusive;
+                bool isSharedModeForSave = cameraInstanceMode == CameraInstanceMode.OneBox;
                 // When this flag is set, the save returns without writing or throwing, and only a
                 // warning is logged.
                 if (ManagedSnapshotApplyFailed)
@@ -69,7 +69,7 @@ namespace Camera.UI
                         }
                         else
                         {
-                            SaveWithConflictCheck(MediaSources.ToList(), isSharedModeForSave, Strings.MediaSources, PerUserMediaSourcesPath, null, maxAttempts, writeLockTimeoutMs);
+                            SaveWithConflictCheck(MediaSources.ToList(), isSharedModeForSave, FileName, PerUserMediaSourcesPath, null, maxAttempts, writeLockTimeoutMs);
                         }
                         return;
                     }
@@ -97,14 +97,14 @@ namespace Camera.UI
             // Rows without a JSON position sort last as int.MaxValue and are then skipped and
             // logged, not written.
             foreach (MediaSource item in MediaSources.OfType<MediaSource>().Where(IsEditableRdpAlias)
-                .OrderBy((MediaSource m) => m.JsonPosition()
+                .OrderBy((MediaSource m) => m.RemoteDisplayOrdinal
                 .GetValueOrDefault(int.MaxValue))
                 .ToList())
             {
-                int? num = item.JsonPosition();
+                int? num = item.RemoteDisplayOrdinal;
                 if (!num.HasValue)
                 {
-                    Log.Warn($"Skipped writing RDP display row '{item.GetNameForTable(false)}' to Service config: no JsonPosition linkage.");
+                    Log.Warn($"Skipped writing RDP display row '{item.Name}' to Service config: no JsonPosition linkage.");
                     continue;
                 }
                 int num2 = num.Value;
@@ -134,7 +134,7 @@ namespace Camera.UI
             foreach (KeyValuePair<MediaSource, byte[]> item2 in list)
             {
                 MediaSource key = item2.Key;
-                int? num = key.JsonPosition();
+                int? num = key.RemoteDisplayOrdinal;
                 // Value cannot be null here, because only rows that had a position were added to
                 // the list.
                 int num5 = num.Value;
@@ -196,7 +196,7 @@ namespace Camera.UI
             {
                 try
                 {
-                    SaveRdpDisplayRow(currentMode == CameraInstanceMode.Exclusive, writeLockTimeoutMs, maxAttempts, ref shareBudget);
+                    SaveRdpDisplayRow(currentMode == CameraInstanceMode.OneBox, writeLockTimeoutMs, maxAttempts, ref shareBudget);
                 }
                 catch (Exception ex3)
                 {
@@ -242,7 +242,7 @@ namespace Camera.UI
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"Couldn't write {(ex is RemoteRowsNotWrittenException ? $"change to custom MediaSources rows in the Service config(change =[{change}],row.SourceID()={row?.SourceID()})" : "media sources rows to Service config")}", ex);
+                    Log.Error($"Couldn't write {(ex is RemoteRowsNotWrittenException ? $"change to custom MediaSources rows in the Service config(change =[{change}],row.Name={row?.Name})" : "media sources rows to Service config")}", ex);
                     throw;
                 }
             }

@@ -113,7 +113,7 @@ namespace Camera.UI
                 return;
             }
 
-            var isSharedModeForSave = currentMode == CameraInstanceMode.Shared;
+            var isSharedModeForSave = currentMode == CameraInstanceMode.OneBox;
             var filePath = isSharedModeForSave ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
 
             // The file mutation runs under the write lock of AtomicReadModifyWrite.
@@ -122,7 +122,7 @@ namespace Camera.UI
                 filePath.AtomicReadModifyWrite(
                 serialized =>
                 {
-                    var knownTypes = new[] { typeof(OnvifMediaSource) };
+                    var knownTypes = snapshot.KnownTypes;
                     List<IMediaSource> diskRows;
                     // An empty file stands for an empty list; an empty list is likewise written
                     // back as zero bytes below.
@@ -156,7 +156,7 @@ namespace Camera.UI
                     {
                         var baseline = snapshot.Entries[pending.Key].Baseline;
                         if (baseline != null
-                            && !SerializeRows(new List<IMediaSource>(new[] { diskRows[pending.Key] }))
+                            && !SerializeRows(new List<IMediaSource>(new[] { diskRows[pending.Key] }), knownTypes)
                                 .SequenceEqual(baseline))
                         {
                             throw RefuseRemoteChange("conflicting disk edit during save", change, null);
@@ -171,7 +171,7 @@ namespace Camera.UI
                         var removeBaseline = removeIndex >= 0 ? snapshot.Entries[removeIndex].Baseline : null;
                         if (removeBaseline == null
                             || removeIndex >= diskRows.Count
-                            || !SerializeRows(new List<IMediaSource>(new[] { diskRows[removeIndex] }))
+                            || !SerializeRows(new List<IMediaSource>(new[] { diskRows[removeIndex] }), knownTypes)
                                 .SequenceEqual(removeBaseline))
                         {
                             throw RefuseRemoteChange("ambiguous target", change, null);
@@ -194,7 +194,7 @@ namespace Camera.UI
                     {
                         // Only append a row that is genuinely absent — a failover
                         // re-add must not duplicate rows already in the file.
-                        if (!diskRows.Any(c => SerializeRows(new List<IMediaSource>(new[] { c }))
+                        if (!diskRows.Any(c => SerializeRows(new List<IMediaSource>(new[] { c }), knownTypes)
                                 .SequenceEqual(addBytes)))
                         {
                             diskRows.Add(DeserializeRow(addBytes, knownTypes));
@@ -203,7 +203,7 @@ namespace Camera.UI
 
                     // 16 * 1024 * 1024 = 16,777,216 bytes is the size limit passed to
                     // AtomicReadModifyWrite.
-                    var newSerialized = diskRows.Count == 0 ? new byte[0] : SerializeRows(diskRows);
+                    var newSerialized = diskRows.Count == 0 ? new byte[0] : SerializeRows(diskRows, knownTypes);
                     return new AtomicWriteDecision<bool>(newSerialized, true, newSerialized.Length);
                 },
                 writeLockTimeoutMs,
@@ -300,11 +300,11 @@ namespace Camera.UI
         /// <summary>
         /// Serializes rows as a data-contract list.
         /// </summary>
-        private static byte[] SerializeRows(List<IMediaSource> rows)
+        private static byte[] SerializeRows(List<IMediaSource> rows, Type[] knownTypes)
         {
-            // No known types are passed here, unlike deserialization. Baseline comparisons rely on
+            // The known types are the ones DeserializeRow reads with. Baseline comparisons rely on
             // this producing the same bytes for the same row each time.
-            var serializer = new DataContractSerializer(typeof(List<IMediaSource>));
+            var serializer = new DataContractSerializer(typeof(List<IMediaSource>), knownTypes);
             using (var stream = new MemoryStream())
             {
                 serializer.WriteObject(stream, rows);
@@ -380,7 +380,7 @@ namespace Camera.UI
         private void WarnIfInstanceModeDriftedDuringMigration(bool snapshotIsShared, string stage)
         {
             bool liveIsShared =
-                cameraLaunchingSettings.InstanceMode == CameraInstanceMode.Shared;
+                cameraLaunchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox;
             if (snapshotIsShared == liveIsShared)
             {
                 return;

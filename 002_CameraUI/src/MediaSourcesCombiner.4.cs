@@ -115,7 +115,7 @@ namespace Camera.UI
                                                                      System.StringComparer.Ordinal);
 
                 Camera.Common.IMediaProfile[] canonicalProfiles =
-                                       canonicalConfiguration.SessionConfiguration.Profiles;
+                                       canonicalConfiguration.StreamingSessionConfiguration.Profiles;
 
                 for (int donorIndex = 0; donorIndex < canonicalProfiles.Length; donorIndex++)
                 {
@@ -133,8 +133,8 @@ namespace Camera.UI
                                                   canonicalConfiguration.LivePresets,
                                                   canonicalConfiguration.StreamingProfile,
                                                   reconstructed.EncoderSettings,
-                                                  CopyOverlay(reconstructed.OverlaySettings),
-                                                  CopyMotion(reconstructed.MotionEventSettings),
+                                                  CopyOverlay(reconstructed.VideoOverlay),
+                                                  CopyMotion(reconstructed.MotionEvent),
                                                   savedEncoderTokenByProfile,
                                                   reconstructed.AudioOptions,
                                                   reconstructed.VideoOptions);
@@ -231,7 +231,7 @@ namespace Camera.UI
                                                         out byte[] bytes)
         {
             Camera.Common.IEncoderConfigurationForVideo[] elements =
-                                   row.StreamingConfiguration?.SessionConfiguration?.VideoEncoderConfigurations;
+                                   row.StreamingConfiguration?.StreamingSessionConfiguration?.VideoEncoderConfigurations;
 
             if (elements is null)
                 elements = new Camera.Common.IEncoderConfigurationForVideo[0];

@@ -42,7 +42,7 @@ namespace Camera.UI
 
             // A live direct screen remains in mandatoryLive until a saved row is applied to it.
             // Any screen still in the set after the matching passes is only logged.
-            List<GstLiveStreamerAndEncoder.MediaSource> liveDirectScreens = MediaSources.Cast<GstLiveStreamerAndEncoder.MediaSource>().Where(m => m != null && m.VideoSource != null && m.VideoSource.SourceType == VideoDeviceType.DirectScreenVideoSource).ToList();
+            List<GstLiveStreamerAndEncoder.MediaSource> liveDirectScreens = MediaSources.Cast<GstLiveStreamerAndEncoder.MediaSource>().Where(m => m != null && m.VideoSource != null && m.VideoSource.DeviceType == VideoDeviceType.Screen).ToList();
             HashSet<GstLiveStreamerAndEncoder.MediaSource> mandatoryLive = new HashSet<GstLiveStreamerAndEncoder.MediaSource>(liveDirectScreens, ReferenceComparer<GstLiveStreamerAndEncoder.MediaSource>.Instance);
 
             // In an RDP session no direct screen pass runs, so every saved direct screen row stays
@@ -171,7 +171,7 @@ namespace Camera.UI
 
             // Exact webcam/video identity.
             foreach (GstLiveStreamerAndEncoder.MediaSource liveWebcam in MediaSources.Cast<GstLiveStreamerAndEncoder.MediaSource>().Where(
-                m => m != null && m.VideoSource != null && m.VideoSource.SourceType == VideoDeviceType.WebcamVideoSource))
+                m => m != null && m.VideoSource != null && m.VideoSource.DeviceType == VideoDeviceType.Webcam))
             {
                 // Webcams match only saved rows passed in as savedMediaSources, not persisted main
                 // or archive rows. The first compatible unconsumed row in saved order wins.
@@ -198,8 +198,8 @@ namespace Camera.UI
                 if (vs == null)
                     continue;
 
-                VideoDeviceType sourceType = vs.SourceType;
-                if (sourceType != VideoDeviceType.DirectScreenVideoSource && sourceType != VideoDeviceType.WebcamVideoSource)
+                VideoDeviceType sourceType = vs.DeviceType;
+                if (sourceType != VideoDeviceType.Screen && sourceType != VideoDeviceType.Webcam)
                     continue;
 
                 if (consumed.Contains(savedSource))
@@ -255,9 +255,9 @@ namespace Camera.UI
             List<GstLiveStreamerAndEncoder.MediaSource> areaMediaSources = savedRows.Where(item =>
                 item != null &&
                 item.VideoSource != null &&
-                item.VideoSource.SourceType != VideoDeviceType.DirectScreenVideoSource &&
-                item.VideoSource.SourceType != VideoDeviceType.WebcamVideoSource &&
-                item.VideoSource.SourceType != VideoDeviceType.CombinedVideoSource).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
+                item.VideoSource.DeviceType != VideoDeviceType.Screen &&
+                item.VideoSource.DeviceType != VideoDeviceType.Webcam &&
+                item.VideoSource.DeviceType != VideoDeviceType.VideoMixer).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
 
             // Saved sources that must not be taken over as live sources.
             List<GstLiveStreamerAndEncoder.MediaSource> toSkip = new List<GstLiveStreamerAndEncoder.MediaSource>();
@@ -303,7 +303,7 @@ namespace Camera.UI
 
             List<GstLiveStreamerAndEncoder.MediaSource> combinedMediaSources = savedRows.Where(item =>
                 item != null &&
-                item.VideoSource?.SourceType == VideoDeviceType.CombinedVideoSource).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
+                item.VideoSource?.DeviceType == VideoDeviceType.VideoMixer).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
 
             // This list must be built after the area loop, so that combined sources bind to the
             // rebound area video sources. Skipped areas are left out so they cannot become

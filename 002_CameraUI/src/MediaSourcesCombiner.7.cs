@@ -40,11 +40,11 @@ namespace Camera.UI
                 item.Alias = savedItem.Alias;
             if (savedItem.Description != null)
                 item.Description = savedItem.Description;
-            if (savedItem.StreamingConfiguration?.StreamingControllerType == null)
+            if (savedItem.StreamingConfiguration?.ControllerType == null)
                 return;
-            if (savedItem.StreamingConfiguration.SessionConfiguration == null)
+            if (savedItem.StreamingConfiguration.StreamingSessionConfiguration == null)
                 return;
-            var listeners = savedItem.StreamingConfiguration.SessionConfiguration.EncoderConfigurationsForVideoListeners;
+            var listeners = savedItem.StreamingConfiguration.StreamingSessionConfiguration.EncoderConfigurationsForVideoListeners;
             // A session that lists the source itself among its own listeners is dropped whole, so
             // the source keeps its newly defaulted streaming state.
             if (listeners != null && listeners.Any(listener => ReferenceEquals(listener, savedItem)))
@@ -58,11 +58,11 @@ namespace Camera.UI
                 // The interface test above is repeated on the concrete type because the cast can
                 // yield null for another implementation, which is then skipped quietly.
                 var streaming = savedItem.StreamingConfiguration as StreamingConfiguration;
-                if (streaming?.StreamingControllerType == null)
+                if (streaming?.ControllerType == null)
                     return;
-                if (streaming.SessionConfiguration == null)
+                if (streaming.StreamingSessionConfiguration == null)
                     return;
-                item.StreamingConfiguration = streaming.StreamingControllerType
+                item.StreamingConfiguration = streaming.ControllerType
                     .CreateStreamingConfiguration(item, cameraLaunchingSettings);
                 var restored = (StreamingConfiguration) item.StreamingConfiguration;
                 restored.FfmpegArgs = streaming.FfmpegArgs;
@@ -70,12 +70,12 @@ namespace Camera.UI
                 var video = streaming.VideoMode;
                 // Only screen sources check the saved mode against the controller's supported
                 // list; a null list means no check, so the saved mode is kept.
-                if (item.VideoSource.VideoDeviceType == VideoDeviceType.Screen)
+                if (item.VideoSource.DeviceType == VideoDeviceType.Screen)
                 {
-                    var streams = restored.StreamingControllerType.GetSupportedVideoModes(item);
+                    var streams = restored.ControllerType.GetSupportedVideoModes(item);
                     if (streams != null && !streams.Contains(video))
                     {
-                        var nextVideo = restored.StreamingControllerType.GetDefaultVideoMode(item);
+                        var nextVideo = restored.ControllerType.GetDefaultVideoMode(item);
                         Log.Info(string.Format("Saved video mode of {0} ({1}) is not supported, using {2}",
                             item.Name, video, nextVideo));
                         video = nextVideo;
@@ -85,9 +85,9 @@ namespace Camera.UI
                 restored.VideoMode = video;
                 // Without an old GDI name there is nothing to rename, so the saved session object
                 // is shared as it is.
-                restored.SessionConfiguration = oldGdi == null
-                    ? streaming.SessionConfiguration
-                    : RewriteMigratedSession(streaming.SessionConfiguration, oldGdi, slotName);
+                restored.StreamingSessionConfiguration = oldGdi == null
+                    ? streaming.StreamingSessionConfiguration
+                    : RewriteMigratedSession(streaming.StreamingSessionConfiguration, oldGdi, slotName);
             }
             catch (Exception e)
             {
@@ -222,7 +222,7 @@ namespace Camera.UI
         private static bool IsDirectSavedScreen(IMediaSource item)
         {
             return item != null && item.IsMediaSource &&
-                   item.VideoSource?.VideoDeviceType == VideoDeviceType.Screen;
+                   item.VideoSource?.DeviceType == VideoDeviceType.Screen;
         }
 
         /// <summary>
@@ -236,18 +236,18 @@ namespace Camera.UI
             {
                 // Both the controller type and a session must be present; otherwise the saved
                 // configuration is left untouched.
-                if (savedMediaSource.StreamingConfiguration?.StreamingControllerType != null &&
-                    savedMediaSource.StreamingConfiguration?.SessionConfiguration != null)
+                if (savedMediaSource.StreamingConfiguration?.ControllerType != null &&
+                    savedMediaSource.StreamingConfiguration?.StreamingSessionConfiguration != null)
                 {
                     var configuration = savedMediaSource.StreamingConfiguration;
-                    savedMediaSource.StreamingConfiguration = configuration.StreamingControllerType
+                    savedMediaSource.StreamingConfiguration = configuration.ControllerType
                         .CreateStreamingConfiguration(savedMediaSource, cameraLaunchingSettings);
 
                     var siteStreamingConfiguration =
                         (StreamingConfiguration) savedMediaSource.StreamingConfiguration;
                     siteStreamingConfiguration.FfmpegArgs = configuration.FfmpegArgs;
                     siteStreamingConfiguration.ParentArgs = configuration.ParentArgs;
-                    siteStreamingConfiguration.SessionConfiguration = configuration.SessionConfiguration;
+                    siteStreamingConfiguration.StreamingSessionConfiguration = configuration.StreamingSessionConfiguration;
                 }
             }
             catch (Exception e)

@@ -103,7 +103,7 @@ namespace Camera.UI
             // The name, area and video mode come from the saved area, and the identity and slot
             // come from the current parent screen. The area is then tied to the screen as it
             // exists now.
-            return new ScreenAreaVideoSource(source.Name, parent.Name, parent.SourceNumber, source.AreaPxLocation, source.AreaPxSize, source.DefaultVideoMode, parent.GdiName, parent.SlotNumber); 
+            return new ScreenAreaVideoSource(source.Name, parent.Name, parent.SourceNumber, source.XCoord, source.YCoord, source.DefaultVideoMode, parent.GdiName, parent.SlotNumber); 
         }
         #endregion
 

@@ -27,8 +27,8 @@ namespace Camera.UI
 {
     internal partial class MediaSourcesCombiner : INotifyPropertyChanged, IMediaSourcesCombiner
     {
-        private const string FileName = "MediaSources.xml";
-        private const string ArchivedFileName = "ArchivedMediaSources.xml";
+        private const string FileName = Constants.MediaSourcesFileName;
+        private const string ArchivedFileName = Constants.ArchivedMediaSourcesFileName;
         private readonly IFactory factory;
         private IList<AudioSource> audioSources;
         private ObservableCollection<IMediaSource> mediaSources;
@@ -51,7 +51,7 @@ namespace Camera.UI
         public bool MediaPageEditable { get { return !mediaSourcesReadOnly || rdpAliasEditable || RdpCustomRowsEditable; } }
         internal bool IsEditableRdpAlias(IMediaSource m)
         {
-            return rdpAliasEditable && m is MediaSourcesCombiner;
+            return rdpAliasEditable && m != null && m.IsTransientRdpAlias;
         }
         internal RemoteFileSnapshot RemoteSnapshot { get { return remoteFileSnapshot; } }
         public bool RdpCustomRowsEditable { get { return IsLive(remoteFileSnapshot); } }
@@ -72,8 +72,8 @@ namespace Camera.UI
             // A null or retired snapshot blocks every change over RDP, whatever the row.
             if (!IsLive(snapshot)) return false;
             if (snapshot.EntryOf(m) != null) return true;
-            MediaSourcesCombiner alias = m as MediaSourcesCombiner;
-            string normalized = alias != null ? alias.MediaSourceName : null;
+            IMediaSource alias = m != null && m.IsTransientRdpAlias ? m : null;
+            string normalized = alias != null ? MediaSourceName(alias) : null;
             // A row with no snapshot entry is changeable only when it is a combiner alias with a
             // non-null name that is not one of the snapshot's tile names. A null TileNames set
             // blocks no alias.
@@ -94,7 +94,7 @@ namespace Camera.UI
             lock (saveLockObject)
             {
                 if (applyInPlace != null) applyInPlace();
-                WriteRemoteRows(kind, row, cameraLaunchingSettings, 10000, 3);
+                WriteRemoteRows(kind, row, cameraLaunchingSettings.CameraInstanceMode, 10000, 3);
             }
         }
         internal void RetireRemoteSnapshot(string reason)
@@ -129,8 +129,8 @@ namespace Camera.UI
         private static string RdpDisplayPath(bool isSharedMode, int ordinal)
         {
             return isSharedMode
-                ? SharedRdpDisplayPath(RdpFileName(ordinal))
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), InventoryConfig.VersionedFolderName, RdpFileName(ordinal));
+                ? SharedRdpDisplayPath(Constants.GetRdpDisplayFileName(ordinal))
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Camera.Common.Extensions.WorkingFolder, Constants.GetRdpDisplayFileName(ordinal));
         }
         internal System.Func<IInternalMediaSourcesProvider, Type[]> knownTypesFactory = MediaSourcesSerialization.GetKnownTypes;
         private static int RdpRowAttemptTimeoutMs(int remainingMs, int rowsLeft, int maxAttempts)
@@ -146,7 +146,7 @@ namespace Camera.UI
             get
             {
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                    InventoryConfig.VersionedFolderName,
+                                    Camera.Common.Extensions.WorkingFolder,
                                     FileName);
             }
         }
@@ -156,7 +156,7 @@ namespace Camera.UI
             get
             {
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                    InventoryConfig.VersionedFolderName,
+                                    Camera.Common.Extensions.WorkingFolder,
                                     ArchivedFileName);
             }
         }
@@ -165,12 +165,12 @@ namespace Camera.UI
             get
             {
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                    InventoryConfig.VersionedFolderName,
-                                    Log6ManagedSnapshotFlag.MarkerFileName);
+                                    Camera.Common.Extensions.WorkingFolder,
+                                    Constants.ManagedSnapshotMarkerFileName);
             }
         }
         public MediaSourcesCombiner(IFactory factory)
-            : this(factory, () => CameraWallpaper.PlatformProbes.IsRemoteSession())
+            : this(factory, () => System.Windows.Forms.SystemInformation.TerminalServerSession)
         {
         }
         private readonly object saveLockObject = new object();
@@ -290,16 +290,16 @@ namespace Camera.UI
             if (ms == null) return;
             var combined = ms.VideoSource as CombinedVideoSource;
             if (combined == null) return;
-            if (combined.VideoSources == null) return;
+            if (combined.GroupedVideoSources == null) return;
 
             Dictionary<string, IStreamingControllerType> tileControllerTypes = null;
 
-            foreach (var tile in combined.VideoSources)
+            foreach (var tile in combined.GroupedVideoSources)
             {
-                // Webcam tiles and tiles with no GenericInputId get no controller entry.
+                // Webcam tiles and tiles with no name get no controller entry.
                 if (tile is WebcamVideoSource) 
                     continue;
-                if (string.IsNullOrEmpty(tile.GenericInputId))
+                if (string.IsNullOrEmpty(tile.Name))
                     continue;
 
                 // A tile's controller comes from the first source whose VideoSource is that same
@@ -311,11 +311,11 @@ namespace Camera.UI
                 if (controllerType == null)
                     continue;
 
-                // Lookups by GenericInputId ignore case. When the same id appears twice, the later
+                // Lookups by tile name ignore case. When the same id appears twice, the later
                 // tile overwrites the earlier one.
                 if (tileControllerTypes == null)
                     tileControllerTypes = new Dictionary<string, IStreamingControllerType>(StringComparer.OrdinalIgnoreCase);
-                tileControllerTypes[tile.GenericInputId] = controllerType;
+                tileControllerTypes[tile.Name] = controllerType;
             }
 
             // When no tile qualifies, null is passed rather than an empty dictionary.

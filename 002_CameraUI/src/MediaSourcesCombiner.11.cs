@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder;
+
+namespace Camera.UI
+{
+    internal partial class MediaSourcesCombiner : INotifyPropertyChanged, IMediaSourcesCombiner
+    {
+        /// <summary>
+        /// The bytes of the sources file as this instance last read or wrote them; a save whose
+        /// file no longer holds them was written by another instance in between.
+        /// </summary>
+        private byte[] loadedFileBytes;
+        private string loadedFilePath;
+        private bool followsConfigurationUpdates;
+
+        /// <summary>
+        /// Reads the saved sources of the current mode (shared or per user), combines them with the
+        /// sources the PC offers now and sets the read-only, RDP alias and remote-snapshot state.
+        /// Returns what the load migrated and must be written back, or null when nothing was.
+        /// </summary>
+        private PendingMigrationWrites LoadInternal()
+        {
+            CameraInstanceMode mode = cameraLaunchingSettings.CameraInstanceMode;
+            bool isSharedMode = mode == CameraInstanceMode.OneBox;
+            bool isRdpSession = rdpSessionProbe();
+            ICameraSettings settings = cameraLaunchingSettings as ICameraSettings;
+            IInternalMediaSourcesProvider provider = factory.Resolve<IInternalMediaSourcesProvider>();
+            Type[] knownTypes = knownTypesFactory(provider);
+            SubscribeToConfigurationUpdates();
+
+            if (mode == CameraInstanceMode.ManagedPerUser)
+            {
+                ApplyOutcome outcome = new ManagedSnapshotApplier().Apply(new ApplyContext(mode,
+                    Constants.ManagedMediaSourcesFileName.GetFullPath(), PerUserMediaSourcesPath,
+                    PerUserManagedSnapshotMarkerPath, provider));
+                ManagedSnapshotApplyFailed = outcome == ApplyOutcome.FailedNoChange || outcome == ApplyOutcome.InvalidBaseline;
+            }
+
+            ILoadAwareMediaSourcesProvider loadAware = provider as ILoadAwareMediaSourcesProvider;
+            AudioSources = provider.AudioSources;
+            VideoSources = loadAware != null ? loadAware.GetVideoSourcesForLoad(isRdpSession).ToList() : provider.VideoSources;
+            MediaSources = new ObservableCollection<IMediaSource>(VideoSources.Select(CreateLiveMediaSource));
+
+            string filePath = isSharedMode ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
+            string archivePath = isSharedMode ? Constants.ArchivedMediaSourcesFileName.GetFullPath() : PerUserArchivedMediaSourcesPath;
+            LaReadResult read = ReadSavedMediaSources(filePath, provider);
+            LaReadResult archived = ReadSavedMediaSources(archivePath, provider);
+            bool readOnly = settings != null && settings.MediaSourcesReadOnly;
+            if (read.Outcome != LaReadOutcome.Success && read.Outcome != LaReadOutcome.NotPresent)
+            {
+                // A file that could not be read is kept as it is: the list is served read-only, so
+                // no save of this run replaces it.
+                Log.Error("Media sources file " + filePath + " could not be read (" + read.Outcome + "); the list is read-only until it can.");
+                readOnly = true;
+            }
+
+            List<IMediaSource> savedRows = read.MediaSources ?? new List<IMediaSource>();
+            bool slotBoot = VideoSources.OfType<ScreenVideoSource>().Any(s => s.SlotNumber.HasValue);
+            UpdateResult result = UpdateWithSaved(savedRows, savedRows, archived.MediaSources, slotBoot, isRdpSession, isRdpSession);
+
+            mediaSourcesReadOnly = readOnly;
+            anyTransientRdpAliasPresent = MediaSources.Any(m => m.IsTransientRdpAlias);
+            rdpAliasEditable = isRdpSession && readOnly && anyTransientRdpAliasPresent;
+            foreach (MediaSource alias in MediaSources.OfType<MediaSource>().Where(m => m.IsTransientRdpAlias && m.RemoteDisplayOrdinal.HasValue).ToList())
+            {
+                bool rowUnhonoured;
+                RdpRowValues values = TryLoadRdpRowValues(isSharedMode, knownTypes, alias, alias.RemoteDisplayOrdinal.Value, out rowUnhonoured);
+                if (values != null)
+                    ApplyRdpRowValues(alias, values);
+                byte[] baseline;
+                if (TrySerializeRowConsistently(alias, out baseline))
+                    rdpRowBaselines[alias] = baseline;
+            }
+            remoteFileSnapshot = isRdpSession && readOnly && read.Outcome == LaReadOutcome.Success
+                ? CreateRemoteFileSnapshot(mode, knownTypes)
+                : null;
+            OnPropertyChanged(nameof(MediaPageEditable));
+
+            if (readOnly || (result.MigratedDirectCount == 0 && result.ArchiveRows.Count == 0))
+                return null;
+            string consolePrimaryName = isRdpSession || result.MigratedDirectCount == 0
+                ? null
+                : VideoSources.OfType<ScreenVideoSource>().Where(s => s.DeviceType == VideoDeviceType.Screen).Select(s => s.GdiName).FirstOrDefault();
+            return new PendingMigrationWrites(isSharedMode, result.ArchiveRows, consolePrimaryName);
+        }
+
+        private MediaSource CreateLiveMediaSource(VideoSource videoSource)
+        {
+            MediaSource mediaSource = new MediaSource(videoSource.Name) { VideoSource = videoSource };
+            ILiveStreamer liveStreamer = factory.Resolve<ILiveStreamer>();
+            IStreamingControllerType controllerType = liveStreamer == null ? null : liveStreamer.GetDefaultControllerType(mediaSource);
+            if (controllerType != null)
+                mediaSource.StreamingConfiguration = controllerType.CreateStreamingConfiguration(mediaSource, cameraLaunchingSettings);
+            return mediaSource;
+        }
+
+        private static void ApplyRdpRowValues(MediaSource alias, RdpRowValues values)
+        {
+            alias.Rotation = values.Rotation;
+            alias.VideoOverlay = values.VideoOverlay;
+            alias.MotionEvent = values.MotionEvent;
+            alias.IsEnabled = values.IsEnabled;
+            alias.IsApproved = values.IsApproved;
+        }
+
+        private LaReadResult ReadSavedMediaSources(string path, IInternalMediaSourcesProvider provider)
+        {
+            byte[] bytes;
+            try
+            {
+                bytes = path.ReadAllBytesAllowingReplace(16 * 1024 * 1024);
+            }
+            catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
+            {
+                return new LaReadResult { Outcome = LaReadOutcome.NotPresent };
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Log.Warn("Couldn't read " + path, e);
+                return new LaReadResult { Outcome = LaReadOutcome.TransientIo };
+            }
+
+            if (path == GetMainFilePath())
+            {
+                loadedFilePath = path;
+                loadedFileBytes = bytes;
+            }
+            List<IMediaSource> rows;
+            MediaSourcesDeserializeFailure failure;
+            if (bytes.Length == 0)
+                return new LaReadResult { Outcome = LaReadOutcome.Success, MediaSources = new List<IMediaSource>() };
+            if (MediaSourcesSerialization.TryDeserialize(bytes, provider, out rows, out failure))
+                return new LaReadResult { Outcome = LaReadOutcome.Success, MediaSources = rows };
+            return new LaReadResult
+            {
+                Outcome = failure == MediaSourcesDeserializeFailure.TypeLoadFailed ? LaReadOutcome.TypeLoadFailed : LaReadOutcome.CorruptContent
+            };
+        }
+
+        private string GetMainFilePath()
+        {
+            return cameraLaunchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
+        }
+
+        /// <summary>
+        /// The snapshot of the rows a remote (RDP) session may change in the console's file: each
+        /// editable row with the bytes it has now as its baseline, and the names of the wall tiles.
+        /// </summary>
+        private RemoteFileSnapshot CreateRemoteFileSnapshot(CameraInstanceMode mode, Type[] knownTypes)
+        {
+            List<RemoteFileSnapshot.Entry> entries = new List<RemoteFileSnapshot.Entry>();
+            foreach (IMediaSource row in MediaSources.Where(m => !m.IsTransientRdpAlias))
+            {
+                MediaSource live = row as MediaSource;
+                byte[] baseline = live != null && RemoteFileEdit.IsRdpEditableType(row.VideoSource)
+                    ? SerializeRows(new List<IMediaSource> { row }, knownTypes)
+                    : null;
+                entries.Add(new RemoteFileSnapshot.Entry(row.Name, RemoteFileEdit.TypeNameOf(row), live, baseline));
+            }
+            HashSet<string> tileNames = new HashSet<string>(MediaSources
+                .Select(m => m.VideoSource as CombinedVideoSource)
+                .Where(c => c != null && c.GroupedVideoSources != null)
+                .SelectMany(c => c.GroupedVideoSources)
+                .Where(v => v != null)
+                .Select(v => v.Name), StringComparer.OrdinalIgnoreCase);
+            return new RemoteFileSnapshot(mode, knownTypes, entries.ToArray(), tileNames);
+        }
+
+        /// <summary>
+        /// Writes the rows to the sources file of the mode (the shared one under the working folder,
+        /// else perUserPath) under the file's lock. When the file no longer holds what this instance
+        /// last read or wrote, another instance changed it: the save is refused and the file kept.
+        /// </summary>
+        private void SaveWithConflictCheck(List<IMediaSource> rows, bool isSharedModeForSave, string sharedFileName, string perUserPath,
+            Type[] knownTypes, int maxAttempts, int writeLockTimeoutMs)
+        {
+            string path = isSharedModeForSave ? sharedFileName.GetFullPath() : perUserPath;
+            byte[] bytes = SerializeRows(rows, knownTypes ?? knownTypesFactory(factory.Resolve<IInternalMediaSourcesProvider>()));
+            byte[] expected = path == loadedFilePath ? loadedFileBytes : null;
+            bool written = path.AtomicReadModifyWrite(current =>
+            {
+                if (expected != null ? !current.SequenceEqual(expected) : current.Length != 0)
+                    return new AtomicWriteDecision<bool>(null, false, 0);
+                return new AtomicWriteDecision<bool>(bytes, true, bytes.Length);
+            }, writeLockTimeoutMs, maxAttempts, 16 * 1024 * 1024);
+            if (!written)
+            {
+                Log.Warn("Media sources file " + path + " was changed by another instance; the save is refused.");
+                throw new RemoteChangeRefusedException(RemoteChangeRefusedException.LayoutChangedText);
+            }
+            loadedFilePath = path;
+            loadedFileBytes = bytes;
+        }
+
+        private static void SaveRdpDisplayRowFile(string path, byte[] bytes, int writeLockTimeoutMs, int maxAttempts)
+        {
+            path.WriteBytesAtomically(bytes, writeLockTimeoutMs, maxAttempts);
+        }
+
+        private static string GetSharedMediaSourcesPath()
+        {
+            return FileName.GetFullPath();
+        }
+
+        private static string SharedRdpDisplayPath(string fileName)
+        {
+            return fileName.GetFullPath();
+        }
+
+        /// <summary>
+        /// Adds the rows to the archive file of the mode, after the rows it holds already.
+        /// </summary>
+        private void ArchiveSerializedMediaSources(IList<IMediaSource> rows, bool isSharedMode, string reason, string perUserPath,
+            Type[] knownTypes, int maxAttempts, int writeLockTimeoutMs)
+        {
+            if (rows == null || rows.Count == 0)
+                return;
+            string path = isSharedMode ? ArchivedFileName.GetFullPath() : perUserPath;
+            Type[] types = knownTypes ?? knownTypesFactory(factory.Resolve<IInternalMediaSourcesProvider>());
+            path.AtomicReadModifyWrite(current =>
+            {
+                List<IMediaSource> archived = new List<IMediaSource>();
+                if (current.Length != 0)
+                {
+                    using (MemoryStream stream = new MemoryStream(current))
+                        archived = (List<IMediaSource>)new DataContractSerializer(typeof(List<IMediaSource>), types).ReadObject(stream);
+                }
+                archived.AddRange(rows);
+                byte[] bytes = SerializeRows(archived, types);
+                return new AtomicWriteDecision<bool>(bytes, true, bytes.Length);
+            }, writeLockTimeoutMs, maxAttempts, 16 * 1024 * 1024);
+            Log.Info(rows.Count + " media sources archived to " + path + " (" + reason + ").");
+        }
+
+        /// <summary>
+        /// A change of the instance mode or of the read-only setting reloads the sources, since
+        /// another file or another right to write it applies.
+        /// </summary>
+        private void SubscribeToConfigurationUpdates()
+        {
+            INotifyPropertyChanged notifier = cameraLaunchingSettings as INotifyPropertyChanged;
+            if (notifier == null || followsConfigurationUpdates)
+                return;
+            notifier.PropertyChanged += OnConfigurationChanged;
+            followsConfigurationUpdates = true;
+        }
+
+        private void UnSubscribeToConfigurationUpdates()
+        {
+            INotifyPropertyChanged notifier = cameraLaunchingSettings as INotifyPropertyChanged;
+            if (notifier != null)
+                notifier.PropertyChanged -= OnConfigurationChanged;
+        }
+
+        private void OnConfigurationChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(ICameraSettings.CameraInstanceMode) || e.PropertyName == nameof(ICameraSettings.MediaSourcesReadOnly))
+                Load();
+        }
+
+        /// <summary>
+        /// The name a row is known by among the snapshot's names: trimmed of extra symbols, as
+        /// RemoteFileEdit.CheckName compares them.
+        /// </summary>
+        private static string MediaSourceName(IMediaSource mediaSource)
+        {
+            return mediaSource.Name == null ? null : mediaSource.Name.TrimExtraSymbols();
+        }
+
+        /// <summary>
+        /// Finds the video source a group entry stands for by its name.
+        /// </summary>
+        private sealed class LookupNameComparer
+        {
+            internal string lookupName;
+
+            internal bool HasFoundMatdhingLogicalEntity(VideoSource videoSource)
+            {
+                return videoSource != null && string.Equals(videoSource.Name, lookupName, StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
+        /// <summary>
+        /// A current audio source stands for a saved one when both are of one kind with one name.
+        /// </summary>
+        private static bool ComparePersistenceMatching(AudioSource current, AudioSource saved)
+        {
+            return current != null && saved != null && current.GetType() == saved.GetType()
+                && string.Equals(current.Name, saved.Name, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
