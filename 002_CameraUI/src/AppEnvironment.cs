@@ -143,6 +143,9 @@ namespace Camera.UI
                 return;
             }
 
+            // The first instance listens for later launches and shows its window to them.
+            MultipleInstancesManager.StartListening(appName, () => application.Dispatcher.BeginInvoke(new Action(ShowMainWindow)));
+
             try
             {
                 // Runs after the single-instance check and before reading config and resources, so
@@ -297,6 +300,16 @@ namespace Camera.UI
             {
                 Log.Error(exception);
             }
+        }
+
+        private void ShowMainWindow()
+        {
+            if (mainWindow == null)
+                return;
+            mainWindow.Show();
+            if (mainWindow.WindowState == WindowState.Minimized)
+                mainWindow.WindowState = WindowState.Normal;
+            mainWindow.Activate();
         }
 
         private bool BringExistingInstanceToFront()
@@ -761,12 +774,12 @@ namespace Camera.UI
         {
             string message;
 
-            // ex can be null here when CurrentDomainUnhandledException receives a non-Exception
-            // object, because of the "as" cast there.
-            if (ex is TypeInitializationException || ex.InnerException is BadImageFormatException)
+            // ex is null when CurrentDomainUnhandledException receives a non-Exception object,
+            // because of the "as" cast there.
+            if (ex is TypeInitializationException || (ex != null && ex.InnerException is BadImageFormatException))
                 message = "The application could not be loaded: " + ex.Message;
             else
-                message = ex.Message;
+                message = ex != null ? ex.Message : "An unknown error occurred.";
 
             Log.Fatal(message, ex);
 

@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using Camera.Common;
-using Camera.UI.Model;
 
 namespace Camera.UI
 {
