@@ -10,7 +10,11 @@ namespace Camera.UI
     /// </summary>
     public interface IInternalMediaSourcesProvider
     {
-        IList<VideoSource> VideoSources { get; }
+        /// <summary>
+        /// The video sources to load the list with; a remote desktop session may see others.
+        /// </summary>
+        VideoSource[] GetVideoSourcesForLoad(bool isRdpSession);
+
         IList<AudioSource> AudioSources { get; }
     }
 }

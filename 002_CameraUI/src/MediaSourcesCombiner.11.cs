@@ -43,9 +43,8 @@ namespace Camera.UI
                 ManagedSnapshotApplyFailed = outcome == ApplyOutcome.FailedNoChange || outcome == ApplyOutcome.InvalidBaseline;
             }
 
-            ILoadAwareMediaSourcesProvider loadAware = provider as ILoadAwareMediaSourcesProvider;
             AudioSources = provider.AudioSources;
-            VideoSources = loadAware != null ? loadAware.GetVideoSourcesForLoad(isRdpSession).ToList() : provider.VideoSources;
+            VideoSources = provider.GetVideoSourcesForLoad(isRdpSession).ToList();
             MediaSources = new ObservableCollection<IMediaSource>(VideoSources.Select(CreateLiveMediaSource));
 
             string filePath = isSharedMode ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;

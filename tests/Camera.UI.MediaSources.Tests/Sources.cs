@@ -11,7 +11,11 @@ namespace Camera.UI.MediaSources.Tests
     /// </summary>
     internal sealed class NoDevicesProvider : IInternalMediaSourcesProvider
     {
-        public IList<VideoSource> VideoSources { get; } = new List<VideoSource>();
+        public VideoSource[] GetVideoSourcesForLoad(bool isRdpSession)
+        {
+            return new VideoSource[0];
+        }
+
         public IList<AudioSource> AudioSources { get; } = new List<AudioSource>();
     }
 
