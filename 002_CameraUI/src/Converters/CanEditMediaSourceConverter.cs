@@ -36,12 +36,12 @@ namespace Camera.UI.Converters
 
             // Offline files are excluded here; the final line excludes JPEG stream files, so all
             // other device types give true.
-            if (videoSource.DeviceType == Common.VideoDeviceType.OfflineFile)
+            if (videoSource.DeviceType == Common.VideoDeviceType.File)
             {
                 return false;
             }
 
-            return videoSource.DeviceType != Common.VideoDeviceType.JpegStreamFile;
+            return videoSource.DeviceType != Common.VideoDeviceType.Image;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -27,7 +27,7 @@ namespace Camera.UI.Converters
         internal static string IconKeyFor(VideoDeviceType type, string iconSet)
         {
             string key = IconKeyFor(type);
-            // With an icon set, the "Device" prefix is replaced, e.g. set "Small" and DesktopVideo
+            // With an icon set, the "Device" prefix is replaced, e.g. set "Small" and Screen
             // give "SmallDesktop". Every key from the method below must keep that prefix.
             return string.IsNullOrEmpty(iconSet) ? key : iconSet + key.Substring("Device".Length);
         }
@@ -36,21 +36,17 @@ namespace Camera.UI.Converters
         {
             switch (type)
             {
-                case VideoDeviceType.LocalVideo:
-                    return @"DeviceChip";
-                case VideoDeviceType.DesktopVideo:
+                case VideoDeviceType.Screen:
                     return @"DeviceDesktop";
-                case VideoDeviceType.IpVideo:
+                case VideoDeviceType.Http:
                     return @"DeviceCloud";
-                case VideoDeviceType.RtspVideo:
+                case VideoDeviceType.Rtsp:
                     return @"DeviceNetwork";
-                case VideoDeviceType.DirectShowVideo:
+                case VideoDeviceType.Webcam:
                     return @"DeviceWebcam";
-                case VideoDeviceType.MediaFile:
+                case VideoDeviceType.File:
                     return @"DeviceFilm";
-                case VideoDeviceType.OnvifVideo:
-                    return @"DeviceOnvif";
-                case VideoDeviceType.ImageFile:
+                case VideoDeviceType.Image:
                     return @"DeviceImage";
             }
 
