@@ -294,5 +294,34 @@ namespace Camera.UI
             return current != null && saved != null && current.GetType() == saved.GetType()
                 && string.Equals(current.Name, saved.Name, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// A saved webcam row: a device the PC offers by itself, matched to the live one.
+        /// </summary>
+        private static bool IsDirectSavedVideo(IMediaSource item)
+        {
+            return item != null && item.VideoSource != null && item.VideoSource.DeviceType == VideoDeviceType.Webcam;
+        }
+
+        /// <summary>
+        /// A saved webcam row stands for the live webcam of its name.
+        /// </summary>
+        private static bool IsCompatibleDirectVideoForLive(IMediaSource saved, MediaSource live)
+        {
+            return live.VideoSource != null && string.Equals(saved.VideoSource.Name, live.VideoSource.Name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Two screens are the same display slot when the saved one has a slot and both have it.
+        /// </summary>
+        private static bool EqualsBySlot(ScreenVideoSource saved, ScreenVideoSource live)
+        {
+            return saved != null && live != null && saved.SlotNumber.HasValue && saved.SlotNumber == live.SlotNumber;
+        }
+
+        private static bool EqualsByScreenName(ScreenVideoSource saved, ScreenVideoSource live)
+        {
+            return saved != null && live != null && string.Equals(saved.Name, live.Name, StringComparison.OrdinalIgnoreCase);
+        }
     }
 }

@@ -62,7 +62,7 @@ namespace Camera.UI
                             // it.
                             return !consumed.Contains(r)
                                 && liveScreen?.SlotNumber.HasValue == true
-                                && ScreenVideoSource.EqualsBySlot(saved, liveScreen);
+                                && EqualsBySlot(saved, liveScreen);
                         });
 
                     if (savedRow == null)
@@ -77,16 +77,16 @@ namespace Camera.UI
 
                     Log.Debug(
                         "Pass1 accepted direct GST over saved direct screen row." +
-                        " saved=" + savedRow.VideoSource.Resource +
-                        " live=" + live.VideoSource.Resource +
+                        " saved=" + savedRow.VideoSource.Name +
+                        " live=" + live.VideoSource.Name +
                         ".");
 
-                    if (savedScreen.ScreenName != currentScreen.ScreenName)
+                    if (savedScreen.Name != currentScreen.Name)
                     {
                         Log.Info(
-                            "Pass1 screen name changed for " + currentScreen.Resource +
-                            ". savedScreen=" + savedScreen.ScreenName +
-                            " liveScreen=" + currentScreen.ScreenName +
+                            "Pass1 screen name changed for " + currentScreen.Name +
+                            ". savedScreen=" + savedScreen.Name +
+                            " liveScreen=" + currentScreen.Name +
                             ".");
                     }
                 }
@@ -103,7 +103,7 @@ namespace Camera.UI
                         IMediaSource saved = directSavedScreenRowsWithoutSlot.FirstOrDefault(delegate (IMediaSource r)
                         {
                             return !consumed.Contains(r)
-                                && ScreenVideoSource.EqualsByScreenName(
+                                && EqualsByScreenName(
                                     (ScreenVideoSource)r.VideoSource,
                                     liveScreen);
                         });
@@ -130,9 +130,9 @@ namespace Camera.UI
 
                         Log.Info(
                             "Pass2.2 accepted generic direct GST over saved direct screen row." +
-                            " saved=" + saved.VideoSource.Resource +
-                            " live=" + live.VideoSource.Resource +
-                            " screen=" + ((ScreenVideoSource)live.VideoSource).ScreenName +
+                            " saved=" + saved.VideoSource.Name +
+                            " live=" + live.VideoSource.Name +
+                            " screen=" + ((ScreenVideoSource)live.VideoSource).Name +
                             ".");
                     }
                 }
@@ -145,7 +145,7 @@ namespace Camera.UI
                     ScreenVideoSource liveScreen = (ScreenVideoSource)live.VideoSource;
                     IMediaSource saved = directSavedScreenRowsWithoutSlot.FirstOrDefault(r =>
                         !consumed.Contains(r) &&
-                        ScreenVideoSource.EqualsByScreenName((ScreenVideoSource)r.VideoSource, liveScreen));
+                        EqualsByScreenName((ScreenVideoSource)r.VideoSource, liveScreen));
 
                     if (saved == null)
                         continue;
@@ -156,8 +156,8 @@ namespace Camera.UI
 
                     Log.Debug(
                         "Accepted direct GST over saved direct screen row by screen name." +
-                        " saved=" + saved.VideoSource.Resource +
-                        " screen=" + liveScreen.ScreenName +
+                        " saved=" + saved.VideoSource.Name +
+                        " screen=" + liveScreen.Name +
                         ".");
                 }
             }
@@ -166,7 +166,7 @@ namespace Camera.UI
             // no live projections are created speculatively.
             foreach (GstLiveStreamerAndEncoder.MediaSource live in mandatoryLive)
             {
-                Log.Debug("No saved direct screen row was applied to direct GST: " + live.VideoSource.Resource + ".");
+                Log.Debug("No saved direct screen row was applied to direct GST: " + live.VideoSource.Name + ".");
             }
 
             // Exact webcam/video identity.
@@ -184,7 +184,7 @@ namespace Camera.UI
             }
 
             // Archive unconsumed saved screen and webcam rows, each identity only once.
-            HashSet<string> addedSources = new HashSet<string>(Shared.StringComparerUsedInCode);
+            HashSet<string> addedSources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int duplicates = 0;
 
             // A copy is iterated so that the loop is not tied to any later change to
@@ -205,7 +205,7 @@ namespace Camera.UI
                 if (consumed.Contains(savedSource))
                     continue;
 
-                string address = vs.Resource;
+                string address = vs.Name;
                 // A row without a resource cannot form a meaningful identity, so it is archived
                 // every time and never counted as a duplicate.
                 if (string.IsNullOrEmpty(address))

@@ -17,16 +17,16 @@ namespace Camera.UI
         {
             // The old GDI name is read before migration so the map in the result links it to the
             // new slot name for later area lookups.
-            var oldGdi = savedRow.VideoSource.UniqueName;
-            ApplySavedConfiguration(live, savedRow, oldGdi, live.VideoSource.UniqueName);
+            var oldGdi = ((ScreenVideoSource)savedRow.VideoSource).GdiName;
+            ApplySavedConfiguration(live, savedRow, oldGdi, ((ScreenVideoSource)live.VideoSource).GdiName);
             // Marking the row consumed and the live source matched keeps later rules from pairing
             // either again.
             consumed.Add(savedRow);
             unmatched.Remove(live);
-            result.GdiToSlot[oldGdi] = live.VideoSource.UniqueName;
+            result.GdiToSlot[oldGdi] = ((ScreenVideoSource)live.VideoSource).GdiName;
             result.MigratedDirectCount++;
-            Log.Info("Migrated direct saved row " + rule + ": gdi=" + oldGdi + " slot=" + live.VideoSource.UniqueName +
-                     " (area=" + ((ScreenVideoSource) live.VideoSource).IsArea + ")");
+            Log.Info("Migrated direct saved row " + rule + ": gdi=" + oldGdi + " slot=" + ((ScreenVideoSource)live.VideoSource).GdiName +
+                     " (area=" + (live.VideoSource is ScreenAreaVideoSource) + ")");
         }
 
         private void ApplySavedConfiguration(MediaSource item,
@@ -67,27 +67,27 @@ namespace Camera.UI
                 var restored = (StreamingConfiguration) item.StreamingConfiguration;
                 restored.FfmpegArgs = streaming.FfmpegArgs;
                 restored.ParentArgs = streaming.ParentArgs;
-                var video = streaming.VideoMode;
+                var video = streaming.SourceConnectionMode;
                 // Only screen sources check the saved mode against the controller's supported
                 // list; a null list means no check, so the saved mode is kept.
                 if (item.VideoSource.DeviceType == VideoDeviceType.Screen)
                 {
-                    var streams = restored.ControllerType.GetSupportedVideoModes(item);
+                    var streams = restored.ControllerType.GetSupportedConnectionModes(item);
                     if (streams != null && !streams.Contains(video))
                     {
-                        var nextVideo = restored.ControllerType.GetDefaultVideoMode(item);
+                        var nextVideo = restored.ControllerType.PickDefaultConnectionMode(item);
                         Log.Info(string.Format("Saved video mode of {0} ({1}) is not supported, using {2}",
                             item.Name, video, nextVideo));
                         video = nextVideo;
                     }
                 }
 
-                restored.VideoMode = video;
+                restored.SetSourceConnectionMode(video);
                 // Without an old GDI name there is nothing to rename, so the saved session object
                 // is shared as it is.
-                restored.StreamingSessionConfiguration = oldGdi == null
+                restored.SetStreamingSessionConfiguration(oldGdi == null
                     ? streaming.StreamingSessionConfiguration
-                    : RewriteMigratedSession(streaming.StreamingSessionConfiguration, oldGdi, slotName);
+                    : RewriteMigratedSession(streaming.StreamingSessionConfiguration, oldGdi, slotName));
             }
             catch (Exception e)
             {
@@ -183,45 +183,45 @@ namespace Camera.UI
             forbiddenSlotReference = false;
             // Only real screens can be parents; other screen-type sources are filtered out by
             // device type.
-            var screens = VideoSources.OfType<ScreenVideoSource>().Where(s => s.VideoDeviceType == VideoDeviceType.Screen).ToList();
-            // Outside slot boot, a saved slot reference (Left) is either refused when this load is
+            var screens = VideoSources.OfType<ScreenVideoSource>().Where(s => s.DeviceType == VideoDeviceType.Screen).ToList();
+            // Outside slot boot, a saved slot reference (SlotNumber) is either refused when this load is
             // protected, or logged and ignored so the parent is matched by source type.
             if (!slotBoot)
             {
-                if (area.Left.HasValue && protectThisLoad)
+                if (area.SlotNumber.HasValue && protectThisLoad)
                 {
                     forbiddenSlotReference = true;
                     return false;
                 }
-                if (area.Left.HasValue)
-                    Log.Error("Ignored slot reference of area " + area.UniqueName + " outside slot boot");
-                parent = screens.FirstOrDefault(d => string.Equals(d.SourceType, area.SourceType, StringComparison.Ordinal));
+                if (area.SlotNumber.HasValue)
+                    Log.Error("Ignored slot reference of area " + area.Name + " outside slot boot");
+                parent = screens.FirstOrDefault(d => string.Equals(d.GdiName, area.GdiName, StringComparison.Ordinal));
                 return parent != null;
             }
             // In slot boot a saved slot position wins over the source type; areas without one go
             // through the GDI-to-slot map.
-            if (area.Left.HasValue)
+            if (area.SlotNumber.HasValue)
             {
-                parent = screens.FirstOrDefault(d => d.Left == area.Left);
+                parent = screens.FirstOrDefault(d => d.SlotNumber == area.SlotNumber);
             }
-            else if (!string.IsNullOrEmpty(area.SourceType) && gdiToSlot.TryGetValue(area.SourceType, out var slotName))
+            else if (!string.IsNullOrEmpty(area.GdiName) && gdiToSlot.TryGetValue(area.GdiName, out var slotName))
             {
-                parent = screens.FirstOrDefault(d => string.Equals(d.SourceType, slotName, StringComparison.Ordinal));
+                parent = screens.FirstOrDefault(d => string.Equals(d.GdiName, slotName, StringComparison.Ordinal));
                 if (parent != null)
                 {
-                    Log.Info("Resolved area parent " + area.SourceType + " -> " + slotName + ".");
+                    Log.Info("Resolved area parent " + area.GdiName + " -> " + slotName + ".");
                     // Returns early so a successful mapped match skips the error log below.
                     return true;
                 }
             }
             if (parent == null)
-                Log.Error("No matching live parent for " + area.UniqueName + " (expected " + area.SourceType + ")");
+                Log.Error("No matching live parent for " + area.Name + " (expected " + area.GdiName + ")");
             return parent != null;
         }
 
         private static bool IsDirectSavedScreen(IMediaSource item)
         {
-            return item != null && item.IsMediaSource &&
+            return item != null && item is MediaSource &&
                    item.VideoSource?.DeviceType == VideoDeviceType.Screen;
         }
 
@@ -239,7 +239,7 @@ namespace Camera.UI
                 if (savedMediaSource.StreamingConfiguration?.ControllerType != null &&
                     savedMediaSource.StreamingConfiguration?.StreamingSessionConfiguration != null)
                 {
-                    var configuration = savedMediaSource.StreamingConfiguration;
+                    var configuration = savedMediaSource.StreamingConfiguration as StreamingConfiguration;
                     savedMediaSource.StreamingConfiguration = configuration.ControllerType
                         .CreateStreamingConfiguration(savedMediaSource, cameraLaunchingSettings);
 
@@ -247,7 +247,7 @@ namespace Camera.UI
                         (StreamingConfiguration) savedMediaSource.StreamingConfiguration;
                     siteStreamingConfiguration.FfmpegArgs = configuration.FfmpegArgs;
                     siteStreamingConfiguration.ParentArgs = configuration.ParentArgs;
-                    siteStreamingConfiguration.StreamingSessionConfiguration = configuration.StreamingSessionConfiguration;
+                    siteStreamingConfiguration.SetStreamingSessionConfiguration(configuration.StreamingSessionConfiguration);
                 }
             }
             catch (Exception e)
