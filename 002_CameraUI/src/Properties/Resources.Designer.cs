@@ -46,5 +46,158 @@ namespace Camera.UI.Properties {
                 resourceCulture = value;
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The external port {0} of {1} could not be checked..
+        /// </summary>
+        internal static string CheckExternalPortError {
+            get {
+                return ResourceManager.GetString("CheckExternalPortError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No screen is selected..
+        /// </summary>
+        internal static string EXCEPTION_NoScreenIsSelected {
+            get {
+                return ResourceManager.GetString("EXCEPTION_NoScreenIsSelected", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The screen area coordinates are invalid..
+        /// </summary>
+        internal static string EXCEPTION_ScreenAreaInvalidCoordinates {
+            get {
+                return ResourceManager.GetString("EXCEPTION_ScreenAreaInvalidCoordinates", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The media source is of another type..
+        /// </summary>
+        internal static string EXCEPTION_SourceWrongType {
+            get {
+                return ResourceManager.GetString("EXCEPTION_SourceWrongType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The video wall is not ready..
+        /// </summary>
+        internal static string EXCEPTION_VideoWallNotReady {
+            get {
+                return ResourceManager.GetString("EXCEPTION_VideoWallNotReady", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Enter a valid IP address..
+        /// </summary>
+        internal static string IpAddressValidationRuleConverter_Validation_Error_Message {
+            get {
+                return ResourceManager.GetString("IpAddressValidationRuleConverter_Validation_Error_Message", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The UPnP port mappings could not be cleared..
+        /// </summary>
+        internal static string UpnpCantClearPortMappingError {
+            get {
+                return ResourceManager.GetString("UpnpCantClearPortMappingError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to HTTP.
+        /// </summary>
+        internal static string http {
+            get {
+                return ResourceManager.GetString("http", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to RTSP.
+        /// </summary>
+        internal static string rtsp {
+            get {
+                return ResourceManager.GetString("rtsp", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to /DIR=".
+        /// </summary>
+        internal static string installer_args_prefix {
+            get {
+                return ResourceManager.GetString("installer_args_prefix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ".
+        /// </summary>
+        internal static string installer_args_suffix {
+            get {
+                return ResourceManager.GetString("installer_args_suffix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No update is available..
+        /// </summary>
+        internal static string not_updated_message {
+            get {
+                return ResourceManager.GetString("not_updated_message", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to /update.xml.
+        /// </summary>
+        internal static string platform_directory_name_template {
+            get {
+                return ResourceManager.GetString("platform_directory_name_template", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to /.
+        /// </summary>
+        internal static string platform_directory_prefix {
+            get {
+                return ResourceManager.GetString("platform_directory_prefix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Updates.
+        /// </summary>
+        internal static string updates_temp_path {
+            get {
+                return ResourceManager.GetString("updates_temp_path", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to x64.
+        /// </summary>
+        internal static string x64_directory_path {
+            get {
+                return ResourceManager.GetString("x64_directory_path", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to x86.
+        /// </summary>
+        internal static string x86_directory_path {
+            get {
+                return ResourceManager.GetString("x86_directory_path", resourceCulture);
+            }
+        }
     }
 }
