@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using Camera.Common.PortForwarding;
 
 namespace Camera.UI.PortForwarding
 {
+    [KnownType(typeof(PortMap))]
     public class PortForwardingSettings : IPortForwardingSettings
     {
         public string Version { get; set; }

@@ -10,7 +10,6 @@ namespace Camera.UI.PortForwarding
     /// Only LocalPort, RemotePort and MapType are serialized; name, enabled flag and status are
     /// runtime state the screen rebuilds and edits.
     /// </summary>
-    [KnownType(typeof (PortMap))]
     public class PortMap : INotifyPropertyChanged, IPortMap
     {
         private int localPort;

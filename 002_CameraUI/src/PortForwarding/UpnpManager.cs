@@ -144,7 +144,7 @@ namespace Camera.UI.PortForwarding
                 try
                 {
                     await this.CurrentUpNpDevice.CreatePortMapAsync(
-                        new Mapping(Protocol.Tcp, portMap.LocalPort, portMap.RemotePort, ruleName));
+                        new Mapping((Protocol)portMap.MapType, portMap.LocalPort, portMap.RemotePort, ruleName));
                 }
                 catch (Exception ex)
                 {

@@ -9,10 +9,9 @@ using System.Threading.Tasks;
 using Camera.Common;
 using Camera.Common.PortForwarding;
 using Camera.UI.PortForwarding;
+using Camera.UI.Properties;
 using Open.Nat;
 using Theming.Common;
-using Theming.Common.Constants;
-using Theming.Common.Extensions;
 using LicenseManager = Camera.Common.LicenseManager;
 
 #endregion
@@ -271,7 +270,7 @@ namespace Camera.UI.ViewModel
                 SelectedUpNpDevice = UpnpManager.CurrentUpNpDevice;
                 // When any devices were found, the first one overrides the current device selected
                 // on the line above.
-                if (UpnpManager.UpNpDevices.Any()) SelectedUpNpDevice = UpnpManager.UpNpDevices.First();
+                if (UpnpManager.UpNpDevices?.Any() == true) SelectedUpNpDevice = UpnpManager.UpNpDevices.First();
                 if (!IsAutoExternalIpAddress) await RefreshExternalIpAsync();
                 // The first initialization removes the app's router rules and leaves
                 // IsSettingsChanged true, so the user has to apply again to recreate them. Later
@@ -365,7 +364,7 @@ namespace Camera.UI.ViewModel
                 }
             }
 
-            ((Settings)Settings).Mappings = mappa.OrderByDescending(item => item.PortName).ThenByDescending(item => item.IsEnabled)
+            ((Settings1)Settings).Mappings = mappa.OrderByDescending(item => item.PortName).ThenByDescending(item => item.IsEnabled)
                 .ThenBy(item => item.LocalPort).Cast<IPortMap>().ToList();
         }
 
@@ -403,7 +402,7 @@ namespace Camera.UI.ViewModel
 
         private void SaveSettings()
         {
-            if (!(Settings is Settings settings)) return;
+            if (!(Settings is Settings1 settings)) return;
 
             settings.IsExternalAccessEnabled = IsExternalAccessEnabled;
             settings.IsAutoExternalIpAddress = IsAutoExternalIpAddress;
@@ -430,9 +429,8 @@ namespace Camera.UI.ViewModel
 
             if (UpnpManager?.CurrentUpNpDevice != null)
             {
-                // This replaces the value set above with the full endpoint string of the device
-                // address.
-                settings.RouterIpAddress = UpnpManager?.CurrentUpNpDevice?.DeviceAddress?.ToString();
+                // The bare address of the device, as RefreshUpNpDevicesAsync compares it.
+                settings.RouterIpAddress = UpnpManager?.CurrentUpNpDevice?.DeviceAddress?.Address?.ToString();
             }
         }
 
