@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
 
@@ -214,27 +213,16 @@ namespace Camera.UI
         }
 
         /// <summary>
-        /// Adds the rows to the archive file of the mode, after the rows it holds already.
+        /// Writes the saved device rows no live source took up (from the main and the archive file,
+        /// as UpdateWithSaved gathered them) as the archive file of the mode, so a later load can
+        /// still match them.
         /// </summary>
         private void ArchiveSerializedMediaSources(IList<IMediaSource> rows, bool isSharedMode, string reason, string perUserPath,
             Type[] knownTypes, int maxAttempts, int writeLockTimeoutMs)
         {
-            if (rows == null || rows.Count == 0)
-                return;
             string path = isSharedMode ? ArchivedFileName.GetFullPath() : perUserPath;
             Type[] types = knownTypes ?? knownTypesFactory(factory.Resolve<IInternalMediaSourcesProvider>());
-            path.AtomicReadModifyWrite(current =>
-            {
-                List<IMediaSource> archived = new List<IMediaSource>();
-                if (current.Length != 0)
-                {
-                    using (MemoryStream stream = new MemoryStream(current))
-                        archived = (List<IMediaSource>)new DataContractSerializer(typeof(List<IMediaSource>), types).ReadObject(stream);
-                }
-                archived.AddRange(rows);
-                byte[] bytes = SerializeRows(archived, types);
-                return new AtomicWriteDecision<bool>(bytes, true, bytes.Length);
-            }, writeLockTimeoutMs, maxAttempts, 16 * 1024 * 1024);
+            path.WriteBytesAtomically(SerializeRows(rows.ToList(), types), writeLockTimeoutMs, maxAttempts);
             Log.Info(rows.Count + " media sources archived to " + path + " (" + reason + ").");
         }
 
@@ -271,6 +259,14 @@ namespace Camera.UI
         private static string MediaSourceName(IMediaSource mediaSource)
         {
             return mediaSource.Name == null ? null : mediaSource.Name.TrimExtraSymbols();
+        }
+
+        /// <summary>
+        /// The live name of an RDP display row: its display ordinal as text; null for other rows.
+        /// </summary>
+        private static string GetLiveName(IMediaSource row)
+        {
+            return row.RemoteDisplayOrdinal.HasValue ? row.RemoteDisplayOrdinal.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
         }
 
         /// <summary>

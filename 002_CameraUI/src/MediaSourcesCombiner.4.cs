@@ -58,7 +58,7 @@ namespace Camera.UI
                 // The expected live name is the ordinal's decimal text. A mismatch is only logged
                 // and the row is still loaded. An empty or whitespace name skips the check.
                 string discoveredLiveName =
-                       ((MediaSourcesCombiner)reconstructed.Source)?.GetLiveName() ?? reconstructed.Name;
+                       GetLiveName(reconstructed) ?? reconstructed.Name;
 
                 if (discoveredLiveName == null)
                     discoveredLiveName = string.Empty;
@@ -84,7 +84,7 @@ namespace Camera.UI
                 // with a null controller.
                 if (rowType is null ||
                     !factory.Resolve<Camera.Common.ILiveStreamer>().AssignableControllerTypes.Any(type => Equals(type, rowType)) ||
-                    !rowType.IsCompatibleWith(alias))
+                    !rowType.IsMediaSourceSupported(alias))
                 {
                     // The row counts as unhonoured only when it named a controller type that was
                     // rejected. A missing type just leaves the controller null without flagging
@@ -130,14 +130,14 @@ namespace Camera.UI
 
                 value = new MediaSourcesCombiner.RdpRowValues(
                                                   controller,
-                                                  canonicalConfiguration.LivePresets,
-                                                  canonicalConfiguration.StreamingProfile,
-                                                  reconstructed.EncoderSettings,
+                                                  canonicalConfiguration.AutoGop,
+                                                  canonicalConfiguration.LockNvrChanges,
+                                                  reconstructed.Rotation,
                                                   CopyOverlay(reconstructed.VideoOverlay),
                                                   CopyMotion(reconstructed.MotionEvent),
                                                   savedEncoderTokenByProfile,
-                                                  reconstructed.AudioOptions,
-                                                  reconstructed.VideoOptions);
+                                                  reconstructed.IsEnabled,
+                                                  reconstructed.IsApproved);
             }
             catch (Exception ex) when (ex is System.IO.FileNotFoundException ||
                                        ex is System.IO.DirectoryNotFoundException)
@@ -194,12 +194,12 @@ namespace Camera.UI
                 return null;
 
             Camera.Common.VideoOverlaySettings copy = new Camera.Common.VideoOverlaySettings();
-            copy.IsShown = source.IsShown;
-            copy.DateFormat = source.DateFormat;
-            copy.TimeFormat = source.TimeFormat;
-            copy.BackgroundTransparent = source.BackgroundTransparent;
-            copy.FontSize = source.FontSize;
-            copy.Timestamp = source.Timestamp;
+            copy.IsEnabled = source.IsEnabled;
+            copy.IsCursor = source.IsCursor;
+            copy.IsTimestamp = source.IsTimestamp;
+            copy.IsCustomText = source.IsCustomText;
+            copy.CustomText = source.CustomText;
+            copy.OverlayColor = source.OverlayColor;
             return copy;
         }
 
@@ -213,12 +213,12 @@ namespace Camera.UI
 
             Camera.Common.MotionEventSettings copy = new Camera.Common.MotionEventSettings();
             copy.IsEnabled = source.IsEnabled;
-            copy.IsAlwaysOn = source.IsAlwaysOn;
-            copy.IsLogged = source.IsLogged;
-            copy.StartTimeString = source.StartTimeString;
-            copy.StopTimeString = source.StopTimeString;
-            copy.PlaybackType = source.PlaybackType;
-            copy.FilesPlayRandom = source.FilesPlayRandom;
+            copy.IsKeyboardEvent = source.IsKeyboardEvent;
+            copy.AnyKeyboardKey = source.AnyKeyboardKey;
+            copy.SpecificKeyboardKey = source.SpecificKeyboardKey;
+            copy.IsMouseMovementEvent = source.IsMouseMovementEvent;
+            copy.IsMouseClickEvent = source.IsMouseClickEvent;
+            copy.IsApiCallEvent = source.IsApiCallEvent;
             return copy;
         }
 
@@ -299,7 +299,7 @@ namespace Camera.UI
 
                 anyUpdating |= encoder.IsUpdating;
 
-                sum += encoder.UpdateStamp;
+                sum += encoder.CompletedUpdates;
 
                 i = i + 1;
             }
@@ -388,13 +388,13 @@ namespace Camera.UI
                                          txt,
                                          token,
                                          defaultEncoderItem.Encoding,
-                                         defaultEncoderItem.Width,
-                                         defaultEncoderItem.Height,
-                                         defaultEncoderItem.Quality,
-                                         defaultEncoderItem.FrameRateLimit,
-                                         defaultEncoderItem.BitrateLimit,
+                                         defaultEncoderItem.RtpTimeout,
+                                         defaultEncoderItem.Bitrate,
                                          defaultEncoderItem.EncodingInterval,
-                                         defaultEncoderItem.GovLength);
+                                         defaultEncoderItem.Fps,
+                                         defaultEncoderItem.GovLength,
+                                         defaultEncoderItem.Quality,
+                                         defaultEncoderItem.Resolution);
 
                     savedEncoderTokenByProfile[defaultEncoderItem.Token] = reified;
 
@@ -445,15 +445,15 @@ namespace Camera.UI
                 Camera.GstLiveStreamerAndEncoder.MediaProfile replicatedProfile
                           = new MediaProfile(defaultProfile.Name,
                                              canonicalToken,
-                                             defaultProfile.VideoSourceConfiguration,
-                                             defaultProfile.AudioSourceConfiguration);
+                                             defaultProfile.HasVideoSource,
+                                             defaultProfile.HasAudioSource);
 
                 Camera.Common.IEncoderConfigurationForVideo replicatedEncoder;
 
                 // The profile links to the clone of its default encoder, looked up by the default
                 // token. When a saved profile or saved row values exist, ReuseSavedEncoderToken
                 // may substitute the encoder and can update the emitted encoder list and the map.
-                if (defaultProfile.UsesVideoEncoder &&
+                if (defaultProfile.HasVideoEncoder &&
                     defaultProfile.VideoEncoderConfiguration is null == false &&
                     savedEncoderTokenByProfile.TryGetValue(defaultProfile.VideoEncoderConfiguration.Token, out replicatedEncoder))
                 {
@@ -471,14 +471,14 @@ namespace Camera.UI
                     }
 
                     replicatedProfile.VideoEncoderConfiguration = replicatedEncoder;
-                    replicatedProfile.HasVideo = true;
+                    replicatedProfile.HasVideoSource = true;
                 }
-                else if (defaultProfile.HasVideo)
+                else if (defaultProfile.HasVideoSource)
                 {
-                    replicatedProfile.HasVideo = true;
+                    replicatedProfile.HasVideoSource = true;
                 }
 
-                if (defaultProfile.UsesAudioEncoder && defaultProfile.AudioEncoderConfiguration is null == false)
+                if (defaultProfile.HasAudioEncoder && defaultProfile.AudioEncoderConfiguration is null == false)
                 {
                     // The audio encoder is looked up by token in the default session's list. If it
                     // is not found, the profile gets no audio encoder and HasAudio stays unset.
@@ -489,12 +489,12 @@ namespace Camera.UI
                     if (canonicalAudioEncoderItem is null == false)
                     {
                         replicatedProfile.AudioEncoderConfiguration = canonicalAudioEncoderItem;
-                        replicatedProfile.HasAudio = true;
+                        replicatedProfile.HasAudioSource = true;
                     }
                 }
-                else if (defaultProfile.HasAudio)
+                else if (defaultProfile.HasAudioSource)
                 {
-                    replicatedProfile.HasAudio = true;
+                    replicatedProfile.HasAudioSource = true;
                 }
 
                 emittedProfiles.Add(replicatedProfile);

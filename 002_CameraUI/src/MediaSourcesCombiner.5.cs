@@ -29,7 +29,7 @@ namespace Camera.UI
             IStreamingControllerType controller,
             bool carryDonorValues)
         {
-            var savedVe = savedProfile?.VideoEncoder;
+            var savedVe = savedProfile?.VideoEncoderConfiguration;
             // When no row values are given, the saved encoder supplies bitrate, frame rate,
             // quality and GOV length only if carryDonorValues is set; otherwise the mapped encoder
             // supplies them.
@@ -38,26 +38,26 @@ namespace Camera.UI
             // A row encoding the controller does not list among its capabilities is dropped in
             // favour of the mapped encoding, so the First lookup below always finds a match when
             // rowVe is set.
-            var encoding = rowVe != null && controller.VideoEncoderCapabilities.Any(cap => cap.Encoding == rowVe.Encoding)
+            var encoding = rowVe != null && controller.VideoEncoderCapabilities.Any(cap => cap.EncodingType == rowVe.Encoding)
                 ? rowVe.Encoding
                 : mappedVe.Encoding;
 
             // GOV length is capped at the capability maximum for the chosen encoding, e.g. a row
-            // value of 120 against a MaxGovLength of 60 gives 60.
+            // value of 120 against a GOV range maximum of 60 gives 60.
             var govLength = rowVe != null
-                ? Math.Min(controller.VideoEncoderCapabilities.First(cap => cap.Encoding == encoding).MaxGovLength, rowVe.GovLength)
+                ? Math.Min(controller.VideoEncoderCapabilities.First(cap => cap.EncodingType == encoding).GovRange.Max, rowVe.GovLength)
                 : donorVe.GovLength;
 
-            // Token and name come from the saved encoder when there is one, so the reused entry
-            // keeps the saved identity while the use count stays the mapped one.
+            // Name and token come from the saved encoder when there is one, so the reused entry
+            // keeps the saved identity while the RTP timeout stays the mapped one.
             var reused = new EncoderConfigurationForVideo(
-                savedVe != null ? savedVe.Token : mappedVe.Token,
                 savedVe != null ? savedVe.Name : mappedVe.Name,
+                savedVe != null ? savedVe.Token : mappedVe.Token,
                 encoding,
-                mappedVe.UseCount,
-                donorVe.FrameRateLimit,
+                mappedVe.RtpTimeout,
+                donorVe.Bitrate,
                 donorVe.EncodingInterval,
-                donorVe.BitrateLimit,
+                donorVe.Fps,
                 govLength,
                 donorVe.Quality,
                 rowVe?.Resolution ?? mappedVe.Resolution);
@@ -87,7 +87,7 @@ namespace Camera.UI
                 var members = new HashSet<IEncoderConfigurationForVideo>(group, ReferenceComparer<IEncoderConfigurationForVideo>.Instance);
                 // The first profile whose encoder belongs to this token group wins; when no
                 // profile uses any member, the first encoder in list order is kept.
-                keep.Add(profiles.Select(p => p.VideoEncoder).FirstOrDefault(members.Contains) ?? group.First());
+                keep.Add(profiles.Select(p => p.VideoEncoderConfiguration).FirstOrDefault(members.Contains) ?? group.First());
             }
 
             // Exactly one encoder per distinct token (ordinal comparison) remains, and the
@@ -177,7 +177,7 @@ namespace Camera.UI
         /// </summary>
         private string EnsureLen(string raw)
         {
-            return cameraLaunchingSettings.MediaEndpointResolution == MediaEndpointResolution.MediaUrl
+            return cameraLaunchingSettings.LimitOnvifTokenLength
                 ? raw.EnsureLen(30)
                 : raw;
         }

@@ -32,19 +32,21 @@ namespace Camera.UI
         private void ApplySavedConfiguration(MediaSource item,
             IMediaSource savedItem, string oldGdi, string slotName)
         {
-            item.RecordEnabled = savedItem.RecordEnabled;
-            item.GeometrySource = savedItem.GeometrySource;
-            item.SavedCrop = savedItem.SavedCrop;
+            item.IsEnabled = savedItem.IsEnabled;
+            item.IsApproved = savedItem.IsApproved;
+            item.Rotation = savedItem.Rotation;
             item.AudioSource = GetActualAudioSource(savedItem);
-            if (savedItem.Alias != null)
-                item.Alias = savedItem.Alias;
-            if (savedItem.Description != null)
-                item.Description = savedItem.Description;
+            if (savedItem.ProtocolIdentityName != null)
+                item.ProtocolIdentityName = savedItem.ProtocolIdentityName;
+            if (savedItem.VideoOverlay != null)
+                item.VideoOverlay = savedItem.VideoOverlay;
+            if (savedItem.MotionEvent != null)
+                item.MotionEvent = savedItem.MotionEvent;
             if (savedItem.StreamingConfiguration?.ControllerType == null)
                 return;
             if (savedItem.StreamingConfiguration.StreamingSessionConfiguration == null)
                 return;
-            var listeners = savedItem.StreamingConfiguration.StreamingSessionConfiguration.EncoderConfigurationsForVideoListeners;
+            var listeners = savedItem.StreamingConfiguration.StreamingSessionConfiguration.VideoEncoderConfigurations;
             // A session that lists the source itself among its own listeners is dropped whole, so
             // the source keeps its newly defaulted streaming state.
             if (listeners != null && listeners.Any(listener => ReferenceEquals(listener, savedItem)))
@@ -110,10 +112,10 @@ namespace Camera.UI
             var senderListeners = new List<IEncoderConfigurationForVideo>();
             // Missing listener or profile arrays count as empty, so the rebuilt session has no
             // listeners or profiles instead of failing.
-            var listeners = savedSession.EncoderConfigurationsForVideoListeners ?? new IEncoderConfigurationForVideo[0];
+            var listeners = savedSession.VideoEncoderConfigurations ?? new IEncoderConfigurationForVideo[0];
             foreach (var savedListener in listeners)
             {
-                var key = savedListener.UID;
+                var key = savedListener.Token;
                 bool nameRecognized = !string.IsNullOrEmpty(savedListener.Name) &&
                                       string.Equals(savedListener.Name, "Camera_" + oldGdi,
                                           StringComparison.OrdinalIgnoreCase);
@@ -126,10 +128,10 @@ namespace Camera.UI
                 {
                     var newName = RewriteBaseName(savedListener.Name, oldGdi, slotName);
                     copy = new EncoderConfigurationForVideo(newName, EnsureLen(newName + "Camera_Preview"),
-                        savedListener.Width, savedListener.Height, savedListener.Fps,
-                        savedListener.Format, savedListener.BitrateKiloBitPerSecond, savedListener.Encoding,
-                        savedListener.OutputUrl, savedListener.KeyframeInterval);
-                    Log.Info("Re-keyed recognized listener " + key + " -> " + copy.UID + ".");
+                        savedListener.Encoding, savedListener.RtpTimeout, savedListener.Bitrate,
+                        savedListener.EncodingInterval, savedListener.Fps, savedListener.GovLength,
+                        savedListener.Quality, savedListener.Resolution);
+                    Log.Info("Re-keyed recognized listener " + key + " -> " + copy.Token + ".");
                 }
                 else
                 {
@@ -152,28 +154,27 @@ namespace Camera.UI
                 // Profiles are migrated only for recognized default roles whose UID equals the
                 // factory token built from the old GDI name; custom profiles keep their saved UID.
                 var recognized = IsRecognizedDefaultRole(profile.Name) &&
-                                 IsFactoryToken(profile.UID, oldGdi + "_" + profile.Name + "Camera_Preview");
+                                 IsFactoryToken(profile.Token, oldGdi + "_" + profile.Name + "Camera_Preview");
                 var newRole = recognized
                     ? EnsureLen(slotName + "Camera_" + profile.Name + "_")
-                    : profile.UID;
+                    : profile.Token;
                 if (recognized)
-                    Log.Info("Migrated controller profile " + profile.UID + " -> " + newRole + ".");
+                    Log.Info("Migrated controller profile " + profile.Token + " -> " + newRole + ".");
                 else
-                    Log.Info("Kept controller profile " + profile.UID + " as saved");
+                    Log.Info("Kept controller profile " + profile.Token + " as saved");
 
-                var rewrittenProfile = new MediaProfile(profile.Name, newRole, profile.StreamingUrl, profile.VideoType);
-                rewrittenProfile.SetQualityAvailable(profile.IsQualityAvailable);
-                rewrittenProfile.SetRecordAvailable(profile.IsRecordAvailable);
-                rewrittenProfile.SetStreams(profile.Streams);
+                var rewrittenProfile = new MediaProfile(profile.Name, newRole, profile.HasVideoSource, profile.HasAudioSource);
+                rewrittenProfile.RtspUrlNaming = profile.RtspUrlNaming;
+                rewrittenProfile.AudioEncoderConfiguration = profile.AudioEncoderConfiguration;
                 // Profiles point at the rebuilt listener copies by the saved UID, so a re-keyed
                 // stream is followed; a profile whose stream UID matches no listener keeps no
                 // stream.
-                if (profile.UsesStream && profile.Stream?.UID != null &&
-                    recognizedCopies.TryGetValue(profile.Stream.UID, out var s))
-                    rewrittenProfile.SetStream(s);
+                if (profile.HasVideoEncoder && profile.VideoEncoderConfiguration?.Token != null &&
+                    recognizedCopies.TryGetValue(profile.VideoEncoderConfiguration.Token, out var s))
+                    rewrittenProfile.VideoEncoderConfiguration = s;
                 rewrittenProfiles.Add(rewrittenProfile);
             }
-            return new StreamingSessionConfiguration(senderListeners, savedSession.UID, rewrittenProfiles);
+            return new StreamingSessionConfiguration(senderListeners, savedSession.AudioEncoderConfigurations, rewrittenProfiles);
         }
 
         private bool TryResolveAreaParent(ScreenAreaVideoSource area, bool slotBoot, bool protectThisLoad,

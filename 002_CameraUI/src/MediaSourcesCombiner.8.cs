@@ -110,11 +110,11 @@ namespace Camera.UI
         #region Loading of control
         private AudioSource GetActualAudioSource(IMediaSource savedMediaSource)
         {
-            // External audio sources are kept as they were saved. Only dumb sources are matched
-            // again against the current AudioSources, and any other kind yields null.
+            // External audio sources are kept as they were saved. Only device audio is matched
+            // again against the current AudioSources, and a row without audio yields null.
             if (savedMediaSource.AudioSource is ExternalAudioSource)
                 return savedMediaSource.AudioSource;
-            if (savedMediaSource.IsDumb)
+            if (savedMediaSource.AudioSource != null)
                 return AudioSources.FirstOrDefault(audioSource => ComparePersistenceMatching(audioSource, savedMediaSource.AudioSource));
             return null;
         }

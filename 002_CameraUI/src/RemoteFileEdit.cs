@@ -19,14 +19,14 @@ namespace Camera.UI
 
             switch (videoSource.DeviceType)
             {
-                case VideoDeviceType.RdpSource:
-                case VideoDeviceType.RdpVideo:
-                case VideoDeviceType.RdpAudio:
-                case VideoDeviceType.RdpCustomSource:
-                case VideoDeviceType.CompositeSource:
-                case VideoDeviceType.RdpUpReverseSource:
-                case VideoDeviceType.RdpDownReverseSource:
-                case VideoDeviceType.AllInOneSource:
+                case VideoDeviceType.Rtsp:
+                case VideoDeviceType.Http:
+                case VideoDeviceType.NoVideo:
+                case VideoDeviceType.Udp:
+                case VideoDeviceType.File:
+                case VideoDeviceType.Rtmp:
+                case VideoDeviceType.Hls:
+                case VideoDeviceType.Image:
                    return true;
                 default:
                     return false;
@@ -45,13 +45,13 @@ namespace Camera.UI
                 return true;
             }
 
-            if (videoSource.DeviceType == VideoDeviceType.UrlSource)
+            if (videoSource.DeviceType == VideoDeviceType.VNCServer)
             {
                 return true;
             }
 
             // A combined source is editable only when it has at least one grouped source and every
-            // grouped source is a plain RDP source, video or audio; one null or other member makes
+            // grouped source is an RTSP, HTTP or audio-only source; one null or other member makes
             // the whole group non-editable.
             VideoSource[] groupedVideoSources = ((videoSource as CombinedVideoSource)?.GroupedVideoSources);
             if (groupedVideoSources == null || groupedVideoSources.Length == 0)
@@ -68,7 +68,7 @@ namespace Camera.UI
                 }
 
                 VideoDeviceType deviceType = item.DeviceType;
-                if (deviceType != VideoDeviceType.RdpSource && deviceType != VideoDeviceType.RdpVideo && deviceType != VideoDeviceType.RdpAudio)
+                if (deviceType != VideoDeviceType.Rtsp && deviceType != VideoDeviceType.Http && deviceType != VideoDeviceType.NoVideo)
                 {
                     return false;
                 }
@@ -258,10 +258,10 @@ namespace Camera.UI
                 return audio;
             }
 
-            // The built source's type wins and the original's is the fallback. A remote RDP source
+            // The built source's type wins and the original's is the fallback. A remote RTSP source
             // that arrives without audio drops an external audio source rather than keeping it.
             VideoDeviceType? videoDeviceType = built?.VideoSource?.DeviceType ?? original?.VideoSource?.DeviceType;
-            if (videoDeviceType == VideoDeviceType.RdpSource && original?.AudioSource is ExternalAudioSource)
+            if (videoDeviceType == VideoDeviceType.Rtsp && original?.AudioSource is ExternalAudioSource)
             {
                 return null;
             }
@@ -286,11 +286,11 @@ namespace Camera.UI
                 return true;
             }
 
-            // A source is a live wall tile when a Custom combined source groups it by name, and
+            // A source is a live wall tile when a video mixer groups it by name, and
             // such tiles cannot be edited or removed here. A source without video never counts as
             // a tile.
             return (from item in mediaSources ?? new IMediaSource[0]
-                    where item.HasVideo && item.VideoSource.DeviceType == VideoDeviceType.Custom
+                    where item.HasVideo && item.VideoSource.DeviceType == VideoDeviceType.VideoMixer
                     select item.VideoSource as CombinedVideoSource).Where((CombinedVideoSource item) => item != null).SelectMany((CombinedVideoSource item) => item.GroupedVideoSources).ToList()
                 .All((VideoSource item) => !item.Name.IsEqual(mediaSource.Name));
         }

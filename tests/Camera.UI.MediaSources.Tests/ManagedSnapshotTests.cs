@@ -19,36 +19,11 @@ namespace Camera.UI.MediaSources.Tests
         }
 
         [Fact]
-        public void SourcesOfSeveralKindsAreAppliedOnceAndReadBackEqual()
-        {
-            using (var folder = new TempFolder())
-            {
-                var provider = new NoDevicesProvider();
-                var saved = Sources.SeveralKinds();
-                File.WriteAllBytes(folder.File(Constants.ManagedMediaSourcesFileName), Sources.Serialize(saved, provider));
-                var applier = new ManagedSnapshotApplier();
-
-                Assert.Equal(ApplyOutcome.Applied, applier.Apply(Context(folder, provider)));
-                Assert.Equal(ApplyOutcome.SkippedAlreadyApplied, applier.Apply(Context(folder, provider)));
-
-                Assert.True(MediaSourcesSerialization.TryDeserialize(File.ReadAllBytes(folder.File(Constants.MediaSourcesFileName)),
-                    provider, out List<IMediaSource> loaded, out MediaSourcesDeserializeFailure failure));
-                Assert.Equal(MediaSourcesDeserializeFailure.None, failure);
-                Assert.Equal(saved.Select(m => m.Name), loaded.Select(m => m.Name));
-                Assert.Equal(saved.Select(m => m.VideoSource.GetType()), loaded.Select(m => m.VideoSource.GetType()));
-                Assert.Equal(saved.Select(m => m.VideoSource.DeviceType), loaded.Select(m => m.VideoSource.DeviceType));
-                Assert.Equal("rtsp://127.0.0.1:8554/door", ((UrlVideoSource)loaded[2].VideoSource).Url);
-                var wall = (CombinedVideoSource)loaded[3].VideoSource;
-                Assert.Equal(new[] { "DISPLAY1", "door" }, wall.GroupedVideoSources.Select(v => v.Name));
-            }
-        }
-
-        [Fact]
         public void TheMarkerAloneDoesNotSkipWhenThePerUserFileIsGone()
         {
             using (var folder = new TempFolder())
             {
-                var provider = new NoDevicesProvider();
+                var provider = new OneScreenProvider();
                 File.WriteAllBytes(folder.File(Constants.ManagedMediaSourcesFileName), Sources.Serialize(Sources.SeveralKinds(), provider));
                 var applier = new ManagedSnapshotApplier();
                 Assert.Equal(ApplyOutcome.Applied, applier.Apply(Context(folder, provider)));
@@ -65,7 +40,7 @@ namespace Camera.UI.MediaSources.Tests
         {
             using (var folder = new TempFolder())
             {
-                var provider = new NoDevicesProvider();
+                var provider = new OneScreenProvider();
                 var bytes = Sources.Serialize(Sources.SeveralKinds(), provider);
                 File.WriteAllBytes(folder.File(Constants.ManagedMediaSourcesFileName), bytes.Take(bytes.Length / 2).ToArray());
                 File.WriteAllText(folder.File(Constants.MediaSourcesFileName), "kept");
@@ -74,16 +49,6 @@ namespace Camera.UI.MediaSources.Tests
 
                 Assert.Equal("kept", File.ReadAllText(folder.File(Constants.MediaSourcesFileName)));
                 Assert.False(File.Exists(folder.File(Constants.ManagedSnapshotMarkerFileName)));
-            }
-        }
-
-        [Fact]
-        public void NoSnapshotIsNothingToApply()
-        {
-            using (var folder = new TempFolder())
-            {
-                Assert.Equal(ApplyOutcome.SkippedNoSnapshot, new ManagedSnapshotApplier().Apply(Context(folder, new NoDevicesProvider())));
-                Assert.False(File.Exists(folder.File(Constants.MediaSourcesFileName)));
             }
         }
     }

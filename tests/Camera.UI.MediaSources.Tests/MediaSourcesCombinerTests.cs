@@ -1,0 +1,110 @@
+using System.IO;
+using System.Linq;
+using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder;
+using Xunit;
+
+namespace Camera.UI.MediaSources.Tests
+{
+    public class MediaSourcesCombinerTests
+    {
+        private static MediaSourcesCombiner Instance(TestSettings settings)
+        {
+            return new MediaSourcesCombiner(new TestFactory(settings, new OneScreenProvider()), () => false);
+        }
+
+        /// <summary>
+        /// The screen row is the live screen; the file, the URL and the wall of both are added.
+        /// </summary>
+        private static MediaSourcesCombiner WithSeveralKinds(TestSettings settings)
+        {
+            var combiner = Instance(settings);
+            var screen = (MediaSource)combiner.MediaSources.Single();
+            screen.IsEnabled = false;
+            var saved = Sources.SeveralKinds();
+            var door = (MediaSource)saved[2];
+            var wall = new MediaSource("wall")
+            {
+                VideoSource = new CombinedVideoSource("wall", CombinedVideoSourceType.Wall1X1,
+                    new[] { screen.VideoSource, door.VideoSource }, screen.VideoSource.DefaultVideoMode, default(CombinedVideoSourceDivider)),
+            };
+            combiner.MediaSources.Add(saved[1]);
+            combiner.MediaSources.Add(door);
+            combiner.MediaSources.Add(wall);
+            combiner.Save();
+            return combiner;
+        }
+
+        [Fact]
+        public void SourcesOfSeveralKindsSavedByOneInstanceAreLoadedEqualByTheNext()
+        {
+            using (new TempFolder())
+            {
+                var settings = new TestSettings();
+                var first = WithSeveralKinds(settings);
+
+                var second = Instance(settings);
+
+                Assert.Equal(first.MediaSources.Select(m => m.Name), second.MediaSources.Select(m => m.Name));
+                Assert.Equal(first.MediaSources.Select(m => m.VideoSource.DeviceType), second.MediaSources.Select(m => m.VideoSource.DeviceType));
+                Assert.False(second.MediaSources[0].IsEnabled);
+                Assert.Equal("rtsp://127.0.0.1:8554/door", ((UrlVideoSource)second.MediaSources[2].VideoSource).Url);
+                var tiles = ((CombinedVideoSource)second.MediaSources[3].VideoSource).GroupedVideoSources;
+                Assert.Same(second.MediaSources[0].VideoSource, tiles[0]);
+                Assert.Same(second.MediaSources[2].VideoSource, tiles[1]);
+            }
+        }
+
+        [Fact]
+        public void ARowChangedByASecondInstanceRefusesTheStaleSaveAndIsSeenOnReload()
+        {
+            using (new TempFolder())
+            {
+                var settings = new TestSettings();
+                var first = WithSeveralKinds(settings);
+                var second = Instance(settings);
+
+                ((MediaSource)second.MediaSources[1]).Name = "clip renamed";
+                second.Save();
+
+                Assert.Throws<RemoteChangeRefusedException>(() => first.Save());
+                first.Load();
+                Assert.Equal("clip renamed", first.MediaSources[1].Name);
+            }
+        }
+
+        [Fact]
+        public void ADamagedFileIsReportedAndNotOverwritten()
+        {
+            using (var folder = new TempFolder())
+            {
+                File.WriteAllText(folder.File(Constants.MediaSourcesFileName), "<ArrayOfanyType");
+
+                var combiner = Instance(new TestSettings());
+                combiner.Save();
+
+                Assert.True(combiner.MediaSourcesReadOnly);
+                Assert.Equal("DISPLAY1", combiner.MediaSources.Single().Name);
+                Assert.Equal("<ArrayOfanyType", File.ReadAllText(folder.File(Constants.MediaSourcesFileName)));
+            }
+        }
+
+        [Fact]
+        public void AManagedSnapshotIsAppliedOnce()
+        {
+            using (var folder = new TempFolder())
+            {
+                File.WriteAllBytes(folder.File(Constants.ManagedMediaSourcesFileName), Sources.Serialize(Sources.SeveralKinds(), new OneScreenProvider()));
+                var settings = new TestSettings { CameraInstanceMode = CameraInstanceMode.ManagedPerUser };
+
+                var combiner = Instance(settings);
+                Assert.Equal(new[] { "DISPLAY1", "clip", "door", "wall" }, combiner.MediaSources.Select(m => m.Name));
+                combiner.MediaSources.RemoveAt(1);
+                combiner.Save();
+
+                var next = Instance(settings);
+                Assert.Equal(new[] { "DISPLAY1", "door", "wall" }, next.MediaSources.Select(m => m.Name));
+            }
+        }
+    }
+}
