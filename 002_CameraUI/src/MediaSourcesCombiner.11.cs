@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
+using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
 
 namespace Camera.UI
 {
@@ -45,6 +46,7 @@ namespace Camera.UI
             AudioSources = provider.AudioSources;
             VideoSources = provider.GetVideoSourcesForLoad(isRdpSession).ToList();
             MediaSources = new ObservableCollection<IMediaSource>(VideoSources.Select(CreateLiveMediaSource));
+            List<MediaSource> liveRows = MediaSources.OfType<MediaSource>().ToList();
 
             string filePath = isSharedMode ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
             string archivePath = isSharedMode ? Constants.ArchivedMediaSourcesFileName.GetFullPath() : PerUserArchivedMediaSourcesPath;
@@ -64,6 +66,8 @@ namespace Camera.UI
             UpdateResult result = UpdateWithSaved(savedRows, savedRows, archived.MediaSources, slotBoot, isRdpSession, isRdpSession);
 
             mediaSourcesReadOnly = readOnly;
+            if (isRdpSession && readOnly)
+                MarkRdpDisplayAliases(liveRows);
             anyTransientRdpAliasPresent = MediaSources.Any(m => m.IsTransientRdpAlias);
             rdpAliasEditable = isRdpSession && readOnly && anyTransientRdpAliasPresent;
             foreach (MediaSource alias in MediaSources.OfType<MediaSource>().Where(m => m.IsTransientRdpAlias && m.RemoteDisplayOrdinal.HasValue).ToList())
@@ -77,7 +81,7 @@ namespace Camera.UI
                     rdpRowBaselines[alias] = baseline;
             }
             remoteFileSnapshot = isRdpSession && readOnly && read.Outcome == LaReadOutcome.Success
-                ? CreateRemoteFileSnapshot(mode, knownTypes)
+                ? CreateRemoteFileSnapshot(mode, knownTypes, savedRows, provider)
                 : null;
             OnPropertyChanged(nameof(MediaPageEditable));
 
@@ -99,13 +103,47 @@ namespace Camera.UI
             return mediaSource;
         }
 
-        private static void ApplyRdpRowValues(MediaSource alias, RdpRowValues values)
+        /// <summary>
+        /// In a remote desktop session whose list is read-only, the session's own screens are
+        /// transient aliases: RDP display n (1-based, in the provider's order) keeps its settings
+        /// in its own RdpDisplay file, not in the console's list.
+        /// </summary>
+        private static void MarkRdpDisplayAliases(IEnumerable<MediaSource> liveRows)
+        {
+            int ordinal = 0;
+            foreach (MediaSource live in liveRows.Where(m => m.VideoSource is ScreenVideoSource))
+            {
+                ordinal++;
+                live.IsTransientRdpAlias = true;
+                live.RemoteDisplayOrdinal = ordinal;
+                live.ProtocolIdentityName = Constants.GetRdpDisplaySourceName(ordinal);
+            }
+        }
+
+        /// <summary>
+        /// Gives an RDP display alias the values its RdpDisplay file keeps; with a controller type
+        /// the alias also streams through it, on its default session rebuilt under the alias name.
+        /// </summary>
+        private void ApplyRdpRowValues(MediaSource alias, RdpRowValues values)
         {
             alias.Rotation = values.Rotation;
             alias.VideoOverlay = values.VideoOverlay;
             alias.MotionEvent = values.MotionEvent;
             alias.IsEnabled = values.IsEnabled;
             alias.IsApproved = values.IsApproved;
+            if (values.ControllerType == null)
+                return;
+            IStreamingConfiguration configuration = values.ControllerType.CreateStreamingConfiguration(alias, cameraLaunchingSettings);
+            StreamingConfiguration streaming = configuration as StreamingConfiguration;
+            if (streaming != null)
+            {
+                streaming.AutoGop = values.AutoGop;
+                streaming.LockNvrChanges = values.LockNvrChanges;
+            }
+            if (configuration.StreamingSessionConfiguration != null)
+                configuration.SetStreamingSessionConfiguration(ReconstructAliasSession(configuration.StreamingSessionConfiguration,
+                    alias.VideoSource.Name.Trim(), alias.ProtocolIdentityName, null, values.EncodersByProfile, values.ControllerType, false));
+            alias.StreamingConfiguration = configuration;
         }
 
         private LaReadResult ReadSavedMediaSources(string path, IInternalMediaSourcesProvider provider)
@@ -148,21 +186,29 @@ namespace Camera.UI
         }
 
         /// <summary>
-        /// The snapshot of the rows a remote (RDP) session may change in the console's file: each
-        /// editable row with the bytes it has now as its baseline, and the names of the wall tiles.
+        /// The snapshot of the console's file a remote (RDP) session may change: one entry per row of
+        /// the file, in its order. A row of a type editable over RDP that this load shows is live,
+        /// with the bytes the file holds for it as its baseline; the other rows are never written.
         /// </summary>
-        private RemoteFileSnapshot CreateRemoteFileSnapshot(CameraInstanceMode mode, Type[] knownTypes)
+        private RemoteFileSnapshot CreateRemoteFileSnapshot(CameraInstanceMode mode, Type[] knownTypes, IList<IMediaSource> savedRows,
+            IInternalMediaSourcesProvider provider)
         {
+            List<IMediaSource> diskRows;
+            MediaSourcesDeserializeFailure failure;
+            if (loadedFileBytes == null || loadedFileBytes.Length == 0
+                || !MediaSourcesSerialization.TryDeserialize(loadedFileBytes, provider, out diskRows, out failure)
+                || diskRows.Count != savedRows.Count)
+                diskRows = null;
             List<RemoteFileSnapshot.Entry> entries = new List<RemoteFileSnapshot.Entry>();
-            foreach (IMediaSource row in MediaSources.Where(m => !m.IsTransientRdpAlias))
+            for (int i = 0; i < savedRows.Count; i++)
             {
+                IMediaSource row = savedRows[i];
                 MediaSource live = row as MediaSource;
-                byte[] baseline = live != null && RemoteFileEdit.IsRdpEditableType(row.VideoSource)
-                    ? SerializeRows(new List<IMediaSource> { row }, knownTypes)
-                    : null;
-                entries.Add(new RemoteFileSnapshot.Entry(row.Name, RemoteFileEdit.TypeNameOf(row), live, baseline));
+                bool editable = diskRows != null && live != null && MediaSources.Contains(live) && RemoteFileEdit.IsRdpEditableType(row.VideoSource);
+                entries.Add(new RemoteFileSnapshot.Entry(row.Name, RemoteFileEdit.TypeNameOf(row), editable ? live : null,
+                    editable ? SerializeRows(new List<IMediaSource> { diskRows[i] }, knownTypes) : null));
             }
-            HashSet<string> tileNames = new HashSet<string>(MediaSources
+            HashSet<string> tileNames = new HashSet<string>(savedRows
                 .Select(m => m.VideoSource as CombinedVideoSource)
                 .Where(c => c != null && c.GroupedVideoSources != null)
                 .SelectMany(c => c.GroupedVideoSources)

@@ -313,7 +313,8 @@ namespace Camera.UI
 
             System.Runtime.Serialization.DataContractSerializer serializer =
                                            new System.Runtime.Serialization.DataContractSerializer(
-                                               typeof(System.Collections.Generic.List<Camera.Common.IMediaSource>));
+                                               typeof(System.Collections.Generic.List<Camera.Common.IMediaSource>),
+                                               MediaSourcesSerialization.GetKnownTypes(null));
 
             System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
             try

@@ -8,9 +8,9 @@ namespace Camera.UI.MediaSources.Tests
 {
     public class MediaSourcesCombinerTests
     {
-        private static MediaSourcesCombiner Instance(TestSettings settings)
+        private static MediaSourcesCombiner Instance(TestSettings settings, bool overRdp = false)
         {
-            return new MediaSourcesCombiner(new TestFactory(settings, new OneScreenProvider()), () => false);
+            return new MediaSourcesCombiner(new TestFactory(settings, new OneScreenProvider()), () => overRdp);
         }
 
         /// <summary>
@@ -70,6 +70,48 @@ namespace Camera.UI.MediaSources.Tests
                 Assert.Throws<RemoteChangeRefusedException>(() => first.Save());
                 first.Load();
                 Assert.Equal("clip renamed", first.MediaSources[1].Name);
+            }
+        }
+
+        [Fact]
+        public void ARowEditedOverRdpIsWrittenToTheConsolesFileAndOnlyIt()
+        {
+            using (new TempFolder())
+            {
+                var settings = new TestSettings();
+                WithSeveralKinds(settings);
+                var remote = Instance(new TestSettings { MediaSourcesReadOnly = true }, overRdp: true);
+                var door = (MediaSource)remote.MediaSources[2];
+                Assert.True(remote.IsEditableRemoteRow(door));
+                Assert.False(remote.IsEditableRemoteRow(remote.MediaSources[3]));
+
+                remote.ApplyAndSaveRemoteCustomRowChange(RemoteRowChange.Edit, door, () => door.Name = "door 2");
+
+                var console = Instance(settings);
+                Assert.Equal(new[] { "DISPLAY1", "clip", "door 2", "wall" }, console.MediaSources.Select(m => m.Name));
+                Assert.False(console.MediaSources[0].IsEnabled);
+            }
+        }
+
+        [Fact]
+        public void AnRdpDisplayIsSavedToItsOwnFileNotToTheConsoles()
+        {
+            using (var folder = new TempFolder())
+            {
+                WithSeveralKinds(new TestSettings());
+                var consoleBytes = File.ReadAllBytes(folder.File(Constants.MediaSourcesFileName));
+                var remote = Instance(new TestSettings { MediaSourcesReadOnly = true }, overRdp: true);
+                var display = (MediaSource)remote.MediaSources[0];
+                Assert.True(display.IsTransientRdpAlias);
+                Assert.True(remote.IsEditableRemoteRow(display));
+
+                display.IsEnabled = false;
+                remote.Save();
+
+                Assert.Equal(consoleBytes, File.ReadAllBytes(folder.File(Constants.MediaSourcesFileName)));
+                Assert.True(MediaSourcesSerialization.TryDeserialize(File.ReadAllBytes(folder.File(Constants.GetRdpDisplayFileName(1))),
+                    new OneScreenProvider(), out var rows, out var failure));
+                Assert.False(rows.Single().IsEnabled);
             }
         }
 
