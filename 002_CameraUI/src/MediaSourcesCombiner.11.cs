@@ -34,7 +34,9 @@ namespace Camera.UI
             IInternalMediaSourcesProvider provider = factory.Resolve<IInternalMediaSourcesProvider>();
             Type[] knownTypes = knownTypesFactory(provider);
             SubscribeToConfigurationUpdates();
+            rdpRowBaselines.Clear();
 
+            ManagedSnapshotApplyFailed = false;
             if (mode == CameraInstanceMode.ManagedPerUser)
             {
                 ApplyOutcome outcome = new ManagedSnapshotApplier().Apply(new ApplyContext(mode,
@@ -89,7 +91,10 @@ namespace Camera.UI
                 return null;
             string consolePrimaryName = isRdpSession || result.MigratedDirectCount == 0
                 ? null
-                : VideoSources.OfType<ScreenVideoSource>().Where(s => s.DeviceType == VideoDeviceType.Screen).Select(s => s.GdiName).FirstOrDefault();
+                : VideoSources.OfType<ScreenVideoSource>()
+                    .Where(s => s.DeviceType == VideoDeviceType.Screen
+                        && string.Equals(s.GdiName, System.Windows.Forms.Screen.PrimaryScreen.DeviceName, StringComparison.OrdinalIgnoreCase))
+                    .Select(s => s.Name).FirstOrDefault();
             return new PendingMigrationWrites(isSharedMode, result.ArchiveRows, consolePrimaryName);
         }
 
@@ -155,7 +160,13 @@ namespace Camera.UI
             }
             catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
             {
+                RememberMainFile(path, new byte[0]);
                 return new LaReadResult { Outcome = LaReadOutcome.NotPresent };
+            }
+            catch (InvalidDataException e)
+            {
+                Log.Warn("Couldn't read " + path, e);
+                return new LaReadResult { Outcome = LaReadOutcome.CorruptContent };
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
@@ -163,11 +174,7 @@ namespace Camera.UI
                 return new LaReadResult { Outcome = LaReadOutcome.TransientIo };
             }
 
-            if (path == GetMainFilePath())
-            {
-                loadedFilePath = path;
-                loadedFileBytes = bytes;
-            }
+            RememberMainFile(path, bytes);
             List<IMediaSource> rows;
             MediaSourcesDeserializeFailure failure;
             if (bytes.Length == 0)
@@ -180,9 +187,17 @@ namespace Camera.UI
             };
         }
 
-        private string GetMainFilePath()
+        /// <summary>
+        /// Keeps what the sources file of the current mode held when it was read (empty when it was
+        /// missing) for the conflict check of the next save.
+        /// </summary>
+        private void RememberMainFile(string path, byte[] bytes)
         {
-            return cameraLaunchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
+            string mainPath = cameraLaunchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
+            if (path != mainPath)
+                return;
+            loadedFilePath = path;
+            loadedFileBytes = bytes;
         }
 
         /// <summary>
