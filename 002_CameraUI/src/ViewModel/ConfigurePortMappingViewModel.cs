@@ -365,7 +365,7 @@ namespace Camera.UI.ViewModel
                 }
             }
 
-            ((Settings)Settings).Mappings = mappa.OrderByDescending(item => item.PortName).ThenByDescending(item => item.IsEnabled)
+            ((Settings1)Settings).Mappings = mappa.OrderByDescending(item => item.PortName).ThenByDescending(item => item.IsEnabled)
                 .ThenBy(item => item.LocalPort).Cast<IPortMap>().ToList();
         }
 
@@ -403,7 +403,7 @@ namespace Camera.UI.ViewModel
 
         private void SaveSettings()
         {
-            if (!(Settings is Settings settings)) return;
+            if (!(Settings is Settings1 settings)) return;
 
             settings.IsExternalAccessEnabled = IsExternalAccessEnabled;
             settings.IsAutoExternalIpAddress = IsAutoExternalIpAddress;

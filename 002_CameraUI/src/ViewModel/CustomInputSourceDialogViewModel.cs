@@ -5,7 +5,6 @@ using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
 using Camera.UI.CustomInputSource;
 using Camera.UI.Logs;
-using Camera.UI.Utils;
 using Camera.UI.View;
 using Theming.Common;
 
