@@ -115,6 +115,11 @@ namespace Camera.UI
 
         public bool IsRemoteServiceInstalled { get { return false; } }
         public bool IsCtrlAltDEnabled { get { return dynamicSettings.IsCtrlAltDEnabled; } }
+
+        /// <summary>
+        /// The main window stays hidden at start; Ctrl+H shows it.
+        /// </summary>
+        public bool IsHiddenMode { get { return dynamicSettings.IsHiddenMode; } }
         public bool PreventPcGoingIdle { get { return dynamicSettings.PreventWindowsIdle; } }
         public bool IsTestingMode { get { return false; } }
 

@@ -53,11 +53,14 @@ namespace Camera.UI.ViewModel
 
         /// <summary>
         /// Shows the main window (created minimized and hidden) once the dispatcher has finished
-        /// the start.
+        /// the start, unless the settings keep it hidden.
         /// </summary>
         public async Task InitializeAsync()
         {
             await Task.Yield();
+            var settings = Settings as Settings1;
+            if (settings != null && settings.IsHiddenMode)
+                return;
             var window = Application.Current == null ? null : Application.Current.MainWindow;
             if (window == null)
                 return;
