@@ -74,7 +74,7 @@ namespace Camera.UI
             if (snapshot.EntryOf(m) != null) return true;
             IMediaSource alias = m != null && m.IsTransientRdpAlias ? m : null;
             string normalized = alias != null ? MediaSourceName(alias) : null;
-            // A row with no snapshot entry is changeable only when it is a combiner alias with a
+            // A row with no snapshot entry is changeable only when it is an RDP display alias with a
             // non-null name that is not one of the snapshot's tile names. A null TileNames set
             // blocks no alias.
             return normalized != null && (snapshot.TileNames == null || !snapshot.TileNames.Contains(normalized));
