@@ -4,9 +4,9 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
+using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
 
 namespace Camera.UI
 {
@@ -34,7 +34,9 @@ namespace Camera.UI
             IInternalMediaSourcesProvider provider = factory.Resolve<IInternalMediaSourcesProvider>();
             Type[] knownTypes = knownTypesFactory(provider);
             SubscribeToConfigurationUpdates();
+            rdpRowBaselines.Clear();
 
+            ManagedSnapshotApplyFailed = false;
             if (mode == CameraInstanceMode.ManagedPerUser)
             {
                 ApplyOutcome outcome = new ManagedSnapshotApplier().Apply(new ApplyContext(mode,
@@ -46,6 +48,7 @@ namespace Camera.UI
             AudioSources = provider.AudioSources;
             VideoSources = provider.GetVideoSourcesForLoad(isRdpSession).ToList();
             MediaSources = new ObservableCollection<IMediaSource>(VideoSources.Select(CreateLiveMediaSource));
+            List<MediaSource> liveRows = MediaSources.OfType<MediaSource>().ToList();
 
             string filePath = isSharedMode ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
             string archivePath = isSharedMode ? Constants.ArchivedMediaSourcesFileName.GetFullPath() : PerUserArchivedMediaSourcesPath;
@@ -65,6 +68,8 @@ namespace Camera.UI
             UpdateResult result = UpdateWithSaved(savedRows, savedRows, archived.MediaSources, slotBoot, isRdpSession, isRdpSession);
 
             mediaSourcesReadOnly = readOnly;
+            if (isRdpSession && readOnly)
+                MarkRdpDisplayAliases(liveRows);
             anyTransientRdpAliasPresent = MediaSources.Any(m => m.IsTransientRdpAlias);
             rdpAliasEditable = isRdpSession && readOnly && anyTransientRdpAliasPresent;
             foreach (MediaSource alias in MediaSources.OfType<MediaSource>().Where(m => m.IsTransientRdpAlias && m.RemoteDisplayOrdinal.HasValue).ToList())
@@ -78,7 +83,7 @@ namespace Camera.UI
                     rdpRowBaselines[alias] = baseline;
             }
             remoteFileSnapshot = isRdpSession && readOnly && read.Outcome == LaReadOutcome.Success
-                ? CreateRemoteFileSnapshot(mode, knownTypes)
+                ? CreateRemoteFileSnapshot(mode, knownTypes, savedRows, provider)
                 : null;
             OnPropertyChanged(nameof(MediaPageEditable));
 
@@ -86,7 +91,10 @@ namespace Camera.UI
                 return null;
             string consolePrimaryName = isRdpSession || result.MigratedDirectCount == 0
                 ? null
-                : VideoSources.OfType<ScreenVideoSource>().Where(s => s.DeviceType == VideoDeviceType.Screen).Select(s => s.GdiName).FirstOrDefault();
+                : VideoSources.OfType<ScreenVideoSource>()
+                    .Where(s => s.DeviceType == VideoDeviceType.Screen
+                        && string.Equals(s.GdiName, System.Windows.Forms.Screen.PrimaryScreen.DeviceName, StringComparison.OrdinalIgnoreCase))
+                    .Select(s => s.Name).FirstOrDefault();
             return new PendingMigrationWrites(isSharedMode, result.ArchiveRows, consolePrimaryName);
         }
 
@@ -100,13 +108,47 @@ namespace Camera.UI
             return mediaSource;
         }
 
-        private static void ApplyRdpRowValues(MediaSource alias, RdpRowValues values)
+        /// <summary>
+        /// In a remote desktop session whose list is read-only, the session's own screens are
+        /// transient aliases: RDP display n (1-based, in the provider's order) keeps its settings
+        /// in its own RdpDisplay file, not in the console's list.
+        /// </summary>
+        private static void MarkRdpDisplayAliases(IEnumerable<MediaSource> liveRows)
+        {
+            int ordinal = 0;
+            foreach (MediaSource live in liveRows.Where(m => m.VideoSource is ScreenVideoSource))
+            {
+                ordinal++;
+                live.IsTransientRdpAlias = true;
+                live.RemoteDisplayOrdinal = ordinal;
+                live.ProtocolIdentityName = Constants.GetRdpDisplaySourceName(ordinal);
+            }
+        }
+
+        /// <summary>
+        /// Gives an RDP display alias the values its RdpDisplay file keeps; with a controller type
+        /// the alias also streams through it, on its default session rebuilt under the alias name.
+        /// </summary>
+        private void ApplyRdpRowValues(MediaSource alias, RdpRowValues values)
         {
             alias.Rotation = values.Rotation;
             alias.VideoOverlay = values.VideoOverlay;
             alias.MotionEvent = values.MotionEvent;
             alias.IsEnabled = values.IsEnabled;
             alias.IsApproved = values.IsApproved;
+            if (values.ControllerType == null)
+                return;
+            IStreamingConfiguration configuration = values.ControllerType.CreateStreamingConfiguration(alias, cameraLaunchingSettings);
+            StreamingConfiguration streaming = configuration as StreamingConfiguration;
+            if (streaming != null)
+            {
+                streaming.AutoGop = values.AutoGop;
+                streaming.LockNvrChanges = values.LockNvrChanges;
+            }
+            if (configuration.StreamingSessionConfiguration != null)
+                configuration.SetStreamingSessionConfiguration(ReconstructAliasSession(configuration.StreamingSessionConfiguration,
+                    alias.VideoSource.Name.Trim(), alias.ProtocolIdentityName, null, values.EncodersByProfile, values.ControllerType, false));
+            alias.StreamingConfiguration = configuration;
         }
 
         private LaReadResult ReadSavedMediaSources(string path, IInternalMediaSourcesProvider provider)
@@ -118,7 +160,13 @@ namespace Camera.UI
             }
             catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
             {
+                RememberMainFile(path, new byte[0]);
                 return new LaReadResult { Outcome = LaReadOutcome.NotPresent };
+            }
+            catch (InvalidDataException e)
+            {
+                Log.Warn("Couldn't read " + path, e);
+                return new LaReadResult { Outcome = LaReadOutcome.CorruptContent };
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
@@ -126,11 +174,7 @@ namespace Camera.UI
                 return new LaReadResult { Outcome = LaReadOutcome.TransientIo };
             }
 
-            if (path == GetMainFilePath())
-            {
-                loadedFilePath = path;
-                loadedFileBytes = bytes;
-            }
+            RememberMainFile(path, bytes);
             List<IMediaSource> rows;
             MediaSourcesDeserializeFailure failure;
             if (bytes.Length == 0)
@@ -143,27 +187,43 @@ namespace Camera.UI
             };
         }
 
-        private string GetMainFilePath()
+        /// <summary>
+        /// Keeps what the sources file of the current mode held when it was read (empty when it was
+        /// missing) for the conflict check of the next save.
+        /// </summary>
+        private void RememberMainFile(string path, byte[] bytes)
         {
-            return cameraLaunchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
+            string mainPath = cameraLaunchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
+            if (path != mainPath)
+                return;
+            loadedFilePath = path;
+            loadedFileBytes = bytes;
         }
 
         /// <summary>
-        /// The snapshot of the rows a remote (RDP) session may change in the console's file: each
-        /// editable row with the bytes it has now as its baseline, and the names of the wall tiles.
+        /// The snapshot of the console's file a remote (RDP) session may change: one entry per row of
+        /// the file, in its order. A row of a type editable over RDP that this load shows is live,
+        /// with the bytes the file holds for it as its baseline; the other rows are never written.
         /// </summary>
-        private RemoteFileSnapshot CreateRemoteFileSnapshot(CameraInstanceMode mode, Type[] knownTypes)
+        private RemoteFileSnapshot CreateRemoteFileSnapshot(CameraInstanceMode mode, Type[] knownTypes, IList<IMediaSource> savedRows,
+            IInternalMediaSourcesProvider provider)
         {
+            List<IMediaSource> diskRows;
+            MediaSourcesDeserializeFailure failure;
+            if (loadedFileBytes == null || loadedFileBytes.Length == 0
+                || !MediaSourcesSerialization.TryDeserialize(loadedFileBytes, provider, out diskRows, out failure)
+                || diskRows.Count != savedRows.Count)
+                diskRows = null;
             List<RemoteFileSnapshot.Entry> entries = new List<RemoteFileSnapshot.Entry>();
-            foreach (IMediaSource row in MediaSources.Where(m => !m.IsTransientRdpAlias))
+            for (int i = 0; i < savedRows.Count; i++)
             {
+                IMediaSource row = savedRows[i];
                 MediaSource live = row as MediaSource;
-                byte[] baseline = live != null && RemoteFileEdit.IsRdpEditableType(row.VideoSource)
-                    ? SerializeRows(new List<IMediaSource> { row }, knownTypes)
-                    : null;
-                entries.Add(new RemoteFileSnapshot.Entry(row.Name, RemoteFileEdit.TypeNameOf(row), live, baseline));
+                bool editable = diskRows != null && live != null && MediaSources.Contains(live) && RemoteFileEdit.IsRdpEditableType(row.VideoSource);
+                entries.Add(new RemoteFileSnapshot.Entry(row.Name, RemoteFileEdit.TypeNameOf(row), editable ? live : null,
+                    editable ? SerializeRows(new List<IMediaSource> { diskRows[i] }, knownTypes) : null));
             }
-            HashSet<string> tileNames = new HashSet<string>(MediaSources
+            HashSet<string> tileNames = new HashSet<string>(savedRows
                 .Select(m => m.VideoSource as CombinedVideoSource)
                 .Where(c => c != null && c.GroupedVideoSources != null)
                 .SelectMany(c => c.GroupedVideoSources)
@@ -214,27 +274,16 @@ namespace Camera.UI
         }
 
         /// <summary>
-        /// Adds the rows to the archive file of the mode, after the rows it holds already.
+        /// Writes the saved device rows no live source took up (from the main and the archive file,
+        /// as UpdateWithSaved gathered them) as the archive file of the mode, so a later load can
+        /// still match them.
         /// </summary>
         private void ArchiveSerializedMediaSources(IList<IMediaSource> rows, bool isSharedMode, string reason, string perUserPath,
             Type[] knownTypes, int maxAttempts, int writeLockTimeoutMs)
         {
-            if (rows == null || rows.Count == 0)
-                return;
             string path = isSharedMode ? ArchivedFileName.GetFullPath() : perUserPath;
             Type[] types = knownTypes ?? knownTypesFactory(factory.Resolve<IInternalMediaSourcesProvider>());
-            path.AtomicReadModifyWrite(current =>
-            {
-                List<IMediaSource> archived = new List<IMediaSource>();
-                if (current.Length != 0)
-                {
-                    using (MemoryStream stream = new MemoryStream(current))
-                        archived = (List<IMediaSource>)new DataContractSerializer(typeof(List<IMediaSource>), types).ReadObject(stream);
-                }
-                archived.AddRange(rows);
-                byte[] bytes = SerializeRows(archived, types);
-                return new AtomicWriteDecision<bool>(bytes, true, bytes.Length);
-            }, writeLockTimeoutMs, maxAttempts, 16 * 1024 * 1024);
+            path.WriteBytesAtomically(SerializeRows(rows.ToList(), types), writeLockTimeoutMs, maxAttempts);
             Log.Info(rows.Count + " media sources archived to " + path + " (" + reason + ").");
         }
 
@@ -271,6 +320,14 @@ namespace Camera.UI
         private static string MediaSourceName(IMediaSource mediaSource)
         {
             return mediaSource.Name == null ? null : mediaSource.Name.TrimExtraSymbols();
+        }
+
+        /// <summary>
+        /// The live name of an RDP display row: its display ordinal as text; null for other rows.
+        /// </summary>
+        private static string GetLiveName(IMediaSource row)
+        {
+            return row.RemoteDisplayOrdinal.HasValue ? row.RemoteDisplayOrdinal.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
         }
 
         /// <summary>
