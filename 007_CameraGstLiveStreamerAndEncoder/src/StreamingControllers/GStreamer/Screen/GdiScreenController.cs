@@ -22,7 +22,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen
 
         protected override HwAccelerationType HwAccelerationType
         {
-            get { return HwAccelerationType.Cpu; }
+            get { return HwAccelerationType.Software; }
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen
         {
             return GPipelineUtils.GetSoftwareScreenCapturePipeline(StreamingConfiguration.MediaSource,
                                                                     mediaProfile,
-                                                                    "SCREEN_CAPTURE_ELEMENT ",
+                                                                    "gdiscreencapsrc ",
                                                                     true);
         }
 
