@@ -96,7 +96,7 @@ namespace Camera.UI
             WindowTitleMatchMode mode = wouldBe.MatchMode;
             if (IsTitleMode(mode))
                 return windows.Where(w => PatternMatches(wouldBe, w)).ToList();
-            if (mode == WindowTitleMatchMode.TITLE_ONLY)
+            if (mode == WindowTitleMatchMode.ProgramName)
                 return windows.Where(w => ExactMatches(wouldBe, w) || ProgramMatches(wouldBe, w)).ToList();
             return None;
         }
@@ -186,8 +186,8 @@ namespace Camera.UI
 
         internal static bool IsTitleMode(WindowTitleMatchMode mode)
         {
-            return mode == WindowTitleMatchMode.EXACT ||
-                   mode == WindowTitleMatchMode.CONTAINS;
+            return mode == WindowTitleMatchMode.TitleStartsWith ||
+                   mode == WindowTitleMatchMode.TitleContains;
         }
 
         internal static bool IsBrowserLike(string process)
@@ -205,17 +205,17 @@ namespace Camera.UI
         {
             if (string.IsNullOrWhiteSpace(text) || title == null)
                 return false;
-            // EXACT is a case-insensitive prefix test, not full equality. The text "Notepad" fits
-            // the title "notepad - a.txt", while CONTAINS accepts the text anywhere in the title.
+            // TitleStartsWith is a case-insensitive prefix test, not full equality. The text "Notepad" fits
+            // the title "notepad - a.txt", while TitleContains accepts the text anywhere in the title.
             // A blank text or a null title never matches.
-            return mode == WindowTitleMatchMode.EXACT
+            return mode == WindowTitleMatchMode.TitleStartsWith
                 ? title.StartsWith(text, StringComparison.OrdinalIgnoreCase)
-                : mode == WindowTitleMatchMode.CONTAINS && title.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+                : mode == WindowTitleMatchMode.TitleContains && title.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static bool UsesExactTitle(WindowTitleMatchMode mode)
         {
-            return mode == WindowTitleMatchMode.UNSET || mode == WindowTitleMatchMode.TITLE_ONLY;
+            return mode == WindowTitleMatchMode.Automatic || mode == WindowTitleMatchMode.ProgramName;
         }
 
         private static bool AllowsProgramFallback(AppWindowInfo stored)
@@ -229,7 +229,7 @@ namespace Camera.UI
             // Title-pattern identities of browser-like programs may also fall back, because a
             // browser's title follows its current page.
             return !IsStoreApp(stored) &&
-                   (mode == WindowTitleMatchMode.TITLE_ONLY || IsBrowserLike(stored.ProcessName));
+                   (mode == WindowTitleMatchMode.ProgramName || IsBrowserLike(stored.ProcessName));
         }
 
         #endregion

@@ -69,7 +69,7 @@ namespace Camera.UI.CustomInputSource
             }
         }
 
-        public override string UIPage => "AppWindowBuilderPage";
+        public override string UIPage => "/Camera.UI;component/View/Pages/AppWindowBuilderPage.xaml";
 
         public override MediaSource BuildMediaSource()
         {
@@ -304,9 +304,9 @@ namespace Camera.UI.CustomInputSource
                     matchModeOptions = new[]
                     {
                         new MatchModeOption(WindowTitleMatchMode.Automatic),
-                        new MatchModeOption(WindowTitleMatchMode.StartsWith),
-                        new MatchModeOption(WindowTitleMatchMode.Contains),
-                        new MatchModeOption(WindowTitleMatchMode.Program)
+                        new MatchModeOption(WindowTitleMatchMode.TitleStartsWith),
+                        new MatchModeOption(WindowTitleMatchMode.TitleContains),
+                        new MatchModeOption(WindowTitleMatchMode.ProgramName)
                     };
                     UpdateMatchModeOptions();
                 }
@@ -343,7 +343,7 @@ namespace Camera.UI.CustomInputSource
 
         public bool IsTitleMode => AppWindowMatcher.IsTitleMode(MatchMode);
 
-        public bool IsProgramMode => MatchMode == WindowTitleMatchMode.Program;
+        public bool IsProgramMode => MatchMode == WindowTitleMatchMode.ProgramName;
 
         public bool ShowMatchTextRow => IsTitleMode || IsProgramMode;
 
@@ -509,9 +509,9 @@ namespace Camera.UI.CustomInputSource
             var program = CurrentAppWindow;
             // A loaded Program mode is kept even when the program name cannot be used now;
             // otherwise a browser or store app window drops back to Automatic.
-            if(matchMode == WindowTitleMatchMode.Program
+            if(matchMode == WindowTitleMatchMode.ProgramName
                 && !ProgramNameAvailable(program)
-                && loadedInfo?.MatchMode != WindowTitleMatchMode.Program)
+                && loadedInfo?.MatchMode != WindowTitleMatchMode.ProgramName)
             {
                 matchMode = WindowTitleMatchMode.Automatic;
                 matchSettingsChanged = true;
@@ -528,19 +528,19 @@ namespace Camera.UI.CustomInputSource
                             Texts?.AppWindowMatchAutomaticHintText,
                             true);
                         break;
-                    case WindowTitleMatchMode.StartsWith:
+                    case WindowTitleMatchMode.TitleStartsWith:
                         option.Update(
                             Texts?.AppWindowMatchStartsWithText,
                             Texts?.AppWindowMatchStartsWithHintText,
                             true);
                         break;
-                    case WindowTitleMatchMode.Contains:
+                    case WindowTitleMatchMode.TitleContains:
                         option.Update(
                             Texts?.AppWindowMatchContainsText,
                             Texts?.AppWindowMatchContainsHintText,
                             true);
                         break;
-                    case WindowTitleMatchMode.Program:
+                    case WindowTitleMatchMode.ProgramName:
                         if(ProgramNameAvailable(program))
                         {
                             option.Update(

@@ -92,7 +92,7 @@ namespace Camera.UI.CustomInputSource
             }
         }
 
-        public override string UIPage => "UI/UserControl/Views/Server/AddCustomInputSources/ImplementStream.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/ImplementStream.xaml";
 
         #endregion
 

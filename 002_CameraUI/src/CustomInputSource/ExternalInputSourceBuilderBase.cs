@@ -54,8 +54,8 @@ namespace Camera.UI.CustomInputSource
                 if (value != height)
                 {
                     height = value;
+                    OnPropertyChanged("Height");
                     OnPropertyChanged("IsReady");
-                    OnPropertyChanged("DefaultVideoMode");
                 }
             }
         }
@@ -72,7 +72,7 @@ namespace Camera.UI.CustomInputSource
                 if (password != value)
                 {
                     password = value;
-                    OnPropertyChanged("UserName");
+                    OnPropertyChanged("Password");
                 }
             }
         }
@@ -89,7 +89,7 @@ namespace Camera.UI.CustomInputSource
                 if (userName != value)
                 {
                     userName = value;
-                    OnPropertyChanged("IsReady");
+                    OnPropertyChanged("UserName");
                 }
             }
         }
@@ -106,7 +106,7 @@ namespace Camera.UI.CustomInputSource
                 if (value != width)
                 {
                     width = value;
-                    OnPropertyChanged("ResolutionSafeOffsetX");
+                    OnPropertyChanged("Width");
                     OnPropertyChanged("IsReady");
                 }
             }
@@ -125,7 +125,7 @@ namespace Camera.UI.CustomInputSource
                 {
                     fps = value;
                     OnPropertyChanged("Fps");
-                    OnPropertyChanged("DefaultVideoMode");
+                    OnPropertyChanged("IsReady");
                 }
             }
         }

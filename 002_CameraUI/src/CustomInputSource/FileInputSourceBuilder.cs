@@ -15,7 +15,7 @@ namespace Camera.UI.CustomInputSource
         
         public override VideoDeviceType DeviceType
         {
-            get { return VideoDeviceType.FileSource; }
+            get { return VideoDeviceType.File; }
         }
 
         public virtual string FilePath
@@ -62,7 +62,7 @@ namespace Camera.UI.CustomInputSource
 
         public override string UIPage
         {
-            get { return "CustomInputSource/FileInputSourceUIPage.xaml"; }
+            get { return "/Camera.UI;component/View/Pages/FileInputSourceUIPage.xaml"; }
         }
 
         public virtual bool CanEditSize

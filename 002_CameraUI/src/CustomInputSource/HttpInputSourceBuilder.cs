@@ -13,12 +13,12 @@ namespace Camera.UI.CustomInputSource
         private bool useMultipartdemux;
 
         public HttpInputSourceBuilder()
-            : base("/CustomInputSource/HttpInputSourceBuilder.xaml")
+            : base(string.Empty)
         {
             // New builders default to multipart demuxing with JPEG encoding; FillWithMediaSource
             // overwrites both when editing.
             UseMultipartdemux = true;
-            Encoder = EncodingType.JPEG;
+            Encoder = EncodingType.Jpeg;
         }
 
         public override VideoDeviceType DeviceType
@@ -38,7 +38,7 @@ namespace Camera.UI.CustomInputSource
 
         public override string UIPage
         {
-            get { return "/CustomInputSource/HttpInputSourceBuilder.xaml"; }
+            get { return "/Camera.UI;component/View/Pages/HttpInputSourceBuilder.xaml"; }
         }
 
         public bool UseMultipartdemux

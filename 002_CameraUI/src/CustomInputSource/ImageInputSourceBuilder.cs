@@ -28,9 +28,14 @@ namespace Camera.UI.CustomInputSource
 
         public override string? Name => Texts?.ImageBuilderText;
 
-        public override string UIPage => "ImageInputSourcePage.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/ImageInputSourcePage.xaml";
 
         public override bool CanEditSize => false;
+
+        /// <summary>
+        /// The size read from the image, shown in place of the size fields.
+        /// </summary>
+        public string InputSourceResolution => Width + "x" + Height;
 
         public override string InputSourceNamePrefix => "Image";
 
@@ -75,7 +80,7 @@ namespace Camera.UI.CustomInputSource
             var mediaSource = new MediaSource(name);
             mediaSource.VideoSource = new ImageVideoSource(name,
                 uri.ToString(),
-                MediaExtensions.CreateVideoMode(Width, Height, 30),
+                MediaExtensions.CreateVideoMode(Width, Height, 30, null),
                 WatchImageChange,
                 imageFormat);
             return mediaSource;

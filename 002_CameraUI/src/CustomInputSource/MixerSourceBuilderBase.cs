@@ -15,12 +15,11 @@ namespace Camera.UI.CustomInputSource
         /// </summary>
         private static readonly VideoDeviceType[] SupportedVideoDeviceTypes =
         {
-            VideoDeviceType.Avermedia,
-            VideoDeviceType.Dshow,
-            VideoDeviceType.UriSource,
-            VideoDeviceType.RtspSource,
-            VideoDeviceType.FileSource,
-            VideoDeviceType.IpTv,
+            VideoDeviceType.Webcam,
+            VideoDeviceType.Http,
+            VideoDeviceType.Rtsp,
+            VideoDeviceType.File,
+            VideoDeviceType.Udp,
         };
 
         private VideoSource[] allVideoSources;
@@ -44,9 +43,9 @@ namespace Camera.UI.CustomInputSource
             // if it is not a number.
             SetVideoSourceCommand = new DelegateCommand(num => PickVideoSource(int.Parse((string) num)));
 
-            // Custom resolutions, largest first by width plus height, so 1920x1080 (sum 3000)
-            // comes before 1280x720 (sum 2000). First throws if no custom resolution exists.
-            allResolutions = Constants.AllVideoResolutions.Where(item => item.Orientation == VideoSourceOrientation.Custom).OrderByDescending(item => item.Width + item.Height).ToArray();
+            // Landscape resolutions, largest first by width plus height, so 1920x1080 (sum 3000)
+            // comes before 1280x720 (sum 2000).
+            allResolutions = Constants.AllVideoResolutions.Where(item => item.Orientation == VideoSourceOrientation.Landscape).OrderByDescending(item => item.Width + item.Height).ToArray();
             wallResolution = allResolutions.First();
         }
 
@@ -56,17 +55,16 @@ namespace Camera.UI.CustomInputSource
             {
                 switch (CombinedVideoSourceType)
                 {
-                    case CombinedVideoSourceType.Pip:
-                    case CombinedVideoSourceType.SideBySide:
-                    case CombinedVideoSourceType.DynamicPip:
+                    case CombinedVideoSourceType.PicInPic:
+                    case CombinedVideoSourceType.Wall1X1:
+                    case CombinedVideoSourceType.Wall1X1V:
                         // A layout is only offered when there are at least as many eligible
                         // sources as it has slots.
                         return AllVideoSources.Length >= 2;
-                    case CombinedVideoSourceType.TripleSideBySide:
+                    case CombinedVideoSourceType.Wall2X1:
                         return AllVideoSources.Length >= 3;
-                    case CombinedVideoSourceType.QuadSource:
+                    case CombinedVideoSourceType.Wall2X2:
                         return AllVideoSources.Length >= 4;
-                    // DynamicPip is enabled here, but FillWithMediaSource fills no slots for it.
                     default:
                         return false;
                 }
@@ -86,7 +84,7 @@ namespace Camera.UI.CustomInputSource
 
         public override VideoDeviceType DeviceType
         {
-            get { return VideoDeviceType.CombinedVideoSource; }
+            get { return VideoDeviceType.VideoMixer; }
         }
 
         public CombinedVideoSourceDivider Divider
@@ -135,9 +133,7 @@ namespace Camera.UI.CustomInputSource
             {
                 if (value == wallMaxFps) return;
                 wallMaxFps = value;
-                // The notification names WallVideoMode, not WallMaxFps, so bindings on the
-                // WallMaxFps name get no update.
-                OnPropertyChanged("WallVideoMode");
+                OnPropertyChanged("WallMaxFps");
             }
         }
 
@@ -203,17 +199,18 @@ namespace Camera.UI.CustomInputSource
             // IndexOutOfRangeException. Other layout types leave the slots unchanged.
             switch (type)
             {
-                case CombinedVideoSourceType.Pip:
-                case CombinedVideoSourceType.SideBySide:
+                case CombinedVideoSourceType.PicInPic:
+                case CombinedVideoSourceType.Wall1X1:
+                case CombinedVideoSourceType.Wall1X1V:
                     Media1 = src.GroupedVideoSources[0];
                     Media2 = src.GroupedVideoSources[1];
                     break;
-                case CombinedVideoSourceType.TripleSideBySide:
+                case CombinedVideoSourceType.Wall2X1:
                     Media1 = src.GroupedVideoSources[0];
                     Media2 = src.GroupedVideoSources[1];
                     Media3 = src.GroupedVideoSources[2];
                     break;
-                case CombinedVideoSourceType.QuadSource:
+                case CombinedVideoSourceType.Wall2X2:
                     Media1 = src.GroupedVideoSources[0];
                     Media2 = src.GroupedVideoSources[1];
                     Media3 = src.GroupedVideoSources[2];

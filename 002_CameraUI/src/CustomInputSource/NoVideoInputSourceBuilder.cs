@@ -19,7 +19,7 @@ namespace Camera.UI.CustomInputSource
                 .FirstOrDefault(item => item.Name == AudioSource.SELECTION_NOT_SET) ?? AllAudioSources.FirstOrDefault();
         }
 
-        public override VideoDeviceType DeviceType => VideoDeviceType.AudioOnly;
+        public override VideoDeviceType DeviceType => VideoDeviceType.NoVideo;
 
         public override string InputSourceNamePrefix => "VoiceInput";
 
@@ -45,7 +45,7 @@ namespace Camera.UI.CustomInputSource
             }
         }
 
-        public override string UIPage => "AudioOnlyInputSourceBuilder.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/AudioOnlyInputSourceBuilder.xaml";
 
         /// <summary>
         /// Throws InvalidOperationException when no audio source is chosen; the name is trimmed

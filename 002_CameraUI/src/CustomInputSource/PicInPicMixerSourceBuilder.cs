@@ -17,7 +17,7 @@ namespace Camera.UI.CustomInputSource
 
         public override string Name => Texts?.PicInPicBuilderText;
 
-        public override string UIPage => "PicInPicMixerSourceBuilder.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/PicInPicMixerSourceBuilder.xaml";
 
         public CombinedVideoSourcePicPosition Position
         {
@@ -108,7 +108,7 @@ namespace Camera.UI.CustomInputSource
             var source = new MediaSource(inputSourceName);
             source.VideoSource = new PicInPicCombinedVideoSource(inputSourceName,
                 new[] { Media1, Media2 },
-                WallResolution.CreateVideoMode(WallMaxFps),
+                MediaExtensions.CreateVideoMode(WallResolution, WallMaxFps, null),
                 Position,
                 pipSize);
             return source;
@@ -123,8 +123,8 @@ namespace Camera.UI.CustomInputSource
             // Prefers a local device as the main picture and a network device as the inset; when
             // either kind is missing it falls back to the first or last source, which can be the
             // same one and leave the builder not ready.
-            Media1 = AllVideoSources.FirstOrDefault(item => item.DeviceType == VideoDeviceType.Local);
-            Media2 = AllVideoSources.FirstOrDefault(item => item.DeviceType == VideoDeviceType.Network);
+            Media1 = AllVideoSources.FirstOrDefault(item => item.DeviceType == VideoDeviceType.Webcam);
+            Media2 = AllVideoSources.FirstOrDefault(item => item.DeviceType == VideoDeviceType.Rtsp);
 
             if (Media1 == null)
             {

@@ -14,7 +14,7 @@ namespace Camera.UI.CustomInputSource
         private int latency;
 
         public RtspInputSourceBuilder()
-            : base("/CustomInputSource/RtspInputSourceBuilder.xaml")
+            : base(string.Empty)
         {
             EnableRtcp = true;
             EnableKeepAlive = true;
@@ -25,7 +25,7 @@ namespace Camera.UI.CustomInputSource
 
         public override string UIPage
         {
-            get { return "/CustomInputSource/RtspInputSourceBuilder.xaml"; }
+            get { return "/Camera.UI;component/View/Pages/RtspInputSourceBuilder.xaml"; }
         }
 
         public override VideoDeviceType DeviceType

@@ -197,7 +197,7 @@ namespace Camera.UI.CustomInputSource
 		/// </summary>
 		public override string UIPage
 		{
-			get { return @"UI/InputSource/ScreenAreaInputSource.xaml"; }
+			get { return @"/Camera.UI;component/View/Pages/ScreenAreaInputSource.xaml"; }
 		}
 
 		/// <summary>
@@ -246,7 +246,7 @@ namespace Camera.UI.CustomInputSource
 			return new MediaSource(name)
 			{
 				VideoSource = new ScreenAreaVideoSource(name, parent?.Name ?? gdiName, parent != null ? parent.SourceNumber : AllScreens.IndexOf(CurrentScreen), AreaX, AreaY,
-					MediaExtensions.CreateVideoMode(AreaWidth, AreaHeight, 30), gdiName, parent?.SlotNumber)
+					MediaExtensions.CreateVideoMode(AreaWidth, AreaHeight, 30, null), gdiName, parent?.SlotNumber)
 			};
 		}
 

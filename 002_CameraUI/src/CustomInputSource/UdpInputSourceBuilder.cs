@@ -59,7 +59,7 @@ namespace Camera.UI.CustomInputSource
             }
         }
 
-        public override string UIPage => "UdpInputSourceBuilder.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/UdpInputSourceBuilder.xaml";
 
         public override MediaSource BuildMediaSource()
         {
@@ -74,7 +74,7 @@ namespace Camera.UI.CustomInputSource
             var source = new MediaSource(inputSourceName);
             // The stream's frame rate is fixed at 30 fps at the builder's Width and Height.
             source.VideoSource = new UrlVideoSource(inputSourceName, uri.ToString(), VideoDeviceType.Udp, String.Empty, String.Empty,
-                    MediaExtensions.CreateVideoMode(Width, Height, 30), null);
+                    MediaExtensions.CreateVideoMode(Width, Height, 30, null), null);
             return source;
         }
 

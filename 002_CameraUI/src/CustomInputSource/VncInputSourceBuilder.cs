@@ -23,12 +23,12 @@ namespace Camera.UI.CustomInputSource
 
         public override VideoDeviceType DeviceType
         {
-            get { return VideoDeviceType.PcScreen; }
+            get { return VideoDeviceType.VNCServer; }
         }
 
         public override string UIPage
         {
-            get { return "/CustomInputSource/VncInputSourceBuilder.xaml"; }
+            get { return "/Camera.UI;component/View/Pages/VncInputSourceBuilder.xaml"; }
         }
 
         public string Host
@@ -56,7 +56,7 @@ namespace Camera.UI.CustomInputSource
             get
             {
                 Uri uri;
-                return !string.IsNullOrWhiteSpace(InputSourceName) && Uri.TryCreate(string.Format("{0}:{1}", Host, Port), UriKind.Absolute, out uri);
+                return !string.IsNullOrWhiteSpace(InputSourceName) && Uri.TryCreate(string.Format("vnc://{0}:{1}/", Host, Port), UriKind.Absolute, out uri);
             }
         }
 

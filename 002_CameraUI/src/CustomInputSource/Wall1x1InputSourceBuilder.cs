@@ -16,9 +16,9 @@ namespace Camera.UI.CustomInputSource
 
         public override string Name => Texts?.Wall1x1BuilderText;
 
-        public override string UIPage => "UI/UserControl/Views/Server/AddCustomInputSources/ImplementWall1x1.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/ImplementWall1x1.xaml";
 
-        public override CombinedVideoSourceType CombinedVideoSourceType => CombinedVideoSourceType.Grids;
+        public override CombinedVideoSourceType CombinedVideoSourceType => CombinedVideoSourceType.Wall1X1;
 
         protected override void RefreshMaxFps()
         {

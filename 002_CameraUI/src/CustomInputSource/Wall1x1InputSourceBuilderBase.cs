@@ -53,7 +53,7 @@ namespace Camera.UI.CustomInputSource
             var mediaSource = new MediaSource(name);
             mediaSource.VideoSource = new CombinedVideoSource(name, CombinedVideoSourceType,
                 new[] { Media1!, Media2! },
-                MediaExtensions.CreateVideoMode(WallResolution, WallMaxFps),
+                MediaExtensions.CreateVideoMode(WallResolution, WallMaxFps, null),
                 Divider);
             return mediaSource;
         }

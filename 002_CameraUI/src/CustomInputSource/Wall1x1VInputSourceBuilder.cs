@@ -15,9 +15,9 @@ namespace Camera.UI.CustomInputSource
 
         public override string? Name => Texts?.Wall1x1VBuilderText;
 
-        public override string UIPage => "Wall1x1VSourcePage.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/Wall1x1VSourcePage.xaml";
 
-        public override CombinedVideoSourceType CombinedVideoSourceType => CombinedVideoSourceType.Vertical;
+        public override CombinedVideoSourceType CombinedVideoSourceType => CombinedVideoSourceType.Wall1X1V;
 
         protected override void RefreshMaxFps()
         {

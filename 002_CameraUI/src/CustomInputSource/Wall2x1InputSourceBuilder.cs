@@ -52,7 +52,7 @@ namespace Camera.UI.CustomInputSource
 
         public override string Name => Texts?.Wall2x1BuilderText;
 
-        public override string UIPage => "UI/UserControl/Views/Server/AddCustomInputSources/ImplementWall2x1.xaml";
+        public override string UIPage => "/Camera.UI;component/View/Pages/ImplementWall2x1.xaml";
 
         #endregion
 
@@ -69,7 +69,7 @@ namespace Camera.UI.CustomInputSource
             }
         }
 
-        public override CombinedVideoSourceType CombinedVideoSourceType => CombinedVideoSourceType.VideoWall2X1;
+        public override CombinedVideoSourceType CombinedVideoSourceType => CombinedVideoSourceType.Wall2X1;
 
         public override MediaSource BuildMediaSource()
         {

@@ -62,7 +62,7 @@ namespace Camera.UI.CustomInputSource
 		/// </summary>
 		public override string UIPage
 		{
-			get { return @"UI/InputSource/Wall2x2InputSource.xaml"; }
+			get { return @"/Camera.UI;component/View/Pages/Wall2x2InputSource.xaml"; }
 		}
 
 		public override void FillWithMediaSource(MediaSource mediaSource)
@@ -89,7 +89,7 @@ namespace Camera.UI.CustomInputSource
 			var name = InputSourceName.TrimExtraSymbols();
 			var mediaSource = new MediaSource(name);
 			// The wall frame rate comes from WallMaxFps, which RefreshMaxFps keeps up to date.
-			mediaSource.VideoSource = new CombinedVideoSource(name, CombinedVideoSourceType, new[] { Media1, Media2, Media3, Media4 }, MediaExtensions.CreateVideoMode(this.WallResolution, this.WallMaxFps), Divider);
+			mediaSource.VideoSource = new CombinedVideoSource(name, CombinedVideoSourceType, new[] { Media1, Media2, Media3, Media4 }, MediaExtensions.CreateVideoMode(this.WallResolution, this.WallMaxFps, null), Divider);
 			return mediaSource;
 		}
 
