@@ -15,10 +15,13 @@ namespace Camera.UI.CustomInputSource
     {
         public Wall2x1InputSourceBuilder(InputSourceBase[] allInputSources) : base(allInputSources)
         {
-            // Preselects the first two sources, so the constructor assumes at least two video
-            // sources are available and indexes past the end otherwise.
-            Media1 = AllVideoSources[0];
-            Media2 = AllVideoSources[1];
+            // Preselects the first two sources when there are two; with fewer the slots stay
+            // empty and the builder is not ready.
+            if (AllVideoSources.Length >= 2)
+            {
+                Media1 = AllVideoSources[0];
+                Media2 = AllVideoSources[1];
+            }
 
             // A third source is only preselected when one exists, leaving the builder not ready
             // with exactly two.

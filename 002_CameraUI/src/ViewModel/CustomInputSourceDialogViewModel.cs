@@ -4,8 +4,6 @@ using System.Linq;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
 using Camera.UI.CustomInputSource;
-using Camera.UI.Logs;
-using Camera.UI.Utils;
 using Camera.UI.View;
 using Theming.Common;
 
@@ -83,9 +81,10 @@ namespace Camera.UI.ViewModel
                 new NoVideoInputSourceBuilder(audioSources),
                 new FileInputSourceBuilder(),
                 new ImageInputSourceBuilder(),
-                new AutoPlugSourceInputSourceBuilder(Theme, VideoDeviceType.NdiSource),
-                new AutoPlugSourceInputSourceBuilder(Theme, VideoDeviceType.UvcSource),
-                new UdpInputSourceBuilder()
+                new AutoPlugSourceInputSourceBuilder(Theme, VideoDeviceType.Rtmp),
+                new AutoPlugSourceInputSourceBuilder(Theme, VideoDeviceType.Hls),
+                new UdpInputSourceBuilder(),
+                new VncInputSourceBuilder()
             );
 
             SelectedExternalInputSourceBuilder = ExternalSourceBuilders.First();
@@ -93,7 +92,7 @@ namespace Camera.UI.ViewModel
             // The app-window builder is always listed, but it is told whether any controller can
             // actually capture app windows.
             bool hasAppWindowCaptureStreamingController = liveStreamer.SupportedControllers
-                .Any(controller => controller.IsCompatibleVideoDeviceType(VideoDeviceType.AppWindowCaptureSource));
+                .Any(controller => controller.IsCompatibleVideoDeviceType(VideoDeviceType.AppWindow));
             
             AreaSourceBuilders = new InputSourceBuilderBase[]
             {
@@ -233,7 +232,7 @@ namespace Camera.UI.ViewModel
             // Combined sources go to the mixer builder whose CombinedVideoSourceType matches.
             // Screen and app-window captures go to the Area group, and everything else is matched
             // by DeviceType among the external builders.
-            if (deviceType == VideoDeviceType.CombinedSource)
+            if (deviceType == VideoDeviceType.VideoMixer)
             {
                 CombinedVideoSourceType combinedSourceType = ((CombinedVideoSource) videoSource).CombinedVideoSourceType;
                 var sourceBuilder = MixerSourceBuilders.FirstOrDefault(item => item.CombinedVideoSourceType == combinedSourceType);
@@ -246,7 +245,7 @@ namespace Camera.UI.ViewModel
                 SelectedMixerInputSourceBuilder = sourceBuilder;
                 DeviceGroup = DeviceGroupType.Mixer;
             }
-            else if (deviceType == VideoDeviceType.ScreenSource)
+            else if (deviceType == VideoDeviceType.ScreenArea)
             {
                 var sourceBuilder = AreaSourceBuilders.FirstOrDefault(item => item is ScreenAreaInputSourceBuilder);
                 if (sourceBuilder == null)
@@ -256,7 +255,7 @@ namespace Camera.UI.ViewModel
                 SelectedAreaInputSourceBuilder = sourceBuilder;
                 DeviceGroup = DeviceGroupType.Area;
             }
-            else if (deviceType == VideoDeviceType.AppWindowCaptureSource)
+            else if (deviceType == VideoDeviceType.AppWindow)
             {
                 var sourceBuilder = AreaSourceBuilders.FirstOrDefault(item => item is AppWindowInputSourceBuilder);
                 if (sourceBuilder == null)
@@ -348,7 +347,7 @@ namespace Camera.UI.ViewModel
                 // The callback shows the validation message on the main thread.
                 liveStreamer.RunConnectionTest(mediaSource, 
                     () => RunFromMainThread(() => DialogService.Show(Theme.AddCustomInputSource.ValidateMessageText, Theme.Title, System.Windows.MessageBoxButton.OK, false)), 
-                    TestVideoRendererType.VideoSinkBin
+                    TestVideoRendererType.Auto
                     );
             }
             catch (Exception exception)
