@@ -14,7 +14,7 @@ namespace Camera.GstLiveStreamerAndEncoder
     /// found through DirectShow, kernel streaming or Media Foundation, with its device path under
     /// each API and its modes.
     /// </summary>
-    public class InternalMediaSourcesProvider : ILoadAwareMediaSourcesProvider
+    public class InternalMediaSourcesProvider : ILoadAwareMediaSourcesProvider, IInternalMediaSourcesProvider
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(InternalMediaSourcesProvider));
 
@@ -22,6 +22,11 @@ namespace Camera.GstLiveStreamerAndEncoder
         /// Frame rate of a screen's single mode; the encoder takes the profile's rate from it.
         /// </summary>
         private const int ScreenFps = 15;
+
+        /// <summary>
+        /// Channels a microphone source is captured with.
+        /// </summary>
+        private const int MicChannels = 2;
 
         private readonly WindowsDisplaySlotProvider slotProvider = new WindowsDisplaySlotProvider();
 
@@ -46,6 +51,19 @@ namespace Camera.GstLiveStreamerAndEncoder
 
             sources.AddRange(GetWebcams(sources.Count));
             return sources.ToArray();
+        }
+
+        /// <summary>
+        /// One source per microphone found through DirectShow.
+        /// </summary>
+        public IList<AudioSource> AudioSources
+        {
+            get
+            {
+                return DirectShowHelper.GetMics()
+                    .Select((mic, index) => (AudioSource)new MicAudioSource(mic.Name, mic.Name, mic.DevicePath, index, MicChannels))
+                    .ToList();
+            }
         }
 
         /// <summary>
