@@ -184,7 +184,7 @@ namespace Camera.UI
 					this.IsInstallingUpdate = true;
 					this.Progress = null;
 
-					var tempDir = Extensions.GetFullPath(Properties.Resources.updates_temp_path);
+					var tempDir = Camera.Common.Extensions.GetFullPath(Properties.Resources.updates_temp_path);
 					var currentExectuingDir =
 						Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 

@@ -163,7 +163,7 @@ namespace Camera.UI
             // and 5 (same program) give 5.
             List<int> patterned = Enumerable.Range(0, stoppedInControllerOrder.Count)
                                             .Where(i => stoppedInControllerOrder[i] != null && PatternMatches(stoppedInControllerOrder[i], opened))
-                                            .OrderBy(i => Extensions.IsEqual(stoppedInControllerOrder[i].ProcessName, opened.ProcessName) ? 0 : 1)
+                                            .OrderBy(i => Camera.Common.Extensions.IsEqual(stoppedInControllerOrder[i].ProcessName, opened.ProcessName) ? 0 : 1)
                                             .ToList();
             if (patterned.Count > 0)
                 return patterned[0];
@@ -197,8 +197,8 @@ namespace Camera.UI
 
         internal static bool IsStoreApp(AppWindowInfo info)
         {
-            return info != null && (Extensions.IsEqual(info.ProcessName, StoreAppProcess) ||
-                                    Extensions.IsEqual(info.ClassName, StoreAppClass));
+            return info != null && (Camera.Common.Extensions.IsEqual(info.ProcessName, StoreAppProcess) ||
+                                    Camera.Common.Extensions.IsEqual(info.ClassName, StoreAppClass));
         }
 
         internal static bool TitleMatches(WindowTitleMatchMode mode, string text, string title)
@@ -246,8 +246,8 @@ namespace Camera.UI
             // Either the process name or the title agreeing is enough, so a window whose title
             // changed is still accepted at its stored hwnd while its program is the same.
             return (string.IsNullOrEmpty(processName) && string.IsNullOrEmpty(title)) ||
-                   (!string.IsNullOrEmpty(processName) && Extensions.IsEqual(window.ProcessName, processName)) ||
-                   (!string.IsNullOrEmpty(title) && Extensions.IsEqual(window.WindowTitle, title));
+                   (!string.IsNullOrEmpty(processName) && Camera.Common.Extensions.IsEqual(window.ProcessName, processName)) ||
+                   (!string.IsNullOrEmpty(title) && Camera.Common.Extensions.IsEqual(window.WindowTitle, title));
         }
 
         /// <summary>
@@ -257,9 +257,9 @@ namespace Camera.UI
         private static bool ExactMatches(AppWindowInfo stored, AppWindowInfo window)
         {
             return UsesExactTitle(stored.MatchMode) &&
-                   Extensions.IsEqual(stored.WindowTitle, window.WindowTitle) &&
-                   (Extensions.IsEqual(stored.ClassName, window.ClassName) ||
-                    Extensions.IsEqual(stored.ProcessName, window.ProcessName));
+                   Camera.Common.Extensions.IsEqual(stored.WindowTitle, window.WindowTitle) &&
+                   (Camera.Common.Extensions.IsEqual(stored.ClassName, window.ClassName) ||
+                    Camera.Common.Extensions.IsEqual(stored.ProcessName, window.ProcessName));
         }
 
         /// <summary>
@@ -270,13 +270,13 @@ namespace Camera.UI
         {
             return IsTitleMode(stored.MatchMode) &&
                    TitleMatches(stored.MatchMode, stored.WindowTitleMatchText, window.WindowTitle) &&
-                   (Extensions.IsEqual(stored.ClassName, window.ClassName) ||
-                    Extensions.IsEqual(stored.ProcessName, window.ProcessName));
+                   (Camera.Common.Extensions.IsEqual(stored.ClassName, window.ClassName) ||
+                    Camera.Common.Extensions.IsEqual(stored.ProcessName, window.ProcessName));
         }
 
         private static bool ProgramMatches(AppWindowInfo stored, AppWindowInfo window)
         {
-            return !IsStoreApp(stored) && Extensions.IsEqual(stored.ProcessName, window.ProcessName);
+            return !IsStoreApp(stored) && Camera.Common.Extensions.IsEqual(stored.ProcessName, window.ProcessName);
         }
 
         /// <summary>
@@ -287,17 +287,17 @@ namespace Camera.UI
         {
             // Blank filter values are skipped, so a filter that has only blank values matches
             // every identity unless the Store check below rejects it.
-            if (!string.IsNullOrWhiteSpace(title) && !Extensions.IsEqual(stored.WindowTitle, title))
+            if (!string.IsNullOrWhiteSpace(title) && !Camera.Common.Extensions.IsEqual(stored.WindowTitle, title))
                 return false;
-            if (!string.IsNullOrWhiteSpace(processName) && !Extensions.IsEqual(stored.ProcessName, processName))
+            if (!string.IsNullOrWhiteSpace(processName) && !Camera.Common.Extensions.IsEqual(stored.ProcessName, processName))
                 return false;
-            if (!string.IsNullOrWhiteSpace(className) && !Extensions.IsEqual(stored.ClassName, className))
+            if (!string.IsNullOrWhiteSpace(className) && !Camera.Common.Extensions.IsEqual(stored.ClassName, className))
                 return false;
             if (!string.IsNullOrWhiteSpace(title))
                 return true;
             // Reached only without a title. Here a bare Store host process or frame class is too
             // shared to pick one identity.
-            return !Extensions.IsEqual(processName, StoreAppProcess) && !Extensions.IsEqual(className, StoreAppClass);
+            return !Camera.Common.Extensions.IsEqual(processName, StoreAppProcess) && !Camera.Common.Extensions.IsEqual(className, StoreAppClass);
         }
 
         #endregion
@@ -325,20 +325,20 @@ namespace Camera.UI
             {
                 // Class is tried before program, so a same-titled window of the stored class is
                 // preferred even when other programs also have windows with that title.
-                List<AppWindowInfo> sameClass = windows.Where(item => Extensions.IsEqual(item.ClassName, stored.ClassName) &&
-                                                                      Extensions.IsEqual(item.WindowTitle, stored.WindowTitle)).ToList();
+                List<AppWindowInfo> sameClass = windows.Where(item => Camera.Common.Extensions.IsEqual(item.ClassName, stored.ClassName) &&
+                                                                      Camera.Common.Extensions.IsEqual(item.WindowTitle, stored.WindowTitle)).ToList();
                 if (sameClass.Count > 0)
                     return sameClass;
 
-                List<AppWindowInfo> sameProgram = windows.Where(item => Extensions.IsEqual(item.WindowTitle, stored.WindowTitle) &&
-                                                                        Extensions.IsEqual(item.ProcessName, stored.ProcessName)).ToList();
+                List<AppWindowInfo> sameProgram = windows.Where(item => Camera.Common.Extensions.IsEqual(item.WindowTitle, stored.WindowTitle) &&
+                                                                        Camera.Common.Extensions.IsEqual(item.ProcessName, stored.ProcessName)).ToList();
                 if (sameProgram.Count > 0)
                     return sameProgram;
             }
 
             if (IsTitleMode(mode))
                 return windows.Where(item => PatternMatches(stored, item))
-                              .OrderBy(item => !Extensions.IsEqual(item.ProcessName, stored.ProcessName) ? 1 : 0)
+                              .OrderBy(item => !Camera.Common.Extensions.IsEqual(item.ProcessName, stored.ProcessName) ? 1 : 0)
                               .ThenBy(item => MainWindowRank(stored, item))
                               .ToList();
 
@@ -365,13 +365,13 @@ namespace Camera.UI
         private static int MainWindowRank(AppWindowInfo stored, AppWindowInfo window)
         {
             // A stored dialog class does not count against windows of another class.
-            bool classIsACondition = !Extensions.IsEqual(stored.ClassName, DialogClass);
+            bool classIsACondition = !Camera.Common.Extensions.IsEqual(stored.ClassName, DialogClass);
             // The weights make the ranks lexicographic: being owned (4) outweighs a class mismatch
             // (2), which outweighs being disabled (1). For example, an unowned, disabled window of
             // another class ranks 3, still ahead of an owned, enabled window of the stored class
             // at 4.
             return (window.IsOwnedByVisibleWindow ? 4 : 0) +
-                   (classIsACondition && !Extensions.IsEqual(window.ClassName, stored.ClassName) ? 2 : 0) +
+                   (classIsACondition && !Camera.Common.Extensions.IsEqual(window.ClassName, stored.ClassName) ? 2 : 0) +
                    (window.IsDisabled ? 1 : 0);
         }
 

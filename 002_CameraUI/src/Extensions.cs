@@ -39,8 +39,8 @@ namespace Camera.UI
         public static bool IsFromServer(this LicenseImportOption importOption)
         {
             return 
-                importOption == LicenseImportOption.NetworkPublic2096 ||
-                importOption == LicenseImportOption.NetworkLan2097;
+                importOption == LicenseImportOption.Server ||
+                importOption == LicenseImportOption.Subscription;
         }
 
         public static IStreamingController[] GetMatchingWebcamControllers(this IList<ICamera> cameras, string webcamDevicePath)
@@ -121,7 +121,7 @@ namespace Camera.UI
             if (deviceType == VideoDeviceType.Webcam)
                 return ((WebcamVideoSource)videoSource).DevicePath.IsDevicePathEquals(devicePath);
 
-            if (deviceType != VideoDeviceType.Combined)
+            if (deviceType != VideoDeviceType.VideoMixer)
                 return false;
 
             var groupedSources = ((CombinedVideoSource)videoSource).GroupedVideoSources;
@@ -137,10 +137,10 @@ namespace Camera.UI
             if (deviceType == VideoDeviceType.ScreenArea)
                 return ((ScreenAreaVideoSource)videoSource).GdiName.IsEqual(screenName);
 
-            if (deviceType == VideoDeviceType.WindowsScreen)
+            if (deviceType == VideoDeviceType.Screen)
                 return ((ScreenVideoSource)videoSource).GdiName.IsEqual(screenName);
 
-            if (deviceType != VideoDeviceType.Combined)
+            if (deviceType != VideoDeviceType.VideoMixer)
                 return false;
 
             var groupedSources = ((CombinedVideoSource)videoSource).GroupedVideoSources;

@@ -28,7 +28,7 @@ namespace Camera.UI
             LegacyDynamicSettings legacy;
             // The flag chooses the shared ProgramData file or the per-user path; the same key
             // decrypts both outputs.
-            Extensions.LoadTwoFromModeAwarePath(
+            Camera.Common.Extensions.LoadTwoFromModeAwarePath(
                 routesToProgramData,
                 sharedDynamicSettingsFileName,
                 perUserDynamicSettingsPath,

@@ -12,6 +12,7 @@ namespace Camera.UI
     using Annotations;
 
     using Camera.Common;
+    using Camera.UI.Testing;
 
     using log4net;
 
@@ -183,7 +184,7 @@ namespace Camera.UI
             bool useBoth,
             int autoCloseDelay = -1)
         {
-            var streamUrl = profile.RuntimeInfo.GetStreamUri(StreamingTransport.Rtsp);
+            var streamUrl = profile.RuntimeInfo.GetStreamUri(StreamingTransport.Tcp);
 
             // The clients all use the same RTSP address and differ only in the result code passed
             // to them.

@@ -10,7 +10,7 @@ namespace Camera.UI.LocalControl
         /// </summary>
         public static WriteOutcome EvaluateMediaWrite(CameraInstanceMode mode, bool anyTransientRdpAlias, bool mediaSourcesReadOnly, bool targetIsEditableRemoteRow = false)
         {
-            if (mode == CameraInstanceMode.Managed) return WriteOutcome.RejectedManaged;
+            if (mode == CameraInstanceMode.ManagedPerUser) return WriteOutcome.RejectedManaged;
             if (targetIsEditableRemoteRow) return WriteOutcome.Allowed;
             // A transient RDP alias anywhere blocks the write, not only one on the target source.
             if (anyTransientRdpAlias) return WriteOutcome.RejectedReadOnlyAlias;

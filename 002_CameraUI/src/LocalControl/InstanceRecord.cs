@@ -51,7 +51,7 @@ namespace Camera.UI.LocalControl
 
         public static long StartedUtcMs => startedUtcMs.Value;
 
-        private static string InstancesDir => Extensions.GetFullPath(InstancesDirName);
+        private static string InstancesDir => Camera.Common.Extensions.GetFullPath(InstancesDirName);
 
         /// <summary>
         /// File name is the process id, e.g. 4312.instance, so each live process owns exactly one

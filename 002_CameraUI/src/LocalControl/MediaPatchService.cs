@@ -4,7 +4,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 
 using Camera.Common;
-using Camera.UI.Media;
 
 namespace Camera.UI.LocalControl
 {

@@ -10,6 +10,8 @@ namespace Camera.UI.LocalControl
     {
         public const string Hls = "hls";
         public const string None = "none";
+        /// <summary>The host of the preview URLs: they are meant for this machine only.</summary>
+        public const string LoopbackHost = "127.0.0.1";
         /// <summary>
         /// Only Jpeg and Mpeg4 encodings count as previewable; every other encoding, including any
         /// added to the enum later, falls to "none".
@@ -203,5 +205,107 @@ namespace Camera.UI.LocalControl
 
     internal static class MediaSnapshotBuilder
     {
+        /// <summary>
+        /// One row of GET /media-sources: the source is named by its protocol identity (the id
+        /// PATCH /media-sources/{id} takes), its profiles are read from the live configuration
+        /// when the camera serves it, else from the saved one. A suspended instance edits nothing;
+        /// an editable remote row stays editable in a read-only list; while launched the encoder
+        /// can only be edited through a live configuration.
+        /// </summary>
+        public static MediaSourceSnapshot BuildSource(IMediaSource source, bool shareMode, bool sourcesReadOnly, bool launched,
+            bool suspended, SourceConnection connection, IStreamingConfiguration liveConfiguration, bool editableRemoteRow)
+        {
+            var configuration = liveConfiguration ?? source.StreamingConfiguration;
+            var editable = !suspended && (editableRemoteRow || !sourcesReadOnly);
+            var snapshot = new MediaSourceSnapshot
+            {
+                Name = source.Name,
+                VideoSourceName = source.GetProtocolIdentityName(),
+                Enabled = source.IsEnabled,
+                Approved = source.IsApproved,
+                HasVideo = source.HasVideo,
+                HasAudio = source.HasAudio,
+                IsTransientRdpAlias = source.IsTransientRdpAlias,
+                Editable = editable,
+                CanEditEncoder = editable && (!launched || liveConfiguration != null)
+                                 && (configuration == null || !configuration.LockNvrChanges),
+                ControllerType = configuration == null || configuration.ControllerType == null ? null : configuration.ControllerType.Name,
+                Host = connection == null ? null : connection.Host,
+                OnvifPort = connection == null ? 0 : connection.OnvifPort,
+                RtspPort = connection == null ? 0 : connection.RtspPort
+            };
+
+            var profiles = configuration == null || configuration.StreamingSessionConfiguration == null
+                ? null
+                : configuration.StreamingSessionConfiguration.Profiles;
+            if (profiles == null)
+                return snapshot;
+            foreach (var profile in profiles)
+            {
+                if (profile != null)
+                    snapshot.Profiles.Add(BuildProfile(profile, configuration));
+            }
+
+            return snapshot;
+        }
+
+        private static ProfileSnapshot BuildProfile(IMediaProfile profile, IStreamingConfiguration configuration)
+        {
+            var encoder = profile.VideoEncoderConfiguration;
+            var row = new ProfileSnapshot
+            {
+                Token = profile.Token,
+                Name = profile.Name,
+                IsStarted = profile.IsStarted,
+                StreamName = profile.RuntimeInfo == null ? null : profile.RuntimeInfo.StreamName,
+                Previewable = encoder == null ? PreviewPolicy.None : PreviewPolicy.PreviewableFor(encoder.Encoding),
+                HasEncoder = encoder != null
+            };
+            if (encoder == null)
+                return row;
+
+            row.EncoderToken = encoder.Token;
+            row.Fps = encoder.Fps;
+            row.Bitrate = encoder.Bitrate;
+            row.Encoding = encoder.Encoding.ToString();
+            row.Width = encoder.Resolution == null ? 0 : encoder.Resolution.Width;
+            row.Height = encoder.Resolution == null ? 0 : encoder.Resolution.Height;
+
+            VideoEncoderCapability[] capabilities = null;
+            try
+            {
+                capabilities = configuration.GetVideoEncoderCapabilities(encoder.Token);
+            }
+            catch (Exception)
+            {
+                // Without capabilities the row reports nothing as changeable.
+            }
+
+            if (capabilities == null)
+                return row;
+            foreach (var capability in capabilities)
+            {
+                if (capability == null || capability.EncodingType != encoder.Encoding)
+                    continue;
+                row.FpsMin = capability.FpsRange.Min;
+                row.FpsMax = capability.FpsRange.Max;
+                row.BitrateMin = capability.BitrateRange.Min;
+                row.BitrateMax = capability.BitrateRange.Max;
+                row.CanChangeFps = row.FpsMax > row.FpsMin;
+                row.CanChangeBitrate = row.BitrateMax > row.BitrateMin;
+                if (capability.Resolutions != null)
+                {
+                    foreach (var resolution in capability.Resolutions)
+                    {
+                        if (resolution != null)
+                            row.Resolutions.Add(new ResolutionDto(resolution.Width, resolution.Height, resolution.Name));
+                    }
+                }
+                row.CanChangeResolution = row.Resolutions.Count > 1;
+                break;
+            }
+
+            return row;
+        }
     }
 }

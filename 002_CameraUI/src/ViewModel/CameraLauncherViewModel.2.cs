@@ -22,7 +22,7 @@ namespace Camera.UI.ViewModel
         {
             ICameraSettings settings = Settings;
             string mode = settings == null ? null : settings.CameraInstanceMode.ToString();
-            bool shareMode = settings != null && settings.CameraInstanceMode == CameraInstanceMode.Share;
+            bool shareMode = settings != null && settings.CameraInstanceMode == CameraInstanceMode.OneBox;
             bool suspended = isSuspendedForSharedCameraInstance;
             bool launched = isLaunched;
             IMediaSourcesCombiner combinerInterface = factory.Resolve<IMediaSourcesCombiner>();
@@ -38,8 +38,8 @@ namespace Camera.UI.ViewModel
             {
                 foreach (ICamera c in camsRef)
                 {
-                    CameraInformation liveCfg = c == null ? null : c.StreamerInformation;
-                    IList<IStreamingController> liveCtrls = c == null ? null : c.MediaSources as IList<IStreamingController>;
+                    CameraInformation liveCfg = c == null ? null : c.Info;
+                    IList<IStreamingController> liveCtrls = c == null ? null : c.MediaControllers;
                     // A camera without streamer information or a controller list contributes no
                     // overlays, and its sources fall back to key matching or stay unmatched.
                     if (liveCfg == null || liveCtrls == null) continue;
@@ -47,15 +47,15 @@ namespace Camera.UI.ViewModel
                     // One connection object is shared by every controller of the same camera.
                     SourceConnection liveConn = new SourceConnection
                     {
-                        Host = liveCfg.Host,
-                        OnvifPort = liveCfg.OnvifPort,
+                        Host = liveCfg.IpAddress,
+                        OnvifPort = liveCfg.Port,
                         RtspPort = liveCfg.RtspPort
                     };
 
                     foreach (IStreamingController sc in liveCtrls)
                     {
-                        IStreamingConfiguration liveCfgOfRow = sc == null ? null : sc.Configuration;
-                        IMediaSource rm = liveCfgOfRow == null ? null : liveCfgOfRow.Id;
+                        IStreamingConfiguration liveCfgOfRow = sc == null ? null : sc.StreamingConfiguration;
+                        IMediaSource rm = liveCfgOfRow == null ? null : liveCfgOfRow.MediaSource;
                         // Controllers whose configuration or source id is null cannot be matched
                         // and are left out.
                         if (rm == null) continue;
@@ -145,19 +145,18 @@ namespace Camera.UI.ViewModel
                 Log.Debug("BuildMediaSourcesSnapshot: rows with ambiguous running-instance key matches: " + ambiguousMatches);
             }
 
-            bool settingsReadOnly = settings != null && settings.MediaSourcesReadOnly;
-            return new MediaSourcesSnapshot(mode, anyTransientRdpAliasPresent, settingsReadOnly, items);
+            bool requireApproval = settings != null && settings.RequireMediaApproval;
+            return new MediaSourcesSnapshot(mode, anyTransientRdpAliasPresent, requireApproval, items);
         }
 
         /// <summary>
-        /// Camera streaming sources are keyed by their local control key, all other sources by
-        /// their local control id; null input gives null, which never key-matches.
+        /// Sources are keyed by the name they have in the ONVIF protocols, the id the media-source
+        /// snapshot gives them; null input gives null, which never key-matches.
         /// </summary>
         private static string SourceKey(IMediaSource m)
         {
             if (m == null) return null;
-            CameraStreamingSource css = m as CameraStreamingSource;
-            return css == null ? m.LocalControlId : css.LocalControlKey;
+            return m.GetProtocolIdentityName();
         }
 
         /// <summary>
@@ -220,43 +219,11 @@ namespace Camera.UI.ViewModel
 
             try
             {
-                // Applying, removing the missing persisted row and saving all happen under one
-                // save lock so no other save can interleave between them.
+                // Applying and saving happen under one save lock so no other save can interleave
+                // between them.
                 combiner.ExecuteWithSaveLock(delegate
                 {
-                    result = MediaPatchApplier.Apply(combiner, id, patch, cam =>
-                    {
-                        // New camera rows get a synthetic id at once so they can be addressed
-                        // before any save.
-                        CameraStreamingSource css = factory.CreateCameraStreamingSource(cam);
-                        css.EnsureSyntheticId();
-                        return css;
-                    });
-
-                    if (result.StorageRowMissing == true)
-                    {
-                        combiner.RemovePersistedCameraStreamingConfiguration(
-                            MediaSourceIds.TryGetCamListId(id, out int missingCamListId) ? missingCamListId : -1);
-                    }
-
-                    if (result.RequiresSave == true)
-                    {
-                        // Saving uses the already-locked variant because this code runs inside the
-                        // save lock.
-                        if (!combiner.SaveMediaSourcesAlreadyLocked())
-                        {
-                            result.Error = "persistence_failed";
-                            result.Reason = "media configuration save failed";
-                            result.Durability = "none";
-                        }
-                        else
-                        {
-                            // Patch durability is the XML-backed media configuration only: it
-                            // may become the post-restart launch plan, but it does not rebuild
-                            // this session's live controller graph.
-                            result.FlushedToLauncherOnClose = false;
-                        }
-                    }
+                    ApplyMediaPatchOnUiThread(combiner, id, patch, result);
                 });
             }
             catch (Exception ex)
@@ -286,21 +253,21 @@ namespace Camera.UI.ViewModel
             foreach (ICamera cam in camsRef)
             {
                 if (cam == null) continue;
-                IList<IStreamingController> ctrls = cam.MediaSources as IList<IStreamingController>;
+                IList<IStreamingController> ctrls = cam.MediaControllers;
                 if (ctrls == null) continue;
                 foreach (IStreamingController sc in ctrls)
                 {
                     if (sc == null) continue;
-                    IStreamingConfiguration cfg = sc.Configuration;
-                    if (cfg == null || cfg.Id != source) continue;
+                    IStreamingConfiguration cfg = sc.StreamingConfiguration;
+                    if (cfg == null || cfg.MediaSource != source) continue;
 
-                    CameraInformation inf = cam.StreamerInformation;
+                    CameraInformation inf = cam.Info;
                     if (inf != null)
                     {
                         conn = new SourceConnection
                         {
-                            Host = inf.Host,
-                            OnvifPort = inf.OnvifPort,
+                            Host = inf.IpAddress,
+                            OnvifPort = inf.Port,
                             RtspPort = inf.RtspPort
                         };
                     }

@@ -4,17 +4,11 @@ using System.Windows;
 using System.Collections.Generic;
 using Camera.Common;
 using Camera.UI.View;
-using Camera.UI.ViewTier;
-using CostSavingCameraProgram;
 using System.Windows.Input;
-using Camera.UI.Controller;
 using Camera.UI.ViewModel;
 using Shared;
 using System.Windows.Threading;
-using CameraControl;
-using LogLevel = Shared.LogLevel;
 using System.Linq;
-using Camera.UI.View.Controls;
 using FirstFloor.ModernUI.Windows.Controls;
 using Microsoft.Win32;
 
@@ -24,15 +18,11 @@ namespace Camera.UI.ViewModel
 {
     internal partial class CameraLauncherViewModel : ViewModelBase
     {
-        public Camera.Common.ICameraUsersCombiner UsersCombiner { get; }
-
-        private volatile bool isSuspendedForSharedCameraInstance;
-
         private OnvifUsersPutResult ApplyOnvifUsersCore(OnvifUsersInput input)
         {
             var result = new OnvifUsersPutResult();
             var settings = Settings;
-            var mode = settings == null ? CameraInstanceMode.Camera : GetCameraInstanceMode(settings);
+            var mode = settings == null ? CameraInstanceMode.PerUser : GetCameraInstanceMode(settings);
             // Suspension is checked before the mode veto, so a suspended camera always reports
             // Suspended.
             if (isSuspendedForSharedCameraInstance)

@@ -8,16 +8,9 @@ using System.Windows;
 using System.Windows.Threading;
 using Autofac;
 using Camera.Common;
-using Camera.Common.Common;
-using Camera.Common.Onvif;
 using Camera.GstLiveStreamerAndEncoder;
 using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
 using Camera.OnvifProtocol;
-using Camera.UI.Common;
-using Camera.UI.Common.Service;
-using Camera.UI.OnvifSearchService;
-using Camera.UI.ViewModel.Item;
-using Camera.UI.ViewModel.Window;
 using Camera.UI.Watcher;
 using FirstFloor.ModernUI;
 using FirstFloor.ModernUI.Presentation;
@@ -60,12 +53,12 @@ namespace Camera.UI.ViewModel
             var sources =
                 factory
                     .Resolve<IMediaSourcesCombiner>()
-                    .AsEnumerable()
+                    .MediaSources
                     .Where(
-                        item => (item.IsVideoModuleAutoLaunch() || !Settings.IsUserInManualControll())
-                            && item.IsEnabled()
-                            && item.GetStreamingConfiguration()?.GetSessionConfiguration() != null
-                            && item.GetMediaModule() is AppWindowVideoSource)
+                        item => (item.IsApproved || !Settings.IsUserInManualControll())
+                            && item.IsEnabled
+                            && item.StreamingConfiguration?.StreamingSessionConfiguration != null
+                            && item.VideoSource is AppWindowVideoSource)
                      .ToList();
             if (sources.Any())
             {
@@ -78,30 +71,30 @@ namespace Camera.UI.ViewModel
                     AppWindowMatcher.BindAtLaunch(
                         sources.Select(
                             item =>
-                            ((AppWindowVideoSource)item.GetMediaModule()).Window).ToList(),
+                            ((AppWindowVideoSource)item.VideoSource).AppWindowInfo).ToList(),
                         boundWindows);
 
                 for (i = 0; i < sources.Count; )
                 {
                     mediaSource = sources[i];
-                    source = (AppWindowVideoSource)mediaSource.GetMediaModule();
+                    source = (AppWindowVideoSource)mediaSource.VideoSource;
                     // A source with no live match gets a placeholder with a zero handle that keeps
                     // its saved process, title and class. That placeholder goes to the runtime
                     // binding branch below.
                     window = boundWindowsArray[i]
                         ?? new AppWindowInfo(
                             IntPtr.Zero,
-                            source.Window?.ProcessName,
-                            source.Window?.Title,
-                            source.Window?.ClassName);
+                            source.AppWindowInfo?.WindowTitle,
+                            source.AppWindowInfo?.ProcessName,
+                            source.AppWindowInfo?.ClassName);
 
                     // Evaluated left to right: a zero handle skips activation, and a window that
                     // cannot be activated is never measured. Any failure leaves the source for
                     // watcher-driven binding.
-                    if (window.Handle != IntPtr.Zero
-                        && WindowEnumerationHelper.ActivateWindow(window.Handle)
+                    if (window.HWnd != IntPtr.Zero
+                        && WindowEnumerationHelper.ActivateWindow(window.HWnd)
                         && WindowEnumerationHelper.GetWindowSizes(
-                                window.Handle,
+                                window.HWnd,
                                 out width,
                                 out height))
                     {
@@ -112,34 +105,34 @@ namespace Camera.UI.ViewModel
                                 width.ToUi(),
                                 height.ToUi(),
                                 60);
-                        ((MediaSource)mediaSource).SetMediaModule(
-                            new AppWindowVideoSource(source.Name, window.MergeWith(source.Window), videomode));
+                        ((MediaSource)mediaSource).VideoSource =
+                            new AppWindowVideoSource(source.Name, window.WithMatchSettingsOf(source.AppWindowInfo), videomode);
 
                         // Encoder qualities are read before SetVideoMode so the user's quality
                         // survives the resolution change.
                         quality =
-                            mediaSource.GetStreamingConfiguration()
-                                .GetSessionConfiguration()
-                                .GetEncoderConfigurationsForVideo()
-                                .Select(item => item.GetQuality())
+                            mediaSource.StreamingConfiguration
+                                .StreamingSessionConfiguration
+                                .VideoEncoderConfigurations
+                                .Select(item => (int)item.Quality)
                                 .ToArray();
-                        mediaSource.GetStreamingConfiguration().SetVideoMode(videomode);
+                        mediaSource.StreamingConfiguration.SetSourceConnectionMode(videomode);
                         // Setting the video mode can rebuild the encoder configurations. The
                         // qualities captured beforehand are written back by index, and any
                         // configuration beyond the old count keeps its new default.
                         for (j = 0;
-                             j < mediaSource.GetStreamingConfiguration().GetSessionConfiguration().GetEncoderConfigurationsForVideo().Length;
+                             j < mediaSource.StreamingConfiguration.StreamingSessionConfiguration.VideoEncoderConfigurations.Length;
                              j++)
                         {
                             if (j < quality.Length)
                             {
-                                ((EncoderConfigurationForVideo)mediaSource.GetStreamingConfiguration().GetSessionConfiguration().GetEncoderConfigurationsForVideo()[j]).SetQuality(quality[j]);
+                                ((EncoderConfigurationForVideo)mediaSource.StreamingConfiguration.StreamingSessionConfiguration.VideoEncoderConfigurations[j]).Quality = (EncodingQuality)quality[j];
                             }
                         }
                     }
                     else
                     {
-                        source.Bind(window);
+                        source.ReplaceAppWindowInfo(window);
                     }
                     i++;
                 }
@@ -165,7 +158,7 @@ namespace Camera.UI.ViewModel
         private void UpdateSavedDisplays()
         {
             // Snapshots the current displays for later comparison.
-            savedDisplays = TerminalSessionHelper.GetCurrentDisplays();
+            savedDisplays = LiveDisplays.GetDeviceNames();
         }
 
         private void SessionSwitched(object sender, SessionSwitchEventArgs e)
@@ -181,7 +174,7 @@ namespace Camera.UI.ViewModel
             OnPropertyChanged(nameof(IsRemoteSession));
             // In shared instance mode the shared handler may consume the switch entirely. In that
             // case the unlock restart below is skipped.
-            if (Settings.CameraInstanceMode == CameraInstanceMode.Shared)
+            if (Settings.CameraInstanceMode == CameraInstanceMode.OneBox)
             {
                 if (HandleSharedCameraInstanceSessionSwitch(e.Reason))
                 {
@@ -345,7 +338,7 @@ namespace Camera.UI.ViewModel
 
             // Shared instance mode does not reload the protocol here. The pending request is
             // discarded.
-            if (Settings.CameraInstanceMode == CameraInstanceMode.Shared)
+            if (Settings.CameraInstanceMode == CameraInstanceMode.OneBox)
             {
                 Log.Debug("OnRdpReloadDebounceTimerTick: protocol reload skipped in shared instance mode");
                 isRdpProtocolReloadPending = false;

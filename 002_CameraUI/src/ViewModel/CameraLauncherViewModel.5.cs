@@ -141,8 +141,8 @@ namespace Camera.UI.ViewModel
 		{
 			get
 			{
-				// The suspension only counts as a shared resume in Single instance mode.
-				return this.isSuspendedForSharedCameraInstance && this.Settings.CameraInstanceMode == CameraInstanceMode.Single;
+				// The suspension only counts as a shared resume in the shared (OneBox) instance mode.
+				return this.isSuspendedForSharedCameraInstance && this.Settings.CameraInstanceMode == CameraInstanceMode.OneBox;
 			}
 		}
 
@@ -219,22 +219,22 @@ namespace Camera.UI.ViewModel
 			}
 			// Displays are sampled every 250 ms for at most 3000 ms, until enumeration stops
 			// changing or stop() returns true.
-			SettleResult settleResult = SettleHelper.SettleDisplays(new Func<DisplayEnumerationSnapshot>(internalMediaSourcesProvider.SampleDisplayEnumeration), stop, new Action<int>(Thread.Sleep), 3000, 250);
-			if (settleResult.Outcome == SettleOutcome.Stable)
+			SettleResult settleResult = DisplayEnumerationSettle.WaitUntilSettled(new Func<DisplayEnumerationSnapshot>(internalMediaSourcesProvider.SampleDisplayEnumeration), stop, new Action<int>(Thread.Sleep), 3000, 250);
+			if (settleResult.Outcome == SettleOutcome.Settled)
 			{
 				this.Log.Info(string.Concat(new string[]
 				{
 					string.Format(Module1.jn<string>(2016601089u), label, settleResult.WaitedMs),
-					string.Format(Module1.jm<string>(3820243296u), settleResult.Samples, SettleHelper.Describe(settleResult.Last)),
+					string.Format(Module1.jm<string>(3820243296u), settleResult.Samples, DisplayEnumerationSettle.DescribeSnapshot(settleResult.Last)),
 					Module1.jo<string>(3003588229u),
-					SettleHelper.DescribeLiveDisplays(),
+					DisplayEnumerationSettle.DescribeScreens(EnumDisplayDevicesWrapper.GetLiveScreenSample().Screens),
 					Module1.jn<string>(1469818922u)
 				}));
 				return true;
 			}
 			// A timeout still returns true so the resume continues with whatever displays exist;
 			// only other outcomes return false.
-			if (settleResult.Outcome == SettleOutcome.TimedOut)
+			if (settleResult.Outcome == SettleOutcome.NotSettled)
 			{
 				this.Log.Warn(string.Concat(new string[]
 				{
@@ -242,11 +242,11 @@ namespace Camera.UI.ViewModel
 					Module1.jq<string>(1245584209u),
 					settleResult.Reason,
 					Module1.jq<string>(548798471u),
-					SettleHelper.Describe(settleResult.Last),
+					DisplayEnumerationSettle.DescribeSnapshot(settleResult.Last),
 					Module1.jp<string>(2320728797u),
-					SettleHelper.DescribeLiveDisplays(),
+					DisplayEnumerationSettle.DescribeScreens(EnumDisplayDevicesWrapper.GetLiveScreenSample().Screens),
 					Module1.jo<string>(1519902017u),
-					SettleHelper.ShouldSettleWait(settleResult.Reason) ? Module1.jp<string>(2159504593u) : string.Empty
+					DisplayEnumerationSettle.IsFixedUntilRestart(settleResult.Reason) ? Module1.jp<string>(2159504593u) : string.Empty
 				}));
 				return true;
 			}
@@ -324,7 +324,7 @@ namespace Camera.UI.ViewModel
 				// below runs after the lock is released.
 				list = Extensions.GetControllersWithVideoSourceOfType<ScreenVideoSource>(this.cameras).Select(delegate(IStreamingController item)
 				{
-					IStreamingConfiguration configuration = item.Configuration;
+					IStreamingConfiguration configuration = item.StreamingConfiguration;
 					IMediaSource mediaSource = (configuration == null) ? null : configuration.MediaSource;
 					return ((mediaSource == null) ? null : mediaSource.VideoSource) as ScreenVideoSource;
 				}).Where((ScreenVideoSource item) => item != null && item.DeviceType == VideoDeviceType.Screen).ToList<ScreenVideoSource>();
@@ -333,20 +333,20 @@ namespace Camera.UI.ViewModel
 			{
 				return;
 			}
-			List<string> live = (from name in DisplayEnumeration.GetLiveDeviceNames()
+			List<string> live = (from name in LiveDisplays.GetDeviceNames()
 			select name.Trim()).ToList<string>();
-			List<string> ids = DisplayEnumeration.GetLiveDeviceIds();
+			List<string> ids = EnumDisplayDevicesWrapper.GetMonitorIds(live).Values.ToList<string>();
 			// A screen counts as missing only when neither its name (trimmed, case-insensitive)
 			// nor its device id is live; one match is enough.
-			List<ScreenVideoSource> missing = list.Where((ScreenVideoSource screen) => !live.Contains(screen.DeviceName, StringComparer.OrdinalIgnoreCase) && !ids.Contains(screen.DeviceId)).ToList<ScreenVideoSource>();
+			List<ScreenVideoSource> missing = list.Where((ScreenVideoSource screen) => !live.Contains(screen.GdiName, StringComparer.OrdinalIgnoreCase) && !ids.Contains(screen.DevicePath)).ToList<ScreenVideoSource>();
 			string message = string.Join(Module1.jp<string>(1031438606u), from screen in list
 			select string.Concat(new string[]
 			{
-				screen.DeviceName,
+				screen.GdiName,
 				Module1.jm<string>(636995347u),
-				screen.DeviceId,
+				screen.DevicePath,
 				Module1.jp<string>(3963589557u),
-				string.IsNullOrEmpty(screen.DisplayName) ? Module1.jq<string>(372470170u) : screen.DisplayName,
+				string.IsNullOrEmpty(screen.Name) ? Module1.jq<string>(372470170u) : screen.Name,
 				Module1.jq<string>(1391143538u)
 			}));
 			string text = string.Join(Module1.jm<string>(1634567665u), from id in live
@@ -391,18 +391,18 @@ namespace Camera.UI.ViewModel
 			// recorded ports.
 			SharedPortFallback fallback = new SharedPortFallback();
 			fallback.UseDynamicRtsp = this.Settings.UseDynamicRtspPort;
-			fallback.StaticRtspPort = this.Settings.RtspPort;
+			fallback.StaticRtspPort = this.Settings.StaticRtspPort;
 			fallback.UseDynamicOnvif = this.Settings.UseDynamicOnvifPort;
-			fallback.StaticOnvifPort = this.Settings.OnvifPort;
-			fallback.LaunchMode = this.Settings.PluginLaunchMode;
+			fallback.StaticOnvifPort = this.Settings.StaticOnvifPort;
+			fallback.LaunchMode = this.Settings.LaunchMode;
 			return portReservationService.GetExpectedSharedPorts(fallback);
 		}
 
 		private bool ShouldWaitForSharedPortsOnLaunch(int? expectedBaselineSequence)
 		{
-			// Port waiting applies only to a fresh Single-mode launch: a resume passes a sequence,
+			// Port waiting applies only to a fresh shared-mode (OneBox) launch: a resume passes a sequence,
 			// and after a first local launch in this process the ports are our own.
-			return this.Settings.CameraInstanceMode == CameraInstanceMode.Single && !expectedBaselineSequence.HasValue && !this.hasCompletedLocalCameraLaunchInThisProcess;
+			return this.Settings.CameraInstanceMode == CameraInstanceMode.OneBox && !expectedBaselineSequence.HasValue && !this.hasCompletedLocalCameraLaunchInThisProcess;
 		}
 	}
 }

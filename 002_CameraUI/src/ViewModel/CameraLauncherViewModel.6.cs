@@ -90,7 +90,7 @@ namespace Camera.UI.ViewModel
 
                 if (cameraLauncher != null)
                 {
-                    cameraLauncher.Stop();
+                    cameraLauncher.DisposeLaunchedCameras();
                 }
 
                 // The flag is cleared before the streamer is stopped, so a second stop call does
@@ -213,14 +213,14 @@ namespace Camera.UI.ViewModel
             // and a null list is skipped.
             Cameras?.ToList().ForEach(item =>
             {
-                item.CameraStateChanged += CameraStateChanged;
+                SetStateChangedHandler(item, CameraStateChanged, true);
             });
         }
         private void UnSubscribeCameras()
         {
             Cameras?.ToList().ForEach(item =>
             {
-                item.CameraStateChanged -= CameraStateChanged;
+                SetStateChangedHandler(item, CameraStateChanged, false);
             });
         }
 

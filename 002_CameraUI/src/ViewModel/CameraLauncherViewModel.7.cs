@@ -6,19 +6,12 @@ using Camera.UI.LocalControl;
 using log4net;
 using System.Timers;
 using Autofac;
-using Camera.Win32Interop.SendInputApi;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
 using FirstFloor.ModernUI.Presentation;
 using FirstFloor.ModernUI.Windows;
-using Onvif.DeviceBindingProxy;
-using Camera.OnvifProtocol.Contracts;
-using Camera.PlayerControl;
-using Camera.UI.Core;
-using Camera.UI.Helper;
 using Camera.UI.ViewModel;
 using Theming.Common;
-using Theming.Components;
 using Timer = System.Timers.Timer;
 using System.Web.Script.Serialization;
 using System.Windows.Automation;
@@ -33,7 +26,7 @@ namespace Camera.UI.ViewModel
         {
             ICameraSettings settings = Settings;
             // Without settings the instance is treated as standalone.
-            CameraInstanceMode mode = settings != null ? settings.CameraInstanceMode : CameraInstanceMode.Standalone;
+            CameraInstanceMode mode = settings != null ? settings.CameraInstanceMode : CameraInstanceMode.PerUser;
             bool transientAliasPresent = concrete.AnyTransientRdpAliasPresent;
             bool readOnly = concrete.MediaSourcesReadOnly;
             IMediaSource source = null;
@@ -215,7 +208,7 @@ namespace Camera.UI.ViewModel
             ChangeTracker.Bump();
             result.Source = MediaSnapshotBuilder.BuildSource(
                 source,
-                mode == CameraInstanceMode.Shared,
+                mode == CameraInstanceMode.OneBox,
                 readOnly,
                 isLaunched,
                 isSuspendedForSharedCameraInstance,

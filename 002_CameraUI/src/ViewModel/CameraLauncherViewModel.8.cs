@@ -34,8 +34,8 @@ namespace Camera.UI.ViewModel
                 // Screen events are ignored while the RDP protocol reload is active. Webcam and
                 // window events still go through.
                 if (this.IsRdpProtocolReloadActive &&
-                    (deviceType == VideoDeviceType.PrimaryScreen ||
-                     deviceType == VideoDeviceType.ScreenCasting))
+                    (deviceType == VideoDeviceType.Screen ||
+                     deviceType == VideoDeviceType.ScreenArea))
                 {
                     return;
                 }
@@ -51,8 +51,8 @@ namespace Camera.UI.ViewModel
 
                     switch (deviceType)
                     {
-                        case VideoDeviceType.PrimaryScreen:
-                        case VideoDeviceType.ScreenCasting:
+                        case VideoDeviceType.Screen:
+                        case VideoDeviceType.ScreenArea:
                         {
                             string[] previousDisplays = this.savedDisplays;
                             if (previousDisplays != null)
@@ -84,7 +84,7 @@ namespace Camera.UI.ViewModel
                                     {
                                         foreach (string display in addedDisplays)
                                         {
-                                            this.Log.Warn("No camera matches the added display " + Extensions.TrimExtraSymbols(display) + ".");
+                                            this.Log.Warn("No camera matches the added display " + Camera.Common.Extensions.TrimExtraSymbols(display) + ".");
                                         }
                                     }
 
@@ -114,7 +114,7 @@ namespace Camera.UI.ViewModel
                             break;
                         }
 
-                        case VideoDeviceType.WebcamControl:
+                        case VideoDeviceType.Webcam:
                         {
                             // controllers are picked by the additionalParameter attached to the camera
                             // ie. the camera name
@@ -122,7 +122,7 @@ namespace Camera.UI.ViewModel
                             break;
                         }
 
-                        case VideoDeviceType.ApplicationWindow:
+                        case VideoDeviceType.AppWindow:
                         {
                             AppWindowInfo info = (AppWindowInfo)additionalParameter;
                             // A zero window handle cannot be matched, so nothing is reported for

@@ -21,7 +21,7 @@ namespace Camera.UI.ViewModel
 
                 // Single-screen sources are kept only when their display name is among the
                 // existing screens.
-                if (deviceType == Camera.Common.VideoDeviceType.Screen || deviceType == Camera.Common.VideoDeviceType.ScreenVideoSource)
+                if (deviceType == Camera.Common.VideoDeviceType.Screen || deviceType == Camera.Common.VideoDeviceType.ScreenArea)
                 {
                     string displayName = dnh.GetDisplayName((Camera.Common.ScreenVideoSource)item.StreamingConfiguration.MediaSource.VideoSource);
                     if (existingScreens.Contains(displayName))
@@ -30,7 +30,7 @@ namespace Camera.UI.ViewModel
                         screenControllers.Add(item);
                     }
                 }
-                else if (deviceType == Camera.Common.VideoDeviceType.Combined)
+                else if (deviceType == Camera.Common.VideoDeviceType.VideoMixer)
                 {
                     Camera.Common.CombinedVideoSource combined = (Camera.Common.CombinedVideoSource)item.StreamingConfiguration.MediaSource.VideoSource;
                     // Projects each grouped source to a ScreenVideoSource and filters it with

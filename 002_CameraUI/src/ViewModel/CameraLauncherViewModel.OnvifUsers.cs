@@ -14,9 +14,9 @@ namespace Camera.UI.ViewModel
     {
         private static string ResolveTargetEncoderToken(IMediaSource source, MediaPatch patch)
         {
-            var sessionConfiguration = (source as IStreamingConfiguration)?.StreamingSessionConfiguration;
-            var videoEncoders = sessionConfiguration?.StreamingVideoEncoderConfigurations;
-            var profiles = sessionConfiguration?.StreamingMediaProfiles;
+            var sessionConfiguration = source?.StreamingConfiguration?.StreamingSessionConfiguration;
+            var videoEncoders = sessionConfiguration?.VideoEncoderConfigurations;
+            var profiles = sessionConfiguration?.Profiles;
 
             if (patch.HasProfileToken && profiles != null)
             {
@@ -38,7 +38,7 @@ namespace Camera.UI.ViewModel
             IStreamingController controller, string encToken)
         {
             var affected = new List<IMediaProfile>();
-            var profiles = (controller as IStreamingConfiguration)?.StreamingSessionConfiguration?.StreamingMediaProfiles;
+            var profiles = controller?.StreamingConfiguration?.StreamingSessionConfiguration?.Profiles;
             if (profiles is null)
                 return affected;
 
@@ -47,12 +47,9 @@ namespace Camera.UI.ViewModel
                 var profile = profiles[idx];
                 if (profile is null)
                     continue;
-                // Only profiles with a multicast, persistent or recording stream are stopped and
-                // returned. Other profiles that share the encoder are left running and are never
-                // restarted by StartProfiles.
-                if (!profile.HasRtspMulticast &&
-                    !profile.HasRtspPersistent &&
-                    !profile.HasRecord)
+                // Only started profiles are stopped and returned, so StartProfiles restarts
+                // exactly the streams that ran before.
+                if (!profile.IsStarted)
                     continue;
                 // The encoder token is matched ignoring case here, while the profile lookup in
                 // ResolveTargetEncoderToken compares tokens ordinally.
@@ -70,7 +67,7 @@ namespace Camera.UI.ViewModel
             {
                 try
                 {
-                    controller.StopStreaming(profile);
+                    controller.Stop(profile);
                 }
                 catch (Exception ex)
                 {
@@ -91,7 +88,7 @@ namespace Camera.UI.ViewModel
             {
                 try
                 {
-                    controller.StartStreaming(profile);
+                    controller.Start(profile);
                 }
                 catch (Exception ex)
                 {
@@ -116,21 +113,21 @@ namespace Camera.UI.ViewModel
 
         private OnvifUsersSnapshot BuildOnvifUsersSnapshot()
         {
-            // When no settings are present, the mode defaults to OnvifServer. Users are editable
+            // When no settings are present, the mode defaults to PerUser. Users are editable
             // only in that mode and while not suspended.
-            var mode = Settings?.InstanceMode ?? CameraInstanceMode.OnvifServer;
+            var mode = Settings?.CameraInstanceMode ?? CameraInstanceMode.PerUser;
             var snapshot = new OnvifUsersSnapshot
             {
                 Mode = mode.ToString(),
                 Suspended = isSuspendedForSharedCameraInstance,
-                Editable = mode == CameraInstanceMode.OnvifServer && !isSuspendedForSharedCameraInstance
+                Editable = mode == CameraInstanceMode.PerUser && !isSuspendedForSharedCameraInstance
             };
 
             var combiner = UsersCombiner;
             List<CameraUser> users = null;
             try
             {
-                var loaded = combiner?.LoadAllUsers();
+                var loaded = combiner?.Users;
                 if (loaded != null)
                     users = new List<CameraUser>(loaded);
             }

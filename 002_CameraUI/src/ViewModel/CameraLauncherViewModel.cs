@@ -9,7 +9,6 @@ using System.Windows.Threading;
 
 using AutoUpdaterDotNET;
 using Camera.Common;
-using Camera.UI.Helpers;
 using Camera.UI.LocalControl;
 using Camera.UI.PortForwarding;
 using Camera.UI.Properties;
@@ -56,6 +55,8 @@ namespace Camera.UI.ViewModel {
         private const int ResumePortWaitMaxAttempts = 120;
         private const int MaxSavedMacWaitAttempts = 6;
         private const int SavedMacWaitPollIntervalMs = 2000;
+        private const string RTSP_PATH_SEPARATOR = "/";
+        private const string RTSP_PATH_PREFIX = "/";
 
         private SharedResumeWorker sharedResumeWorker;
         private int mediaReloadCompleted = 0;
@@ -72,7 +73,7 @@ namespace Camera.UI.ViewModel {
         /// </summary>
         internal CameraStatusSnapshot GetStatusSnapshot()
         {
-            var mode = Settings?.Mode.ToString();
+            var mode = Settings?.CameraInstanceMode.ToString();
             return new CameraStatusSnapshot(
                 isLaunched,
                 isSuspendedForSharedCameraInstance,
@@ -91,7 +92,7 @@ namespace Camera.UI.ViewModel {
             if (!isLaunched)
                 return new CameraPullInfoSnapshot(false, 0, null, null, null, 0);
 
-            int viewers = liveStreamer != null ? liveStreamer.GetViewersCount() : 0;
+            int rtspPort = liveStreamer != null ? liveStreamer.RtspPort : 0;
 
             string streamPath = null;
             // Stays at zero when the matching profile has no video encoder configuration.
@@ -104,21 +105,21 @@ namespace Camera.UI.ViewModel {
             {
                 foreach (var cam in cams)
                 {
-                    var controllers = cam?.StreamingControllers;
+                    var controllers = cam?.MediaControllers;
                     if (controllers == null) continue;
                     foreach (var controller in controllers) {
-                        var mediaProfiles = controller?.Session?.StreamingConfiguration?.MediaProfiles;
+                        var mediaProfiles = controller?.StreamingConfiguration?.StreamingSessionConfiguration?.Profiles;
                         if (mediaProfiles == null) continue;
 
                         foreach (var mp in mediaProfiles) {
-                            if (mp?.RtspSource == null || string.IsNullOrEmpty(mp.RtspSource.Path)) continue;
+                            if (mp?.RuntimeInfo == null || string.IsNullOrEmpty(mp.RuntimeInfo.StreamName)) continue;
 
                             bool isMatch = profileToken != null
-                                ? string.Equals(mp.ProfileToken, profileToken, StringComparison.Ordinal)
-                                : mp.IsDefault;
+                                ? string.Equals(mp.Token, profileToken, StringComparison.Ordinal)
+                                : mp == mediaProfiles[0];
                             if (!isMatch) continue;
 
-                            streamPath = mp.RtspSource.Path;
+                            streamPath = mp.RuntimeInfo.StreamName;
                             var vc = mp.VideoEncoderConfiguration;
                             if (vc != null)
                                 encoding = vc.Encoding;
@@ -139,8 +140,8 @@ namespace Camera.UI.ViewModel {
             // whole snapshot.
             try 
             {
-                if (UsersCombiner != null && UsersCombiner.GetAllUsers() != null)
-                    users = new List<CameraUser>(UsersCombiner.GetAllUsers());
+                if (UsersCombiner != null && UsersCombiner.Users != null)
+                    users = new List<CameraUser>(UsersCombiner.Users);
             }
             catch
             {
@@ -154,17 +155,17 @@ namespace Camera.UI.ViewModel {
                 foreach (var u in users)
                 {
                     if (u == null) continue;
-                    if (string.IsNullOrWhiteSpace(u.GetLogin())) continue;
-                    if (string.IsNullOrWhiteSpace(u.GetPassword())) continue;
-                    username = u.GetLogin();
-                    password = u.GetPassword();
+                    if (string.IsNullOrWhiteSpace(u.Username)) continue;
+                    if (string.IsNullOrWhiteSpace(u.Password)) continue;
+                    username = u.Username;
+                    password = u.Password;
                     break;
                 }
             }
 
             // Launched is reported as true even when no stream path or user was found, so callers
             // must check those for null.
-            return new CameraPullInfoSnapshot(true, viewers, streamPath, username, password, encoding);
+            return new CameraPullInfoSnapshot(true, rtspPort, streamPath, username, password, encoding);
         }
 
         /// <summary>
@@ -181,26 +182,26 @@ namespace Camera.UI.ViewModel {
 
             foreach (var cam in cams)
             {
-                var info = cam?.CameraInformation;
+                var info = cam?.Info;
                 if (info == null) continue;
-                string host = info.Host;
+                string host = info.IpAddress;
                 if (string.IsNullOrWhiteSpace(host)) continue;
 
                 string rtspPath = null;
-                var controllers = cam.StreamingControllers;
+                var controllers = cam.MediaControllers;
                 if (controllers != null)
                 {
                     foreach (var controller in controllers)
                     {
-                        var mediaProfiles = controller?.Session?.StreamingConfiguration?.MediaProfiles;
+                        var mediaProfiles = controller?.StreamingConfiguration?.StreamingSessionConfiguration?.Profiles;
                         if (mediaProfiles == null) continue;
 
                         // Without a default profile the last profile that has a path wins; a
                         // default profile stops the scan at itself.
                         foreach (var mp in mediaProfiles) {
-                            if (mp?.RtspSource == null || string.IsNullOrEmpty(mp.RtspSource.Path)) continue;
-                            rtspPath = mp.RtspSource.Path;
-                            if (mp.IsDefault) break;
+                            if (mp?.RuntimeInfo == null || string.IsNullOrEmpty(mp.RuntimeInfo.StreamName)) continue;
+                            rtspPath = mp.RuntimeInfo.StreamName;
+                            if (mp == mediaProfiles[0]) break;
                         }
                         // Only the first controller that yields a path is used for this camera.
                         if (rtspPath != null) break;
@@ -209,16 +210,16 @@ namespace Camera.UI.ViewModel {
 
                 // The prefix is added once; a path already starting with the separator is kept as
                 // is. A null or empty path stays unchanged, and the camera is still listed.
-                if (!string.IsNullOrEmpty(rtspPath) && !rtspPath.StartsWith("RTSP_PATH_SEPARATOR"))
-                    rtspPath = "RTSP_PATH_PREFIX" + rtspPath;
+                if (!string.IsNullOrEmpty(rtspPath) && !rtspPath.StartsWith(RTSP_PATH_SEPARATOR))
+                    rtspPath = RTSP_PATH_PREFIX + rtspPath;
 
                 list.Add(new CameraEndpointDto
                 {
-                    Host = info.Host,
-                    OnvifPort = info.OnvifPort,
+                    Host = info.IpAddress,
+                    OnvifPort = info.Port,
                     RtspPort = info.RtspPort,
                     RtspPath = rtspPath,
-                    Label = info.Name
+                    Label = info.CameraName
                 });
             }
 

@@ -289,16 +289,16 @@ internal sealed class SharedResumeWorker
 
     private string StopReason(int sequence)
     {
-        // Disposal is checked first, then suspension, then a changed sequence. Only the first
+        // Disposal is checked first, then the end of the suspension, then a changed sequence. Only the first
         // matching reason is reported.
         if (steps.IsDisposed())
         {
             return "source_disposed";
         }
 
-        if (steps.IsSuspended())
+        if (!steps.IsSuspended())
         {
-            return "source_suspended";
+            return "source_resumed";
         }
 
         if (steps.CurrentSequence() != sequence)
