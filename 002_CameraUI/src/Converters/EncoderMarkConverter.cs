@@ -46,7 +46,7 @@ namespace Camera.UI.Converters
         {
             switch (acceleration)
             {
-                case HwAccelerationType.Full:
+                case HwAccelerationType.Hardware:
                     return EncoderMark.HW;
                 case HwAccelerationType.Partial:
                     return EncoderMark.Partial;
