@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Resources;
 using System.Runtime.Serialization;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
@@ -90,6 +93,7 @@ namespace Camera.UI.InputSources.Tests
             setInputs(builder);
             Assert.True(builder.IsEnabled, kind);
             Assert.True(builder.IsReady, kind);
+            Assert.Contains(PageResourceKey(builder.UIPage), PageResourceKeys());
             MediaSource built = builder.BuildMediaSource();
             Assert.Equal(builder.DeviceType, built.VideoSource.DeviceType);
 
@@ -146,6 +150,25 @@ namespace Camera.UI.InputSources.Tests
             builder.Media4 = builder.Media4 == null ? null : Inputs[0];
             builder.WallResolution = MediaExtensions.CreateVideoMode(1280, 720, 30, null).Resolution;
             builder.Divider = CombinedVideoSourceDivider.VerticalDivider;
+        }
+
+        /// <summary>
+        /// The compiled page a UIPage names, as the dialog loads it ("/Camera.UI;component/..").
+        /// </summary>
+        private static string PageResourceKey(string uiPage)
+        {
+            const string Prefix = "/Camera.UI;component/";
+            Assert.StartsWith(Prefix, uiPage);
+            return Path.ChangeExtension(uiPage.Substring(Prefix.Length), ".baml").ToLowerInvariant();
+        }
+
+        private static IList<string> PageResourceKeys()
+        {
+            using (Stream stream = typeof(InputSourceBuilderBase).Assembly.GetManifestResourceStream("Camera.UI.g.resources"))
+            using (var reader = new ResourceReader(stream))
+            {
+                return reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key).ToList();
+            }
         }
 
         private static string Serialize(MediaSource mediaSource)
