@@ -10,6 +10,11 @@ namespace Camera.Common
     [DataContract]
     public abstract class AudioSource : InputSourceBase
     {
+        /// <summary>
+        /// Name of the entry that stands for no chosen audio source.
+        /// </summary>
+        public const string SELECTION_NOT_SET = "Not set";
+
         protected AudioSource(string name, int numOfChannels, int sourceNumber)
             : base(name, sourceNumber)
         {
