@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using Camera.Common;
 using Microsoft.Win32;
 using log4net;
+using Camera.GstLiveStreamerAndEncoder;
 
 namespace Camera.UI
 {

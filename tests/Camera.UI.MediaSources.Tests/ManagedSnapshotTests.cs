@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder;
 using Xunit;
 
 namespace Camera.UI.MediaSources.Tests

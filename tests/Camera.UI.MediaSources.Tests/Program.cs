@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder;
 using Camera.Common.PortForwarding;
 
 namespace Camera.UI.MediaSources.Tests
