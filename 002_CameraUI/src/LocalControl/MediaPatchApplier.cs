@@ -21,14 +21,14 @@ namespace Camera.UI.LocalControl
         {
             if (patch.HasControllerType)
             {
-                // A null controller list is treated as empty, so any controller_type then fails
+                // A null controller list is treated as empty, so any controllerType then fails
                 // with the "not a supported controller" message. The name must match exactly,
                 // including case.
                 var controller = (supportedControllers ?? new IStreamingControllerType[0])
                     .FirstOrDefault(t => t != null && t.IsMediaSourceSupported(source)
                                           && string.Equals(t.Name, patch.ControllerType, StringComparison.Ordinal));
                 if (controller == null)
-                    return "controller_type: \'" + patch.ControllerType + "\' is not a supported controller";
+                    return "controllerType: \'" + patch.ControllerType + "\' is not a supported controller";
 
                 // The controller branch casts to the concrete MediaSource and
                 // StreamingConfiguration; a source of another IMediaSource type throws
@@ -72,7 +72,7 @@ namespace Camera.UI.LocalControl
                         }
                     }
                     if (ve == null)
-                        return "profile_token: \'" + patch.ProfileToken + "\' is not a known profile";
+                        return "profileToken: \'" + patch.ProfileToken + "\' is not a known profile";
                 }
                 else
                 {
