@@ -152,6 +152,7 @@ namespace Camera.UI.ViewModel
                         if (ShouldWaitForSharedPortsOnLaunch(expectedBaselineSequence))
                             WaitForSharedPortsFreeOnLaunch(ComputeExpectedSharedPorts());
 
+                        allIpsWithMac = Camera.Common.Extensions.GetAllMacsAndIp4Addresses().ToArray();
                         RefreshAppWindowMediaSources();
                         var launched = cameraLauncher.Launch(Settings.CameraName, Theme == null ? null : Theme.SnapshotStream, isRetry);
                         isSuspendedForSharedCameraInstance = false;
@@ -234,10 +235,19 @@ namespace Camera.UI.ViewModel
             ReconnectChangedDevice(deviceType, estimatedChangeType, additionalParameter);
         }
 
+        /// <summary>
+        /// A settings reload (every setting changed) reloads the media sources too and records it
+        /// for the shared resume (ReloadForResume).
+        /// </summary>
         private void OnSettingsPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             ChangeTracker.Bump();
-            if (e.PropertyName == nameof(ICameraSettings.IsRemoteServiceInstalled))
+            if (string.IsNullOrEmpty(e.PropertyName))
+            {
+                ((MediaSourcesCombiner)factory.Resolve<IMediaSourcesCombiner>()).Load();
+                Volatile.Write(ref mediaReloadCompleted, 1);
+            }
+            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(ICameraSettings.IsRemoteServiceInstalled))
                 RefreshRemoteServiceAffordances();
         }
 
@@ -274,8 +284,8 @@ namespace Camera.UI.ViewModel
         }
 
         /// <summary>
-        /// Takes the launch address from the last network scan (MAC and IP pairs) when the saved
-        /// address is no longer one of this machine's addresses.
+        /// Checks the saved launch address against the network scan cached at the last launch
+        /// (MAC and IP pairs), while the adapters may still be coming back after a session switch.
         /// </summary>
         private void ResolveLaunchIpAddressFromCachedScan()
         {

@@ -298,7 +298,7 @@ internal sealed class SharedResumeWorker
 
         if (!steps.IsSuspended())
         {
-            return "source_resumed";
+            return "source_not_suspended";
         }
 
         if (steps.CurrentSequence() != sequence)
