@@ -43,6 +43,17 @@ namespace Camera.UI.Launcher.Tests
             Assert.Equal("pw", input.Users[1].Password);
         }
 
+        [Theory]
+        [InlineData(CameraInstanceMode.ManagedPerUser, false, false, true, "RejectedManaged")]
+        [InlineData(CameraInstanceMode.PerUser, true, true, true, "Allowed")]
+        [InlineData(CameraInstanceMode.OneBox, true, false, false, "RejectedReadOnlyAlias")]
+        [InlineData(CameraInstanceMode.PerUser, false, true, false, "RejectedMediaReadOnly")]
+        [InlineData(CameraInstanceMode.OneBox, false, false, false, "Allowed")]
+        public void PatchIsGatedByTheInstanceMode(CameraInstanceMode mode, bool alias, bool readOnly, bool remoteRow, string expected)
+        {
+            Assert.Equal(expected, InstanceModeGate.EvaluateMediaWrite(mode, alias, readOnly, remoteRow).ToString());
+        }
+
         [Fact]
         public void MediaSourcesListEachSourceUnderTheIdItsPatchTakes()
         {
