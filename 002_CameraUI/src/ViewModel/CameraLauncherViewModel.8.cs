@@ -117,7 +117,7 @@ namespace Camera.UI.ViewModel
                         case VideoDeviceType.Webcam:
                         {
                             // controllers are picked by the additionalParameter attached to the camera
-                            // ie. the camera name
+                            // ie. the webcam's device path
                             liveControllers = Extensions.GetMatchingWebcamControllers(this.cameras, (string)additionalParameter);
                             break;
                         }

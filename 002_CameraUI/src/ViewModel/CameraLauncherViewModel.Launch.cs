@@ -222,7 +222,7 @@ namespace Camera.UI.ViewModel
 
         private void DeviceListChanged(object sender, DeviceListChangedEventArgs e)
         {
-            RestartMediaAsync(VideoDeviceType.Webcam, e.ChangeType, e.DeviceName);
+            RestartMediaAsync(VideoDeviceType.Webcam, e.ChangeType, e.DevicePath);
         }
 
         private void AppWindowOpenedOrClosed(object sender, AppWindowChangedEventArgs e)
