@@ -30,7 +30,7 @@ namespace Camera.OnvifProtocol
         {
             this.cameraUsersCombiner = cameraUsersCombiner;
 
-            this.ScopesResponse = this.LoadFromXml<GetScopesResponse>("Scopes.xml");
+            this.ScopesResponse = this.LoadFromXml<GetScopesResponse>("Scopes");
 
             // A null or empty list keeps the template scopes. Only Configurable scopes are
             // appended, after the template ones, and duplicates are not removed.
@@ -44,8 +44,8 @@ namespace Camera.OnvifProtocol
                 this.ScopesResponse.Scopes = newScopes.ToArray();
             }
 
-            this.DeviceServiceCapabilities = this.LoadFromXml<DeviceServiceCapabilities>("DeviceServiceCapabilities.xml");
-            this.GetCapabilitiesResponse = this.LoadFromXml<GetCapabilitiesResponse>("GetCapabilitiesResponse.xml");
+            this.DeviceServiceCapabilities = this.LoadFromXml<DeviceServiceCapabilities>("DeviceServiceCapabilities");
+            this.GetCapabilitiesResponse = this.LoadFromXml<GetCapabilitiesResponse>("GetCapabilitiesResponse");
             // Capability sections missing from the XML stay null; they are not created.
             if (this.GetCapabilitiesResponse.Capabilities.Device != null)
                 this.GetCapabilitiesResponse.Capabilities.Device.XAddr = deviceUri;
@@ -58,14 +58,14 @@ namespace Camera.OnvifProtocol
             // empty string.
             this.NetworkGatewayResponse = new NetworkGateway { IPv4Address = string.IsNullOrWhiteSpace(gateway) ? null : new[] { gateway } };
 
-            this.GetNetworkInterfacesResponse = this.LoadFromXml<GetNetworkInterfacesResponse>("GetNetworkInterfacesResponse.xml");
+            this.GetNetworkInterfacesResponse = this.LoadFromXml<GetNetworkInterfacesResponse>("GetNetworkInterfacesResponse");
             // Only the first interface and its first manual IPv4 entry are updated, and both must
             // exist in the template.
             this.GetNetworkInterfacesResponse.NetworkInterfaces[0].IPv4.Config.Manual[0].Address = ipAddress;
             this.GetNetworkInterfacesResponse.NetworkInterfaces[0].IPv4.Config.Manual[0].PrefixLength = prefixLength;
             this.GetNetworkInterfacesResponse.NetworkInterfaces[0].Info.HwAddress = macAddress;
 
-            this.GetServicesResponse = this.LoadFromXml<GetServicesResponse>("GetServicesResponse.xml");
+            this.GetServicesResponse = this.LoadFromXml<GetServicesResponse>("GetServicesResponse");
             // A service whose namespace is missing from the template is skipped, and its XAddr
             // stays as loaded.
             this.ReplaceXAddrForService(this.GetServicesResponse, "http://www.onvif.org/ver10/device/wsdl", deviceUri);

@@ -189,7 +189,7 @@ namespace Camera.OnvifProtocol
                             streamer.RtspPort,
                             baseCameraName + "-" +
                             OnvifCameraLauncher.TruncateString(
-                                Extensions.TrimExtraSymbols(
+                                Camera.Common.Extensions.TrimExtraSymbols(
                                     ProtocolIdentityHelpers.GetProtocolIdentityName(mediaSource))),
                             streamer,
                             new[] { mediaSource },

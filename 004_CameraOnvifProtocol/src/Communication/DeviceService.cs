@@ -489,7 +489,7 @@ namespace Camera.OnvifProtocol.Communication
             {
                 new()
                 {
-                    Username = Extensions.OnvifSystemAlwaysAuthenticatedUserName
+                    Username = Camera.Common.Extensions.OnvifSystemAlwaysAuthenticatedUserName
                 }
             });
         }

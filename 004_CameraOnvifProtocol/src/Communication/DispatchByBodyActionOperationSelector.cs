@@ -5,7 +5,7 @@ using System.ServiceModel.Dispatcher;
 using System.Xml;
 using System.ServiceModel.Channels;
 
-using Extensions = Camera.OnvifProtocol.Code.Common.Extensions;
+using Extensions = Camera.OnvifProtocol.Extensions;
 
 
 namespace Camera.OnvifProtocol.Communication

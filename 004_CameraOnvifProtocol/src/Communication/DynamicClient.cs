@@ -5,6 +5,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Text;
 using System.Xml;
+using Camera.OnvifProtocol.Search;
 
 namespace Camera.OnvifProtocol.Communication
 {

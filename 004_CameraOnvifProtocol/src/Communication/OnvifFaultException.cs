@@ -12,6 +12,14 @@ namespace Camera.OnvifProtocol.Communication
         }
 
         /// <summary>
+        /// The reason code (an OnvifFaultReasonCode name) becomes the reason text and a subcode in
+        /// the device service namespace under code, e.g. env:Sender / tds:UserDoesntExist.
+        /// </summary>
+        public OnvifFaultException( FaultCode code, string reasonCode ) : base( reasonCode, code.Create( ParseFaultCode( "tds:" + reasonCode ) ) )
+        {
+        }
+
+        /// <summary>
         /// Each '/'-separated level is "prefix:name", so "wsan:ActionNotSupported" gives one level
         /// named ActionNotSupported in the action fault namespace. A level without a colon throws
         /// IndexOutOfRangeException.
@@ -24,7 +32,7 @@ namespace Camera.OnvifProtocol.Communication
 
             list.ForEach( item => { item[0] = GetNamespaceByPrefix( item[0] ); } );
 
-            return list.Select( item => new Tuple<string, string>( item[1], item[0] ) ).ToArray().CreateFaultCode();
+            return Extensions.CreateFaultCode( list.Select( item => new Tuple<string, string>( item[1], item[0] ) ).ToArray() );
         }
 
         private static string GetNamespaceByPrefix( string prefix )
