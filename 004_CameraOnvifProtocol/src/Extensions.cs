@@ -16,6 +16,7 @@ using System.Management;
 using Camera.Common;
 using Camera.Common.PortForwarding;
 using log4net;
+using Shared;
 
 namespace Camera.OnvifProtocol
 {

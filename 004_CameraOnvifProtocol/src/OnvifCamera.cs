@@ -43,7 +43,7 @@ namespace Camera.OnvifProtocol
 			ICameraEventsProducer cameraEventsProducer, IPortForwardingSettings portForwardingSettings)
 		{
 			string storedFileName = Path.Combine(Camera.Common.Extensions.WorkingFolder, string.Format("{0}.xml", cameraName));
-			if (launchingSettings.CameraInstanceMode == CameraInstanceMode.Standalone)
+			if (launchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox)
 			{
 				// Standalone instances store the file in the shared application data folder. All
 				// others store it per user.
@@ -67,7 +67,7 @@ namespace Camera.OnvifProtocol
 			var license = (DeskCameraLicense) System.ComponentModel.LicenseManager.Validate(this.GetType(), this);
 
 			var features = license.LicenseInformation.Features;
-			bool isRestricted = !features.HasFlag(LicenseFeatures.ProfessionalEdition);
+			bool isRestricted = !features.HasFlag(LicenseFeatures.IgnoreDeviceId);
 			// A restricted edition must be activated on this very device.
 			if (isRestricted && license.LicenseInformation.ActivationData.DeviceId != Extensions.GetDeviceId())
 				throw new LicenseActivationException();
@@ -120,7 +120,7 @@ namespace Camera.OnvifProtocol
 						Log.Warn("StoredProperties:" + this.storedPropertiesFileName, ex);
 				}
 
-			    var isStandalone = launchingSettings.CameraInstanceMode == CameraInstanceMode.Standalone;
+			    var isStandalone = launchingSettings.CameraInstanceMode == CameraInstanceMode.OneBox;
 
 				var storedMac = storedProperties?.Mac;
 				var storedSuffix = storedProperties?.IdentitySuffix;
@@ -422,7 +422,7 @@ namespace Camera.OnvifProtocol
 		{
 			if (LicenseManager.Instance == null
 				|| LicenseManager.Instance.LicenseStatus == null
-				|| LicenseManager.Instance.LicenseStatus.State != LicenseState.Valid)
+				|| LicenseManager.Instance.LicenseStatus.State != LicenseState.Ok)
 			{
 				// A missing licence status, or any state other than Valid, stops the camera.
 				this.Stop();

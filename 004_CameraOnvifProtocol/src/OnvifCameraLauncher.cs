@@ -116,7 +116,7 @@ namespace Camera.OnvifProtocol
 
                 // Combined mode needs one ONVIF port when any source exists and none otherwise.
                 // Separate mode needs one port per source, so 3 sources give 1 or 3.
-                onvifCameraCount = launchMode == CameraLaunchMode.Combined
+                onvifCameraCount = launchMode == CameraLaunchMode.MultipleChannels
                     ? (mediaSources.Any() ? 1 : 0)
                     : mediaSources.Length;
                 owner = PortReservationService.ResolveOwnerKey(instanceMode);
@@ -158,7 +158,7 @@ namespace Camera.OnvifProtocol
 
                 launchIpAddress = settings.LaunchIpAddress;
 
-                if (launchMode == CameraLaunchMode.Combined)
+                if (launchMode == CameraLaunchMode.MultipleChannels)
                 {
                     if (mediaSources.Any())
                     {
@@ -176,7 +176,7 @@ namespace Camera.OnvifProtocol
                             settings));
                     }
                 }
-                else if (launchMode == CameraLaunchMode.Separate)
+                else if (launchMode == CameraLaunchMode.MultipleCameras)
                 {
                     var num = 0;
                     mediaSources.ToList().ForEach(mediaSource =>

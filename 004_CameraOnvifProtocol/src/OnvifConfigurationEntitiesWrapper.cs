@@ -996,15 +996,15 @@ namespace Camera.OnvifProtocol
             switch (input)
             {
                 case TransportProtocol.UDP:
-                    return StreamingTransport.UdpUni;
+                    return StreamingTransport.Udp;
                 case TransportProtocol.TCP:
                 case TransportProtocol.RTSP:
-                    return StreamingTransport.TcpUni;
+                    return StreamingTransport.Tcp;
                 case TransportProtocol.HTTP:
-                    return StreamingTransport.HttpUni;
+                    return StreamingTransport.Http;
                 default:
                     {
-                        return StreamingTransport.UdpUni;
+                        return StreamingTransport.Udp;
                     }
             }
         }
