@@ -221,7 +221,7 @@ namespace Camera.OnvifProtocol
 
                 ConfirmLaunchOrThrow(owner, plan);
             }
-            catch (CommunicationException)
+            catch (Exception ex) when (ex is CommunicationException || ex is PortReservationException)
             {
                 // On a first attempt only the cameras are disposed and the streamer keeps running.
                 // On a retry the streamer is stopped as well. Either way the exception is rethrown

@@ -134,7 +134,8 @@ namespace Camera.OnvifProtocol.Communication
                     case "password":
                         string type = xmlDict.GetAttribute("Type");
                         const string passwordDigest = "PasswordDigest";
-                        if (type == passwordDigest)
+                        // Clients send the token profile URI ending in "#PasswordDigest".
+                        if (type != null && type.EndsWith(passwordDigest, StringComparison.Ordinal))
                         {
                             xmlDict.Read();
                             user.Password = xmlDict.ReadContentAsString();
