@@ -1,5 +1,3 @@
-using Camera.Common;
-
 namespace Camera.OnvifProtocol.Communication.Events
 {
     /// <summary>
