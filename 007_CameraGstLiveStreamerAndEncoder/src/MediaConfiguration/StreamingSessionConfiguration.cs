@@ -17,7 +17,7 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
     [KnownType(typeof(StreamingSessionConfiguration))]
     internal class StreamingSessionConfiguration : INotifyPropertyChanged, IStreamingSessionConfiguration
     {
-        private readonly object lockObject;
+        private object lockObject;
         private IMediaProfile[] profiles;
         private VideoModeEx sourceConnectionMode;
 
@@ -26,7 +26,8 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
         public StreamingSessionConfiguration(
             IEnumerable<IEncoderConfigurationForVideo> videoEncoderConfigurations, 
             IEnumerable<IEncoderConfigurationForAudio> audioEncoderConfigurations,
-            IEnumerable<IMediaProfile> profiles
+            IEnumerable<IMediaProfile> profiles,
+            VideoModeEx sourceConnectionMode = null
            )
         {
             lockObject = new object();
@@ -341,6 +342,15 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
                  OnPropertyChanged(nameof(SourceConnectionMode));
              }
          }
+
+        /// <summary>
+        /// The serializer runs no constructor, so a loaded session gets its lock here.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            lockObject = new object();
+        }
 
         [NotifyPropertyChangedInvocator]
         protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
