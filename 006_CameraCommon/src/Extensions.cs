@@ -33,6 +33,11 @@ namespace Camera.Common
         /// </summary>
         private const int LockRetryDelayMs = 20;
 
+        /// <summary>
+        /// The user name the ONVIF device reports when the camera has no named users.
+        /// </summary>
+        public const string OnvifSystemAlwaysAuthenticatedUserName = "admin";
+
         private static string workingFolder;
 
         /// <summary>

@@ -16,6 +16,10 @@ namespace Camera.Common
         IEncoderConfigurationForAudio AudioEncoderConfiguration { get; }
         RtspUrlNamingStrategy RtspUrlNaming { get; }
         /// <summary>
+        /// A fixed profile cannot be deleted by an ONVIF client.
+        /// </summary>
+        bool IsFixed { get; }
+        /// <summary>
         /// Set by the streaming controller when it starts or stops the profile.
         /// </summary>
         bool IsStarted { get; set; }
