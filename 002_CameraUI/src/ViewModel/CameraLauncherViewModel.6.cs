@@ -213,14 +213,14 @@ namespace Camera.UI.ViewModel
             // and a null list is skipped.
             Cameras?.ToList().ForEach(item =>
             {
-                SetStateChangedHandler(item, CameraStateChanged, true);
+                ((OnvifCamera)item).StateChanged += CameraStateChanged;
             });
         }
         private void UnSubscribeCameras()
         {
             Cameras?.ToList().ForEach(item =>
             {
-                SetStateChangedHandler(item, CameraStateChanged, false);
+                ((OnvifCamera)item).StateChanged -= CameraStateChanged;
             });
         }
 

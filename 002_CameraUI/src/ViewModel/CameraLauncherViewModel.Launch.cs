@@ -328,21 +328,6 @@ namespace Camera.UI.ViewModel
                 .GetActiveTcpListeners().All(item => item.Port != port);
         }
 
-        /// <summary>
-        /// ICamera has no state event; the ONVIF camera raises StateChanged, which is joined here
-        /// by name while the ONVIF camera is not in the build.
-        /// </summary>
-        private static void SetStateChangedHandler(ICamera camera, EventHandler handler, bool add)
-        {
-            var stateChanged = camera.GetType().GetEvent("StateChanged");
-            if (stateChanged == null)
-                return;
-            if (add)
-                stateChanged.AddEventHandler(camera, handler);
-            else
-                stateChanged.RemoveEventHandler(camera, handler);
-        }
-
         private static CameraInstanceMode GetCameraInstanceMode(ICameraSettings settings)
         {
             return settings.CameraInstanceMode;
