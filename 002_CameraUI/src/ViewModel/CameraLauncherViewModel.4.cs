@@ -49,7 +49,7 @@ namespace Camera.UI.ViewModel
             int[] quality;
             int j;
             // Only enabled app-window sources with a session configuration are rebound. Under
-            // manual control, only those marked for video-module auto launch are included.
+            // manual control, only approved sources are included.
             var sources =
                 factory
                     .Resolve<IMediaSourcesCombiner>()
