@@ -39,5 +39,6 @@ namespace Camera.Common
         bool IsLocalSubscriptionServer { get; }
         string SubscriptionSerial { get; }
         string SubscriptionSecretKeyHash { get; }
+        string LicenseServerAddress { get; }
     }
 }

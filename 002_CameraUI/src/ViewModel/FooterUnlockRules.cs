@@ -8,17 +8,17 @@ namespace Camera.UI.ViewModel
 		{
 			// All four conditions must hold; a close request shuts the gate even while unlocked
 			// during onboarding with Settings available.
-			return isUnlocked && licenseState == LicenseState.Onboarding && (availablePages & AppPage.Settings) != 0 && !isCloseRequested;
+			return isUnlocked && licenseState == LicenseState.NoLicense && (availablePages & AppPage.Settings) != 0 && !isCloseRequested;
 		}
 		internal static bool CanToggleLock(
 			CameraInstanceMode mode, bool gateOpen, bool anythingBusy)
 		{
-			return mode != CameraInstanceMode.Empty && gateOpen && !anythingBusy;
+			return mode != CameraInstanceMode.PerUser && gateOpen && !anythingBusy;
 		}
 		internal static bool ShowUnlockLink(CameraInstanceMode mode,
 			bool gateOpen, bool onOptionsApplicationPage, bool isLaunched)
 		{
-			return mode == CameraInstanceMode.Started && gateOpen &&
+			return mode == CameraInstanceMode.ManagedPerUser && gateOpen &&
 				(onOptionsApplicationPage || isLaunched);
 		}
 		internal static bool ShowLockedTag(CameraInstanceMode mode,
@@ -26,7 +26,7 @@ namespace Camera.UI.ViewModel
 		{
 			// A started camera always shows exactly one of the unlock link or the locked tag,
 			// never both.
-			return mode == CameraInstanceMode.Started &&
+			return mode == CameraInstanceMode.ManagedPerUser &&
 				!ShowUnlockLink(mode, gateOpen, onOptionsApplicationPage, isLaunched);
 		}
 		internal static bool CanUnlockFromFooter(CameraInstanceMode mode,

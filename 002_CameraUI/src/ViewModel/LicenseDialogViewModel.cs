@@ -18,6 +18,7 @@ namespace Camera.UI.ViewModel
         private string subscriptionSecretKey;
         private bool isLocalSubscriptionServer;
         private string localSubscriptionServerAddress;
+        private string serverRequestId;
 
         public LicenseDialogViewModel(IFactory factory)
             : base(factory)
@@ -25,17 +26,17 @@ namespace Camera.UI.ViewModel
             LicenseServerAddress = Settings.LicenseServerAddress;
             IsLocalSubscriptionServer = Settings.IsLocalSubscriptionServer;
             LocalSubscriptionServerAddress = Settings.LocalSubscriptionServerAddress;
-            ImportOption = LicenseImportOption.Local;
+            ImportOption = LicenseImportOption.File;
 
             // The command parameter must be a boxed bool; null or any other type makes the cast
             // throw. True picks the activated-file path, false the licence-file path.
             OpenFileCommand = new DelegateCommand(isActivatedObject => SetupFilePath((bool) isActivatedObject),
-                                                  _ => ImportOption == LicenseImportOption.Local
-                                                       || ImportOption == LicenseImportOption.Activated);
+                                                  _ => ImportOption == LicenseImportOption.File
+                                                       || ImportOption == LicenseImportOption.Offline);
 
             // Requests are only offered while the activated-file option is selected.
             ActivationRequestCommand = new DelegateCommand(_ => CreateActivationRequest(),
-                                                           _ => ImportOption == LicenseImportOption.Activated);
+                                                           _ => ImportOption == LicenseImportOption.Offline);
         }
 
         public string ActivatedLicenseFilePath
@@ -65,9 +66,9 @@ namespace Camera.UI.ViewModel
                 // any field it reads changes.
                 switch (ImportOption)
                 {
-                    case LicenseImportOption.Local:
+                    case LicenseImportOption.File:
                         return IsFilePathValid(LicenseFilePath);
-                    case LicenseImportOption.Activated:
+                    case LicenseImportOption.Offline:
                         return IsFilePathValid(ActivatedLicenseFilePath);
                     case LicenseImportOption.Server:
                         // Only an absolute URI passes, so a bare host such as "server:8080"
@@ -212,6 +213,35 @@ namespace Camera.UI.ViewModel
         }
 
         public DelegateCommand OpenFileCommand { get; }
+
+        /// <summary>
+        /// The dialog's OK: imports the chosen licence through the licence client. A licence the
+        /// client refuses ends in its exception, which the caller shows.
+        /// </summary>
+        public void Import()
+        {
+            switch (ImportOption)
+            {
+                case LicenseImportOption.File:
+                    LicenseManager.Instance.ImportLicense(LicenseFilePath);
+                    break;
+                case LicenseImportOption.Offline:
+                    var importer = Factory.Resolve<IActivatedLicenseImporter>();
+                    var check = importer.ValidateActivatedLicenseFile(ActivatedLicenseFilePath, false);
+                    if (!check.IsAccepted)
+                    {
+                        throw new LicenseValidationException(check.Reason);
+                    }
+
+                    importer.ReplaceWithActivatedLicense(check, null);
+                    break;
+                case LicenseImportOption.Server:
+                    // The request is registered at the licence server once; its id is kept so a
+                    // second OK asks for the same request's licence.
+                    LicenseManager.Instance.ImportActivatedLicenseFromLocalServer(LicenseServerAddress, () => serverRequestId, id => serverRequestId = id, string.Empty);
+                    break;
+            }
+        }
 
         protected override void Dispose(bool disposing)
         {

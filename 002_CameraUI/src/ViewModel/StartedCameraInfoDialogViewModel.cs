@@ -36,7 +36,7 @@ namespace Camera.UI.ViewModel
 			{
 				// The completion callback can arrive off the UI thread, so the message is
 				// marshalled to the main thread before showing.
-				Factory.Resolve<ILiveStreamer>().RunPreviewTest(profile, () => RunFromMainThread(() => DialogService.Show(Theme.StartedCameraInfo.PreviewMediaText, Theme.Title)), TestVideoRendererType.Auto);
+				Factory.Resolve<ILiveStreamer>().RunPreviewTest(profile, () => RunFromMainThread(() => DialogService.Show(Theme.StartedCameraInfo.PreviewMediaText, Theme.Title, MessageBoxButton.OK)), TestVideoRendererType.Auto);
 			}
 			catch (Exception ex)
 			{
