@@ -10,14 +10,19 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 	[KnownType(typeof(MfScreenFallbackStreamingControllerType))]
 	[DataContract]
 	class MfScreenFallbackStreamingControllerType : GStreamingControllerTypeBase {
+		/// <summary>
+		/// Prefix of the type name, telling Media Foundation back ends apart from GStreamer ones.
+		/// </summary>
+		private const string internalNameNamespace = "MediaFoundation.";
+
 		private AudioEncoderCapability[] audioEncoderCapabilities;
 		private VideoEncoderCapability[] videoEncoderCapabilities;
 
 		public override AudioEncoderCapability[] AudioEncoderCapabilities {
 			// Built once on first read and cached; only A-law at 64 and 8, and AAC at 64 and 48.
 			get { return audioEncoderCapabilities ?? (audioEncoderCapabilities = new[] {
-				new AudioEncoderCapability(AudioEncodingType.Alaw, new []{64}, new []{ 8 }),
-				new AudioEncoderCapability(AudioEncodingType.Aac, new []{64}, new []{ 48 })
+				new AudioEncoderCapability(AudioEncodingType.G711, new []{64}, new []{ 8 }),
+				new AudioEncoderCapability(AudioEncodingType.AAC, new []{64}, new []{ 48 })
 			}); }
 		}
 
@@ -55,7 +60,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 		/// 320x200.
 		/// </summary>
 		public override bool IsMediaSourceSupported(IMediaSource mediaSource) {
-			bool hasCompatibleAudioDevice = !mediaSource.HasAudio || mediaSource.AudioSource.DeviceType == AudioDeviceType.FakeDevice;
+			bool hasCompatibleAudioDevice = !mediaSource.HasAudio || mediaSource.AudioSource.DeviceType == AudioDeviceType.None;
 
 			bool hasVideo = mediaSource.HasVideo && IsCompatibleVideoDeviceType(mediaSource.VideoSource.DeviceType);
 
@@ -67,7 +72,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 		}
 
 		public override bool IsCompatibleVideoDeviceType(VideoDeviceType videoDeviceType) {
-			return videoDeviceType == VideoDeviceType.Screen || videoDeviceType == VideoDeviceType.Window;
+			return videoDeviceType == VideoDeviceType.Screen || videoDeviceType == VideoDeviceType.ScreenArea;
 		}
 
 		public override bool CanChangeResolution(VideoEncoderCapability capability, VideoModeEx videoMode) {
