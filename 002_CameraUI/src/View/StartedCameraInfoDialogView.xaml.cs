@@ -36,7 +36,7 @@ namespace Camera.UI.View
                     return;
                 }
                 this.selectedTreeViewItemData = value;
-                this.OnPropertyChanged("SelectedItemDataContext");
+                this.OnPropertyChanged("SelectedTreeViewItemData");
             }
         }
 

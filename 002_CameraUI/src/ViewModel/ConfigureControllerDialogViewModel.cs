@@ -1,0 +1,86 @@
+using System.Linq;
+using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder;
+
+namespace Camera.UI.ViewModel
+{
+    /// <summary>
+    /// The streaming controller of one media source and the mode its device is connected in.
+    /// </summary>
+    internal class ConfigureControllerDialogViewModel : ViewModelBase
+    {
+        private IStreamingControllerType controllerType;
+        private VideoModeEx videoMode;
+
+        public ConfigureControllerDialogViewModel(IFactory factory, MediaSource mediaSource, ILiveStreamer liveStreamer)
+            : base(factory)
+        {
+            MediaSource = mediaSource;
+            ControllerTypes = liveStreamer.AssignableControllerTypes.Where(item => item.IsMediaSourceSupported(mediaSource)).ToArray();
+            var configuration = mediaSource.StreamingConfiguration;
+            ControllerType = configuration == null
+                ? liveStreamer.GetDefaultControllerType(mediaSource)
+                : ControllerTypes.FirstOrDefault(item => item.Name == configuration.ControllerType.Name) ?? configuration.ControllerType;
+            VideoMode = configuration == null ? ControllerType?.PickDefaultConnectionMode(mediaSource) : configuration.SourceConnectionMode;
+        }
+
+        public MediaSource MediaSource { get; }
+
+        public IStreamingControllerType[] ControllerTypes { get; }
+
+        public IStreamingControllerType ControllerType
+        {
+            get { return controllerType; }
+            set
+            {
+                if (Equals(value, controllerType))
+                    return;
+                controllerType = value;
+                OnPropertyChanged(nameof(ControllerType));
+                OnPropertyChanged(nameof(VideoModes));
+            }
+        }
+
+        /// <summary>
+        /// The connection modes the chosen controller offers for the source.
+        /// </summary>
+        public VideoModeEx[] VideoModes
+        {
+            get { return ControllerType == null ? new VideoModeEx[0] : ControllerType.GetSupportedConnectionModes(MediaSource); }
+        }
+
+        public VideoModeEx VideoMode
+        {
+            get { return videoMode; }
+            set
+            {
+                if (Equals(value, videoMode))
+                    return;
+                videoMode = value;
+                OnPropertyChanged(nameof(VideoMode));
+            }
+        }
+
+        /// <summary>
+        /// Another controller gets a new streaming configuration of its own; the connection mode is
+        /// then set on the source's configuration.
+        /// </summary>
+        public void Apply()
+        {
+            var configuration = MediaSource.StreamingConfiguration;
+            if (ControllerType != null && (configuration == null || configuration.ControllerType.Name != ControllerType.Name))
+            {
+                MediaSource.StreamingConfiguration = ControllerType.CreateStreamingConfiguration(MediaSource, Settings);
+            }
+
+            if (VideoMode != null && MediaSource.StreamingConfiguration != null)
+            {
+                MediaSource.StreamingConfiguration.SetSourceConnectionMode(VideoMode);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+        }
+    }
+}
