@@ -34,13 +34,12 @@ namespace Camera.UI
         }
 
         /// <summary>
-        /// Only these two options count as server imports; every other option returns false.
+        /// Only the server option counts as a server import; every other option returns false.
         /// </summary>
         public static bool IsFromServer(this LicenseImportOption importOption)
         {
             return 
-                importOption == LicenseImportOption.NetworkPublic2096 ||
-                importOption == LicenseImportOption.NetworkLan2097;
+                importOption == LicenseImportOption.Server;
         }
 
         public static IStreamingController[] GetMatchingWebcamControllers(this IList<ICamera> cameras, string webcamDevicePath)

@@ -12,8 +12,8 @@ namespace Camera.UI.View
         public UpdateInfoDialogView()
         {
             this.InitializeComponent();
-            SetButtonText(YesButton, "Auto Update");
-            SetButtonText(NoButton, "Ok");
+            SetButtonText(YesButton, "Theme.AppUpdating.UpdateNowText");
+            SetButtonText(NoButton, "Theme.AppUpdating.UpdateLaterText");
 
             // These replace ModernDialog's default buttons, with the update choice first.
             this.Buttons = new[] { this.YesButton, this.NoButton };
