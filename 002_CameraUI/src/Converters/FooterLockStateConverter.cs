@@ -19,22 +19,21 @@ namespace Camera.UI.Converters
                 return Visibility.Collapsed;
             }
 
-            // The eight values must come in this order: mode, recording enabled, gate license
-            // state, page, gate forced, demo delayed, delayed, demo simplified accounting.
-            if (values.Length < 8)
+            // The seven values must come in FooterUnlockRules' order: mode, unlocked, licence state,
+            // available pages, close requested, on the options application page, launched.
+            if (values.Length < 7)
             {
                 return Visibility.Collapsed;
             }
 
             // ReSharper disable once InconsistentNaming
             CameraInstanceMode ciMode;
-            bool isRecordingEnabled = false;
+            bool isUnlocked = false;
             LicenseState gateLicenseState;
             AppPage appPage;
-            bool isGateForced;
-            bool isDemoMpDelayed = false;
-            bool isMpDelayed = false;
-            bool isDemoSimplifiedAccounting = false;
+            bool isCloseRequested;
+            bool onOptionsApplicationPage = false;
+            bool isLaunched = false;
 
             object obj;
 
@@ -50,7 +49,7 @@ namespace Camera.UI.Converters
             {
                 return Visibility.Collapsed;
             }
-            isRecordingEnabled = (bool) obj;
+            isUnlocked = (bool) obj;
 
             obj = values[2];
             if (!(obj is LicenseState))
@@ -71,32 +70,23 @@ namespace Camera.UI.Converters
             {
                 return Visibility.Collapsed;
             }
-            isGateForced = (bool) obj;
+            isCloseRequested = (bool) obj;
 
             obj = values[5];
             if (!(obj is bool))
             {
                 return Visibility.Collapsed;
             }
-            isDemoMpDelayed = (bool) obj;
+            onOptionsApplicationPage = (bool) obj;
 
             obj = values[6];
             if (!(obj is bool))
             {
                 return Visibility.Collapsed;
             }
-            isMpDelayed = (bool) obj;
+            isLaunched = (bool) obj;
 
-            obj = values[7];
-            if (!(obj is bool))
-            {
-                return Visibility.Collapsed;
-            }
-            isDemoSimplifiedAccounting = (bool)obj;
-
-            bool mpLicenseGateOpen = FooterUnlockRules.LockGateOpen(isRecordingEnabled, gateLicenseState, appPage, isGateForced);
-            // Counts as delayed only when both delay flags are set.
-            bool mpDelayed = isDemoMpDelayed & isMpDelayed;
+            bool mpLicenseGateOpen = FooterUnlockRules.LockGateOpen(isUnlocked, gateLicenseState, appPage, isCloseRequested);
 
             // The converter parameter "tag", in any case, picks the locked tag; any other
             // parameter, including null, picks the unlock link.
@@ -107,12 +97,12 @@ namespace Camera.UI.Converters
                 return string.Equals(param, @"tag", StringComparison.OrdinalIgnoreCase)
                     ? FooterUnlockRules.ShowLockedTag(ciMode,
                         mpLicenseGateOpen,
-                        mpDelayed,
-                        isDemoSimplifiedAccounting)
+                        onOptionsApplicationPage,
+                        isLaunched)
                     : FooterUnlockRules.ShowUnlockLink(ciMode,
                         mpLicenseGateOpen,
-                        mpDelayed,
-                        isDemoSimplifiedAccounting);
+                        onOptionsApplicationPage,
+                        isLaunched);
             }
         }
 
