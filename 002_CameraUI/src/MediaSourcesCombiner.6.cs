@@ -42,7 +42,7 @@ namespace Camera.UI
 
             // A live direct screen remains in mandatoryLive until a saved row is applied to it.
             // Any screen still in the set after the matching passes is only logged.
-            List<GstLiveStreamerAndEncoder.MediaSource> liveDirectScreens = MediaSources.Cast<GstLiveStreamerAndEncoder.MediaSource>().Where(m => m != null && m.VideoSource != null && m.VideoSource.SourceType == VideoDeviceType.DirectScreenVideoSource).ToList();
+            List<GstLiveStreamerAndEncoder.MediaSource> liveDirectScreens = MediaSources.Cast<GstLiveStreamerAndEncoder.MediaSource>().Where(m => m != null && m.VideoSource != null && m.VideoSource.DeviceType == VideoDeviceType.Screen).ToList();
             HashSet<GstLiveStreamerAndEncoder.MediaSource> mandatoryLive = new HashSet<GstLiveStreamerAndEncoder.MediaSource>(liveDirectScreens, ReferenceComparer<GstLiveStreamerAndEncoder.MediaSource>.Instance);
 
             // In an RDP session no direct screen pass runs, so every saved direct screen row stays
@@ -62,7 +62,7 @@ namespace Camera.UI
                             // it.
                             return !consumed.Contains(r)
                                 && liveScreen?.SlotNumber.HasValue == true
-                                && ScreenVideoSource.EqualsBySlot(saved, liveScreen);
+                                && EqualsBySlot(saved, liveScreen);
                         });
 
                     if (savedRow == null)
@@ -77,16 +77,16 @@ namespace Camera.UI
 
                     Log.Debug(
                         "Pass1 accepted direct GST over saved direct screen row." +
-                        " saved=" + savedRow.VideoSource.Resource +
-                        " live=" + live.VideoSource.Resource +
+                        " saved=" + savedRow.VideoSource.Name +
+                        " live=" + live.VideoSource.Name +
                         ".");
 
-                    if (savedScreen.ScreenName != currentScreen.ScreenName)
+                    if (savedScreen.Name != currentScreen.Name)
                     {
                         Log.Info(
-                            "Pass1 screen name changed for " + currentScreen.Resource +
-                            ". savedScreen=" + savedScreen.ScreenName +
-                            " liveScreen=" + currentScreen.ScreenName +
+                            "Pass1 screen name changed for " + currentScreen.Name +
+                            ". savedScreen=" + savedScreen.Name +
+                            " liveScreen=" + currentScreen.Name +
                             ".");
                     }
                 }
@@ -103,7 +103,7 @@ namespace Camera.UI
                         IMediaSource saved = directSavedScreenRowsWithoutSlot.FirstOrDefault(delegate (IMediaSource r)
                         {
                             return !consumed.Contains(r)
-                                && ScreenVideoSource.EqualsByScreenName(
+                                && EqualsByScreenName(
                                     (ScreenVideoSource)r.VideoSource,
                                     liveScreen);
                         });
@@ -130,9 +130,9 @@ namespace Camera.UI
 
                         Log.Info(
                             "Pass2.2 accepted generic direct GST over saved direct screen row." +
-                            " saved=" + saved.VideoSource.Resource +
-                            " live=" + live.VideoSource.Resource +
-                            " screen=" + ((ScreenVideoSource)live.VideoSource).ScreenName +
+                            " saved=" + saved.VideoSource.Name +
+                            " live=" + live.VideoSource.Name +
+                            " screen=" + ((ScreenVideoSource)live.VideoSource).Name +
                             ".");
                     }
                 }
@@ -145,7 +145,7 @@ namespace Camera.UI
                     ScreenVideoSource liveScreen = (ScreenVideoSource)live.VideoSource;
                     IMediaSource saved = directSavedScreenRowsWithoutSlot.FirstOrDefault(r =>
                         !consumed.Contains(r) &&
-                        ScreenVideoSource.EqualsByScreenName((ScreenVideoSource)r.VideoSource, liveScreen));
+                        EqualsByScreenName((ScreenVideoSource)r.VideoSource, liveScreen));
 
                     if (saved == null)
                         continue;
@@ -156,8 +156,8 @@ namespace Camera.UI
 
                     Log.Debug(
                         "Accepted direct GST over saved direct screen row by screen name." +
-                        " saved=" + saved.VideoSource.Resource +
-                        " screen=" + liveScreen.ScreenName +
+                        " saved=" + saved.VideoSource.Name +
+                        " screen=" + liveScreen.Name +
                         ".");
                 }
             }
@@ -166,12 +166,12 @@ namespace Camera.UI
             // no live projections are created speculatively.
             foreach (GstLiveStreamerAndEncoder.MediaSource live in mandatoryLive)
             {
-                Log.Debug("No saved direct screen row was applied to direct GST: " + live.VideoSource.Resource + ".");
+                Log.Debug("No saved direct screen row was applied to direct GST: " + live.VideoSource.Name + ".");
             }
 
             // Exact webcam/video identity.
             foreach (GstLiveStreamerAndEncoder.MediaSource liveWebcam in MediaSources.Cast<GstLiveStreamerAndEncoder.MediaSource>().Where(
-                m => m != null && m.VideoSource != null && m.VideoSource.SourceType == VideoDeviceType.WebcamVideoSource))
+                m => m != null && m.VideoSource != null && m.VideoSource.DeviceType == VideoDeviceType.Webcam))
             {
                 // Webcams match only saved rows passed in as savedMediaSources, not persisted main
                 // or archive rows. The first compatible unconsumed row in saved order wins.
@@ -184,7 +184,7 @@ namespace Camera.UI
             }
 
             // Archive unconsumed saved screen and webcam rows, each identity only once.
-            HashSet<string> addedSources = new HashSet<string>(Shared.StringComparerUsedInCode);
+            HashSet<string> addedSources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int duplicates = 0;
 
             // A copy is iterated so that the loop is not tied to any later change to
@@ -198,14 +198,14 @@ namespace Camera.UI
                 if (vs == null)
                     continue;
 
-                VideoDeviceType sourceType = vs.SourceType;
-                if (sourceType != VideoDeviceType.DirectScreenVideoSource && sourceType != VideoDeviceType.WebcamVideoSource)
+                VideoDeviceType sourceType = vs.DeviceType;
+                if (sourceType != VideoDeviceType.Screen && sourceType != VideoDeviceType.Webcam)
                     continue;
 
                 if (consumed.Contains(savedSource))
                     continue;
 
-                string address = vs.Resource;
+                string address = vs.Name;
                 // A row without a resource cannot form a meaningful identity, so it is archived
                 // every time and never counted as a duplicate.
                 if (string.IsNullOrEmpty(address))
@@ -255,9 +255,9 @@ namespace Camera.UI
             List<GstLiveStreamerAndEncoder.MediaSource> areaMediaSources = savedRows.Where(item =>
                 item != null &&
                 item.VideoSource != null &&
-                item.VideoSource.SourceType != VideoDeviceType.DirectScreenVideoSource &&
-                item.VideoSource.SourceType != VideoDeviceType.WebcamVideoSource &&
-                item.VideoSource.SourceType != VideoDeviceType.CombinedVideoSource).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
+                item.VideoSource.DeviceType != VideoDeviceType.Screen &&
+                item.VideoSource.DeviceType != VideoDeviceType.Webcam &&
+                item.VideoSource.DeviceType != VideoDeviceType.VideoMixer).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
 
             // Saved sources that must not be taken over as live sources.
             List<GstLiveStreamerAndEncoder.MediaSource> toSkip = new List<GstLiveStreamerAndEncoder.MediaSource>();
@@ -303,7 +303,7 @@ namespace Camera.UI
 
             List<GstLiveStreamerAndEncoder.MediaSource> combinedMediaSources = savedRows.Where(item =>
                 item != null &&
-                item.VideoSource?.SourceType == VideoDeviceType.CombinedVideoSource).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
+                item.VideoSource?.DeviceType == VideoDeviceType.VideoMixer).Cast<GstLiveStreamerAndEncoder.MediaSource>().ToList();
 
             // This list must be built after the area loop, so that combined sources bind to the
             // rebound area video sources. Skipped areas are left out so they cannot become

@@ -103,18 +103,18 @@ namespace Camera.UI
             // The name, area and video mode come from the saved area, and the identity and slot
             // come from the current parent screen. The area is then tied to the screen as it
             // exists now.
-            return new ScreenAreaVideoSource(source.Name, parent.Name, parent.SourceNumber, source.AreaPxLocation, source.AreaPxSize, source.DefaultVideoMode, parent.GdiName, parent.SlotNumber); 
+            return new ScreenAreaVideoSource(source.Name, parent.Name, parent.SourceNumber, source.XCoord, source.YCoord, source.DefaultVideoMode, parent.GdiName, parent.SlotNumber); 
         }
         #endregion
 
         #region Loading of control
         private AudioSource GetActualAudioSource(IMediaSource savedMediaSource)
         {
-            // External audio sources are kept as they were saved. Only dumb sources are matched
-            // again against the current AudioSources, and any other kind yields null.
+            // External audio sources are kept as they were saved. Only device audio is matched
+            // again against the current AudioSources, and a row without audio yields null.
             if (savedMediaSource.AudioSource is ExternalAudioSource)
                 return savedMediaSource.AudioSource;
-            if (savedMediaSource.IsDumb)
+            if (savedMediaSource.AudioSource != null)
                 return AudioSources.FirstOrDefault(audioSource => ComparePersistenceMatching(audioSource, savedMediaSource.AudioSource));
             return null;
         }

@@ -39,6 +39,5 @@ namespace Camera.Common
         bool IsLocalSubscriptionServer { get; }
         string SubscriptionSerial { get; }
         string SubscriptionSecretKeyHash { get; }
-        string LicenseServerAddress { get; }
     }
 }

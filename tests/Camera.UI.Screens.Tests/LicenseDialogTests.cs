@@ -38,6 +38,7 @@ namespace Camera.UI.Screens.Tests
             Assert.Equal(LicenseImportOption.File, dialog.ImportOption);
             Assert.False(dialog.CanOk);
             dialog.ImportOption = LicenseImportOption.Server;
+            dialog.LicenseServerAddress = "http://127.0.0.1:9/";
             Assert.True(dialog.CanOk);
 
             dialog.ImportOption = LicenseImportOption.Subscription;
@@ -71,7 +72,6 @@ namespace Camera.UI.Screens.Tests
         {
             var settings = new Mock<ICameraSettings>();
             settings.SetupGet(item => item.LicenseImportOption).Returns(LicenseImportOption.File);
-            settings.SetupGet(item => item.LicenseServerAddress).Returns("http://127.0.0.1:9/");
             manager = (LicenseManager)Activator.CreateInstance(typeof(LicenseManager), nonPublic: true);
             manager.Initialize(settings.Object, "setup", new Dictionary<string, PublicKeysHolder>());
             return ScreenContainer.Create(settings.Object, manager).Resolve<LicenseDialogViewModel>();

@@ -23,7 +23,9 @@ namespace Camera.UI.ViewModel
         public LicenseDialogViewModel(IFactory factory)
             : base(factory)
         {
-            LicenseServerAddress = Settings.LicenseServerAddress;
+            // The program's settings (Settings1) keep the licence server address; the settings
+            // interface does not carry it.
+            LicenseServerAddress = (Settings as Settings1)?.LicenseServerAddress;
             IsLocalSubscriptionServer = Settings.IsLocalSubscriptionServer;
             LocalSubscriptionServerAddress = Settings.LocalSubscriptionServerAddress;
             ImportOption = LicenseImportOption.File;
