@@ -2,6 +2,10 @@ using Autofac;
 using Camera.Common;
 using Camera.UI.ViewModel;
 using Theming.Common;
+using Xunit;
+
+// The working folder the licence and media files lie in is one for the process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Camera.UI.Screens.Tests
 {

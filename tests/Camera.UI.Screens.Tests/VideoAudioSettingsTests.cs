@@ -1,7 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
 using Camera.UI.ViewModel;
@@ -10,18 +10,48 @@ using Xunit;
 
 namespace Camera.UI.Screens.Tests
 {
-    public class VideoAudioSettingsTests
+    public sealed class VideoAudioSettingsTests : IDisposable
     {
-        [Fact]
-        public void SettingsAreWrittenToTheSourceOnApplyAndKeptThroughASave()
+        private readonly string folder;
+        private readonly string previousFolder;
+
+        public VideoAudioSettingsTests()
         {
-            var settings = new Mock<ICameraSettings>().Object;
-            var source = MediaSources.Rtsp(settings, "main");
+            previousFolder = Camera.Common.Extensions.WorkingFolder;
+            folder = Path.Combine(Path.GetTempPath(), "VideoAudioSettingsTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Camera.Common.Extensions.WorkingFolder = folder;
+        }
+
+        public void Dispose()
+        {
+            Camera.Common.Extensions.WorkingFolder = previousFolder;
+            Directory.Delete(folder, true);
+        }
+
+        private sealed class NoDevices : IInternalMediaSourcesProvider
+        {
+            public VideoSource[] GetVideoSourcesForLoad(bool isRdpSession)
+            {
+                return new VideoSource[0];
+            }
+
+            public IList<AudioSource> AudioSources { get; } = new List<AudioSource>();
+        }
+
+        [Fact]
+        public void SettingsAreWrittenToTheSourceOnApplyAndKeptThroughTheSave()
+        {
+            var settings = new Mock<ICameraSettings>();
+            settings.SetupGet(item => item.MaxMediaSources).Returns(16);
             var streamer = new Mock<ILiveStreamer>();
             streamer.SetupGet(item => item.AssignableControllerTypes).Returns(new[] { MediaSources.External });
-            var combiner = new Mock<IMediaSourcesCombiner>();
-            combiner.SetupGet(item => item.MediaSources).Returns(new List<IMediaSource> { source });
-            var page = ScreenContainer.Create(settings, streamer.Object, combiner.Object).Resolve<VideoAudioSettingsViewModel>();
+            var factory = ScreenContainer.Create(settings.Object, streamer.Object, new NoDevices());
+            var combiner = new MediaSourcesCombiner(factory, () => false);
+            var source = MediaSources.Rtsp(settings.Object, "main");
+            combiner.MediaSources.Add(source);
+            combiner.Save();
+            var page = ScreenContainer.Create(settings.Object, streamer.Object, combiner).Resolve<VideoAudioSettingsViewModel>();
 
             page.SelectedMediaSource = (MediaSource)page.MediaSources.Single();
             page.IsEnabled = false;
@@ -36,8 +66,9 @@ namespace Camera.UI.Screens.Tests
             Assert.NotEqual("door", source.VideoOverlay?.CustomText);
 
             page.Apply();
-            var saved = SaveAndLoad(source);
+            var saved = new MediaSourcesCombiner(factory, () => false).MediaSources.Single();
 
+            Assert.NotSame(source, saved);
             Assert.False(saved.IsEnabled);
             Assert.Equal(VideoRotation.R90, saved.Rotation);
             Assert.Equal(640, saved.StreamingConfiguration.SourceConnectionMode.Resolution.Width);
@@ -46,22 +77,6 @@ namespace Camera.UI.Screens.Tests
             Assert.Equal("door", saved.VideoOverlay.CustomText);
             Assert.True(saved.MotionEvent.IsEnabled);
             Assert.True(saved.MotionEvent.IsMouseClickEvent);
-        }
-
-        /// <summary>
-        /// The data-contract form the program saves media sources in.
-        /// </summary>
-        private static IMediaSource SaveAndLoad(IMediaSource source)
-        {
-            var knownTypes = typeof(MediaSource).Assembly.GetTypes().Where(type => type.IsClass && type.IsDefined(typeof(DataContractAttribute), false))
-                .Concat(new[] { typeof(RtspVideoSource) }).ToArray();
-            var serializer = new DataContractSerializer(typeof(IMediaSource), knownTypes);
-            using (var stream = new MemoryStream())
-            {
-                serializer.WriteObject(stream, source);
-                stream.Position = 0;
-                return (IMediaSource)serializer.ReadObject(stream);
-            }
         }
     }
 }

@@ -128,7 +128,7 @@ namespace Camera.UI.ViewModel
         public DelegateCommand ApplyCommand { get; }
 
         /// <summary>
-        /// Writes the page's settings to the chosen source.
+        /// Writes the page's settings to the chosen source and saves the media sources.
         /// </summary>
         public void Apply()
         {
@@ -138,6 +138,7 @@ namespace Camera.UI.ViewModel
             Controller.Apply();
             Overlay.Apply();
             Motion.Apply();
+            ((MediaSourcesCombiner)mediaSourcesCombiner).SaveAfterRowChange(source);
             OnPropertyChanged(nameof(Profiles));
         }
 
