@@ -698,6 +698,9 @@ namespace Camera.UI
             builder.RegisterType<ProfilePickerViewModel>().InstancePerDependency();
             builder.RegisterType<ConfigureMotionDialogViewModel>().InstancePerDependency();
             builder.RegisterType<VideoAudioSettingsViewModel>().SingleInstance();
+            // The licence client is one per program; the licence dialog installs activated licences
+            // through it.
+            builder.Register(a => LicenseManager.Instance).As<IActivatedLicenseImporter>().SingleInstance();
             builder.RegisterType<ConfigurePortMappingViewModel>().InstancePerDependency();
             builder.RegisterType<Factory>().As<IFactory>().SingleInstance();
             builder.RegisterType<CameraEventsProducer>().As<ICameraEventsProducer>().SingleInstance();

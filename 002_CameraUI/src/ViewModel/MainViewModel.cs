@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
+using Camera.Common;
+using Camera.UI.View;
+using Shared;
 
 namespace Camera.UI.ViewModel
 {
@@ -12,6 +16,7 @@ namespace Camera.UI.ViewModel
     {
         private readonly AppState appState;
         private bool isOptionsApplicationPage;
+        private LicenseState licenseState;
 
         public MainViewModel(IFactory factory, AppState appState, CameraLauncherViewModel cameraLauncher)
             : base(factory)
@@ -19,6 +24,20 @@ namespace Camera.UI.ViewModel
             this.appState = appState;
             CameraLauncher = cameraLauncher;
             CloseCommand = new DelegateCommand(_ => RequestClose(), _ => !appState.IsCloseRequested);
+            ShowLicenseDialogCommand = new DelegateCommand(_ => ShowLicenseDialog());
+            ShowStartedCameraInfoCommand = new DelegateCommand(camera => ShowStartedCameraInfo((ICamera)camera), camera => camera is ICamera);
+            LicenseManager.Instance.SubscribeLicenseStatusChanged(LicenseStatusChanged, status => licenseState = status == null ? LicenseState.NoLicense : status.State);
+
+            // The updater checks the theme's update feed while the theme allows updates.
+            if (Theme.AppDefaults.AllowAutoUpdate)
+            {
+                AutoUpdater = new AppAutoUpdater(Theme.AppDefaults.AutoUpdateXmlPath);
+                AutoUpdater.StartWatchingUpdates();
+            }
+
+            CheckForUpdatesCommand = new DelegateCommand(_ => AutoUpdater.CheckUpdateAsync(), _ => AutoUpdater != null);
+            ShowUpdateInfoCommand = new DelegateCommand(_ => ShowUpdateInfo(), _ => AutoUpdater != null && AutoUpdater.HasUpdate);
+            CancelUpdateCommand = new DelegateCommand(_ => AutoUpdater.CancelUpdating(), _ => AutoUpdater != null && AutoUpdater.IsInstallingUpdate);
         }
 
         /// <summary>
@@ -30,6 +49,31 @@ namespace Camera.UI.ViewModel
         public CameraLauncherViewModel CameraLauncher { get; private set; }
 
         public DelegateCommand CloseCommand { get; private set; }
+
+        public DelegateCommand ShowLicenseDialogCommand { get; private set; }
+
+        public DelegateCommand ShowStartedCameraInfoCommand { get; private set; }
+
+        public DelegateCommand CheckForUpdatesCommand { get; private set; }
+
+        public DelegateCommand ShowUpdateInfoCommand { get; private set; }
+
+        public DelegateCommand CancelUpdateCommand { get; private set; }
+
+        /// <summary>
+        /// The update checker; null when the theme allows no auto update.
+        /// </summary>
+        public AppAutoUpdater AutoUpdater { get; private set; }
+
+        public LicenseState LicenseState
+        {
+            get { return licenseState; }
+        }
+
+        public VideoAudioSettingsViewModel VideoAudioSettings
+        {
+            get { return Factory.Resolve<VideoAudioSettingsViewModel>(); }
+        }
 
         public bool IsRemoteServiceInstalled
         {
@@ -77,6 +121,38 @@ namespace Camera.UI.ViewModel
             OnPropertyChanged(nameof(IsRemoteServiceInstalled));
         }
 
+        private void LicenseStatusChanged(object sender, EventArgs e)
+        {
+            var status = LicenseManager.Instance.LicenseStatus;
+            licenseState = status == null ? LicenseState.NoLicense : status.State;
+            OnPropertyChanged(nameof(LicenseState));
+        }
+
+        /// <summary>
+        /// The licence dialog; its OK imports the chosen licence (a refusal is shown).
+        /// </summary>
+        private void ShowLicenseDialog()
+        {
+            var viewModel = Factory.Resolve<LicenseDialogViewModel>();
+            if (new LicenseDialogView { DataContext = viewModel }.ShowDialog() == true)
+                WrapWithBusyAndExecute(viewModel.Import);
+        }
+
+        private void ShowStartedCameraInfo(ICamera camera)
+        {
+            var viewModel = Factory.Resolve<StartedCameraInfoDialogViewModel>(new KeyValuePair<int, object>(1, camera));
+            new StartedCameraInfoDialogView { DataContext = viewModel }.ShowDialog();
+        }
+
+        /// <summary>
+        /// The found update: Yes downloads and installs it, No leaves it for later.
+        /// </summary>
+        private void ShowUpdateInfo()
+        {
+            if (new UpdateInfoDialogView { DataContext = this }.ShowDialog() == true)
+                AutoUpdater.DownloadAndInstallUpdate();
+        }
+
         private void RequestClose()
         {
             if (appState.IsCloseRequested)
@@ -90,7 +166,12 @@ namespace Camera.UI.ViewModel
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
+                LicenseManager.Instance.LicenseStatusChanged -= LicenseStatusChanged;
+                if (AutoUpdater != null)
+                    AutoUpdater.Dispose();
                 CameraLauncher.Dispose();
+            }
         }
     }
 }

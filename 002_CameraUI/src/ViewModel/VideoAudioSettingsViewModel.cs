@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder;
+using Camera.UI.View;
 
 namespace Camera.UI.ViewModel
 {
@@ -25,6 +26,7 @@ namespace Camera.UI.ViewModel
         {
             this.mediaSourcesCombiner = mediaSourcesCombiner;
             ApplyCommand = new DelegateCommand(_ => WrapWithBusyAndExecute(Apply), _ => SelectedMediaSource != null);
+            TestMediaSourceCommand = new DelegateCommand(_ => TestMediaSource(), _ => SelectedMediaSource != null);
         }
 
         public IList<IMediaSource> MediaSources
@@ -128,6 +130,11 @@ namespace Camera.UI.ViewModel
         public DelegateCommand ApplyCommand { get; }
 
         /// <summary>
+        /// Plays one of the source's profiles, picked in the profile picker.
+        /// </summary>
+        public DelegateCommand TestMediaSourceCommand { get; }
+
+        /// <summary>
         /// Writes the page's settings to the chosen source and saves the media sources.
         /// </summary>
         public void Apply()
@@ -140,6 +147,15 @@ namespace Camera.UI.ViewModel
             Motion.Apply();
             ((MediaSourcesCombiner)mediaSourcesCombiner).SaveAfterRowChange(source);
             OnPropertyChanged(nameof(Profiles));
+        }
+
+        private void TestMediaSource()
+        {
+            var picker = Factory.Resolve<ProfilePickerViewModel>(new KeyValuePair<int, object>(1, SelectedMediaSource));
+            if (new ProfilePickerView { DataContext = picker }.ShowDialog() != true)
+                return;
+
+            WrapWithBusyAndExecute(() => Factory.Resolve<ILiveStreamer>().RunPreviewTest(picker.SelectedProfile, () => { }, TestVideoRendererType.Auto));
         }
 
         protected override void Dispose(bool disposing)
