@@ -57,6 +57,9 @@ namespace Camera.UI.Screens.Tests
             page.IsEnabled = false;
             page.Rotation = VideoRotation.R90;
             page.Controller.VideoMode = MediaExtensions.CreateVideoMode(640, 360, 15, EncodingType.H264);
+            Assert.Equal(25, page.Controller.Fps);
+            page.Controller.Fps = 10;
+            page.Controller.Bitrate = 512;
             page.Overlay.VideoOverlay.IsEnabled = true;
             page.Overlay.VideoOverlay.CustomText = "door";
             page.Motion.MotionEvent.IsEnabled = true;
@@ -73,6 +76,10 @@ namespace Camera.UI.Screens.Tests
             Assert.Equal(VideoRotation.R90, saved.Rotation);
             Assert.Equal(640, saved.StreamingConfiguration.SourceConnectionMode.Resolution.Width);
             Assert.Equal("main", saved.StreamingConfiguration.StreamingSessionConfiguration.Profiles.Single().Name);
+            var encoder = saved.StreamingConfiguration.StreamingSessionConfiguration.VideoEncoderConfigurations.Single();
+            Assert.Equal(10, encoder.Fps);
+            Assert.Equal(512, encoder.Bitrate);
+            Assert.Equal(EncodingType.H264, encoder.Encoding);
             Assert.True(saved.VideoOverlay.IsEnabled);
             Assert.Equal("door", saved.VideoOverlay.CustomText);
             Assert.True(saved.MotionEvent.IsEnabled);

@@ -11,6 +11,10 @@ namespace Camera.UI.ViewModel
     {
         private IStreamingControllerType controllerType;
         private VideoModeEx videoMode;
+        private IEncoderConfigurationForVideo videoEncoder;
+        private int fps;
+        private int bitrate;
+        private int govLength;
 
         public ConfigureControllerDialogViewModel(IFactory factory, MediaSource mediaSource, ILiveStreamer liveStreamer)
             : base(factory)
@@ -22,6 +26,7 @@ namespace Camera.UI.ViewModel
                 ? liveStreamer.GetDefaultControllerType(mediaSource)
                 : ControllerTypes.FirstOrDefault(item => item.Name == configuration.ControllerType.Name) ?? configuration.ControllerType;
             VideoMode = configuration == null ? ControllerType?.PickDefaultConnectionMode(mediaSource) : configuration.SourceConnectionMode;
+            VideoEncoder = VideoEncoders?.FirstOrDefault();
         }
 
         public MediaSource MediaSource { get; }
@@ -62,12 +67,79 @@ namespace Camera.UI.ViewModel
         }
 
         /// <summary>
-        /// Another controller gets a new streaming configuration of its own; the connection mode is
+        /// The video encoders of the source's configuration.
+        /// </summary>
+        public IEncoderConfigurationForVideo[] VideoEncoders
+        {
+            get { return MediaSource.StreamingConfiguration?.StreamingSessionConfiguration?.VideoEncoderConfigurations; }
+        }
+
+        /// <summary>
+        /// The encoder being edited; choosing one reads its frame rate, bitrate and GOP length.
+        /// </summary>
+        public IEncoderConfigurationForVideo VideoEncoder
+        {
+            get { return videoEncoder; }
+            set
+            {
+                if (Equals(value, videoEncoder))
+                    return;
+                videoEncoder = value;
+                if (value != null)
+                {
+                    Fps = value.Fps;
+                    Bitrate = value.Bitrate;
+                    GovLength = value.GovLength;
+                }
+
+                OnPropertyChanged(nameof(VideoEncoder));
+            }
+        }
+
+        public int Fps
+        {
+            get { return fps; }
+            set
+            {
+                fps = value;
+                OnPropertyChanged(nameof(Fps));
+            }
+        }
+
+        public int Bitrate
+        {
+            get { return bitrate; }
+            set
+            {
+                bitrate = value;
+                OnPropertyChanged(nameof(Bitrate));
+            }
+        }
+
+        public int GovLength
+        {
+            get { return govLength; }
+            set
+            {
+                govLength = value;
+                OnPropertyChanged(nameof(GovLength));
+            }
+        }
+
+        /// <summary>
+        /// The edited encoder is updated in the source's configuration. Another controller gets a
+        /// new streaming configuration of its own; the connection mode is
         /// then set on the source's configuration.
         /// </summary>
         public void Apply()
         {
             var configuration = MediaSource.StreamingConfiguration;
+            var encoder = VideoEncoder;
+            if (configuration != null && encoder != null)
+            {
+                configuration.UpdateVideoEncoderConfiguration(encoder.Token, Bitrate, encoder.Encoding, encoder.EncodingInterval, Fps, GovLength, encoder.Quality, encoder.Resolution, encoder.RtpTimeout);
+            }
+
             if (ControllerType != null && (configuration == null || configuration.ControllerType.Name != ControllerType.Name))
             {
                 MediaSource.StreamingConfiguration = ControllerType.CreateStreamingConfiguration(MediaSource, Settings);
