@@ -46,30 +46,29 @@ namespace Camera.UI.Converters
 
             var profile1 =
                 startedMediaProfiles.FirstOrDefault(
-                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.HwRodriguezFermi);
+                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.Hardware);
 
             var profile2 =
                startedMediaProfiles.FirstOrDefault(
-                   item => item.RuntimeInfo.AccelerationType == HwAccelerationType.HwRodriguezKepler);
+                   item => item.RuntimeInfo.AccelerationType == HwAccelerationType.Hardware);
 
             var profile3 =
                 startedMediaProfiles.FirstOrDefault(
-                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.HwRodriguezMaxwell);
+                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.Hardware);
 
             var profile4 =
                 startedMediaProfiles.FirstOrDefault(
-                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.SwOnly);
+                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.Software);
 
             var profile5 =
                 startedMediaProfiles.FirstOrDefault(
-                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.HwRodriguezPascal);
+                    item => item.RuntimeInfo.AccelerationType == HwAccelerationType.Hardware);
 
             var notStartedMediaProfile =
                 streamingSessionConfiguration.Profiles.FirstOrDefault(item => !item.IsStarted);
 
-            // The order of these checks is the ranking: Fermi, then Kepler, Maxwell,
-            // software-only, and Pascal last. If several types are started, only the first match
-            // here is visible.
+            // The order of these checks is the ranking: hardware, then software-only. If several
+            // types are started, only the first match here is visible.
             if (profile1 != null)
             {
                 // Equality here is reference equality unless the profile type overrides it, so the
