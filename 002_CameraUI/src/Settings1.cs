@@ -115,6 +115,7 @@ namespace Camera.UI
 
         public bool IsRemoteServiceInstalled { get { return false; } }
         public bool IsCtrlAltDEnabled { get { return dynamicSettings.IsCtrlAltDEnabled; } }
+        public bool DisableWatchdog { get { return dynamicSettings.DisableWatchdog; } }
 
         /// <summary>
         /// The main window stays hidden at start; Ctrl+H shows it.

@@ -166,7 +166,8 @@ namespace Camera.UI.ViewModel
                         WatchSystem();
                         if (Settings.PreventPcGoingIdle)
                             SetPreventIdle();
-                        GuardClient?.Start();
+                        if (!((Settings1)Settings).DisableWatchdog)
+                            GuardClient?.Start();
 
                         StartPortMappingAsync(launched).ContinueWith(OnLaunchTaskCompleted);
                     }
