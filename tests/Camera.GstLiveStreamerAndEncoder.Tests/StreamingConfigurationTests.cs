@@ -65,7 +65,7 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
             Assert.Equal(TestSources.Hd, configuration.SourceConnectionMode);
 
             var profile = session.AddProfile("main", "t1");
-            Assert.Equal(new[] { "t1" }, session.Profiles.Select(p => p.Token));
+            Assert.Equal(new[] { "door_Default Stream 1Camera_Preview", "t1" }, session.Profiles.Select(p => p.Token));
 
             configuration.LockNvrChanges = true;
             Assert.Throws<StreamingConfigurationException>(() => session.AddProfile("second", "t2"));
@@ -73,7 +73,7 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
 
             configuration.LockNvrChanges = false;
             session.RemoveProfile("t1");
-            Assert.Empty(session.Profiles);
+            Assert.Single(session.Profiles);
         }
 
         [Fact]

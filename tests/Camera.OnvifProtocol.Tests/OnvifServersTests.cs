@@ -90,7 +90,7 @@ namespace Camera.OnvifProtocol.Tests
             return controller.Object;
         }
 
-        private XElement Call(string uri, string ns, string action, string body, string header = "")
+        internal static XElement Call(string uri, string ns, string action, string body, string header = "")
         {
             var request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "POST";

@@ -19,7 +19,11 @@ namespace Camera.UI.View
                 var dialog = new CustomInputSourceDialogView { DataContext = viewModel };
                 if (dialog.ShowDialog() != true)
                     return null;
-                return HandToMediaSources(factory.Resolve<IMediaSourcesCombiner>(), edited, viewModel.BuildMediaSource());
+                var built = viewModel.BuildMediaSource();
+                // A new row streams as the PC's own rows do: on its default controller type's configuration.
+                if (edited == null)
+                    built.StreamingConfiguration = factory.Resolve<ILiveStreamer>().GetDefaultControllerType(built)?.CreateStreamingConfiguration(built, viewModel.Settings);
+                return HandToMediaSources(factory.Resolve<IMediaSourcesCombiner>(), edited, built);
             }
         }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Camera.Common;
@@ -18,6 +20,16 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
     [KnownType(typeof(EncoderConfigurationForAudio))]
     public class StreamingConfiguration : IStreamingConfiguration
     {
+        /// <summary>
+        /// The main profile of the default session.
+        /// </summary>
+        private const string DefaultProfileName = "Default Stream 1";
+
+        /// <summary>
+        /// RTP session timeout of the default encoder configurations, in seconds.
+        /// </summary>
+        private const int DefaultRtpTimeout = 60;
+
         [DataMember(Name = "StreamingSessionConfiguration")]
         private StreamingSessionConfiguration sessionConfiguration;
 
@@ -26,11 +38,7 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
             MediaSource = mediaSource;
             CameraLaunchingSettings = cameraLaunchingSettings;
             ControllerType = controllerType;
-            SetStreamingSessionConfiguration(new StreamingSessionConfiguration(
-                new IEncoderConfigurationForVideo[0],
-                new IEncoderConfigurationForAudio[0],
-                new IMediaProfile[0],
-                mediaSource != null && mediaSource.HasVideo ? controllerType.PickDefaultConnectionMode(mediaSource) : null));
+            SetStreamingSessionConfiguration(CreateDefaultSession(mediaSource != null && mediaSource.HasVideo ? controllerType.PickDefaultConnectionMode(mediaSource) : null));
         }
 
         public IMediaSource MediaSource { get; private set; }
@@ -145,6 +153,55 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
             {
                 video.GovLength = video.Fps;
             }
+        }
+
+        /// <summary>
+        /// The default session: for a source with video a video encoder configuration named
+        /// "Camera_" + the screen's GDI name (or the source's name) from the type's H264 (or first)
+        /// capability at the connection mode, for a source with audio an audio encoder
+        /// configuration from the type's first audio capability, and the main profile bound to
+        /// them. Tokens are cut to 30 characters when the launching settings ask for it.
+        /// </summary>
+        private StreamingSessionConfiguration CreateDefaultSession(VideoModeEx mode)
+        {
+            var videos = new List<IEncoderConfigurationForVideo>();
+            var audios = new List<IEncoderConfigurationForAudio>();
+            if (MediaSource?.VideoSource == null)
+            {
+                return new StreamingSessionConfiguration(videos, audios, new IMediaProfile[0], mode);
+            }
+
+            var name = ((MediaSource.VideoSource as ScreenVideoSource)?.GdiName ?? MediaSource.VideoSource.Name).Trim();
+            var profile = new MediaProfile(DefaultProfileName, LimitToken(name + "_" + DefaultProfileName + "Camera_Preview"), MediaSource.HasVideo, MediaSource.HasAudio);
+            var capabilities = ControllerType.VideoEncoderCapabilities ?? new VideoEncoderCapability[0];
+            var video = capabilities.FirstOrDefault(item => item.EncodingType == EncodingType.H264) ?? capabilities.FirstOrDefault();
+            if (mode != null && video != null)
+            {
+                var fps = Clamp(video.FpsRange, mode.Fps);
+                profile.VideoEncoderConfiguration = new EncoderConfigurationForVideo("Camera_" + name, LimitToken("Camera_" + name + "Camera_Preview"), video.EncodingType,
+                    DefaultRtpTimeout, video.BitrateRange.Max, video.EncIntervalRange.Min, fps, Clamp(video.GovRange, fps), (EncodingQuality)video.QualityRange.Max, mode.Resolution);
+                videos.Add(profile.VideoEncoderConfiguration);
+            }
+
+            var audio = ControllerType.AudioEncoderCapabilities?.FirstOrDefault();
+            if (MediaSource.HasAudio && audio != null)
+            {
+                profile.AudioEncoderConfiguration = new EncoderConfigurationForAudio("Audio_" + name, LimitToken("Audio_" + name + "Camera_Preview"), audio.EncodingType,
+                    audio.BitrateOptions.First(), audio.SampleRateOptions.First(), DefaultRtpTimeout);
+                audios.Add(profile.AudioEncoderConfiguration);
+            }
+
+            return new StreamingSessionConfiguration(videos, audios, new IMediaProfile[] { profile }, mode);
+        }
+
+        private string LimitToken(string token)
+        {
+            return CameraLaunchingSettings != null && CameraLaunchingSettings.LimitOnvifTokenLength ? token.EnsureLen(30) : token;
+        }
+
+        private static int Clamp(MaxMinRange range, int value)
+        {
+            return Math.Max(range.Min, Math.Min(range.Max, value));
         }
 
         private EncoderConfigurationForVideo FindVideo(string token)
