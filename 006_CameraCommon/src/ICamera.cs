@@ -57,6 +57,7 @@ namespace Camera.Common
     {
         IList<CameraUser> Users { get; }
         void SetUsers(IList<CameraUser> newCameraUsers);
+        event EventHandler UsersChanged;
     }
 
     public interface ICameraEventsProducer

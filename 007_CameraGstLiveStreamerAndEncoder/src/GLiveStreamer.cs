@@ -54,6 +54,12 @@ namespace Camera.GstLiveStreamerAndEncoder
         {
             this.cameraLaunchingSettings = cameraLaunchingSettings;
             this.cameraUsersCombiner = cameraUsersCombiner;
+            if (cameraUsersCombiner != null)
+            {
+                // The streamer outlives a launch: a users change reaches the server without a restart.
+                cameraUsersCombiner.UsersChanged += (sender, args) => SetRtspUsers();
+            }
+
             serverAction = PollConnectedClients;
             Initialize();
             SupportedControllers = CreateControllerTypes(ServerInitializationResult);

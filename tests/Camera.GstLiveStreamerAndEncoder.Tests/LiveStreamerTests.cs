@@ -1,9 +1,11 @@
+using System;
 using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.External;
+using Moq;
 using Xunit;
 
 namespace Camera.GstLiveStreamerAndEncoder.Tests
@@ -35,6 +37,25 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
 
             Assert.False(streamer.IsStarted);
             Assert.True(streamer.IsRestartRequired(plan));
+        }
+
+        [Fact]
+        public void AUsersChangeReachesTheRunningServer()
+        {
+            var users = new Mock<ICameraUsersCombiner>();
+            users.SetupGet(item => item.Users).Returns(new[] { new CameraUser("admin", "changed", CameraUserLevel.Administrator, true) });
+            var streamer = new GLiveStreamer(new TestLaunchingSettings(), users.Object, null);
+
+            streamer.Start(new PortBindingPlan { Port = 18555 });
+            try
+            {
+                users.Raise(item => item.UsersChanged += null, EventArgs.Empty);
+                users.VerifyGet(item => item.Users, Times.Exactly(2));
+            }
+            finally
+            {
+                streamer.Stop();
+            }
         }
 
         [Fact]

@@ -154,6 +154,7 @@ namespace Camera.UI.ViewModel
 
                         allIpsWithMac = Camera.Common.Extensions.GetAllMacsAndIp4Addresses().ToArray();
                         RefreshAppWindowMediaSources();
+                        (UsersCombiner as CameraUsersCombiner)?.FlushUpdates();
                         var launched = cameraLauncher.Launch(Settings.CameraName, Theme == null ? null : Theme.SnapshotStream, isRetry);
                         isSuspendedForSharedCameraInstance = false;
                         launchedInSharedMode = Settings.CameraInstanceMode == CameraInstanceMode.OneBox;
