@@ -19,6 +19,7 @@ namespace Camera.UI
             UseSoftwareRenderingForUI = ReadBool("UseSoftwareRenderingForUI", false);
             VideoResolutionLimit = ConfigurationManager.AppSettings["VideoResolutionLimit"] ?? "1920x1080";
             FirstPort = ReadInt("FirstPort", 8000);
+            RemoteServiceName = ConfigurationManager.AppSettings["RemoteServiceName"];
         }
 
         public bool UseInvariantCulture { get; private set; }
@@ -28,6 +29,8 @@ namespace Camera.UI
         public string VideoResolutionLimit { get; private set; }
 
         public int FirstPort { get; private set; }
+
+        public string RemoteServiceName { get; private set; }
 
         private static bool ReadBool(string key, bool defaultValue)
         {

@@ -18,5 +18,10 @@ namespace Camera.UI
         /// The first ONVIF port tried for dynamic ONVIF ports.
         /// </summary>
         int FirstPort { get; }
+
+        /// <summary>
+        /// The name of the Windows service that, once installed, lets the browser API start.
+        /// </summary>
+        string RemoteServiceName { get; }
     }
 }

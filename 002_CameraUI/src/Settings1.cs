@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
+using System.ServiceProcess;
 using Camera.Common;
 using Camera.Common.PortForwarding;
 using Camera.GstLiveStreamerAndEncoder;
@@ -84,19 +86,43 @@ namespace Camera.UI
             get { return instanceSettings.Mode; }
         }
 
-        public bool LimitOnvifTokenLength { get { return dynamicSettings.LimitOnvifTokenLength; } }
+        public bool LimitOnvifTokenLength
+        {
+            get { return dynamicSettings.LimitOnvifTokenLength; }
+            set { dynamicSettings.LimitOnvifTokenLength = value; SaveDynamic(nameof(LimitOnvifTokenLength)); }
+        }
         public bool AllowUsersChangeInOnvif { get { return dynamicSettings.AllowUsersChangeInOnvif; } }
-        public bool IsCompatibilityMode { get { return dynamicSettings.IsCompatibilityMode; } }
-        public bool IsBuggyVmsTricks { get { return dynamicSettings.IsBuggyVmsTricks; } }
-        public bool AllowMfSoftwareEncoder { get { return dynamicSettings.AllowMfSoftwareEncoder; } }
+        public bool IsCompatibilityMode
+        {
+            get { return dynamicSettings.IsCompatibilityMode; }
+            set { dynamicSettings.IsCompatibilityMode = value; SaveDynamic(nameof(IsCompatibilityMode)); }
+        }
+        public bool IsBuggyVmsTricks
+        {
+            get { return dynamicSettings.IsBuggyVmsTricks; }
+            set { dynamicSettings.IsBuggyVmsTricks = value; SaveDynamic(nameof(IsBuggyVmsTricks)); }
+        }
+        public bool AllowMfSoftwareEncoder
+        {
+            get { return dynamicSettings.AllowMfSoftwareEncoder; }
+            set { dynamicSettings.AllowMfSoftwareEncoder = value; SaveDynamic(nameof(AllowMfSoftwareEncoder)); }
+        }
         public bool DisableUwpCaptureBorders { get { return false; } }
         public bool UseOpenh264enc { get { return theme.AppDefaults.UseOpenh264; } }
         public RtpAggregationMode RtpAggregationMode { get { return dynamicSettings.RtpAggregationMode; } }
         public VideoTimestampStrategy VideoTimestampStrategy { get { return dynamicSettings.VideoTimestampStrategy; } }
 
         public CameraLaunchMode LaunchMode { get { return dynamicSettings.LaunchMode; } }
-        public bool UseDynamicRtspPort { get { return dynamicSettings.UseDynamicRtspPort; } }
-        public int StaticRtspPort { get { return dynamicSettings.StaticRtspPort; } }
+        public bool UseDynamicRtspPort
+        {
+            get { return dynamicSettings.UseDynamicRtspPort; }
+            set { dynamicSettings.UseDynamicRtspPort = value; SaveDynamic(nameof(UseDynamicRtspPort)); }
+        }
+        public int StaticRtspPort
+        {
+            get { return dynamicSettings.StaticRtspPort; }
+            set { dynamicSettings.StaticRtspPort = value; SaveDynamic(nameof(StaticRtspPort)); }
+        }
         public bool UseDynamicOnvifPort { get { return dynamicSettings.UseDynamicOnvifPort; } }
         public int StaticOnvifPort { get { return dynamicSettings.StaticOnvifPort; } }
 
@@ -105,16 +131,32 @@ namespace Camera.UI
         public int FirstPort { get { return configSettings.FirstPort; } }
         public int MaxMediaSources { get { return MaxMediaSourcesCount; } }
         public string LaunchIpAddress { get { return dynamicSettings.IpAddress; } }
-        public bool RequireMediaApproval { get { return dynamicSettings.RequireMediaApproval; } }
+        public bool RequireMediaApproval
+        {
+            get { return dynamicSettings.RequireMediaApproval; }
+            set { dynamicSettings.RequireMediaApproval = value; SaveDynamic(nameof(RequireMediaApproval)); }
+        }
         public bool MediaSourcesReadOnly { get { return false; } }
 
         public bool IsBrowserApiEnabled
         {
             get { return dynamicSettings.IsBrowserApiEnabled ?? theme.AppDefaults.DefaultBrowserApiEnabled; }
+            set { dynamicSettings.IsBrowserApiEnabled = value; SaveDynamic(nameof(IsBrowserApiEnabled)); }
         }
 
-        public bool IsRemoteServiceInstalled { get { return false; } }
-        public bool IsCtrlAltDEnabled { get { return dynamicSettings.IsCtrlAltDEnabled; } }
+        /// <summary>
+        /// Whether the Windows service named by the RemoteServiceName setting is installed on this PC.
+        /// </summary>
+        public bool IsRemoteServiceInstalled
+        {
+            get { return ServiceController.GetServices().Any(service => string.Equals(service.ServiceName, configSettings.RemoteServiceName, StringComparison.OrdinalIgnoreCase)); }
+        }
+
+        public bool IsCtrlAltDEnabled
+        {
+            get { return dynamicSettings.IsCtrlAltDEnabled; }
+            set { dynamicSettings.IsCtrlAltDEnabled = value; SaveDynamic(nameof(IsCtrlAltDEnabled)); }
+        }
         public bool DisableWatchdog { get { return dynamicSettings.DisableWatchdog; } }
 
         /// <summary>
@@ -318,6 +360,12 @@ namespace Camera.UI
             settings.LimitOnvifTokenLength = defaults.LimitOnvifTokenLength;
             settings.RequireMediaApproval = defaults.DefaultRequireMediaApproval;
             settings.DisableWatchdog = defaults.DisableWatchdog;
+        }
+
+        private void SaveDynamic(string propertyName)
+        {
+            TrySave(dynamicSettings, Constants.DynamicSettingsFileName, null);
+            OnPropertyChanged(propertyName);
         }
 
         private void SavePortForwarding(string propertyName)
