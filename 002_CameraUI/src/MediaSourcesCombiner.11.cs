@@ -93,7 +93,7 @@ namespace Camera.UI
                 ? null
                 : VideoSources.OfType<ScreenVideoSource>()
                     .Where(s => s.DeviceType == VideoDeviceType.Screen
-                        && string.Equals(s.GdiName, System.Windows.Forms.Screen.PrimaryScreen.DeviceName, StringComparison.OrdinalIgnoreCase))
+                        && string.Equals(s.GdiName, System.Windows.Forms.Screen.PrimaryScreen.DeviceName.TrimExtraSymbols(), StringComparison.OrdinalIgnoreCase))
                     .Select(s => s.Name).FirstOrDefault();
             return new PendingMigrationWrites(isSharedMode, result.ArchiveRows, consolePrimaryName);
         }

@@ -181,6 +181,8 @@ namespace Camera.GstLiveStreamerAndEncoder
         /// <summary>
         /// The displays or windows behind the given controllers changed: the native server
         /// re-reads its displays and the started profiles of those controllers restart on them.
+        /// On Add (a display plugged in, a window bound to a stopped source) every profile of
+        /// those controllers starts, as a launch starts them.
         /// </summary>
         public void ReportConnectionChange(ChangeType changeType, IStreamingController[] liveControllers)
         {
@@ -188,9 +190,9 @@ namespace Camera.GstLiveStreamerAndEncoder
             GstRtspServerWrapper.RefreshDisplaysSafe();
             foreach (var controller in liveControllers ?? new IStreamingController[0])
             {
-                var started = controller.StreamingConfiguration.StreamingSessionConfiguration.Profiles.Where(profile => profile.IsStarted).ToList();
+                var profiles = controller.StreamingConfiguration.StreamingSessionConfiguration.Profiles.Where(profile => profile.IsStarted || changeType == ChangeType.Add).ToList();
                 controller.Flush();
-                foreach (var profile in started)
+                foreach (var profile in profiles)
                 {
                     try
                     {

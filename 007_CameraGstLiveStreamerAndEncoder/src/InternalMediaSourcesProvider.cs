@@ -33,9 +33,19 @@ namespace Camera.GstLiveStreamerAndEncoder
         public VideoSource[] GetVideoSourcesForLoad(bool isRdpSession)
         {
             var sample = EnumDisplayDevicesWrapper.GetLiveScreenSample();
-            var map = slotProvider.GetOrDiscover(isRdpSession, sample.Screens);
-            var sources = new List<VideoSource>();
-            foreach (var screen in sample.Screens)
+            var sources = GetScreens(sample.Screens, slotProvider.GetOrDiscover(isRdpSession, sample.Screens)).ToList();
+            sources.AddRange(GetWebcams(sources.Count));
+            return sources.ToArray();
+        }
+
+        /// <summary>
+        /// One source per monitor, unless an available map gives it no slot. Its GDI name is the
+        /// trimmed device name ("DISPLAY2" for \\.\DISPLAY2), the form the display-change and
+        /// screen-area matchers compare; the device path keeps the raw name.
+        /// </summary>
+        internal static IEnumerable<VideoSource> GetScreens(IEnumerable<LiveScreenRow> screens, DisplaySlotMap map)
+        {
+            foreach (var screen in screens)
             {
                 string name;
                 int? slot;
@@ -46,11 +56,8 @@ namespace Camera.GstLiveStreamerAndEncoder
                 }
 
                 var mode = MediaExtensions.CreateVideoMode(screen.W, screen.H, ScreenFps, null);
-                sources.Add(new ScreenVideoSource(name, screen.SourceNumber, screen.DeviceName, mode, new[] { mode }, screen.DeviceName, slot));
+                yield return new ScreenVideoSource(name, screen.SourceNumber, screen.DeviceName, mode, new[] { mode }, screen.DeviceName.TrimExtraSymbols(), slot);
             }
-
-            sources.AddRange(GetWebcams(sources.Count));
-            return sources.ToArray();
         }
 
         /// <summary>

@@ -2,8 +2,10 @@ using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using Camera.Common;
+using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.External;
+using Moq;
 using Xunit;
 
 namespace Camera.GstLiveStreamerAndEncoder.Tests
@@ -58,6 +60,21 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
             var configuration = new ExternalSourceStreamingControllerType().CreateStreamingConfiguration(TestSources.Rtsp(), new TestLaunchingSettings());
 
             Assert.Throws<LicenseException>(() => streamer.CreateStreamingController("cam", configuration));
+        }
+
+        [Theory]
+        [InlineData(ChangeType.Add, 1)]
+        [InlineData(ChangeType.Unknown, 0)]
+        public void OnlyAnAddReportStartsAStoppedControllersProfiles(ChangeType change, int starts)
+        {
+            var configuration = (StreamingConfiguration)new ExternalSourceStreamingControllerType().CreateStreamingConfiguration(TestSources.Rtsp(), new TestLaunchingSettings());
+            var profile = configuration.StreamingSessionConfiguration.AddProfile("main", "t1");
+            var controller = new Mock<IStreamingController>();
+            controller.SetupGet(item => item.StreamingConfiguration).Returns(configuration);
+
+            new GLiveStreamer(new TestLaunchingSettings(), null, null).ReportConnectionChange(change, new[] { controller.Object });
+
+            controller.Verify(item => item.Start(profile), Times.Exactly(starts));
         }
 
         [Theory]

@@ -1,7 +1,10 @@
 using System.IO;
+using System.Linq;
 using Camera.Common;
 using Camera.GstLiveStreamerAndEncoder.MediaConfiguration;
+using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Screen;
 using Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Utils;
+using Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation.Utils;
 using Xunit;
 
 namespace Camera.GstLiveStreamerAndEncoder.Tests
@@ -44,6 +47,16 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
                 + GPipelineUtils.DecoderInsertionMarker, capture);
             var passThrough = GPipelineUtils.BuildPipelineNoTranscoding(source, capture, H264Profile(), RtpAggregationMode.MaxStap);
             Assert.EndsWith("rtph264depay ! h264parse config-interval=-1 ! rtph264pay name=pay0 pt=96 config-interval=1 aggregate-mode=max-stap", passThrough);
+        }
+
+        [Fact]
+        public void MfScreenCaptureTakesTheMonitorOfTheProvidersScreen()
+        {
+            var screen = InternalMediaSourcesProvider.GetScreens(new[] { new LiveScreenRow(0, @"\\.\DISPLAY2", true, 0, 0, 1920, 1080) }, DisplaySlotMap.Unavailable("none"));
+            var source = new MediaSource("screen") { VideoSource = screen.Single() };
+            source.StreamingConfiguration = new GdiScreenStreamingControllerType().CreateStreamingConfiguration(source, new TestLaunchingSettings());
+
+            Assert.Equal(2, source.CreateMfStreamingParams(H264Profile(), new TestLaunchingSettings(), false).MonitorNum);
         }
 
         [Fact]

@@ -130,6 +130,18 @@ namespace Camera.UI.InputSources.Tests
             Assert.Throws<InvalidOperationException>(() => builder.BuildMediaSource());
         }
 
+        /// <summary>
+        /// The screen-area builder offers a desktop screen (here \\.\DISPLAY2) that has a live
+        /// screen source; Screen.AllScreens itself needs Windows.
+        /// </summary>
+        [Fact]
+        public void ScreenAreaBuilderFindsTheProvidersScreenSource()
+        {
+            var screens = InternalMediaSourcesProvider.GetScreens(new[] { new LiveScreenRow(1, @"\\.\DISPLAY2", false, 1920, 0, 1920, 1080) }, DisplaySlotMap.Unavailable("none")).ToList();
+
+            Assert.Same(screens[0], ScreenAreaInputSourceBuilder.ResolveLiveParent(screens, @"\\.\DISPLAY2"));
+        }
+
         private static object[] Kind<T>(string kind, Func<T> create, Action<T> setInputs) where T : InputSourceBuilderBase
         {
             return new object[] { kind, (Func<object>)(() => create()), (Action<object>)(b => setInputs((T)b)) };

@@ -66,22 +66,25 @@ namespace Camera.UI.CustomInputSource
 			this.liveVideoSources = liveVideoSources ?? new VideoSource[0];
 			// Only screens that match a live screen source by GDI name are offered, so an empty
 			// source list leaves no screens, no choices and a null current screen.
-			this.AllScreens = Screen.AllScreens.Where(screen => ResolveLiveParent(screen.DeviceName.TrimExtraSymbols()) != null).ToList();
+			this.AllScreens = Screen.AllScreens.Where(screen => ResolveLiveParent(this.liveVideoSources, screen.DeviceName) != null).ToList();
 			this.ScreenChoices = AllScreens.Select(screen => new ScreenChoice(screen, GetScreenLabel(screen))).ToList();
 			this.CurrentScreen = AllScreens.FirstOrDefault();
 		}
 
-		private ScreenVideoSource ResolveLiveParent(string gdiName)
+		/// <summary>
+		/// The live screen source of a screen, found by its device name trimmed to the GDI name.
+		/// </summary>
+		internal static ScreenVideoSource ResolveLiveParent(IEnumerable<VideoSource> liveVideoSources, string deviceName)
 		{
 			// The GDI name match uses IsEqual, while FillWithMediaSource matches screens ordinal
 			// and case-insensitive.
-			return this.liveVideoSources.OfType<ScreenVideoSource>().FirstOrDefault(source => source.DeviceType == VideoDeviceType.Screen && source.GdiName.IsEqual(gdiName));
+			return liveVideoSources.OfType<ScreenVideoSource>().FirstOrDefault(source => source.DeviceType == VideoDeviceType.Screen && source.GdiName.IsEqual(deviceName.TrimExtraSymbols()));
 		}
 
 		private string GetScreenLabel(Screen screen)
 		{
 			string gdiName = screen.DeviceName.TrimExtraSymbols();
-			var parent = ResolveLiveParent(gdiName);
+			var parent = ResolveLiveParent(liveVideoSources, gdiName);
 			// Falls back to the trimmed GDI name when no live screen source matches.
 			return parent?.Name ?? gdiName;
 		}
@@ -242,7 +245,7 @@ namespace Camera.UI.CustomInputSource
 				throw new InvalidOperationException(Properties.Resources.EXCEPTION_ScreenAreaInvalidCoordinates);
 			string name = InputSourceName.TrimExtraSymbols();
 			string gdiName = CurrentScreen.DeviceName.TrimExtraSymbols();
-			var parent = ResolveLiveParent(gdiName);
+			var parent = ResolveLiveParent(liveVideoSources, gdiName);
 			return new MediaSource(name)
 			{
 				VideoSource = new ScreenAreaVideoSource(name, parent?.Name ?? gdiName, parent != null ? parent.SourceNumber : AllScreens.IndexOf(CurrentScreen), AreaX, AreaY,

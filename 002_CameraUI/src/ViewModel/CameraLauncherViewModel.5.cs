@@ -338,7 +338,7 @@ namespace Camera.UI.ViewModel
 			List<string> ids = EnumDisplayDevicesWrapper.GetMonitorIds(live).Values.ToList<string>();
 			// A screen counts as missing only when neither its name (trimmed, case-insensitive)
 			// nor its device id is live; one match is enough.
-			List<ScreenVideoSource> missing = list.Where((ScreenVideoSource screen) => !live.Contains(screen.GdiName, StringComparer.OrdinalIgnoreCase) && !ids.Contains(screen.DevicePath)).ToList<ScreenVideoSource>();
+			List<ScreenVideoSource> missing = list.Where((ScreenVideoSource screen) => !live.Any((string name) => name.TrimExtraSymbols().IsEqual(screen.GdiName)) && !ids.Contains(screen.DevicePath)).ToList<ScreenVideoSource>();
 			string message = string.Join(Module1.jp<string>(1031438606u), from screen in list
 			select string.Concat(new string[]
 			{

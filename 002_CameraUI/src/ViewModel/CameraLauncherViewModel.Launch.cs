@@ -261,7 +261,7 @@ namespace Camera.UI.ViewModel
             var closure = new fn
             {
                 dnh = new ScreenDisplayNames(),
-                existingScreens = Camera.GstLiveStreamerAndEncoder.LiveDisplays.GetDeviceNames().Select(item => item.Trim()).ToList(),
+                existingScreens = Camera.GstLiveStreamerAndEncoder.LiveDisplays.GetDeviceNames().Select(item => item.TrimExtraSymbols()).ToList(),
                 screenControllers = new List<IStreamingController>()
             };
             var cams = cameras;

@@ -180,9 +180,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation.
         }
 
         /// <summary>
-        /// GDI display names look like this prefix followed by the monitor number.
+        /// GDI display names, trimmed as the screen sources keep them, look like this prefix
+        /// followed by the monitor number.
         /// </summary>
-        private const string monitorPrefix = @"\\.\DISPLAY";
+        private const string monitorPrefix = "DISPLAY";
 
         /// <summary>
         /// Consumes a monitor number stored in GDI name string for the monitor.
