@@ -258,6 +258,15 @@ namespace Camera.UI
 
             Log.Info("Main view model resolved.");
             viewModel.CloseRequested += CloseRequested;
+            // Closing the window is the user's quit: the first close is held back and asks the view
+            // model to close, so DisposeAndCloseAsync disposes it and then closes the window.
+            mainWindow.Closing += (sender, e) =>
+            {
+                if (!viewModel.CloseCommand.CanExecute(null))
+                    return;
+                e.Cancel = true;
+                viewModel.CloseCommand.Execute(null);
+            };
 
             mainWindow.DataContext = viewModel;
             viewModel.InitializeAsync();

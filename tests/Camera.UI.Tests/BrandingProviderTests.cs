@@ -1,5 +1,8 @@
+using System;
 using System.Text;
 using System.Xml.Linq;
+using System.Xml.Serialization;
+using Theming.Common;
 using Xunit;
 
 namespace Camera.UI.Tests
@@ -23,6 +26,10 @@ namespace Camera.UI.Tests
             // The theme's dictionary is loaded from an absolute pack URI of this assembly.
             Assert.StartsWith("pack://application:,,,/Camera.UI;component/Resources/", (string)theme.Root.Element("ThemeFile"));
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { snapshot[0], snapshot[1] });
+            // The licence dialog's pages and the update page are offered; the feed is on this machine.
+            var defaults = (AppDefaults)new XmlSerializer(typeof(AppDefaults)).Deserialize(theme.Root.Element("AppDefaults").CreateReader());
+            Assert.True(defaults.AllowPerpetualLicense && defaults.AllowSubscriptionLicense && defaults.AllowAutoUpdate);
+            Assert.Equal("127.0.0.1", new Uri(defaults.AutoUpdateXmlPath).Host);
         }
     }
 }

@@ -452,8 +452,6 @@ namespace Camera.UI.ViewModel
                 {
                     try
                     {
-                        await ValidateUpnpSettingsAsync();
-
                         if (UpnpManager.CurrentUpNpDevice == null)
                         {
                             await ScanUpnpDevicesAsync();
@@ -465,11 +463,13 @@ namespace Camera.UI.ViewModel
                             else
                             {
                                 await ApplyUpnpSettings();
+                                await ValidateUpnpSettingsAsync();
                             }
                         }
                         else
                         {
                             await ApplyUpnpSettings();
+                            await ValidateUpnpSettingsAsync();
                         }
                     }
                     catch (Exception ex)
