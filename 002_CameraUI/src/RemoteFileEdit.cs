@@ -310,7 +310,9 @@ namespace Camera.UI
         internal static bool CanEditCustomSource(MediaSourcesCombiner combiner, object candidate)
         {
             Camera.GstLiveStreamerAndEncoder.MediaSource mediaSource = candidate as Camera.GstLiveStreamerAndEncoder.MediaSource;
-            if (mediaSource == null || !IsNotALiveWallTile(combiner.MediaSources, mediaSource))
+            // The PC's own screens and webcams are no custom sources: the dialog has no page for them.
+            VideoDeviceType? deviceType = mediaSource?.VideoSource?.DeviceType;
+            if (mediaSource == null || deviceType == VideoDeviceType.Screen || deviceType == VideoDeviceType.Webcam || !IsNotALiveWallTile(combiner.MediaSources, mediaSource))
             {
                 return false;
             }
@@ -431,6 +433,108 @@ namespace Camera.UI
             original.VideoSource = built.VideoSource;
             original.Name = built.Name;
             original.AudioSource = KeepAudioOnRemoteEdit(original, built, overRdp);
+        }
+
+        /// <summary>
+        /// The custom input source dialog's OK: <paramref name="built"/> becomes a new row
+        /// (<paramref name="original"/> null) or the edit of <paramref name="original"/>, saved at the
+        /// console or over RDP as CheckDialogChange says. Returns what to tell the user, or null.
+        /// </summary>
+        internal static string SaveDialogChange(MediaSourcesCombiner combiner, bool cameraLaunched, Camera.GstLiveStreamerAndEncoder.MediaSource original, Camera.GstLiveStreamerAndEncoder.MediaSource built)
+        {
+            if (IsEditedSourceGone(combiner, original))
+            {
+                return RemoteChangeMessage(RemoteChangeOutcome.NotAttempted, null, false, true, false, false, false, combiner.MediaPageEditable);
+            }
+
+            RemoteDialogVerdict verdict = CheckDialogChange(combiner, cameraLaunched, original, built);
+            if (verdict == RemoteDialogVerdict.SaveRemotely)
+            {
+                return original == null
+                    ? SaveRemotely(combiner, RemoteRowChange.Add, built, null)
+                    : SaveRemotely(combiner, RemoteRowChange.Edit, original, () => ApplyEditInPlace(original, built, true));
+            }
+
+            if (verdict != RemoteDialogVerdict.SaveAtConsole)
+            {
+                return Refusal(verdict);
+            }
+
+            if (original == null)
+            {
+                combiner.MediaSources.Add(built);
+            }
+            else
+            {
+                ApplyEditInPlace(original, built, false);
+            }
+
+            combiner.SaveAfterRowChange(original ?? built);
+            return null;
+        }
+
+        /// <summary>
+        /// Removes a row at the console or over RDP as CheckRemove says. Returns what to tell the
+        /// user, or null.
+        /// </summary>
+        internal static string Remove(MediaSourcesCombiner combiner, bool cameraLaunched, Camera.GstLiveStreamerAndEncoder.MediaSource row)
+        {
+            RemoteDialogVerdict verdict = CheckRemove(combiner, cameraLaunched, row);
+            if (verdict == RemoteDialogVerdict.SaveRemotely)
+            {
+                return SaveRemotely(combiner, RemoteRowChange.Remove, row, null);
+            }
+
+            if (verdict != RemoteDialogVerdict.SaveAtConsole)
+            {
+                return Refusal(verdict);
+            }
+
+            combiner.MediaSources.Remove(row);
+            combiner.SaveAfterRowChange(row);
+            return null;
+        }
+
+        private static string Refusal(RemoteDialogVerdict verdict)
+        {
+            string reason = verdict == RemoteDialogVerdict.SourceReloaded ? RemoteChangeRefusedException.LayoutChangedText : RemoteChangeRefusedException.DefaultText;
+            return RemoteChangeMessage(RemoteChangeOutcome.Refused, reason + " (" + verdict + ")", false, false, false, false, false, false);
+        }
+
+        /// <summary>
+        /// Writes the change to the console's file. An added or removed row, and any refusal
+        /// (which retires the snapshot), is followed by a reload, so the list shows the saved one.
+        /// </summary>
+        private static string SaveRemotely(MediaSourcesCombiner combiner, RemoteRowChange kind, Camera.GstLiveStreamerAndEncoder.MediaSource row, Action applyInPlace)
+        {
+            RemoteChangeOutcome outcome = RemoteChangeOutcome.None;
+            string refusal = null;
+            bool othersMayNotBeSaved = false;
+            try
+            {
+                combiner.ApplyAndSaveRemoteCustomRowChange(kind, row, applyInPlace);
+            }
+            catch (RemoteChangeRefusedException e)
+            {
+                outcome = RemoteChangeOutcome.Refused;
+                refusal = e.Message;
+            }
+            catch (RemoteRowsNotWrittenException)
+            {
+                othersMayNotBeSaved = true;
+            }
+            catch (Exception)
+            {
+                outcome = RemoteChangeOutcome.Failed;
+            }
+
+            bool reload = kind != RemoteRowChange.Edit || outcome != RemoteChangeOutcome.None;
+            if (reload)
+            {
+                combiner.Load();
+            }
+
+            return RemoteChangeMessage(outcome, refusal, othersMayNotBeSaved, reload, false, false, false, combiner.MediaPageEditable);
         }
 
         internal static string RemoteChangeMessage(RemoteChangeOutcome outcome, string refusal, bool othersMayNotBeSaved, bool reloaded, bool loadFailed, bool loadSkipped, bool editingPaused, bool editableAfterReload)

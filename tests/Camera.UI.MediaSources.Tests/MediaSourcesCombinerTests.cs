@@ -93,6 +93,58 @@ namespace Camera.UI.MediaSources.Tests
             }
         }
 
+        private static MediaSource Url(string name)
+        {
+            return new MediaSource(name) { VideoSource = new UrlVideoSource(name, "rtsp://127.0.0.1:8554/" + name, VideoDeviceType.Rtsp, null, null, Sources.Screen().DefaultVideoMode, null) };
+        }
+
+        [Fact]
+        public void TheListsAddEditAndRemoveAreSavedAtTheConsoleAndOnlyCustomRowsAreEdited()
+        {
+            using (new TempFolder())
+            {
+                var settings = new TestSettings();
+                var combiner = Instance(settings);
+                Assert.False(RemoteFileEdit.CanEditCustomSource(combiner, combiner.MediaSources[0]));
+                Assert.True(RemoteFileEdit.CanAddCustomSource(combiner, settings.MaxMediaSources));
+
+                var added = Url("door");
+                Assert.Null(RemoteFileEdit.SaveDialogChange(combiner, true, null, added));
+                Assert.True(RemoteFileEdit.CanEditCustomSource(combiner, added));
+                Assert.Null(RemoteFileEdit.SaveDialogChange(combiner, false, added, Url("gate")));
+                Assert.Equal(new[] { "DISPLAY1", "gate" }, Instance(settings).MediaSources.Select(m => m.Name));
+
+                Assert.True(RemoteFileEdit.CanRemoveCustomSource(combiner, added));
+                Assert.Null(RemoteFileEdit.Remove(combiner, false, added));
+                Assert.Equal(new[] { "DISPLAY1" }, Instance(settings).MediaSources.Select(m => m.Name));
+            }
+        }
+
+        [Fact]
+        public void OverRdpTheListsAddEditAndRemoveAreWrittenToTheConsolesFileUnlessRefused()
+        {
+            using (new TempFolder())
+            {
+                var settings = new TestSettings();
+                WithSeveralKinds(settings);
+                var remote = Instance(new TestSettings { MediaSourcesReadOnly = true }, overRdp: true);
+                Assert.False(RemoteFileEdit.CanEditCustomSource(remote, remote.MediaSources[2]));
+                Assert.True(RemoteFileEdit.CanAddCustomSource(remote, settings.MaxMediaSources));
+
+                Assert.NotNull(RemoteFileEdit.SaveDialogChange(remote, true, null, Url("gate")));
+                Assert.NotNull(RemoteFileEdit.SaveDialogChange(remote, false, null, Url("Clip")));
+                Assert.Null(RemoteFileEdit.SaveDialogChange(remote, false, null, Url("gate")));
+                var clip = (MediaSource)remote.MediaSources[1];
+                Assert.True(RemoteFileEdit.CanEditCustomSource(remote, clip));
+                Assert.Null(RemoteFileEdit.SaveDialogChange(remote, false, clip, Url("yard")));
+                Assert.Equal(new[] { "DISPLAY1", "yard", "door", "gate", "wall" }, Instance(settings).MediaSources.Select(m => m.Name));
+
+                Assert.Null(RemoteFileEdit.Remove(remote, false, (MediaSource)remote.MediaSources.Single(m => m.Name == "gate")));
+                Assert.Equal(new[] { "DISPLAY1", "yard", "door", "wall" }, Instance(settings).MediaSources.Select(m => m.Name));
+                Assert.Equal(new[] { "DISPLAY1", "yard", "door", "wall" }, remote.MediaSources.Select(m => m.Name));
+            }
+        }
+
         [Fact]
         public void AnRdpDisplayIsSavedToItsOwnFileNotToTheConsoles()
         {

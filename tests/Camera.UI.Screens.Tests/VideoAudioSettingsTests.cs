@@ -53,7 +53,7 @@ namespace Camera.UI.Screens.Tests
             combiner.Save();
             var page = ScreenContainer.Create(settings.Object, streamer.Object, combiner).Resolve<VideoAudioSettingsViewModel>();
 
-            page.SelectedMediaSource = (MediaSource)page.MediaSources.Single();
+            page.SelectedMediaSource = (MediaSource)page.MediaSourcesCombiner.MediaSources.Single();
             page.IsEnabled = false;
             page.Rotation = VideoRotation.R90;
             page.Controller.VideoMode = MediaExtensions.CreateVideoMode(640, 360, 15, EncodingType.H264);

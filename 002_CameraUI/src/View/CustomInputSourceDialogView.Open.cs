@@ -8,9 +8,10 @@ namespace Camera.UI.View
     {
         /// <summary>
         /// Opens the dialog to add a source (<paramref name="edited"/> null) or to edit one, on a
-        /// view model from the factory. Returns the media sources' row, or null when cancelled.
+        /// view model from the factory. On OK the built source is handed to the media sources
+        /// (RemoteFileEdit.SaveDialogChange). Returns what to tell the user, or null.
         /// </summary>
-        internal static MediaSource AddOrEdit(IFactory factory, MediaSource edited)
+        internal static string AddOrEdit(IFactory factory, MediaSource edited, bool cameraLaunched)
         {
             using (var viewModel = factory.Resolve<CustomInputSourceDialogViewModel>())
             {
@@ -23,29 +24,8 @@ namespace Camera.UI.View
                 // A new row streams as the PC's own rows do: on its default controller type's configuration.
                 if (edited == null)
                     built.StreamingConfiguration = factory.Resolve<ILiveStreamer>().GetDefaultControllerType(built)?.CreateStreamingConfiguration(built, viewModel.Settings);
-                return HandToMediaSources(factory.Resolve<IMediaSourcesCombiner>(), edited, built);
+                return RemoteFileEdit.SaveDialogChange((MediaSourcesCombiner)factory.Resolve<IMediaSourcesCombiner>(), cameraLaunched, edited, built);
             }
-        }
-
-        /// <summary>
-        /// A new source becomes a new row; an edited row takes the built name, video and audio and
-        /// keeps its own streaming, overlay and motion settings. The media sources are then saved.
-        /// </summary>
-        internal static MediaSource HandToMediaSources(IMediaSourcesCombiner combiner, MediaSource edited, MediaSource built)
-        {
-            MediaSource row = edited ?? built;
-            if (edited == null)
-            {
-                combiner.MediaSources.Add(built);
-            }
-            else
-            {
-                edited.Name = built.Name;
-                edited.VideoSource = built.VideoSource;
-                edited.AudioSource = built.AudioSource;
-            }
-            ((MediaSourcesCombiner)combiner).SaveAfterRowChange(row);
-            return row;
         }
     }
 }

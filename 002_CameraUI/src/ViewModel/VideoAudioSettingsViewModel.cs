@@ -29,9 +29,13 @@ namespace Camera.UI.ViewModel
             TestMediaSourceCommand = new DelegateCommand(_ => TestMediaSource(), _ => SelectedMediaSource != null);
         }
 
-        public IList<IMediaSource> MediaSources
+        /// <summary>
+        /// The media sources the page's list shows (MediaSourcesView); the list follows the
+        /// combiner when it loads its sources again.
+        /// </summary>
+        public IMediaSourcesCombiner MediaSourcesCombiner
         {
-            get { return mediaSourcesCombiner.MediaSources; }
+            get { return mediaSourcesCombiner; }
         }
 
         /// <summary>
