@@ -34,14 +34,14 @@ namespace Camera.Common
         }
 
         /// <summary>
-        /// Builds a hex hash of the concatenated strings, terminated with a NUL character. A null
-        /// list of extra strings counts as empty.
+        /// Builds a hex hash of the concatenated strings (an ONVIF token, so no NUL character, which
+        /// XML cannot carry). A null list of extra strings counts as empty.
         /// </summary>
         public static string ToToken(this string baseString, params string[] alteredStrings)
         {
             var string1 = baseString + string.Concat(alteredStrings ?? new string[0]);
             int hashCode = string1.GetHashCode();
-            return hashCode.ToString("X") + '\0';
+            return hashCode.ToString("X");
         }
 
         /// <summary>

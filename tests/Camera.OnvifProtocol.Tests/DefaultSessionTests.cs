@@ -22,6 +22,7 @@ namespace Camera.OnvifProtocol.Tests
             var source = new MediaSource("Gate")
             {
                 VideoSource = new RtspVideoSource("Gate", "rtsp://127.0.0.1:8554/gate", null, null, MediaExtensions.CreateVideoMode(1920, 1080, 30, EncodingType.H264), true, true, 200),
+                AudioSource = new ExternalAudioSource("Gate"),
             };
             var settings = new Mock<ICameraSettings>().Object;
             var configuration = new GLiveStreamer(settings, null, null).GetDefaultControllerType(source).CreateStreamingConfiguration(source, settings);
@@ -32,6 +33,7 @@ namespace Camera.OnvifProtocol.Tests
             Assert.Equal(EncodingType.H264, profile.VideoEncoderConfiguration.Encoding);
             Assert.Equal(1920, profile.VideoEncoderConfiguration.Resolution.Width);
             Assert.Equal(30, profile.VideoEncoderConfiguration.Fps);
+            Assert.Equal(AudioEncodingType.G711, profile.AudioEncoderConfiguration.Encoding);
 
             // Started as a controller starts it: the stream is mounted under the profile's stream name.
             var runtimeInfo = new Mock<IMediaProfileRuntimeInfo>();
@@ -53,7 +55,9 @@ namespace Camera.OnvifProtocol.Tests
                 session.Start();
 
                 var profiles = OnvifServersTests.Call(session.MediaUri, Trt, "GetProfiles", "<GetProfiles xmlns=\"" + Trt + "\"/>");
-                Assert.Equal("Default Stream 1", (string)profiles.Element(XName.Get("Profiles", Trt)).Element(XName.Get("Name", "http://www.onvif.org/ver10/schema")));
+                var served = profiles.Element(XName.Get("Profiles", Trt));
+                Assert.Equal("Default Stream 1", (string)served.Element(XName.Get("Name", "http://www.onvif.org/ver10/schema")));
+                Assert.Equal("G711", served.Descendants().First(item => item.Name.LocalName == "AudioEncoderConfiguration").Element(XName.Get("Encoding", "http://www.onvif.org/ver10/schema")).Value);
                 var streamUri = OnvifServersTests.Call(session.MediaUri, Trt, "GetStreamUri", "<GetStreamUri xmlns=\"" + Trt + "\"><ProfileToken>" + profile.Token + "</ProfileToken></GetStreamUri>");
                 Assert.Equal("rtsp://127.0.0.1:8554/Gate/stream1", streamUri.Descendants().First(item => item.Name.LocalName == "Uri").Value);
             }
