@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -177,9 +176,9 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
             var video = capabilities.FirstOrDefault(item => item.EncodingType == EncodingType.H264) ?? capabilities.FirstOrDefault();
             if (mode != null && video != null)
             {
-                var fps = Clamp(video.FpsRange, mode.Fps);
+                var fps = video.FpsRange.AdjustValue(mode.Fps);
                 profile.VideoEncoderConfiguration = new EncoderConfigurationForVideo("Camera_" + name, LimitToken("Camera_" + name + "Camera_Preview"), video.EncodingType,
-                    DefaultRtpTimeout, video.BitrateRange.Max, video.EncIntervalRange.Min, fps, Clamp(video.GovRange, fps), (EncodingQuality)video.QualityRange.Max, mode.Resolution);
+                    DefaultRtpTimeout, video.BitrateRange.Max, video.EncIntervalRange.Min, fps, video.GovRange.AdjustValue(fps), (EncodingQuality)video.QualityRange.Max, mode.Resolution);
                 videos.Add(profile.VideoEncoderConfiguration);
             }
 
@@ -197,11 +196,6 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
         private string LimitToken(string token)
         {
             return CameraLaunchingSettings != null && CameraLaunchingSettings.LimitOnvifTokenLength ? token.EnsureLen(30) : token;
-        }
-
-        private static int Clamp(MaxMinRange range, int value)
-        {
-            return Math.Max(range.Min, Math.Min(range.Max, value));
         }
 
         private EncoderConfigurationForVideo FindVideo(string token)
