@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Theming.Common;
@@ -30,6 +34,34 @@ namespace Camera.UI.Tests
             var defaults = (AppDefaults)new XmlSerializer(typeof(AppDefaults)).Deserialize(theme.Root.Element("AppDefaults").CreateReader());
             Assert.True(defaults.AllowPerpetualLicense && defaults.AllowSubscriptionLicense && defaults.AllowAutoUpdate);
             Assert.Equal("127.0.0.1", new Uri(defaults.AutoUpdateXmlPath).Host);
+        }
+
+        [Fact]
+        public void ShippedThemeGivesEveryTextTheScreensShow()
+        {
+            var theme = XDocument.Parse(Encoding.UTF8.GetString(new BrandingProvider().GetArrayFromResource(BrandingProvider.ThemeResource)));
+            var source = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "002_CameraUI", "src");
+            var texts = Directory.EnumerateFiles(source, "*.*", SearchOption.AllDirectories)
+                .Where(file => file.EndsWith(".xaml") || file.EndsWith(".cs"))
+                .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"[Tt]heme\.(\w+)\.(\w+)|\bTexts\.(\w+)").Cast<Match>())
+                // The input source builders' Texts are the theme's AddCustomInputSource tab.
+                .Select(m => m.Groups[3].Success ? Tuple.Create("AddCustomInputSource", m.Groups[3].Value) : Tuple.Create(m.Groups[1].Value, m.Groups[2].Value))
+                .Where(text => text.Item1 != "AppDefaults" && !text.Item2.EndsWith("Tooltip"))
+                .Distinct().ToList();
+
+            Assert.Contains(Tuple.Create("Messages", "ConfirmRemoveMediaSource"), texts);
+            var empty = texts.Where(text =>
+            {
+                var tabType = typeof(AppDefaults).Assembly.GetType("Theming.Common." + (text.Item1 == "Messages" ? "AppMessages" : text.Item1 + "Tab"), true);
+                var tab = new XmlSerializer(tabType, new XmlRootAttribute(text.Item1)).Deserialize(theme.Root.Element(text.Item1).CreateReader());
+                return string.IsNullOrEmpty((string)tabType.GetProperty(text.Item2).GetValue(tab));
+            }).Select(text => text.Item1 + "." + text.Item2).ToList();
+            Assert.Empty(empty);
+        }
+
+        private static string ThisFile([CallerFilePath] string path = null)
+        {
+            return path;
         }
     }
 }
