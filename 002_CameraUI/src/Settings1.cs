@@ -178,6 +178,20 @@ namespace Camera.UI
         public string SubscriptionSecretKeyHash { get { return secretSettings.SubscriptionSecretKeyHash; } }
         public string LicenseServerAddress { get { return secretSettings.LicenseServerAddress; } }
 
+        /// <summary>
+        /// Keeps the licence dialog's subscription in the licence settings (AppSettings2.dat), where
+        /// the seat request and the periodic check read it.
+        /// </summary>
+        public void SaveSubscription(LicenseImportOption importOption, string subscriptionSerial, string secretKeyHash, bool isLocalServer, string localServerAddress)
+        {
+            secretSettings.LicenseImportOption = importOption;
+            secretSettings.SubscriptionSerial = subscriptionSerial;
+            secretSettings.SubscriptionSecretKeyHash = secretKeyHash;
+            secretSettings.IsLocalSubscriptionServer = isLocalServer;
+            secretSettings.LocalSubscriptionServerAddress = localServerAddress;
+            TrySave(secretSettings, Constants.SecretSettingsFileName, null);
+        }
+
         public bool IsExternalAccessEnabled
         {
             get { return portForwardingSettings.IsExternalAccessEnabled; }

@@ -242,6 +242,18 @@ namespace Camera.UI.ViewModel
                     // second OK asks for the same request's licence.
                     LicenseManager.Instance.ImportActivatedLicenseFromLocalServer(LicenseServerAddress, () => serverRequestId, id => serverRequestId = id, string.Empty);
                     break;
+                case LicenseImportOption.Subscription:
+                    // The subscription is kept first: the licence client reads its server from the
+                    // settings. A seat that is not assigned ends in the status as the refusal.
+                    var keyHash = SubscriptionSecretKey.ToHash().ToBase64String();
+                    ((Settings1)Settings).SaveSubscription(ImportOption, SubscriptionSerial, keyHash, IsLocalSubscriptionServer, LocalSubscriptionServerAddress);
+                    var status = LicenseManager.Instance.ReserveSubscriptionSeat(SubscriptionSerial, keyHash);
+                    if (status != SeatAssignmentStatus.Assigned)
+                    {
+                        throw new LicenseActivationException(status.ToString());
+                    }
+
+                    break;
             }
         }
 
