@@ -50,11 +50,12 @@ namespace Camera.UI.Tests
                 .Distinct().ToList();
 
             Assert.Contains(Tuple.Create("Messages", "ConfirmRemoveMediaSource"), texts);
-            var empty = texts.Where(text =>
+            // Each tab element is read once, through its own tab class.
+            var empty = texts.GroupBy(text => text.Item1).SelectMany(group =>
             {
-                var tabType = typeof(AppDefaults).Assembly.GetType("Theming.Common." + (text.Item1 == "Messages" ? "AppMessages" : text.Item1 + "Tab"), true);
-                var tab = new XmlSerializer(tabType, new XmlRootAttribute(text.Item1)).Deserialize(theme.Root.Element(text.Item1).CreateReader());
-                return string.IsNullOrEmpty((string)tabType.GetProperty(text.Item2).GetValue(tab));
+                var tabType = typeof(AppDefaults).Assembly.GetType("Theming.Common." + (group.Key == "Messages" ? "AppMessages" : group.Key + "Tab"), true);
+                var tab = new XmlSerializer(tabType, new XmlRootAttribute(group.Key)).Deserialize(theme.Root.Element(group.Key).CreateReader());
+                return group.Where(text => string.IsNullOrEmpty((string)tabType.GetProperty(text.Item2).GetValue(tab)));
             }).Select(text => text.Item1 + "." + text.Item2).ToList();
             Assert.Empty(empty);
         }
