@@ -77,7 +77,7 @@ namespace Camera.UI
         {
             get
             {
-                return _visualChildren.Count;
+                return _visualChildren == null ? 0 : _visualChildren.Count;
             }
         }
 
@@ -273,6 +273,21 @@ namespace Camera.UI
             // dispatcher.
             var sampledMoves = handler.Sample(TimeSpan.FromSeconds(0.05));
             _mouseDragSubscription = sampledMoves.Subscribe(args => Dispatcher.BeginInvoke(new Action(HandleDrag)));
+            Loaded += (s, e) =>
+            {
+                if (_mouseDragSubscription == null)
+                {
+                    _mouseDragSubscription = sampledMoves.Subscribe(args => Dispatcher.BeginInvoke(new Action(HandleDrag)));
+                }
+            };
+            Unloaded += (s, e) =>
+            {
+                if (_mouseDragSubscription != null)
+                {
+                    _mouseDragSubscription.Dispose();
+                    _mouseDragSubscription = null;
+                }
+            };
             _isMouseClicked = false;
 
             PreviewMouseWheel += (s, e) =>
