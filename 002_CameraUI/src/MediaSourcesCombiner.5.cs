@@ -111,12 +111,13 @@ namespace Camera.UI
 
             var candidate = baseParts[2];
             var rotationNames = Enum.GetNames(typeof(VideoRotation));
-            // The segment must match an enum member name exactly and case-sensitively; anything
-            // else leaves the name untouched.
-            if (Array.IndexOf(rotationNames, candidate) < 0)
+            // The segment must match an enum member name ignoring case and is rewritten in the
+            // member's casing; anything else leaves the name untouched.
+            var match = rotationNames.FirstOrDefault(n => string.Equals(n, candidate, StringComparison.OrdinalIgnoreCase));
+            if (match == null)
                 return name;
 
-            baseParts[2] = candidate;
+            baseParts[2] = match;
             return string.Join("_", baseParts);
         }
 
