@@ -156,7 +156,7 @@ namespace Camera.UI
                 var recognized = IsRecognizedDefaultRole(profile.Name) &&
                                  IsFactoryToken(profile.Token, oldGdi + "_" + profile.Name + "Camera_Preview");
                 var newRole = recognized
-                    ? EnsureLen(slotName + "Camera_" + profile.Name + "_")
+                    ? EnsureLen(slotName + "_" + profile.Name + "Camera_Preview")
                     : profile.Token;
                 if (recognized)
                     Log.Info("Migrated controller profile " + profile.Token + " -> " + newRole + ".");
