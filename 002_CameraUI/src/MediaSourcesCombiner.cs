@@ -115,10 +115,12 @@ namespace Camera.UI
             Application app = Application.Current;
             Dispatcher dispatcher = app == null ? null : app.Dispatcher;
             // The change notice is queued on the UI dispatcher only when called from another
-            // thread. On the UI thread, or with no application or dispatcher, nothing is raised
-            // here.
+            // thread. On the UI thread, or with no application or dispatcher, it is raised
+            // directly here.
             if (dispatcher != null && !dispatcher.CheckAccess())
                 dispatcher.BeginInvoke(new Action(() => OnPropertyChanged("RdpCustomRowsEditable")));
+            else
+                OnPropertyChanged("RdpCustomRowsEditable");
         }
         internal void SaveAfterRowChange(IMediaSource changedRow, int writeLockTimeoutMs = 10000, int maxAttempts = 3)
         {
