@@ -81,12 +81,17 @@ namespace Camera.UI
 
             // Waits for every profile loop, so it returns only after all have seen the
             // cancellation. An exception from any loop outside the try below faults this task, and
-            // the reset after it is then skipped.
-            await Task.WhenAll(cams.Select(profile => this.TestProfile(profile, cameras, testCancellationTokenSource)));
-
-            // Reset after all loops end, so the shown count returns to zero when the test stops.
-            this.TestIterationNum = 0;
-            this.IsStarted = false;
+            // the reset after it still runs.
+            try
+            {
+                await Task.WhenAll(cams.Select(profile => this.TestProfile(profile, cameras, testCancellationTokenSource)));
+            }
+            finally
+            {
+                // Reset after all loops end, so the shown count returns to zero when the test stops.
+                this.TestIterationNum = 0;
+                this.IsStarted = false;
+            }
         }
 
         /// <summary>
@@ -137,6 +142,8 @@ namespace Camera.UI
                     Log.Error(ex);
                 }
 
+                try
+                {
                 if (profile.HasVideoEncoder)
                 {
                     // Only the frame rate changes, to a random value from 20 to 59. The other
@@ -150,6 +157,9 @@ namespace Camera.UI
                 }
 
                 await Task.Delay(reconfigurationTimeout);
+                }
+                finally
+                {
 
                 // Kill throws if the client has already exited. The catch swallows that, and
                 // Dispose is then skipped for that process.
@@ -169,6 +179,7 @@ namespace Camera.UI
                 // Runs only after the clients are killed, so they do not outlive the stream they
                 // were viewing.
                 controller.Stop(profile);
+                }
 
                 // One counter is shared by all profile loops, so it counts cycles across every
                 // profile together.
