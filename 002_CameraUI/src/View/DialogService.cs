@@ -2,7 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
+using System.Windows.Shapes;
 using System.Globalization;
 using System.Security.Principal;
 using System.Windows.Threading;
@@ -141,14 +143,17 @@ namespace Camera.UI.View
             if (icon != null && style != null && caption != null)
             {
                 var panel = new StackPanel { Orientation = Orientation.Horizontal };
-                panel.Children.Add(new ContentControl
+                var shield = new Path
                 {
-                    Style = style,
-                    Tag = icon,
+                    Data = icon,
+                    Stretch = Stretch.Uniform,
                     Width = 12,
                     Height = 12,
+                    VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 0, 6, 0)
-                });
+                };
+                shield.SetBinding(Shape.FillProperty, new Binding("Foreground") { Source = button });
+                panel.Children.Add(shield);
 
                 panel.Children.Add(new TextBlock { Text = caption, VerticalAlignment = VerticalAlignment.Center });
                 // The content is now a panel, so the caption is kept as the automation name.
