@@ -85,7 +85,7 @@ namespace Camera.UI.View.Support
             Items.Add(EnableText);
             // Selects before the handler is attached, so this initial pick does not reset an
             // IsChecked value that is already true.
-            SelectedIndex = 0;
+            SelectedIndex = IsChecked ? 1 : 0;
             SelectionChanged += CheckComboBoxSelectionChanged;
         }
 
@@ -112,11 +112,13 @@ namespace Camera.UI.View.Support
 
             var newValue = (string)arg.NewValue;
             var index = comboBox.SelectedIndex;
+            if (comboBox.Items.Count < 1)
+                return;
             // Detach the handler while the item text is replaced and the selection restored, so
             // the swap does not write IsChecked back from a transient selection.
             comboBox.SelectionChanged -= CheckComboBoxSelectionChanged;
-            // Slot 0 is always the "off" choice; this throws if the text changes before
-            // OnInitialized has filled Items.
+            // Slot 0 is always the "off" choice; before OnInitialized has filled Items the text
+            // is picked up there instead.
             comboBox.Items[0] = newValue;
             comboBox.SelectedIndex = index;
             comboBox.SelectionChanged += CheckComboBoxSelectionChanged;
@@ -133,6 +135,8 @@ namespace Camera.UI.View.Support
 
             var newValue = (string)arg.NewValue;
             var index = comboBox.SelectedIndex;
+            if (comboBox.Items.Count < 2)
+                return;
             comboBox.SelectionChanged -= CheckComboBoxSelectionChanged;
             // Slot 1 is always the "on" choice, the index that CheckComboBoxSelectionChanged maps
             // to true.
