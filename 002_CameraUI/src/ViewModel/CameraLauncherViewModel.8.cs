@@ -155,7 +155,7 @@ namespace Camera.UI.ViewModel
                                 IStreamingController[] candidates = Extensions.Filter(
                                     appWindowControllers.Where(
                                         c => ((AppWindowVideoSource)c.StreamingConfiguration.MediaSource.VideoSource)
-                                                 .AppWindowInfo.HWnd == IntPtr.Zero),
+                                                 .AppWindowInfo?.HWnd == IntPtr.Zero),
                                     false);
 
                                 // Only stopped sources with no bound window are candidates; a
