@@ -346,7 +346,7 @@ namespace Camera.UI.ViewModel
 
                 // The callback shows the validation message on the main thread.
                 liveStreamer.RunConnectionTest(mediaSource, 
-                    () => RunFromMainThread(() => DialogService.Show(Theme.AddCustomInputSource.ValidateMessageText, Theme.Title, System.Windows.MessageBoxButton.OK, false)), 
+                    () => RunFromMainThread(() => DialogService.Show((Theme.AddCustomInputSource ?? new AddCustomInputSourceTab()).ValidateMessageText, Theme.Title, System.Windows.MessageBoxButton.OK, false)), 
                     TestVideoRendererType.Auto
                     );
             }
