@@ -42,25 +42,25 @@ namespace Camera.OnvifProtocol.Communication
 
         private static bool CheckRequireFixONVIFschema(XmlElement element)
         {
-            return CheckRequireFix(element, "www.onvif.org/ver10/schema");
+            return CheckRequireFix(element, "onvifschema");
         }
 
         private static bool CheckRequireFixOnvifXsd(XmlElement element)
 		{
-			return CheckRequireFix(element, "www.onvif.org/ver10/device/wsdl");
+			return CheckRequireFix(element, "onvifxsd");
         }
 
         private static bool CheckRequireFixTT(XmlElement element)
         {
-            return CheckRequireFix(element, "www.onvif.org/ver20/");
+            return CheckRequireFix(element, "tt");
         }
 
         private static bool CheckRequireFix(XmlElement element, string prefix)
         {
             // Only the element's own attributes count; declarations on ancestors are not seen, so
             // each matching descendant gets its own.
-            return element.Attributes.OfType<XmlAttribute>().Any(item => item.Value.Contains(prefix + "/"))
-                && element.Attributes.OfType<XmlAttribute>().All(item => item.Name != (":" + prefix));
+            return element.Attributes.OfType<XmlAttribute>().Any(item => item.Value.StartsWith(prefix + ":"))
+                && element.Attributes.OfType<XmlAttribute>().All(item => item.Name != ("xmlns:" + prefix));
         }
 
         private static Message CreateFixedMessage(Message message, XmlDictionaryReader body)
@@ -87,7 +87,7 @@ namespace Camera.OnvifProtocol.Communication
                     }
                     foreach (var xmlElement in GetElementsRequiredFix(element, CheckRequireFixONVIFschema))
                     {
-                        xmlElement.SetAttribute("xmlns:onvifschema", "http://schemas.xmlsoap.org/wsdl/http/");
+                        xmlElement.SetAttribute("xmlns:onvifschema", "http://www.onvif.org/ver10/schema");
                     }
                 }
             }
