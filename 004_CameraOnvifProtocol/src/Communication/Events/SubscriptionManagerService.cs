@@ -221,14 +221,12 @@ namespace Camera.OnvifProtocol.Communication.Events
 		}
 		private void CreateInitializedEvents()
 		{
-			// Signalling first lets a waiting PullMessages return the initialized events at once
-			// instead of waiting out its timeout.
-			this.pullPointManualResetEvent.Set();
 			this.isFirstPullMessagesAndRequireInitializedEvents = false;
 
 			var events = new List<EventInfo>();
 
 			this.states.ToList().ForEach(state => events.AddRange(EventService.GetInitializedEventsForObject(state, this.pullPointEventProperties)));
+			lock (this.pullPointNotificationHolders)
 			events.Where(item => !this.Filters.Any() ||
 				this.Filters.Any(filter1 => item.TopicName.IsFilterMatched(filter1))).ToList().ForEach(eventInfo =>
 				{
@@ -241,6 +239,9 @@ namespace Camera.OnvifProtocol.Communication.Events
 						this.pullPointNotificationHolders.Enqueue(eventInfo.CreateNotificationHolder());
 					}
 				});
+			// Signalling after queueing lets a waiting PullMessages return the initialized events at once
+			// instead of waiting out its timeout.
+			this.pullPointManualResetEvent.Set();
 		}
 		private void OnSetSynchronizationPointCalled()
 		{
