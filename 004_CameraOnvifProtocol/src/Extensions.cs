@@ -157,7 +157,11 @@ namespace Camera.OnvifProtocol
         internal static Message CreateCopy(this Message message, XmlDictionaryReader body)
         {
             var copy = Message.CreateMessage(message.Version, message.Headers.Action, body);
-            copy.Headers.CopyHeaderFrom(message, 0);
+            for (var i = 0; i < message.Headers.Count; i++)
+            {
+                if (message.Headers[i].Name.ToUpper() != "ACTION")
+                    copy.Headers.CopyHeaderFrom(message, i);
+            }
             copy.Properties.CopyProperties(message.Properties);
 
             return copy;
@@ -334,7 +338,11 @@ namespace Camera.OnvifProtocol
             // caught earlier, but only for the whole filter, not for one part of a "|" list.
             if (filterLevels.Length < 2) return false;
             if (topicLevels.Length < 2) return false;
-            if (topicLevels[1].IsEqual(filterLevels[1])) return true;
+            // Each filter level must equal the topic's level there or be a wildcard; wildcard
+            // levels may run past the topic's end, as in "tns1:VideoSource/MotionAlarm//.".
+            if (filterLevels.Skip(1)
+                    .Select((level, i) => string.IsNullOrEmpty(level.TrimExtraSymbols().Trim('*')) || i + 1 < topicLevels.Length && topicLevels[i + 1].IsEqual(level))
+                    .All(match => match)) return true;
 
             //Wildcards ("*") are supported as the final topic level
             return filterLevels.Skip(1).Select(item=>item.TrimExtraSymbols().Trim('*')).All(string.IsNullOrEmpty);

@@ -145,24 +145,41 @@ namespace Camera.OnvifProtocol.Tests
                 Assert.Equal(new byte[] { 1, 2, 3 }, client.DownloadData(snapshotUri));
         }
 
-        [Fact]
-        public void PullPointHandsOutTheMotionAlarm()
+        private string Subscribe(string filter)
         {
             const string createAction = Tev + "/EventPortType/CreatePullPointSubscriptionRequest";
+            var topic = filter == null ? "" : "<Filter><TopicExpression xmlns=\"http://docs.oasis-open.org/wsn/b-2\" " +
+                "Dialect=\"http://www.onvif.org/ver10/tev/topicExpression/ConcreteSet\">" + filter + "</TopicExpression></Filter>";
             var created = Call(session.EventUri, Tev, "EventPortType/CreatePullPointSubscriptionRequest",
-                "<CreatePullPointSubscription xmlns=\"" + Tev + "\"><InitialTerminationTime>PT60S</InitialTerminationTime></CreatePullPointSubscription>",
+                "<CreatePullPointSubscription xmlns=\"" + Tev + "\">" + topic + "<InitialTerminationTime>PT60S</InitialTerminationTime></CreatePullPointSubscription>",
                 Addressing(createAction, session.EventUri));
-            var subscriptionUri = created.Descendants().First(item => item.Name.LocalName == "Address").Value;
+            return created.Descendants().First(item => item.Name.LocalName == "Address").Value;
+        }
 
-            eventsProducer.Raise(item => item.NewEvent += null, new CameraEventsProducerEventArgs(mediaSource.Object, CameraEventType.MotionAlarm, true));
-
+        private static XElement[] Pull(string subscriptionUri)
+        {
             const string pullAction = Tev + "/PullPointSubscription/PullMessagesRequest";
             var pulled = Call(subscriptionUri, Tev, "PullPointSubscription/PullMessagesRequest",
                 "<PullMessages xmlns=\"" + Tev + "\"><Timeout>PT1S</Timeout><MessageLimit>10</MessageLimit></PullMessages>",
                 Addressing(pullAction, subscriptionUri));
-            var messages = pulled.Elements().Where(item => item.Name.LocalName == "NotificationMessage").ToArray();
+            return pulled.Elements().Where(item => item.Name.LocalName == "NotificationMessage").ToArray();
+        }
+
+        [Fact]
+        public void PullPointHandsOutTheMotionAlarm()
+        {
+            var subscriptionUri = Subscribe(null);
+            // A filter takes the alarm with all topics below it, and not a topic below the alarm.
+            var belowAndSelfUri = Subscribe("tns1:VideoSource/MotionAlarm//.");
+            var belowOnlyUri = Subscribe("tns1:VideoSource/MotionAlarm/Other");
+
+            eventsProducer.Raise(item => item.NewEvent += null, new CameraEventsProducerEventArgs(mediaSource.Object, CameraEventType.MotionAlarm, true));
+
+            var messages = Pull(subscriptionUri);
             Assert.Contains(messages, message => message.Descendants().Any(item => item.Name.LocalName == "Topic" && item.Value == "tns1:VideoSource/MotionAlarm")
                 && message.Descendants().Any(item => (string)item.Attribute("Name") == "State" && (string)item.Attribute("Value") == "true"));
+            Assert.NotEmpty(Pull(belowAndSelfUri));
+            Assert.Empty(Pull(belowOnlyUri));
         }
 
         [Fact]
