@@ -17,9 +17,9 @@ namespace  Camera.OnvifProtocol
                 {
                     using (ManagementBaseObject objNewIP = managementObject.GetMethodParameters("EnableStatic"))
                     {
-                        // EnableStatic runs only when an address or a mask is given; whichever is
-                        // missing is left unset in the parameters.
-                        if (!string.IsNullOrEmpty(ipAddress) || !string.IsNullOrEmpty(subnetMask))
+                        // EnableStatic runs only when both an address and a mask are given, since it
+                        // needs both values.
+                        if (!string.IsNullOrEmpty(ipAddress) && !string.IsNullOrEmpty(subnetMask))
                         {
                             if (!string.IsNullOrEmpty(ipAddress))
                             {
