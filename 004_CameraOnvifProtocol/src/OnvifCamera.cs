@@ -299,7 +299,7 @@ namespace Camera.OnvifProtocol
 			controllers.ForEach(item => item.Flush());
 			controllers.ForEach(controller =>
 			{
-				this.StartMediaProfiles(controller, controller.StreamingConfiguration.StreamingSessionConfiguration.Profiles.FirstOrDefault());
+				this.StartMediaProfiles(controller, controller.StreamingConfiguration.StreamingSessionConfiguration.Profiles.Take(1).ToArray());
 			});
             controllers.ForEach(controller =>
             {
