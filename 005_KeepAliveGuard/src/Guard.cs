@@ -79,6 +79,7 @@ namespace KeepAliveGuard
                 {
                     NamedPipeServerStream server = null;
                     CancellationTokenRegistration ctReg = default;
+                    bool handedOff = false;
 
                     try
                     {
@@ -86,7 +87,7 @@ namespace KeepAliveGuard
                         server = new NamedPipeServerStream(
                             pipeName,
                             PipeDirection.InOut,
-                            maxNumberOfServerInstances: 1,
+                            maxNumberOfServerInstances: NamedPipeServerStream.MaxAllowedServerInstances,
                             transmissionMode: PipeTransmissionMode.Message,
                             options: PipeOptions.Asynchronous,
                             inBufferSize: 0,
@@ -101,6 +102,12 @@ namespace KeepAliveGuard
 
                         server.WaitForConnection();
 
+                        // Each connection is served on its own task, so other clients can connect meanwhile.
+                        handedOff = true;
+                        _ = Task.Run(async () =>
+                        {
+                        try
+                        {
                         // If client opened in MESSAGE mode, make sure server reads in MESSAGE mode too.
                         try { server.ReadMode = PipeTransmissionMode.Message; } catch { }
 
@@ -195,8 +202,23 @@ namespace KeepAliveGuard
                                 msg = null;
                             }
 
-                            continue;
+                            return;
                         }
+                        }
+                        catch (IOException) { }
+                        catch (ObjectDisposedException) { }
+                        catch (Exception ex)
+                        {
+                            Log.Warn($"Error in RunGuardAsync", ex);
+                        }
+                        finally
+                        {
+                            try { ctReg.Dispose(); } catch { }
+                            try { server.Dispose(); } catch { }
+                        }
+                        });
+
+                        continue;
                     }
                     catch (IOException)
                     {
@@ -222,8 +244,11 @@ namespace KeepAliveGuard
                     }
                     finally
                     {
-                        try { ctReg.Dispose(); } catch { }
-                        try { server?.Dispose(); } catch { }
+                        if (!handedOff)
+                        {
+                            try { ctReg.Dispose(); } catch { }
+                            try { server?.Dispose(); } catch { }
+                        }
                     }
                 }
             }
