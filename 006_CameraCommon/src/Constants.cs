@@ -95,19 +95,19 @@ namespace Camera.Common
             new VideoResolution("1920x1080", 1920, 1080, VideoSourceOrientation.Landscape),
             new VideoResolution("1080x1920", 1080, 1920, VideoSourceOrientation.Portrait),
             new VideoResolution("2048x1080", 2048, 1080, VideoSourceOrientation.Landscape),
-            new VideoResolution("2048x1080", 2048, 1080, VideoSourceOrientation.Portrait),
+            new VideoResolution("2048x1080", 1080, 2048, VideoSourceOrientation.Portrait),
             new VideoResolution("1920x1200", 1920, 1200, VideoSourceOrientation.Landscape),
-            new VideoResolution("1920x1200", 1920, 1200, VideoSourceOrientation.Portrait),
+            new VideoResolution("1920x1200", 1200, 1920, VideoSourceOrientation.Portrait),
             new VideoResolution("2560x1080", 2560, 1080, VideoSourceOrientation.Landscape),
-            new VideoResolution("2560x1080", 2560, 1080, VideoSourceOrientation.Portrait),
+            new VideoResolution("2560x1080", 1080, 2560, VideoSourceOrientation.Portrait),
             new VideoResolution("2560x1440", 2560, 1440, VideoSourceOrientation.Landscape),
-            new VideoResolution("2560x1440", 2560, 1440, VideoSourceOrientation.Portrait),
+            new VideoResolution("2560x1440", 1440, 2560, VideoSourceOrientation.Portrait),
             new VideoResolution("2560x1600", 2560, 1600, VideoSourceOrientation.Landscape),
-            new VideoResolution("2560x1600", 2560, 1600, VideoSourceOrientation.Portrait),
+            new VideoResolution("2560x1600", 1600, 2560, VideoSourceOrientation.Portrait),
             new VideoResolution("3840x2160", 3840, 2160, VideoSourceOrientation.Landscape),
-            new VideoResolution("3840x2160", 3840, 2160, VideoSourceOrientation.Portrait),
+            new VideoResolution("3840x2160", 2160, 3840, VideoSourceOrientation.Portrait),
             new VideoResolution("4096x2160", 4096, 2160, VideoSourceOrientation.Landscape),
-            new VideoResolution("4096x2160", 4096, 2160, VideoSourceOrientation.Portrait)
+            new VideoResolution("4096x2160", 2160, 4096, VideoSourceOrientation.Portrait)
         };
     }
 

@@ -48,6 +48,8 @@ namespace Camera.Common.Tests
             var tiny = MediaExtensions.GetResolution(320, 240);
             Assert.Same(tiny, tiny.GetTheMostCloseResolution(supported));
             Assert.DoesNotContain(Known(1920, 1080).GetLowerResolutions(), item => item.Width + item.Height > 3000);
+            // A 4K monitor turned upright is fitted to an upright listed size.
+            Assert.Same(Known(2160, 3840), MediaExtensions.GetResolution(2160, 3840).GetTheMostCloseResolution(Constants.AllVideoResolutions));
         }
 
         [Fact]
