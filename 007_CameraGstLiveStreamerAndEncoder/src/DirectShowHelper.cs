@@ -148,7 +148,7 @@ namespace Camera.GstLiveStreamerAndEncoder
                 // AvgTimePerFrame is in 100-nanosecond units, so 10,000,000 divided by it gives
                 // frames per second. For example, 333333 gives 30 and 666666 gives 15. The result
                 // is then clamped to the range 1 to 30.
-                var frameRate = NormilizeFps((int)(10000000 / avgTimePerFrame));
+                var frameRate = NormilizeFps(avgTimePerFrame == 0 ? int.MaxValue : (int)(10000000 / avgTimePerFrame));
                 return new VideoModeWebcam(resolution, frameRate, -1, -1, mediaType, "DirectShow");
             }
             return null;
