@@ -209,13 +209,13 @@ namespace Camera.GstLiveStreamerAndEncoder
                 }
             }
 
-            // Rows are looked up by the normalized name; a null name normalizes to null, and
-            // looking up a null key throws.
-            var orderedActiveRows = activeRows.OrderBy(r => slotByGdi[Normalize(r.ViewGdiDeviceName)]).ToList();
+            // Rows are looked up by the normalized name; a null name is looked up under the
+            // empty key, as stored above.
+            var orderedActiveRows = activeRows.OrderBy(r => slotByGdi[Normalize(r.ViewGdiDeviceName) ?? string.Empty]).ToList();
             foreach (var row in orderedActiveRows)
             {
                 sb.Append("[MonitorNumbering] v4 path table columns: slot, gdi, sourceAdapter, sourceId, x, y, w, h.");
-                var dev = Normalize(row.ViewGdiDeviceName);
+                var dev = Normalize(row.ViewGdiDeviceName) ?? string.Empty;
                 sb.AppendFormat(
                     "[MonitorNumbering] v4 path slot={0}, gdi={1}, sourceAdapter=0x{2:X16}, sourceId={3}, x={4}, y={5}, w={6}, h={7}; ",
                     slotByGdi[dev],
