@@ -288,7 +288,7 @@ namespace Camera.GstLiveStreamerAndEncoder
                 // In a remote session or without a map, passing the preconditions is not enough:
                 // two samples in a row must match, so the first sample there is never settled.
                 unsettled = GetUnsettledReason(last)
-                            ?? ((last.IsRdpSession || last.CachedMap == null)
+                            ?? ((last.IsRdpSession || last.CachedMap == null || !last.CachedMap.Available)
                                 && !SameScreenIdentity(previous, last)
                                     ? "session-not-stable"
                                     : null);
