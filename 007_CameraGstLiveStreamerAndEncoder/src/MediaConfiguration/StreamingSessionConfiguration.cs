@@ -84,7 +84,7 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
                 // Builds a new array and swaps it in rather than editing the old one. Readers
                 // holding the previous array keep an unchanged snapshot, and the setter sees a new
                 // reference and notifies.
-                var profilesToList = this.Profiles.ToList();
+                var profilesToList = (this.Profiles ?? new IMediaProfile[] { }).ToList();
                 // A null, empty or whitespace token is replaced by a new GUID string. A supplied
                 // token is used as given.
                 profilesToList.Add(mediaProfile = new MediaProfile(name, (string.IsNullOrWhiteSpace(token)) ? Guid.NewGuid().ToString() : token));
