@@ -276,6 +276,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
             {
                 _mfController?.Dispose();
                 _gdiScreenController?.Dispose();
+                _uwpController?.Dispose();
             }
 
             base.Dispose(disposing);
