@@ -29,12 +29,12 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
         public static string CreateCaptureString(WebcamVideoSource webcamVideoSource)
         {
             // The "MF" source feeds decodebin directly; any other source name uses the "DS" device
-            // path and inserts a leaky queue2 so a stalled decoder drops buffers downstream
+            // path and inserts a leaky queue so a stalled decoder drops buffers downstream
             // instead of blocking capture. Throws if the chosen key is missing from
             // AdditionalDevicePaths.
             return webcamVideoSource.Name.IsEqual("MF")
                    ? "mfvideosrc device-name=" + FixDevicePath(webcamVideoSource.AdditionalDevicePaths["MF"]) + " ! decodebin"
-                   : "mfvideosrc device-name=" + FixDevicePath(webcamVideoSource.AdditionalDevicePaths["DS"]) + " ! queue2 leaky=downstream ! decodebin";
+                   : "mfvideosrc device-name=" + FixDevicePath(webcamVideoSource.AdditionalDevicePaths["DS"]) + " ! queue leaky=downstream ! decodebin";
         }
 
         /// <inheritdoc />
