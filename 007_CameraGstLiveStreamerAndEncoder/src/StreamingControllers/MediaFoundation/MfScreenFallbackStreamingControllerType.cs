@@ -64,8 +64,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation 
 
 			bool hasVideo = mediaSource.HasVideo && IsCompatibleVideoDeviceType(mediaSource.VideoSource.DeviceType);
 
-			// Read before the HasVideo result is checked, so VideoSource must be non-null even
-			// when there is no video.
+			if (!hasVideo)
+				return false;
+
+			// Read only after the HasVideo result is checked, so VideoSource is present here.
 			VideoResolution resolution = mediaSource.VideoSource.DefaultVideoMode.Resolution;
 
 			return hasCompatibleAudioDevice && hasVideo && resolution.Width >= 320 && resolution.Height >= 200;
