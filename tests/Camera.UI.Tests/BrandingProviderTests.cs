@@ -40,7 +40,7 @@ namespace Camera.UI.Tests
         public void ShippedThemeGivesEveryTextTheScreensShow()
         {
             var theme = XDocument.Parse(Encoding.UTF8.GetString(new BrandingProvider().GetArrayFromResource(BrandingProvider.ThemeResource)));
-            var source = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "002_CameraUI", "src");
+            var source = Path.Combine(Path.GetDirectoryName(ThisFile()), "..", "..", "Camera.UI");
             var texts = Directory.EnumerateFiles(source, "*.*", SearchOption.AllDirectories)
                 .Where(file => file.EndsWith(".xaml") || file.EndsWith(".cs"))
                 .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"[Tt]heme\.(\w+)\.(\w+)|\bTexts\.(\w+)").Cast<Match>())
