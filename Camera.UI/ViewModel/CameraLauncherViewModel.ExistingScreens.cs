@@ -13,7 +13,7 @@ namespace Camera.UI.ViewModel
 {
     partial class CameraLauncherViewModel : ViewModelBase
     {
-        private sealed partial class fn
+        private sealed partial class ExistingScreensFilter
         {
             internal void AddIfScreensExist(Camera.Common.IStreamingController item)
             {
@@ -23,7 +23,7 @@ namespace Camera.UI.ViewModel
                 // existing screens.
                 if (deviceType == Camera.Common.VideoDeviceType.Screen || deviceType == Camera.Common.VideoDeviceType.ScreenArea)
                 {
-                    string displayName = dnh.GetDisplayName((Camera.Common.ScreenVideoSource)item.StreamingConfiguration.MediaSource.VideoSource);
+                    string displayName = displayNames.GetDisplayName((Camera.Common.ScreenVideoSource)item.StreamingConfiguration.MediaSource.VideoSource);
                     if (existingScreens.Contains(displayName))
                     {
                         // Controllers of any other device type are never added.
@@ -35,22 +35,22 @@ namespace Camera.UI.ViewModel
                     Camera.Common.CombinedVideoSource combined = (Camera.Common.CombinedVideoSource)item.StreamingConfiguration.MediaSource.VideoSource;
                     // Projects each grouped source to a ScreenVideoSource and filters it with
                     // cached delegates; only sources passing that filter are checked below.
-                    System.Collections.Generic.IEnumerable<Camera.Common.ScreenVideoSource> s = System.Linq.Enumerable.Where<Camera.Common.ScreenVideoSource>(System.Linq.Enumerable.Select<Camera.Common.VideoSource, Camera.Common.ScreenVideoSource>(combined.GroupedVideoSources, CameraLauncherViewModel.eo.dfu ?? (CameraLauncherViewModel.eo.dfu = new System.Func<Camera.Common.VideoSource, Camera.Common.ScreenVideoSource>(CameraLauncherViewModel.eo.dfb.dhf))), CameraLauncherViewModel.eo.dfv ?? (CameraLauncherViewModel.eo.dfv = new System.Func<Camera.Common.ScreenVideoSource, bool>(CameraLauncherViewModel.eo.dfb.dhg)));
-                    System.Func<Camera.Common.ScreenVideoSource, string> v = dni;
-                    if (v == null)
+                    System.Collections.Generic.IEnumerable<Camera.Common.ScreenVideoSource> screenSources = System.Linq.Enumerable.Where<Camera.Common.ScreenVideoSource>(System.Linq.Enumerable.Select<Camera.Common.VideoSource, Camera.Common.ScreenVideoSource>(combined.GroupedVideoSources, CameraLauncherViewModel.ScreenSourceDelegates.asScreenSource ?? (CameraLauncherViewModel.ScreenSourceDelegates.asScreenSource = new System.Func<Camera.Common.VideoSource, Camera.Common.ScreenVideoSource>(CameraLauncherViewModel.ScreenSourceDelegates.Instance.AsScreenSource))), CameraLauncherViewModel.ScreenSourceDelegates.isScreenSource ?? (CameraLauncherViewModel.ScreenSourceDelegates.isScreenSource = new System.Func<Camera.Common.ScreenVideoSource, bool>(CameraLauncherViewModel.ScreenSourceDelegates.Instance.IsScreenSource)));
+                    System.Func<Camera.Common.ScreenVideoSource, string> displayNameSelector = groupedDisplayNameSelector;
+                    if (displayNameSelector == null)
                     {
-                        // Delegate is created once and cached in dni, so repeated calls reuse it.
-                        dni = v = new System.Func<Camera.Common.ScreenVideoSource, string>(GetGroupedDisplayName);
+                        // Delegate is created once and cached in groupedDisplayNameSelector, so repeated calls reuse it.
+                        groupedDisplayNameSelector = displayNameSelector = new System.Func<Camera.Common.ScreenVideoSource, string>(GetGroupedDisplayName);
                     }
-                    System.Collections.Generic.List<string> w = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Select<Camera.Common.ScreenVideoSource, string>(s, v));
-                    System.Func<string, bool> @as = dnj;
-                    if (@as == null)
+                    System.Collections.Generic.List<string> groupedDisplayNames = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Select<Camera.Common.ScreenVideoSource, string>(screenSources, displayNameSelector));
+                    System.Func<string, bool> screenPredicate = existingScreenPredicate;
+                    if (screenPredicate == null)
                     {
-                        dnj = @as = new System.Func<string, bool>(IsExistingScreen);
+                        existingScreenPredicate = screenPredicate = new System.Func<string, bool>(IsExistingScreen);
                     }
                     // A combined source is kept only when every one of its screens exists; an
                     // empty screen list passes All, so the controller is kept.
-                    if (System.Linq.Enumerable.All<string>(w, @as))
+                    if (System.Linq.Enumerable.All<string>(groupedDisplayNames, screenPredicate))
                     {
                         screenControllers.Add(item);
                     }
@@ -59,7 +59,7 @@ namespace Camera.UI.ViewModel
 
             internal string GetGroupedDisplayName(Camera.Common.ScreenVideoSource groupedItem) {
 
-                return dnh.GetDisplayName(groupedItem);
+                return displayNames.GetDisplayName(groupedItem);
             }
 
             internal bool IsExistingScreen(string screenName) {

@@ -259,9 +259,9 @@ namespace Camera.UI.ViewModel
         /// </summary>
         private void RestartScreensFallbackControllers()
         {
-            var closure = new fn
+            var filter = new ExistingScreensFilter
             {
-                dnh = new ScreenDisplayNames(),
+                displayNames = new ScreenDisplayNames(),
                 existingScreens = Camera.GstLiveStreamerAndEncoder.LiveDisplays.GetDeviceNames().Select(item => item.TrimExtraSymbols()).ToList(),
                 screenControllers = new List<IStreamingController>()
             };
@@ -269,9 +269,9 @@ namespace Camera.UI.ViewModel
             if (cams == null)
                 return;
             foreach (var controller in cams.Where(item => item != null).SelectMany(item => item.MediaControllers))
-                closure.AddIfScreensExist(controller);
-            if (closure.screenControllers.Count != 0)
-                liveStreamer.ReportConnectionChange(ChangeType.Unknown, closure.screenControllers.ToArray());
+                filter.AddIfScreensExist(controller);
+            if (filter.screenControllers.Count != 0)
+                liveStreamer.ReportConnectionChange(ChangeType.Unknown, filter.screenControllers.ToArray());
         }
 
         /// <summary>
@@ -373,30 +373,30 @@ namespace Camera.UI.ViewModel
         /// What RestartScreensFallbackControllers hands to AddIfScreensExist: the live screens,
         /// how a screen source names its screen and the controllers found.
         /// </summary>
-        private sealed partial class fn
+        private sealed partial class ExistingScreensFilter
         {
-            internal ScreenDisplayNames dnh;
+            internal ScreenDisplayNames displayNames;
             internal ICollection<string> existingScreens;
             internal List<IStreamingController> screenControllers;
-            internal Func<ScreenVideoSource, string> dni;
-            internal Func<string, bool> dnj;
+            internal Func<ScreenVideoSource, string> groupedDisplayNameSelector;
+            internal Func<string, bool> existingScreenPredicate;
         }
 
         /// <summary>
         /// The cached delegates AddIfScreensExist uses to pick the screens of a combined source.
         /// </summary>
-        private sealed class eo
+        private sealed class ScreenSourceDelegates
         {
-            internal static readonly eo dfb = new eo();
-            internal static Func<VideoSource, ScreenVideoSource> dfu;
-            internal static Func<ScreenVideoSource, bool> dfv;
+            internal static readonly ScreenSourceDelegates Instance = new ScreenSourceDelegates();
+            internal static Func<VideoSource, ScreenVideoSource> asScreenSource;
+            internal static Func<ScreenVideoSource, bool> isScreenSource;
 
-            internal ScreenVideoSource dhf(VideoSource item)
+            internal ScreenVideoSource AsScreenSource(VideoSource item)
             {
                 return item as ScreenVideoSource;
             }
 
-            internal bool dhg(ScreenVideoSource item)
+            internal bool IsScreenSource(ScreenVideoSource item)
             {
                 return item != null;
             }
