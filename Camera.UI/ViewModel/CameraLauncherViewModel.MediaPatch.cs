@@ -55,14 +55,14 @@ namespace Camera.UI.ViewModel
                     foreach (IStreamingController sc in liveCtrls)
                     {
                         IStreamingConfiguration liveCfgOfRow = sc == null ? null : sc.StreamingConfiguration;
-                        IMediaSource rm = liveCfgOfRow == null ? null : liveCfgOfRow.MediaSource;
+                        IMediaSource liveSource = liveCfgOfRow == null ? null : liveCfgOfRow.MediaSource;
                         // Controllers whose configuration or source id is null cannot be matched
                         // and are left out.
-                        if (rm == null) continue;
+                        if (liveSource == null) continue;
                         running.Add(new LaunchedSourceOverlay
                         {
-                            Source = rm,
-                            Key = SourceKey(rm),
+                            Source = liveSource,
+                            Key = SourceKey(liveSource),
                             Conn = liveConn,
                             LiveConfig = liveCfgOfRow
                         });

@@ -160,12 +160,12 @@ namespace Camera.UI.ViewModel
 
                                 // Only stopped sources with no bound window are candidates; a
                                 // negative index means none of them fits the reopened window.
-                                int reminder = AppWindowMatcher.PickStoppedCamera(
+                                int candidateIndex = AppWindowMatcher.PickStoppedCamera(
                                     candidates
                                         .Select(c => ((AppWindowVideoSource)c.StreamingConfiguration.MediaSource.VideoSource).AppWindowInfo)
                                         .ToList(),
                                     watchedHwnds, info);
-                                if (reminder < 0)
+                                if (candidateIndex < 0)
                                 {
                                     // A window that no source watches and that no idle source
                                     // could take is reported as unbound. Windows already being
@@ -178,7 +178,7 @@ namespace Camera.UI.ViewModel
                                     break;
                                 }
 
-                                liveControllers = new IStreamingController[] { candidates[reminder] };
+                                liveControllers = new IStreamingController[] { candidates[candidateIndex] };
 
                                 IStreamingController firstController = liveControllers.FirstOrDefault();
                                 AppWindowVideoSource video = firstController == null

@@ -312,7 +312,7 @@ namespace Camera.UI.ViewModel
 			{
 				return;
 			}
-			List<ScreenVideoSource> list;
+			List<ScreenVideoSource> screenSources;
 			object obj = this.lockObject;
 			lock (obj)
 			{
@@ -322,14 +322,14 @@ namespace Camera.UI.ViewModel
 				}
 				// The screen sources are copied under the lock; the slower display enumeration
 				// below runs after the lock is released.
-				list = Extensions.GetControllersWithVideoSourceOfType<ScreenVideoSource>(this.cameras).Select(delegate(IStreamingController item)
+				screenSources = Extensions.GetControllersWithVideoSourceOfType<ScreenVideoSource>(this.cameras).Select(delegate(IStreamingController item)
 				{
 					IStreamingConfiguration configuration = item.StreamingConfiguration;
 					IMediaSource mediaSource = (configuration == null) ? null : configuration.MediaSource;
 					return ((mediaSource == null) ? null : mediaSource.VideoSource) as ScreenVideoSource;
 				}).Where((ScreenVideoSource item) => item != null && item.DeviceType == VideoDeviceType.Screen).ToList<ScreenVideoSource>();
 			}
-			if (list.Count == 0)
+			if (screenSources.Count == 0)
 			{
 				return;
 			}
@@ -338,8 +338,8 @@ namespace Camera.UI.ViewModel
 			List<string> ids = EnumDisplayDevicesWrapper.GetMonitorIds(live).Values.ToList<string>();
 			// A screen counts as missing only when neither its name (trimmed, case-insensitive)
 			// nor its device id is live; one match is enough.
-			List<ScreenVideoSource> missing = list.Where((ScreenVideoSource screen) => !live.Any((string name) => name.TrimExtraSymbols().IsEqual(screen.GdiName)) && !ids.Contains(screen.DevicePath)).ToList<ScreenVideoSource>();
-			string message = string.Join(Module1.jp<string>(1031438606u), from screen in list
+			List<ScreenVideoSource> missing = screenSources.Where((ScreenVideoSource screen) => !live.Any((string name) => name.TrimExtraSymbols().IsEqual(screen.GdiName)) && !ids.Contains(screen.DevicePath)).ToList<ScreenVideoSource>();
+			string message = string.Join(Module1.jp<string>(1031438606u), from screen in screenSources
 			select string.Concat(new string[]
 			{
 				screen.GdiName,
@@ -349,8 +349,8 @@ namespace Camera.UI.ViewModel
 				string.IsNullOrEmpty(screen.Name) ? Module1.jq<string>(372470170u) : screen.Name,
 				Module1.jq<string>(1391143538u)
 			}));
-			string text = string.Join(Module1.jm<string>(1634567665u), from id in live
-			select "'" + id + "'");
+			string liveNames = string.Join(Module1.jm<string>(1634567665u), from name in live
+			select "'" + name + "'");
 			if (missing.Count != 0)
 			{
 				this.Log.Warn(string.Concat(new string[]
@@ -359,7 +359,7 @@ namespace Camera.UI.ViewModel
 					Module1.jp<string>(1977525986u),
 					message,
 					Module1.jp<string>(1816301782u),
-					text,
+					liveNames,
 					Module1.jm<string>(1051816024u)
 				}));
 				return;

@@ -316,14 +316,14 @@ namespace Camera.UI.ViewModel
         /// </summary>
         private void RefreshMappingSettings()
         {
-            List<PortMap> mappa = Settings.Mappings.Cast<PortMap>().ToList();
-            mappa.ForEach((item) => { item.IsEnabled = false; item.IsUpnpOk = null; item.IsOpen = null; });
+            List<PortMap> portMaps = Settings.Mappings.Cast<PortMap>().ToList();
+            portMaps.ForEach((item) => { item.IsEnabled = false; item.IsUpnpOk = null; item.IsOpen = null; });
 
             foreach (CameraInformation cameraInformation in startedCamerasInfo)
             {
                 // Matching is by LocalPort only, so an existing entry for that port is reused
                 // whatever its name or protocol.
-                PortMap settingsPortMap = mappa.FirstOrDefault((item) => item.LocalPort == cameraInformation.Port);
+                PortMap settingsPortMap = portMaps.FirstOrDefault((item) => item.LocalPort == cameraInformation.Port);
 
                 if (settingsPortMap != null)
                 {
@@ -340,10 +340,10 @@ namespace Camera.UI.ViewModel
                         IsEnabled = true
                     };
 
-                    mappa.Add(settingsPortMap);
+                    portMaps.Add(settingsPortMap);
                 }
 
-                PortMap rtspPortMap = mappa.FirstOrDefault((item) => item.LocalPort == cameraInformation.RtspPort);
+                PortMap rtspPortMap = portMaps.FirstOrDefault((item) => item.LocalPort == cameraInformation.RtspPort);
 
                 if (rtspPortMap != null)
                 {
@@ -360,11 +360,11 @@ namespace Camera.UI.ViewModel
                         IsEnabled = true
                     };
 
-                    mappa.Add(rtspPortMap);
+                    portMaps.Add(rtspPortMap);
                 }
             }
 
-            ((Settings1)Settings).Mappings = mappa.OrderByDescending(item => item.PortName).ThenByDescending(item => item.IsEnabled)
+            ((Settings1)Settings).Mappings = portMaps.OrderByDescending(item => item.PortName).ThenByDescending(item => item.IsEnabled)
                 .ThenBy(item => item.LocalPort).Cast<IPortMap>().ToList();
         }
 

@@ -366,18 +366,18 @@ namespace Camera.UI.ViewModel
             {
                 // The probed results overwrite the builder's encoder, size, frame rate and audio
                 // fields. Any failure is shown and logged, and the builder is left unchanged.
-                UrlProbeInfo probeUrl = ProbeUrl(urlInputSourceBuilder, Factory.Resolve<ILiveStreamer>());
+                UrlProbeInfo probeInfo = ProbeUrl(urlInputSourceBuilder, Factory.Resolve<ILiveStreamer>());
 
-                urlInputSourceBuilder.Encoder = probeUrl.VideoEncoder;
-                urlInputSourceBuilder.Width = probeUrl.Width;
-                urlInputSourceBuilder.Height = probeUrl.Height;
+                urlInputSourceBuilder.Encoder = probeInfo.VideoEncoder;
+                urlInputSourceBuilder.Width = probeInfo.Width;
+                urlInputSourceBuilder.Height = probeInfo.Height;
                 // A probe that reports 0 fps falls back to 5 so the builder never holds a zero
                 // frame rate.
-                urlInputSourceBuilder.Fps = probeUrl.Fps != 0 ? probeUrl.Fps : 5;
-                urlInputSourceBuilder.HasAudio = probeUrl.HasAudio;
-                urlInputSourceBuilder.AudioSampleRate = probeUrl.AudioSampleRate;
-                urlInputSourceBuilder.AudioChannels = probeUrl.AudioChannels;
-                urlInputSourceBuilder.AudioEncoder = probeUrl.AudioEncoder;
+                urlInputSourceBuilder.Fps = probeInfo.Fps != 0 ? probeInfo.Fps : 5;
+                urlInputSourceBuilder.HasAudio = probeInfo.HasAudio;
+                urlInputSourceBuilder.AudioSampleRate = probeInfo.AudioSampleRate;
+                urlInputSourceBuilder.AudioChannels = probeInfo.AudioChannels;
+                urlInputSourceBuilder.AudioEncoder = probeInfo.AudioEncoder;
             }
             catch (Exception exception)
             {
