@@ -234,8 +234,7 @@ namespace Camera.UI.ViewModel
         /// </summary>
         private void ScheduleRdpProtocolReload()
         {
-            var app = Application.Current;
-            var dispatcher = app?.Dispatcher;
+            var dispatcher = Application.Current?.Dispatcher;
             // Nothing is scheduled once the application is shutting down, and the pending flag is
             // left untouched.
             if (dispatcher == null || dispatcher.HasShutdownStarted)
@@ -427,8 +426,7 @@ namespace Camera.UI.ViewModel
                         return;
                     }
 
-                    var app = Application.Current;
-                    uiDispatcher = app?.Dispatcher;
+                    uiDispatcher = Application.Current?.Dispatcher;
                     if (uiDispatcher == null || uiDispatcher.HasShutdownStarted)
                     {
                         return;
@@ -467,8 +465,7 @@ namespace Camera.UI.ViewModel
                     // session switch arrived while this reload ran. If one did, the reload is
                     // scheduled again, so a transition that came mid-reload is never lost.
                     var rerun = EndRdpProtocolReload();
-                    var app = Application.Current;
-                    var dispatcher = app?.Dispatcher;
+                    var dispatcher = Application.Current?.Dispatcher;
                     if (dispatcher != null)
                     {
                         // IsBusy is released on the UI thread even when the reload failed or

@@ -106,8 +106,7 @@ namespace Camera.UI.ViewModel
 		{
 			try
 			{
-				object obj = this.lockObject;
-				lock (obj)
+				lock (this.lockObject)
 				{
 					if (this.isDisposed)
 					{
@@ -313,8 +312,7 @@ namespace Camera.UI.ViewModel
 				return;
 			}
 			List<ScreenVideoSource> screenSources;
-			object obj = this.lockObject;
-			lock (obj)
+			lock (this.lockObject)
 			{
 				if (this.cameras == null || !this.IsLaunched)
 				{

@@ -233,8 +233,7 @@ namespace Camera.UI.ViewModel {
         /// </summary>
         internal MediaSourcesSnapshot GetMediaSources()
         {
-            var app = Application.Current;
-            var dispatcher = app?.Dispatcher;
+            var dispatcher = Application.Current?.Dispatcher;
             // Invoke blocks the caller until the interface thread has finished building the
             // snapshot.
             if (dispatcher != null && !dispatcher.CheckAccess() && !dispatcher.HasShutdownStarted)

@@ -528,8 +528,7 @@ namespace Camera.UI.ViewModel
             {
                 try
                 {
-                    string externalIpAddress = await UpnpManager.GetExternalIpAsync();
-                    ExternalIpAddress = externalIpAddress;
+                    ExternalIpAddress = await UpnpManager.GetExternalIpAsync();
                 }
                 catch (Exception ex)
                 {

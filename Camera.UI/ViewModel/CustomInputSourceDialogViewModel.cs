@@ -118,10 +118,9 @@ namespace Camera.UI.ViewModel
 
             SelectedMixerInputSourceBuilder = MixerSourceBuilders.First();
 
-            AppTheme appTheme = Theme;
             // Builders receive a default text set when the theme defines none, so their Texts are
             // never null.
-            AddCustomInputSourceTab texts = appTheme.AddCustomInputSource ?? new AddCustomInputSourceTab();
+            AddCustomInputSourceTab texts = Theme.AddCustomInputSource ?? new AddCustomInputSourceTab();
             
             // The same text set is shared by every builder in all three groups.
             foreach (var inputSourceBuilder in ExternalSourceBuilders.Concat(AreaSourceBuilders).Concat(MixerSourceBuilders))
@@ -310,12 +309,10 @@ namespace Camera.UI.ViewModel
         /// </summary>
         private InputSourceBuilderBase[] GetOnlySupportedBuilders(ILiveStreamer liveStreamer, params InputSourceBuilderBase[] allBuilders)
         {
-            var result = allBuilders
+            return allBuilders
                 .Where(item => 
                            liveStreamer.SupportedControllers.Any(controller => controller.IsCompatibleVideoDeviceType(item.DeviceType))
                       ).ToArray();
-
-            return result;
         }
 
         /// <summary>

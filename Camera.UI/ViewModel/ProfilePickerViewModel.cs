@@ -9,12 +9,9 @@ namespace Camera.UI.ViewModel
 		public ProfilePickerViewModel(IFactory factory, IMediaSource mediaSource) : base(factory)
 		{
 			MediaSource = mediaSource;
-			var firstConfig = mediaSource.StreamingConfiguration;
-			var firstSession = firstConfig?.StreamingSessionConfiguration;
 			// Any missing configuration level yields null, leaving nothing selected and IsReady
 			// false.
-			var firstProfile = firstSession?.Profiles.FirstOrDefault();
-			SelectedProfile = firstProfile;
+			SelectedProfile = mediaSource.StreamingConfiguration?.StreamingSessionConfiguration?.Profiles.FirstOrDefault();
 		}
 
 		public IMediaSource MediaSource { get; }
