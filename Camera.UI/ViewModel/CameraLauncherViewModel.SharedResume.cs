@@ -218,7 +218,7 @@ namespace Camera.UI.ViewModel
 			}
 			// Displays are sampled every 250 ms for at most 3000 ms, until enumeration stops
 			// changing or stop() returns true.
-			SettleResult settleResult = DisplayEnumerationSettle.WaitUntilSettled(new Func<DisplayEnumerationSnapshot>(internalMediaSourcesProvider.SampleDisplayEnumeration), stop, new Action<int>(Thread.Sleep), 3000, 250);
+			SettleResult settleResult = DisplayEnumerationSettle.WaitUntilSettled(new Func<DisplayEnumerationSnapshot>(internalMediaSourcesProvider.SampleDisplayEnumeration), stop, new Action<int>(Thread.Sleep), DisplayEnumerationSettle.DefaultMaxWaitMs, DisplayEnumerationSettle.DefaultStepMs);
 			if (settleResult.Outcome == SettleOutcome.Settled)
 			{
 				this.Log.Info(string.Concat(new string[]
