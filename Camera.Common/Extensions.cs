@@ -386,14 +386,14 @@ namespace Camera.Common
         /// </summary>
         private static FileStream AcquireLock(string lockPath, int timeoutMs)
         {
-            var waited = Environment.TickCount;
+            var started = Environment.TickCount;
             while (true)
             {
                 try
                 {
                     return new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
-                catch (IOException) when (unchecked(Environment.TickCount - waited) < timeoutMs)
+                catch (IOException) when (unchecked(Environment.TickCount - started) < timeoutMs)
                 {
                     Thread.Sleep(LockRetryDelayMs);
                 }

@@ -39,8 +39,8 @@ namespace Camera.Common
         /// </summary>
         public static string ToToken(this string baseString, params string[] alteredStrings)
         {
-            var string1 = baseString + string.Concat(alteredStrings ?? new string[0]);
-            int hashCode = string1.GetHashCode();
+            var joined = baseString + string.Concat(alteredStrings ?? new string[0]);
+            int hashCode = joined.GetHashCode();
             return hashCode.ToString("X");
         }
 
@@ -94,11 +94,11 @@ namespace Camera.Common
 
         public static VideoResolution GetResolution(this int width, int height)
         {
-            VideoResolution video = Constants.AllVideoResolutions.FirstOrDefault(item => item.Height == height && item.Width == width);
+            VideoResolution resolution = Constants.AllVideoResolutions.FirstOrDefault(item => item.Height == height && item.Width == width);
 
-            if (video != null)
+            if (resolution != null)
             {
-                return video;
+                return resolution;
             }
 
             return new VideoResolution("generated", width, height,

@@ -31,11 +31,11 @@ namespace Camera.Common
 			if (string.IsNullOrWhiteSpace(device))
 				return null;
 
-			var wItem = device.IndexOf("wave_", System.StringComparison.OrdinalIgnoreCase);
-			if (wItem < 0)
+			var waveIndex = device.IndexOf("wave_", System.StringComparison.OrdinalIgnoreCase);
+			if (waveIndex < 0)
 				return null;
 
-			var deviceId = device.Substring(wItem + 5);
+			var deviceId = device.Substring(waveIndex + 5);
 			var indexOfItem = deviceId.IndexOf("_Item", System.StringComparison.OrdinalIgnoreCase);
 			// A zero index keeps the whole remainder; for "wave_ABC_Item1" the result is "ABC_"
 			// (trailing underscore kept).

@@ -920,9 +920,9 @@ namespace Camera.Common
             // Shared ("SHARED") carries no personal data and is left readable.
             if (Extensions.IsEqual(owner.Kind, OwnerKindSid))
             {
-                var slashIndex = string.IsNullOrEmpty(owner.Id) ? -1 : owner.Id.LastIndexOf('-');
-                var suffix = (slashIndex >= 0 && slashIndex < owner.Id.Length - 1)
-                    ? owner.Id.Substring(slashIndex + 1)
+                var dashIndex = string.IsNullOrEmpty(owner.Id) ? -1 : owner.Id.LastIndexOf('-');
+                var suffix = (dashIndex >= 0 && dashIndex < owner.Id.Length - 1)
+                    ? owner.Id.Substring(dashIndex + 1)
                     : "?";
                 var redactedId = "********************-" + suffix;
                 return owner.Kind + "/" + redactedId;
