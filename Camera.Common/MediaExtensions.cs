@@ -40,8 +40,7 @@ namespace Camera.Common
         public static string ToToken(this string baseString, params string[] alteredStrings)
         {
             var joined = baseString + string.Concat(alteredStrings ?? new string[0]);
-            int hashCode = joined.GetHashCode();
-            return hashCode.ToString("X");
+            return joined.GetHashCode().ToString("X");
         }
 
         /// <summary>
@@ -55,8 +54,7 @@ namespace Camera.Common
 
             for (j = 0; j < str.Length; j++)
             {
-                var chars = str.ToCharArray()[j];
-                array[j] = Convert.ToByte(chars);
+                array[j] = Convert.ToByte(str.ToCharArray()[j]);
             }
 
             array[j] = Convert.ToByte('\0');
@@ -315,8 +313,7 @@ namespace Camera.Common
         /// </summary>
         public static EncodingType? ToEncodingType(this Guid mediaType)
         {
-            var tokenStrn = mediaType.ToString();
-            var token = tokenStrn.ToUpper();
+            var token = mediaType.ToString().ToUpper();
 
             switch (token)
             {
@@ -338,8 +335,7 @@ namespace Camera.Common
         /// </summary>
         public static string ToFriendlyName(this Guid mediaType)
         {
-            var tokenStrn = mediaType.ToString();
-            var token = tokenStrn.ToUpper();
+            var token = mediaType.ToString().ToUpper();
 
             switch (token)
             {

@@ -141,8 +141,7 @@ namespace KeepAliveGuard
             {
                 // The stamp is written before the flag is cleared, so a timer that sees the flag
                 // cleared also sees the resume time.
-                long ticks = DateTime.UtcNow.Ticks;
-                Interlocked.Exchange(ref lastShuttingDownUtcTicks, ticks);
+                Interlocked.Exchange(ref lastShuttingDownUtcTicks, DateTime.UtcNow.Ticks);
             }
 
             Volatile.Write(ref isShuttingDown, allow);
