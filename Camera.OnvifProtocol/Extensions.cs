@@ -47,11 +47,11 @@ namespace Camera.OnvifProtocol
         public static T LoadFromXml<T>(string pathToXml)
         {
             var serializer = new DataContractSerializer(typeof(T));
-            var src = Assembly.GetExecutingAssembly();
+            var assembly = Assembly.GetExecutingAssembly();
             // Backslashes become dots to form the embedded resource name, so "Config\\Profiles"
             // loads "Camera.OnvifProtocol.Config.Profiles.xml". A missing resource yields a null
             // stream.
-            var stream = src.GetManifestResourceStream(string.Format("Camera.OnvifProtocol.{0}.xml", pathToXml.Replace("\\", ".")));
+            var stream = assembly.GetManifestResourceStream(string.Format("Camera.OnvifProtocol.{0}.xml", pathToXml.Replace("\\", ".")));
             using (stream)
             {
                 return (T)serializer.ReadObject(stream);
@@ -141,15 +141,15 @@ namespace Camera.OnvifProtocol
         private static bool CheckMask(IPAddress address, IPAddress mask, IPAddress target)
         {
             if (mask == null) return false;
-            var bPtr = address.GetAddressBytes();
-            var bPtr2 = mask.GetAddressBytes();
-            var bPtr3 = target.GetAddressBytes();
-            if (bPtr.Length != bPtr2.Length) return false;
-            if (bPtr2.Length != bPtr3.Length) return false;
-            for (var i = 0; i < bPtr.Length; i++)
+            var addressBytes = address.GetAddressBytes();
+            var maskBytes = mask.GetAddressBytes();
+            var targetBytes = target.GetAddressBytes();
+            if (addressBytes.Length != maskBytes.Length) return false;
+            if (maskBytes.Length != targetBytes.Length) return false;
+            for (var i = 0; i < addressBytes.Length; i++)
             {
-                var val = bPtr2[i];
-                if ((bPtr[i] & val) != (bPtr3[i] & val)) return false;
+                var maskByte = maskBytes[i];
+                if ((addressBytes[i] & maskByte) != (targetBytes[i] & maskByte)) return false;
             }
             return true;
         }

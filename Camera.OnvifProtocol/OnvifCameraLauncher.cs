@@ -178,14 +178,14 @@ namespace Camera.OnvifProtocol
                 }
                 else if (launchMode == CameraLaunchMode.MultipleCameras)
                 {
-                    var num = 0;
+                    var cameraIndex = 0;
                     mediaSources.ToList().ForEach(mediaSource =>
                     {
                         // Each camera takes the plan port at its own index. This relies on the
                         // plan holding at least onvifCameraCount ONVIF ports. Only the first
                         // camera gets true for the argument the combined camera always sets.
                         cameras.Add(new OnvifCamera(launchIpAddress,
-                            plan.OnvifPorts[num].Port,
+                            plan.OnvifPorts[cameraIndex].Port,
                             streamer.RtspPort,
                             baseCameraName + "-" +
                             OnvifCameraLauncher.TruncateString(
@@ -194,13 +194,13 @@ namespace Camera.OnvifProtocol
                             streamer,
                             new[] { mediaSource },
                             cameraUsersCombiner,
-                            num == 0,
+                            cameraIndex == 0,
                             snapshotStream,
                             settings,
                             cameraEventsProducer,
                             this.settings));
-                        var variable = num;
-                        num = variable + 1;
+                        var variable = cameraIndex;
+                        cameraIndex = variable + 1;
                     });
                 }
                 else

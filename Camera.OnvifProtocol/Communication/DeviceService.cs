@@ -541,7 +541,7 @@ namespace Camera.OnvifProtocol.Communication
             {
                 var itemToRemove =
                     newScopes.FirstOrDefault(
-                        item1 => String.Equals(item1.ScopeItem, item, StringComparison.OrdinalIgnoreCase));
+                        scope => String.Equals(scope.ScopeItem, item, StringComparison.OrdinalIgnoreCase));
                 if (itemToRemove is null)
                     throw LogBeforeThrow(new OnvifFaultException(
                         FaultCode.Reason_Sender, OnvifFaultReasonCode.SettingScopeFailed.ToString()), "Scope not found.");

@@ -317,7 +317,7 @@ namespace Camera.OnvifProtocol.Communication.Events
                 }
                 events.Where(
                     item => !baseNotificationSubscriptionManagerService.Filters.Any() || baseNotificationSubscriptionManagerService.Filters.Any(
-                        filter1 => item.TopicName.IsFilterMatched(filter1))).ToList().ForEach(
+                        filter => item.TopicName.IsFilterMatched(filter))).ToList().ForEach(
                             eventInfo =>
                                 {
                                     if (eventInfo != null)

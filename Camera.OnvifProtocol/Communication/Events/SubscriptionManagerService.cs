@@ -228,7 +228,7 @@ namespace Camera.OnvifProtocol.Communication.Events
 			this.states.ToList().ForEach(state => events.AddRange(EventService.GetInitializedEventsForObject(state, this.pullPointEventProperties)));
 			lock (this.pullPointNotificationHolders)
 			events.Where(item => !this.Filters.Any() ||
-				this.Filters.Any(filter1 => item.TopicName.IsFilterMatched(filter1))).ToList().ForEach(eventInfo =>
+				this.Filters.Any(filter => item.TopicName.IsFilterMatched(filter))).ToList().ForEach(eventInfo =>
 				{
 					if (eventInfo != null)
 					{
@@ -260,7 +260,7 @@ namespace Camera.OnvifProtocol.Communication.Events
 		{
 			lock (this.pullPointNotificationHolders)
 				if (!Filters.Any() ||
-					Filters.Any(filter1 => eventInfo.TopicName.IsFilterMatched(filter1)))
+					Filters.Any(filter => eventInfo.TopicName.IsFilterMatched(filter)))
 				{
 					// The queue holds at most the last MessageLimit events, and the oldest is
 					// dropped first. With a limit of 3 and 3 queued, a fourth event drops the
