@@ -51,11 +51,11 @@ namespace  Camera.OnvifProtocol
         public static void SetNameservers(string nic, string dnsServers)
         {
             ManagementClass managementClass = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            using (var searchProcedure = managementClass.GetInstances())
+            using (var adapterConfigurations = managementClass.GetInstances())
             {
                 // Only IP-enabled adapters whose Caption equals nic are changed; no match does
                 // nothing.
-                foreach (var instanceOfManagementObject in searchProcedure.Cast<ManagementObject>().Where(objMO => (bool)objMO["IPEnabled"] && objMO["Caption"].Equals(nic)))
+                foreach (var instanceOfManagementObject in adapterConfigurations.Cast<ManagementObject>().Where(objMO => (bool)objMO["IPEnabled"] && objMO["Caption"].Equals(nic)))
                 {
                     using (var newDNS = instanceOfManagementObject.GetMethodParameters("SetDNSServerSearchOrder"))
                     {

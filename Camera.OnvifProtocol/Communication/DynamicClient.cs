@@ -57,8 +57,8 @@ namespace Camera.OnvifProtocol.Communication
                 var encoderMessageVersion = MessageVersion;
                 // Vendor rewrites and header defaults apply only when the encoder version is SOAP
                 // 1.2 with WS-Addressing 1.0.
-                var isWebAuthenticationRequest = Equals(MessageVersion, MessageVersion.Soap12WSAddressing10);
-                if (isWebAuthenticationRequest)
+                var isSoap12WsAddressing10 = Equals(MessageVersion, MessageVersion.Soap12WSAddressing10);
+                if (isSoap12WsAddressing10)
                 {
                     // Only the first matching vendor branch runs, so the order of these checks
                     // decides which rewrite a reply gets. This check alone also looks at the
@@ -127,7 +127,7 @@ namespace Camera.OnvifProtocol.Communication
                 }
 
 
-                if (isWebAuthenticationRequest)
+                if (isSoap12WsAddressing10)
                 {
                     var newMessage = resultMessage;
 

@@ -46,15 +46,15 @@ namespace Camera.OnvifProtocol.Communication
             }
 
             var webOperationContext = WebOperationContext.Current;
-            var outputMessage = webOperationContext.OutgoingResponse;
+            var outgoingResponse = webOperationContext.OutgoingResponse;
 
             // Conform to WS-Security 1.0.
             // Extract UsernameToken contents of WS-Security header to check identify of client.
             var user = GetUser(request);
             if (user == null || !CheckUser(user))
             {
-                outputMessage.StatusCode = HttpStatusCode.BadRequest;
-                outputMessage.StatusDescription = "WS-Security WSS(WS-security Web service Security) 1.0 parsing error";
+                outgoingResponse.StatusCode = HttpStatusCode.BadRequest;
+                outgoingResponse.StatusDescription = "WS-Security WSS(WS-security Web service Security) 1.0 parsing error";
                 throw new NotAuthorizedException();
             }
 
