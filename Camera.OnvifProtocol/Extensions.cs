@@ -39,8 +39,7 @@ namespace Camera.OnvifProtocol
                 var serializer = new XmlSerializer(obj.GetType());
                 serializer.Serialize(stream, obj);
                 stream.Position = 0;
-                var result = serializer.Deserialize(stream);
-                return (T)result;
+                return (T)serializer.Deserialize(stream);
             }
         }
 

@@ -199,8 +199,7 @@ namespace Camera.OnvifProtocol
                             settings,
                             cameraEventsProducer,
                             this.settings));
-                        var variable = cameraIndex;
-                        cameraIndex = variable + 1;
+                        cameraIndex = cameraIndex + 1;
                     });
                 }
                 else

@@ -263,8 +263,7 @@ namespace Camera.OnvifProtocol
                 return false;
             }
 
-            var encoding = config1.Encoding;
-            switch (encoding)
+            switch (config1.Encoding)
             {
                 case VideoEncoding.H264:
                     // A missing H264 block on either side, including on both sides, makes the
@@ -671,7 +670,7 @@ namespace Camera.OnvifProtocol
             // Only the block that matches the encoding is filled; JPEG gets neither. The profile
             // is always Baseline for H264 and SP for MPEG4. IsEqual compares these profiles, so
             // every configuration built here carries the same one.
-            var encoderConfig = new VideoEncoderConfiguration()
+            return new VideoEncoderConfiguration()
             {
                 Name = encoderConfiguration.Name,
                 token = encoderConfiguration.Token,
@@ -715,8 +714,6 @@ namespace Camera.OnvifProtocol
                         },
                 SessionTimeout = string.Format("PT{0}S", encoderConfiguration.RtpTimeout)
             };
-
-            return encoderConfig;
         }
 
         /// <summary>
@@ -765,8 +762,7 @@ namespace Camera.OnvifProtocol
             // stay null.
             if (currentEncoderConfiguration != null)
             {
-                var encoding = currentEncoderConfiguration.Encoding;
-                switch (encoding)
+                switch (currentEncoderConfiguration.Encoding)
                 {
                     case EncodingType.H264:
                         jpegCapability = null;

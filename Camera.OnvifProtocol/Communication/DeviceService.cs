@@ -345,7 +345,7 @@ namespace Camera.OnvifProtocol.Communication
         public GetNetworkProtocolsResponse GetNetworkProtocols(GetNetworkProtocolsRequest request)
         {
             // Both protocols are always reported as enabled, on the ports held in the session.
-            var networkProtocolses = new[]
+            return new GetNetworkProtocolsResponse(new[]
             {
                 new NetworkProtocol
                 {
@@ -359,8 +359,7 @@ namespace Camera.OnvifProtocol.Communication
                     Port = new[] { session.Information.RtspPort },
                     Enabled = true
                 }
-            };
-            return new GetNetworkProtocolsResponse(networkProtocolses);
+            });
         }
 
         public GetPkcs10RequestResponse GetPkcs10Request(GetPkcs10RequestRequest request)
@@ -456,8 +455,7 @@ namespace Camera.OnvifProtocol.Communication
         public SystemLog GetSystemLog(SystemLogType LogType)
         {
             // An empty log object is returned for every log type.
-            var log = new SystemLog();
-            return log;
+            return new SystemLog();
         }
 
         public SupportInformation GetSystemSupportInformation()

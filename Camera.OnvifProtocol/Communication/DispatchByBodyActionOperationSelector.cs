@@ -104,9 +104,7 @@ namespace Camera.OnvifProtocol.Communication
             // Rewound so the new message reads the saved body from its start.
             ms.Position = 0;
 
-            Message fixed_message = Extensions.CreateMessage(message, ms);
-
-            return fixed_message;
+            return Extensions.CreateMessage(message, ms);
         }
 
         private static IEnumerable<XmlElement> GetElementsRequiredFix(XmlElement parentElement, System.Func<XmlElement, bool> funcToCheck)

@@ -251,9 +251,7 @@ namespace Camera.OnvifProtocol.Communication
 
             Array.Copy(messageBytes, 0, totalBytes, messageOffset, messageLength);
 
-            var byteArray = new ArraySegment<byte>(totalBytes, messageOffset, messageLength);
-
-            return byteArray;
+            return new ArraySegment<byte>(totalBytes, messageOffset, messageLength);
         }
 
         public override T GetProperty<T>()

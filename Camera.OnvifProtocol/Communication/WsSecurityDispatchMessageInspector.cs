@@ -45,8 +45,7 @@ namespace Camera.OnvifProtocol.Communication
                 return null;
             }
 
-            var webOperationContext = WebOperationContext.Current;
-            var outgoingResponse = webOperationContext.OutgoingResponse;
+            var outgoingResponse = WebOperationContext.Current.OutgoingResponse;
 
             // Conform to WS-Security 1.0.
             // Extract UsernameToken contents of WS-Security header to check identify of client.
