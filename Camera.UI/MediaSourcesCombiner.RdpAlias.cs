@@ -28,7 +28,7 @@ namespace Camera.UI
             if (knownTypes == null)
                 return null;
 
-            String trimmed = RdpDisplayPath(isSharedModeForLoad, ordinal);
+            String rowFilePath = RdpDisplayPath(isSharedModeForLoad, ordinal);
 
             MediaSourcesCombiner.RdpRowValues value;
 
@@ -37,7 +37,7 @@ namespace Camera.UI
                 System.Collections.Generic.List<Camera.Common.IMediaSource> loaded =
                                          Camera.Common.Extensions
                                           .LoadFromFile<System.Collections.Generic.List<Camera.Common.IMediaSource>>(
-                                                                       trimmed,
+                                                                       rowFilePath,
                                                                        null,
                                                                        false,
                                                                        true,
@@ -50,7 +50,7 @@ namespace Camera.UI
                 if (reconstructed is null)
                 {
                     Log.Warn(string.Concat(Module1.jo<string>(2967317824u),
-                                           trimmed,
+                                           rowFilePath,
                                            Module1.jq<string>(1464388983u)));
                     return null;
                 }
@@ -69,7 +69,7 @@ namespace Camera.UI
 
                 if (!string.IsNullOrEmpty(liveNameTrimmed) && !string.Equals(liveNameTrimmed, expectedLiveName))
                 {
-                    Log.Warn(string.Concat(string.Format(Module1.jq<string>(3554746197u), trimmed, liveNameTrimmed, ordinal),
+                    Log.Warn(string.Concat(string.Format(Module1.jq<string>(3554746197u), rowFilePath, liveNameTrimmed, ordinal),
                                            Module1.jm<string>(2959991054u),
                                            expectedLiveName,
                                            Module1.jm<string>(3882609420u)));
@@ -93,7 +93,7 @@ namespace Camera.UI
                     Log.Warn(string.Concat(new string[]
                                            {
                                                Module1.jp<string>(1351612086u),
-                                               trimmed,
+                                               rowFilePath,
                                                Module1.jq<string>(2467727124u),
                                                rowType?.Name,
                                                Module1.jn<string>(269410036u),
@@ -109,7 +109,7 @@ namespace Camera.UI
                 // recognized default roles that have a video encoder are recorded. A later
                 // duplicate name overwrites an earlier one.
                 System.Collections.Generic.Dictionary<string,
-                                                      Camera.Common.IEncoderConfigurationForVideo> savedEncoderTokenByProfile =
+                                                      Camera.Common.IEncoderConfigurationForVideo> savedEncoderByProfile =
                               new System.Collections.Generic.Dictionary<string,
                                                                         Camera.Common.IEncoderConfigurationForVideo>(
                                                                      System.StringComparer.Ordinal);
@@ -124,7 +124,7 @@ namespace Camera.UI
                     if (IsRecognizedDefaultRole(donorProfile.Name) &&
                         donorProfile.VideoEncoderConfiguration is null == false)
                     {
-                        savedEncoderTokenByProfile[donorProfile.Name] = donorProfile.VideoEncoderConfiguration;
+                        savedEncoderByProfile[donorProfile.Name] = donorProfile.VideoEncoderConfiguration;
                     }
                 }
 
@@ -135,7 +135,7 @@ namespace Camera.UI
                                                   reconstructed.Rotation,
                                                   CopyOverlay(reconstructed.VideoOverlay),
                                                   CopyMotion(reconstructed.MotionEvent),
-                                                  savedEncoderTokenByProfile,
+                                                  savedEncoderByProfile,
                                                   reconstructed.IsEnabled,
                                                   reconstructed.IsApproved);
             }
@@ -143,7 +143,7 @@ namespace Camera.UI
                                        ex is System.IO.DirectoryNotFoundException)
             {
                 Log.Info(string.Concat(Module1.jn<string>(621435023u),
-                                       trimmed,
+                                       rowFilePath,
                                        Module1.jn<string>(948904519u)));
                 value = null;
             }
@@ -157,7 +157,7 @@ namespace Camera.UI
                 Log.Error(string.Concat(new string[]
                                         {
                                             Module1.jm<string>(2928521905u),
-                                            trimmed,
+                                            rowFilePath,
                                             Module1.jo<string>(488344699u),
                                             ex.GetType().Name,
                                             Module1.jp<string>(2433358247u)
@@ -173,7 +173,7 @@ namespace Camera.UI
                 Log.Error(string.Concat(new string[]
                                         {
                                             Module1.jn<string>(435300431u),
-                                            trimmed,
+                                            rowFilePath,
                                             Module1.jn<string>(340077488u),
                                             ex.GetType().Name,
                                             Module1.jn<string>(273721330u)
@@ -358,11 +358,11 @@ namespace Camera.UI
                                                             bool carryDonorValues)
         {
             System.Collections.Generic.Dictionary<string, Camera.Common.IEncoderConfigurationForVideo>
-                       savedEncoderTokenByProfile = new System.Collections.Generic.Dictionary<string,
+                       encoderCopyByDefaultToken = new System.Collections.Generic.Dictionary<string,
                                                                                                    Camera.Common.IEncoderConfigurationForVideo>();
 
             System.Collections.Generic.List<Camera.Common.IEncoderConfigurationForVideo>
-                       emittedNewEncoderNames = new System.Collections.Generic.List<Camera.Common.IEncoderConfigurationForVideo>();
+                       emittedEncoders = new System.Collections.Generic.List<Camera.Common.IEncoderConfigurationForVideo>();
 
             Camera.Common.IEncoderConfigurationForVideo[] defaultEncoders =
                                                           defaultSession.VideoEncoderConfigurations ?? new Camera.Common.IEncoderConfigurationForVideo[0];
@@ -374,19 +374,19 @@ namespace Camera.UI
                 // The map starts empty, so the test only skips default encoders whose token
                 // repeats. The first encoder with a given token wins, and each distinct token gets
                 // one renamed copy.
-                if (!savedEncoderTokenByProfile.ContainsKey(defaultEncoderItem.Token))
+                if (!encoderCopyByDefaultToken.ContainsKey(defaultEncoderItem.Token))
                 {
-                    String txt = NormaliseRotationSegmentForAlias(
+                    String aliasEncoderName = NormaliseRotationSegmentForAlias(
                                      RewriteBaseName(defaultEncoderItem.Name, liveNameTrimmed, protocolIdentity));
 
                     // The copied encoder gets a token derived from its rewritten name, kept within
                     // the length limit by EnsureLen. All other encoding parameters are copied
                     // unchanged.
-                    String token = EnsureLen(txt + Module1.jp<string>(1201650827u));
+                    String token = EnsureLen(aliasEncoderName + Module1.jp<string>(1201650827u));
 
-                    Camera.GstLiveStreamerAndEncoder.MediaConfiguration.EncoderConfigurationForVideo reified =
+                    Camera.GstLiveStreamerAndEncoder.MediaConfiguration.EncoderConfigurationForVideo encoderCopy =
                               new Camera.GstLiveStreamerAndEncoder.MediaConfiguration.EncoderConfigurationForVideo(
-                                         txt,
+                                         aliasEncoderName,
                                          token,
                                          defaultEncoderItem.Encoding,
                                          defaultEncoderItem.RtpTimeout,
@@ -397,9 +397,9 @@ namespace Camera.UI
                                          defaultEncoderItem.Quality,
                                          defaultEncoderItem.Resolution);
 
-                    savedEncoderTokenByProfile[defaultEncoderItem.Token] = reified;
+                    encoderCopyByDefaultToken[defaultEncoderItem.Token] = encoderCopy;
 
-                    emittedNewEncoderNames.Add(reified);
+                    emittedEncoders.Add(encoderCopy);
                 }
             }
 
@@ -423,7 +423,7 @@ namespace Camera.UI
                 {
                     // Saved profiles are matched by exact name, and only for recognized roles.
                     // Other profiles always get a freshly derived token.
-                    savedProfile = savedSession.Profiles?.FirstOrDefault(enter => string.Equals(enter.Name, defaultProfile.Name));
+                    savedProfile = savedSession.Profiles?.FirstOrDefault(profile => string.Equals(profile.Name, defaultProfile.Name));
                 }
 
                 Camera.Common.IEncoderConfigurationForVideo rowValues = null;
@@ -456,7 +456,7 @@ namespace Camera.UI
                 // may substitute the encoder and can update the emitted encoder list and the map.
                 if (defaultProfile.HasVideoEncoder &&
                     defaultProfile.VideoEncoderConfiguration is null == false &&
-                    savedEncoderTokenByProfile.TryGetValue(defaultProfile.VideoEncoderConfiguration.Token, out replicatedEncoder))
+                    encoderCopyByDefaultToken.TryGetValue(defaultProfile.VideoEncoderConfiguration.Token, out replicatedEncoder))
                 {
                     if (hasSavedProfile || rowValues is null == false)
                     {
@@ -464,8 +464,8 @@ namespace Camera.UI
                                                 replicatedEncoder,
                                                 savedProfile,
                                                 defaultProfile.VideoEncoderConfiguration.Token,
-                                                emittedNewEncoderNames,
-                                                savedEncoderTokenByProfile,
+                                                emittedEncoders,
+                                                encoderCopyByDefaultToken,
                                                 rowValues,
                                                 controller,
                                                 carryDonorValues);
@@ -485,7 +485,7 @@ namespace Camera.UI
                     // is not found, the profile gets no audio encoder and HasAudio stays unset.
                     Camera.Common.IEncoderConfigurationForAudio canonicalAudioEncoderItem =
                                 defaultAudioEncoders?.FirstOrDefault(
-                                                     enter => string.Equals(enter.Token, defaultProfile.AudioEncoderConfiguration.Token));
+                                                     encoder => string.Equals(encoder.Token, defaultProfile.AudioEncoderConfiguration.Token));
 
                     if (canonicalAudioEncoderItem is null == false)
                     {
@@ -503,9 +503,9 @@ namespace Camera.UI
 
             // Runs after every profile is built, because the token reuse step can leave two
             // emitted encoders with the same token.
-            RemoveDuplicateEncoderTokens(emittedNewEncoderNames, emittedProfiles);
+            RemoveDuplicateEncoderTokens(emittedEncoders, emittedProfiles);
 
-            return new StreamingSessionConfiguration(emittedNewEncoderNames, defaultAudioEncoders, emittedProfiles);
+            return new StreamingSessionConfiguration(emittedEncoders, defaultAudioEncoders, emittedProfiles);
         }
     }
 }
