@@ -46,10 +46,10 @@ namespace Camera.UI
                 return;
             if (savedItem.StreamingConfiguration.StreamingSessionConfiguration == null)
                 return;
-            var listeners = savedItem.StreamingConfiguration.StreamingSessionConfiguration.VideoEncoderConfigurations;
-            // A session that lists the source itself among its own listeners is dropped whole, so
+            var encoders = savedItem.StreamingConfiguration.StreamingSessionConfiguration.VideoEncoderConfigurations;
+            // A session that lists the source itself among its own encoders is dropped whole, so
             // the source keeps its newly defaulted streaming state.
-            if (listeners != null && listeners.Any(listener => ReferenceEquals(listener, savedItem)))
+            if (encoders != null && encoders.Any(encoder => ReferenceEquals(encoder, savedItem)))
             {
                 Log.Error("Saved streaming session of a source listens to the source itself; configuration skipped");
                 return;
@@ -69,22 +69,22 @@ namespace Camera.UI
                 var restored = (StreamingConfiguration) item.StreamingConfiguration;
                 restored.FfmpegArgs = streaming.FfmpegArgs;
                 restored.ParentArgs = streaming.ParentArgs;
-                var video = streaming.SourceConnectionMode;
+                var connectionMode = streaming.SourceConnectionMode;
                 // Only screen sources check the saved mode against the controller's supported
                 // list; a null list means no check, so the saved mode is kept.
                 if (item.VideoSource.DeviceType == VideoDeviceType.Screen)
                 {
-                    var streams = restored.ControllerType.GetSupportedConnectionModes(item);
-                    if (streams != null && !streams.Contains(video))
+                    var supportedModes = restored.ControllerType.GetSupportedConnectionModes(item);
+                    if (supportedModes != null && !supportedModes.Contains(connectionMode))
                     {
-                        var nextVideo = restored.ControllerType.PickDefaultConnectionMode(item);
+                        var defaultMode = restored.ControllerType.PickDefaultConnectionMode(item);
                         Log.Info(string.Format("Saved video mode of {0} ({1}) is not supported, using {2}",
-                            item.Name, video, nextVideo));
-                        video = nextVideo;
+                            item.Name, connectionMode, defaultMode));
+                        connectionMode = defaultMode;
                     }
                 }
 
-                restored.SetSourceConnectionMode(video);
+                restored.SetSourceConnectionMode(connectionMode);
                 // Without an old GDI name there is nothing to rename, so the saved session object
                 // is shared as it is.
                 restored.SetStreamingSessionConfiguration(oldGdi == null
@@ -108,29 +108,29 @@ namespace Camera.UI
             // empty session.
             if (savedSession == null)
                 return null;
-            var recognizedCopies = new Dictionary<string, IEncoderConfigurationForVideo>(StringComparer.Ordinal);
-            var senderListeners = new List<IEncoderConfigurationForVideo>();
-            // Missing listener or profile arrays count as empty, so the rebuilt session has no
-            // listeners or profiles instead of failing.
-            var listeners = savedSession.VideoEncoderConfigurations ?? new IEncoderConfigurationForVideo[0];
-            foreach (var savedListener in listeners)
+            var copyByToken = new Dictionary<string, IEncoderConfigurationForVideo>(StringComparer.Ordinal);
+            var rebuiltEncoders = new List<IEncoderConfigurationForVideo>();
+            // Missing encoder or profile arrays count as empty, so the rebuilt session has no
+            // encoders or profiles instead of failing.
+            var savedEncoders = savedSession.VideoEncoderConfigurations ?? new IEncoderConfigurationForVideo[0];
+            foreach (var savedEncoder in savedEncoders)
             {
-                var key = savedListener.Token;
-                bool nameRecognized = !string.IsNullOrEmpty(savedListener.Name) &&
-                                      string.Equals(savedListener.Name, "Camera_" + oldGdi,
+                var key = savedEncoder.Token;
+                bool nameRecognized = !string.IsNullOrEmpty(savedEncoder.Name) &&
+                                      string.Equals(savedEncoder.Name, "Camera_" + oldGdi,
                                           StringComparison.OrdinalIgnoreCase);
-                bool tokenRecognized = IsFactoryToken(key, savedListener.Name + "Camera_Preview");
-                var copy = savedListener;
-                // A listener is re-keyed only when both its name is "Camera_" plus the old GDI
+                bool tokenRecognized = IsFactoryToken(key, savedEncoder.Name + "Camera_Preview");
+                var copy = savedEncoder;
+                // An encoder is re-keyed only when both its name is "Camera_" plus the old GDI
                 // name (case-insensitive) and its UID is the factory token for that name; anything
                 // else is kept as saved, even if only one test matches.
                 if (nameRecognized && tokenRecognized)
                 {
-                    var newName = RewriteBaseName(savedListener.Name, oldGdi, slotName);
+                    var newName = RewriteBaseName(savedEncoder.Name, oldGdi, slotName);
                     copy = new EncoderConfigurationForVideo(newName, EnsureLen(newName + "Camera_Preview"),
-                        savedListener.Encoding, savedListener.RtpTimeout, savedListener.Bitrate,
-                        savedListener.EncodingInterval, savedListener.Fps, savedListener.GovLength,
-                        savedListener.Quality, savedListener.Resolution);
+                        savedEncoder.Encoding, savedEncoder.RtpTimeout, savedEncoder.Bitrate,
+                        savedEncoder.EncodingInterval, savedEncoder.Fps, savedEncoder.GovLength,
+                        savedEncoder.Quality, savedEncoder.Resolution);
                     Log.Info("Re-keyed recognized listener " + key + " -> " + copy.Token + ".");
                 }
                 else
@@ -138,12 +138,12 @@ namespace Camera.UI
                     Log.Info("Kept saved listener " + key + " unchanged");
                 }
 
-                // Only the first listener per UID is kept for profile lookup; later duplicates
-                // still go to the sender list but profiles bind to the first copy.
-                if (key != null && !recognizedCopies.ContainsKey(key))
-                    recognizedCopies.Add(key, copy);
+                // Only the first encoder per UID is kept for profile lookup; later duplicates
+                // still go to the rebuilt list but profiles bind to the first copy.
+                if (key != null && !copyByToken.ContainsKey(key))
+                    copyByToken.Add(key, copy);
 
-                senderListeners.Add(copy);
+                rebuiltEncoders.Add(copy);
             }
 
             var profiles = savedSession.Profiles ?? new IMediaProfile[0];
@@ -155,26 +155,26 @@ namespace Camera.UI
                 // factory token built from the old GDI name; custom profiles keep their saved UID.
                 var recognized = IsRecognizedDefaultRole(profile.Name) &&
                                  IsFactoryToken(profile.Token, oldGdi + "_" + profile.Name + "Camera_Preview");
-                var newRole = recognized
+                var newToken = recognized
                     ? EnsureLen(slotName + "_" + profile.Name + "Camera_Preview")
                     : profile.Token;
                 if (recognized)
-                    Log.Info("Migrated controller profile " + profile.Token + " -> " + newRole + ".");
+                    Log.Info("Migrated controller profile " + profile.Token + " -> " + newToken + ".");
                 else
                     Log.Info("Kept controller profile " + profile.Token + " as saved");
 
-                var rewrittenProfile = new MediaProfile(profile.Name, newRole, profile.HasVideoSource, profile.HasAudioSource);
+                var rewrittenProfile = new MediaProfile(profile.Name, newToken, profile.HasVideoSource, profile.HasAudioSource);
                 rewrittenProfile.RtspUrlNaming = profile.RtspUrlNaming;
                 rewrittenProfile.AudioEncoderConfiguration = profile.AudioEncoderConfiguration;
-                // Profiles point at the rebuilt listener copies by the saved UID, so a re-keyed
-                // stream is followed; a profile whose stream UID matches no listener keeps no
+                // Profiles point at the rebuilt encoder copies by the saved UID, so a re-keyed
+                // stream is followed; a profile whose stream UID matches no encoder keeps no
                 // stream.
                 if (profile.HasVideoEncoder && profile.VideoEncoderConfiguration?.Token != null &&
-                    recognizedCopies.TryGetValue(profile.VideoEncoderConfiguration.Token, out var s))
-                    rewrittenProfile.VideoEncoderConfiguration = s;
+                    copyByToken.TryGetValue(profile.VideoEncoderConfiguration.Token, out var encoderCopy))
+                    rewrittenProfile.VideoEncoderConfiguration = encoderCopy;
                 rewrittenProfiles.Add(rewrittenProfile);
             }
-            return new StreamingSessionConfiguration(senderListeners, savedSession.AudioEncoderConfigurations, rewrittenProfiles);
+            return new StreamingSessionConfiguration(rebuiltEncoders, savedSession.AudioEncoderConfigurations, rewrittenProfiles);
         }
 
         private bool TryResolveAreaParent(ScreenAreaVideoSource area, bool slotBoot, bool protectThisLoad,
@@ -244,11 +244,11 @@ namespace Camera.UI
                     savedMediaSource.StreamingConfiguration = configuration.ControllerType
                         .CreateStreamingConfiguration(savedMediaSource, cameraLaunchingSettings);
 
-                    var siteStreamingConfiguration =
+                    var rebuiltConfiguration =
                         (StreamingConfiguration) savedMediaSource.StreamingConfiguration;
-                    siteStreamingConfiguration.FfmpegArgs = configuration.FfmpegArgs;
-                    siteStreamingConfiguration.ParentArgs = configuration.ParentArgs;
-                    siteStreamingConfiguration.SetStreamingSessionConfiguration(configuration.StreamingSessionConfiguration);
+                    rebuiltConfiguration.FfmpegArgs = configuration.FfmpegArgs;
+                    rebuiltConfiguration.ParentArgs = configuration.ParentArgs;
+                    rebuiltConfiguration.SetStreamingSessionConfiguration(configuration.StreamingSessionConfiguration);
                 }
             }
             catch (Exception e)
