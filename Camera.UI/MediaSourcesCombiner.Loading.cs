@@ -52,10 +52,10 @@ namespace Camera.UI
 
             string filePath = isSharedMode ? GetSharedMediaSourcesPath() : PerUserMediaSourcesPath;
             string archivePath = isSharedMode ? Constants.ArchivedMediaSourcesFileName.GetFullPath() : PerUserArchivedMediaSourcesPath;
-            LaReadResult read = ReadSavedMediaSources(filePath, provider);
-            LaReadResult archived = ReadSavedMediaSources(archivePath, provider);
+            ReadResult read = ReadSavedMediaSources(filePath, provider);
+            ReadResult archived = ReadSavedMediaSources(archivePath, provider);
             bool readOnly = settings != null && settings.MediaSourcesReadOnly;
-            if (read.Outcome != LaReadOutcome.Success && read.Outcome != LaReadOutcome.NotPresent)
+            if (read.Outcome != ReadOutcome.Success && read.Outcome != ReadOutcome.NotPresent)
             {
                 // A file that could not be read is kept as it is: the list is served read-only, so
                 // no save of this run replaces it.
@@ -82,7 +82,7 @@ namespace Camera.UI
                 if (TrySerializeRowConsistently(alias, out baseline))
                     rdpRowBaselines[alias] = baseline;
             }
-            remoteFileSnapshot = isRdpSession && readOnly && read.Outcome == LaReadOutcome.Success
+            remoteFileSnapshot = isRdpSession && readOnly && read.Outcome == ReadOutcome.Success
                 ? CreateRemoteFileSnapshot(mode, knownTypes, savedRows, provider)
                 : null;
             OnPropertyChanged(nameof(MediaPageEditable));
@@ -151,7 +151,7 @@ namespace Camera.UI
             alias.StreamingConfiguration = configuration;
         }
 
-        private LaReadResult ReadSavedMediaSources(string path, IInternalMediaSourcesProvider provider)
+        private ReadResult ReadSavedMediaSources(string path, IInternalMediaSourcesProvider provider)
         {
             byte[] bytes;
             try
@@ -161,29 +161,29 @@ namespace Camera.UI
             catch (Exception e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
             {
                 RememberMainFile(path, new byte[0]);
-                return new LaReadResult { Outcome = LaReadOutcome.NotPresent };
+                return new ReadResult { Outcome = ReadOutcome.NotPresent };
             }
             catch (InvalidDataException e)
             {
                 Log.Warn("Couldn't read " + path, e);
-                return new LaReadResult { Outcome = LaReadOutcome.CorruptContent };
+                return new ReadResult { Outcome = ReadOutcome.CorruptContent };
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 Log.Warn("Couldn't read " + path, e);
-                return new LaReadResult { Outcome = LaReadOutcome.TransientIo };
+                return new ReadResult { Outcome = ReadOutcome.TransientIo };
             }
 
             RememberMainFile(path, bytes);
             List<IMediaSource> rows;
             MediaSourcesDeserializeFailure failure;
             if (bytes.Length == 0)
-                return new LaReadResult { Outcome = LaReadOutcome.Success, MediaSources = new List<IMediaSource>() };
+                return new ReadResult { Outcome = ReadOutcome.Success, MediaSources = new List<IMediaSource>() };
             if (MediaSourcesSerialization.TryDeserialize(bytes, provider, out rows, out failure))
-                return new LaReadResult { Outcome = LaReadOutcome.Success, MediaSources = rows };
-            return new LaReadResult
+                return new ReadResult { Outcome = ReadOutcome.Success, MediaSources = rows };
+            return new ReadResult
             {
-                Outcome = failure == MediaSourcesDeserializeFailure.TypeLoadFailed ? LaReadOutcome.TypeLoadFailed : LaReadOutcome.CorruptContent
+                Outcome = failure == MediaSourcesDeserializeFailure.TypeLoadFailed ? ReadOutcome.TypeLoadFailed : ReadOutcome.CorruptContent
             };
         }
 

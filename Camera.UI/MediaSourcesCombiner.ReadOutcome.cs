@@ -13,7 +13,7 @@ namespace Camera.UI
         /// How reading the saved media source list ended; each value is set explicitly, so existing
         /// numbers must not be renumbered.
         /// </summary>
-        private enum LaReadOutcome
+        private enum ReadOutcome
         {
             Success = 0,
             NotPresent = 1,
@@ -22,9 +22,9 @@ namespace Camera.UI
             TypeLoadFailed = 4,
         }
 
-        private struct LaReadResult
+        private struct ReadResult
         {
-            public LaReadOutcome Outcome;
+            public ReadOutcome Outcome;
             /// <summary>
             /// Holds the sources read; only meaningful when Outcome is Success.
             /// </summary>
