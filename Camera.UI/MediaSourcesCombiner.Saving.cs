@@ -57,7 +57,7 @@ namespace Camera.UI
                     Log.Debug("Skipped saving media sources changes to a read-only Current config.");
                     return;
                 }
-                int num2 = 1;
+                int retriesLeft = 1;
                 bool shareBudget = false;
                 while (true)
                 {
@@ -78,12 +78,12 @@ namespace Camera.UI
                         // Only IOException is retried: one more pass after sleeping
                         // ConsistentSnapshotBudgetMs, two passes in all. Other exceptions leave at
                         // once.
-                        if (num2 <= 0)
+                        if (retriesLeft <= 0)
                         {
                             throw;
                         }
                         Thread.Sleep(ConsistentSnapshotBudgetMs);
-                        num2--;
+                        retriesLeft--;
                     }
                 }
             }
@@ -92,8 +92,8 @@ namespace Camera.UI
         private void SaveRdpDisplayRow(bool isSharedModeForSave, int writeLockTimeoutMs, int maxAttempts, ref bool shareBudget)
         {
             Stopwatch stopwatch = Stopwatch.StartNew();
-            SortedDictionary<int, Exception> sortedDictionary = new SortedDictionary<int, Exception>();
-            List<KeyValuePair<MediaSource, byte[]>> list = new List<KeyValuePair<MediaSource, byte[]>>();
+            SortedDictionary<int, Exception> failures = new SortedDictionary<int, Exception>();
+            List<KeyValuePair<MediaSource, byte[]>> changedRows = new List<KeyValuePair<MediaSource, byte[]>>();
             // Rows without a JSON position sort last as int.MaxValue and are then skipped and
             // logged, not written.
             foreach (MediaSource item in MediaSources.OfType<MediaSource>().Where(IsEditableRdpAlias)
@@ -101,106 +101,106 @@ namespace Camera.UI
                 .GetValueOrDefault(int.MaxValue))
                 .ToList())
             {
-                int? num = item.RemoteDisplayOrdinal;
-                if (!num.HasValue)
+                int? ordinal = item.RemoteDisplayOrdinal;
+                if (!ordinal.HasValue)
                 {
                     Log.Warn($"Skipped writing RDP display row '{item.Name}' to Service config: no JsonPosition linkage.");
                     continue;
                 }
-                int num2 = num.Value;
+                int position = ordinal.Value;
                 try
                 {
                     if (!TrySerializeRowConsistently(item, out var bytes))
                     {
-                        sortedDictionary[num2] = new IOException($"RDP display row JSON position {num2} could not be captured from a stable MediaSources snapshot within {200}ms.");
-                        Log.Warn($"Skipped writing RDP display row JSON position {num2} to Service config: could not capture a stable MediaSources snapshot within {200}ms, so the per-user file must settle before a display-name edit can be linked to a Service row.");
+                        failures[position] = new IOException($"RDP display row JSON position {position} could not be captured from a stable MediaSources snapshot within {200}ms.");
+                        Log.Warn($"Skipped writing RDP display row JSON position {position} to Service config: could not capture a stable MediaSources snapshot within {200}ms, so the per-user file must settle before a display-name edit can be linked to a Service row.");
                     }
                     else if (!rdpRowBaselines.TryGetValue(item, out var value) || value == null || !bytes.SequenceEqual(value))
                     {
-                        list.Add(new KeyValuePair<MediaSource, byte[]>(item, bytes));
+                        changedRows.Add(new KeyValuePair<MediaSource, byte[]>(item, bytes));
                     }
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"Couldn't serialize RDP display row JSON position {num2} for the Service config: " + ex.Message + ". Skipping this aggregate row.", ex);
-                    sortedDictionary[num2] = ex;
+                    Log.Error($"Couldn't serialize RDP display row JSON position {position} for the Service config: " + ex.Message + ". Skipping this aggregate row.", ex);
+                    failures[position] = ex;
                 }
             }
             // shareBudget is passed by ref and only ever turns on here. Once two or more rows have
             // changed, the retry in Save and later rows keep sharing one time budget.
-            shareBudget = shareBudget || list.Count >= 2;
-            int num3 = list.Count;
-            int? num4 = null;
-            foreach (KeyValuePair<MediaSource, byte[]> item2 in list)
+            shareBudget = shareBudget || changedRows.Count >= 2;
+            int rowsLeft = changedRows.Count;
+            int? firstRowTimeoutMs = null;
+            foreach (KeyValuePair<MediaSource, byte[]> changed in changedRows)
             {
-                MediaSource key = item2.Key;
-                int? num = key.RemoteDisplayOrdinal;
+                MediaSource row = changed.Key;
+                int? ordinal = row.RemoteDisplayOrdinal;
                 // Value cannot be null here, because only rows that had a position were added to
                 // the list.
-                int num5 = num.Value;
+                int position = ordinal.Value;
                 // The target path depends on the instance mode and the row's JSON position.
-                string text = RdpDisplayPath(isSharedModeForSave, num5);
+                string path = RdpDisplayPath(isSharedModeForSave, position);
                 try
                 {
-                    int num6;
+                    int timeoutMs;
                     if (shareBudget)
                     {
                         // ElapsedMilliseconds is a long, so it is clamped before the int
                         // subtraction.
-                        int num7 = (int)Math.Min(2147483647L, stopwatch.ElapsedMilliseconds);
+                        int elapsedMs = (int)Math.Min(2147483647L, stopwatch.ElapsedMilliseconds);
                         // Each row's timeout comes from what is left of writeLockTimeoutMs and the
-                        // rows still pending (num3 counts down). For example, 10000ms with 4000ms
+                        // rows still pending (rowsLeft counts down). For example, 10000ms with 4000ms
                         // spent and 3 rows left gives the helper 6000ms across 3 rows.
-                        num6 = Camera.UI.MediaSourcesCombiner.RdpRowAttemptTimeoutMs(writeLockTimeoutMs - num7, num3, maxAttempts);
-                        if (!num4.HasValue)
+                        timeoutMs = Camera.UI.MediaSourcesCombiner.RdpRowAttemptTimeoutMs(writeLockTimeoutMs - elapsedMs, rowsLeft, maxAttempts);
+                        if (!firstRowTimeoutMs.HasValue)
                         {
-                            num4 = num6;
+                            firstRowTimeoutMs = timeoutMs;
                         }
                     }
                     else
                     {
-                        num6 = writeLockTimeoutMs;
+                        timeoutMs = writeLockTimeoutMs;
                     }
-                    SaveRdpDisplayRowFile(text, item2.Value, num6, maxAttempts);
+                    SaveRdpDisplayRowFile(path, changed.Value, timeoutMs, maxAttempts);
                     // The baseline moves only after a successful write, so a failed row still
                     // differs on the next save and is tried again.
-                    rdpRowBaselines[key] = item2.Value;
-                    Log.Info("Updated RDP display row " + text + " in the Service config.");
+                    rdpRowBaselines[row] = changed.Value;
+                    Log.Info("Updated RDP display row " + path + " in the Service config.");
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Log.Error($"Couldn't write RDP display row JSON position {num5} to {text} for the Service config: " + ex2.GetType().Name, ex2);
-                    sortedDictionary[num5] = ex2;
+                    Log.Error($"Couldn't write RDP display row JSON position {position} to {path} for the Service config: " + ex.GetType().Name, ex);
+                    failures[position] = ex;
                 }
-                num3--;
+                rowsLeft--;
             }
             // The summary is logged only when at least one row was changed.
-            if (list.Count > 0)
+            if (changedRows.Count > 0)
             {
-                Log.Debug($"RDP display-row sync kept the JSON-position baselines of {list.Count} rows with {sortedDictionary.Count} failed rows recorded across the in-process re-store" + $" (bounded total wait {(shareBudget ? "shared" : "per row")}, first row timeout {num4.GetValueOrDefault()}ms); a follow-up dump diffs the strip normally while a failed row keeps the conflict-aware path.");
+                Log.Debug($"RDP display-row sync kept the JSON-position baselines of {changedRows.Count} rows with {failures.Count} failed rows recorded across the in-process re-store" + $" (bounded total wait {(shareBudget ? "shared" : "per row")}, first row timeout {firstRowTimeoutMs.GetValueOrDefault()}ms); a follow-up dump diffs the strip normally while a failed row keeps the conflict-aware path.");
             }
-            if (sortedDictionary.Count > 0)
+            if (failures.Count > 0)
             {
                 // The exception rethrown is the first IOException, or else the failure at the
                 // lowest JSON position, since the sorted dictionary orders by position.
                 // Capture().Throw() keeps the original stack trace.
-                ExceptionDispatchInfo.Capture(sortedDictionary.Values.FirstOrDefault((Exception e) => e is IOException) ?? sortedDictionary.Values.First()).Throw();
+                ExceptionDispatchInfo.Capture(failures.Values.FirstOrDefault((Exception e) => e is IOException) ?? failures.Values.First()).Throw();
             }
         }
 
         private void SaveRemoteRows(CameraInstanceMode currentMode, int writeLockTimeoutMs, int maxAttempts, bool reportCustomRowFailures, ref bool shareBudget)
         {
-            Exception ex = null;
-            Exception ex2 = null;
+            Exception displayRowFailure = null;
+            Exception customRowFailure = null;
             if (RdpAliasEditable)
             {
                 try
                 {
                     SaveRdpDisplayRow(currentMode == CameraInstanceMode.OneBox, writeLockTimeoutMs, maxAttempts, ref shareBudget);
                 }
-                catch (Exception ex3)
+                catch (Exception e)
                 {
-                    ex = ex3;
+                    displayRowFailure = e;
                 }
             }
             if (RdpCustomRowsEditable)
@@ -209,9 +209,9 @@ namespace Camera.UI
                 {
                     WriteRemoteRows(null, null, currentMode, writeLockTimeoutMs, maxAttempts);
                 }
-                catch (Exception ex4) when (reportCustomRowFailures)
+                catch (Exception e) when (reportCustomRowFailures)
                 {
-                    ex2 = ex4;
+                    customRowFailure = e;
                 }
                 catch (Exception)
                 {
@@ -219,10 +219,10 @@ namespace Camera.UI
             }
             // An IOException is preferred so that Save's IOException retry can see it. Display-row
             // errors win over custom-row errors of the same kind.
-            Exception ex6 = (ex as IOException) ?? (ex2 as IOException) ?? ex ?? ex2;
-            if (ex6 != null)
+            Exception failure = (displayRowFailure as IOException) ?? (customRowFailure as IOException) ?? displayRowFailure ?? customRowFailure;
+            if (failure != null)
             {
-                ExceptionDispatchInfo.Capture(ex6).Throw();
+                ExceptionDispatchInfo.Capture(failure).Throw();
             }
         }
 
