@@ -37,7 +37,7 @@ namespace Camera.UI
             var isSuccessful = true;
             for (var i = 0; i < combinedVideoSource.GroupedVideoSources.Length; ++i)
             {
-                var c = new LookupNameComparer();
+                var lookup = new LookupNameComparer();
                 var videoSource = combinedVideoSource.GroupedVideoSources[i];
                 if (videoSource == null)
                 {
@@ -46,7 +46,7 @@ namespace Camera.UI
                     continue;
                 }
 
-                c.lookupName = videoSource.Name;
+                lookup.lookupName = videoSource.Name;
                 var currentScreenSource = videoSource as ScreenVideoSource;
                 if (currentScreenSource != null && currentScreenSource.DeviceType == VideoDeviceType.Screen)
                 {
@@ -68,7 +68,7 @@ namespace Camera.UI
 
                             // The group entry is matched by the mapped name, while the logs keep
                             // the saved name.
-                            c.lookupName = lookupName;
+                            lookup.lookupName = lookupName;
                             Log.Info($"Screen video source {videoSource.Name} is looked up as {lookupName}");
                         }
                     }
@@ -85,7 +85,7 @@ namespace Camera.UI
 
                 // The first match wins, so the order of internalAndSavedVideoSources decides
                 // between duplicates.
-                var videoSourceLogical = internalAndSavedVideoSources.FirstOrDefault(c.HasFoundMatdhingLogicalEntity);
+                var videoSourceLogical = internalAndSavedVideoSources.FirstOrDefault(lookup.HasFoundMatdhingLogicalEntity);
 
                 if (videoSourceLogical == null)
                 {

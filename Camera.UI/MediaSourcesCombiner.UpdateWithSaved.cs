@@ -194,18 +194,18 @@ namespace Camera.UI
                 if (savedSource == null)
                     continue;
 
-                VideoSource vs = savedSource.VideoSource;
-                if (vs == null)
+                VideoSource videoSource = savedSource.VideoSource;
+                if (videoSource == null)
                     continue;
 
-                VideoDeviceType sourceType = vs.DeviceType;
+                VideoDeviceType sourceType = videoSource.DeviceType;
                 if (sourceType != VideoDeviceType.Screen && sourceType != VideoDeviceType.Webcam)
                     continue;
 
                 if (consumed.Contains(savedSource))
                     continue;
 
-                string address = vs.Name;
+                string address = videoSource.Name;
                 // A row without a resource cannot form a meaningful identity, so it is archived
                 // every time and never counted as a duplicate.
                 if (string.IsNullOrEmpty(address))
@@ -214,13 +214,13 @@ namespace Camera.UI
                     continue;
                 }
 
-                ScreenVideoSource screen = vs as ScreenVideoSource;
-                int? area = screen != null ? screen.SlotNumber : null;
+                ScreenVideoSource screen = videoSource as ScreenVideoSource;
+                int? slot = screen != null ? screen.SlotNumber : null;
 
                 string identity =
                     ((int)sourceType).ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" +
                     (savedSource.Name ?? "n/a") + ":" +
-                    (area.HasValue ? area.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : "n/a") + ":" +
+                    (slot.HasValue ? slot.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : "n/a") + ":" +
                     address;
 
                 // Only the first row with a given identity is archived. Later rows with the same
@@ -241,7 +241,7 @@ namespace Camera.UI
                         "(address={0}, type={1}, area={2})",
                         address,
                         sourceType,
-                        area.HasValue ? area.Value.ToString() : "n/a"));
+                        slot.HasValue ? slot.Value.ToString() : "n/a"));
             }
 
             if (duplicates > 0)
@@ -312,31 +312,31 @@ namespace Camera.UI
             videoSources.AddRange(areaMediaSources.Where(m => !toSkip.Contains(m)).Select(m => m.VideoSource));
 
             // Set up combined sources only after all area sources have been rebound.
-            foreach (GstLiveStreamerAndEncoder.MediaSource childSource in combinedMediaSources)
+            foreach (GstLiveStreamerAndEncoder.MediaSource combinedSource in combinedMediaSources)
             {
-                Camera.Common.AudioSource savedAudioSource = childSource.AudioSource;
-                childSource.AudioSource = GetActualAudioSource(childSource);
+                Camera.Common.AudioSource savedAudioSource = combinedSource.AudioSource;
+                combinedSource.AudioSource = GetActualAudioSource(combinedSource);
 
-                CombinedVideoSource combinedVideoSource = childSource.VideoSource as CombinedVideoSource;
+                CombinedVideoSource combinedVideoSource = combinedSource.VideoSource as CombinedVideoSource;
                 // A combined source with no group is skipped but not archived. Its audio also
                 // stays at the value resolved for this session, unlike the failure path below.
                 if (combinedVideoSource == null || combinedVideoSource.GroupedVideoSources == null)
                 {
-                    toSkip.Add(childSource);
-                    Log.Warn("Combined media source " + childSource.Name + " has no grouped video sources.");
+                    toSkip.Add(combinedSource);
+                    Log.Warn("Combined media source " + combinedSource.Name + " has no grouped video sources.");
                     continue;
                 }
 
                 if (!TrySetupActualVideoSources(combinedVideoSource, videoSources, slotBoot, protectThisLoad, result.GdiToSlot))
                 {
-                    toSkip.Add(childSource);
-                    childSource.AudioSource = savedAudioSource;
-                    result.ArchiveRows.Add(childSource);
-                    Log.Warn("Combined media source " + childSource.Name + " appended to archive rows " + (protectThisLoad || isRdpSession ? "!!! RDP Session !!! " : string.Empty));
+                    toSkip.Add(combinedSource);
+                    combinedSource.AudioSource = savedAudioSource;
+                    result.ArchiveRows.Add(combinedSource);
+                    Log.Warn("Combined media source " + combinedSource.Name + " appended to archive rows " + (protectThisLoad || isRdpSession ? "!!! RDP Session !!! " : string.Empty));
                     continue;
                 }
 
-                UpdateStreamingConfigurationIfAny(childSource);
+                UpdateStreamingConfigurationIfAny(combinedSource);
             }
 
             // Only rows that were in mainRows and were not skipped become live. Saved-only or
