@@ -264,7 +264,7 @@ namespace Camera.UI
                     }
                 }
 
-                if (sw.ElapsedMilliseconds >= 200)
+                if (sw.ElapsedMilliseconds >= ConsistentSnapshotBudgetMs)
                 {
                     bytes = null;
                     return false;

@@ -147,7 +147,7 @@ namespace Camera.UI
                     {
                         // ElapsedMilliseconds is a long, so it is clamped before the int
                         // subtraction.
-                        int elapsedMs = (int)Math.Min(2147483647L, stopwatch.ElapsedMilliseconds);
+                        int elapsedMs = (int)Math.Min(int.MaxValue, stopwatch.ElapsedMilliseconds);
                         // Each row's timeout comes from what is left of writeLockTimeoutMs and the
                         // rows still pending (rowsLeft counts down). For example, 10000ms with 4000ms
                         // spent and 3 rows left gives the helper 6000ms across 3 rows.
