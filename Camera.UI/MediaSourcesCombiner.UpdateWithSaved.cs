@@ -287,7 +287,7 @@ namespace Camera.UI
                         Log.Info("Area source " + mediaSource.Name + " is skipped for this load.");
                         continue;
                     }
-                    else if (slotBoot && ((ScreenVideoSource)screen).SlotNumber.HasValue)
+                    else if (slotBoot && screen.SlotNumber.HasValue)
                     {
                         toSkip.Add(mediaSource);
                         mediaSource.AudioSource = savedAudioSource;

@@ -27,8 +27,7 @@ namespace Camera.UI.Converters
 
             var currentMediaProfile =
                 streamingController.StreamingConfiguration.StreamingSessionConfiguration.Profiles.FirstOrDefault(
-                    item => item.IsStarted && item.RuntimeInfo.ActualStreamingControllerType.IsHwAccelerated) as
-                    IMediaProfile;
+                    item => item.IsStarted && item.RuntimeInfo.ActualStreamingControllerType.IsHwAccelerated);
 
             // No such profile, such as when only software encoding runs, leaves the target at its
             // fallback value.
