@@ -79,8 +79,7 @@ namespace Camera.UI
 
         internal static string TypeNameOf(IMediaSource row)
         {
-            VideoSource videoSource = row?.VideoSource;
-            return videoSource?.GetType().FullName;
+            return row?.VideoSource?.GetType().FullName;
         }
 
         /// <summary>
@@ -169,8 +168,7 @@ namespace Camera.UI
 
         internal static bool CheckType(IMediaSource built)
         {
-            VideoSource videoSource = built?.VideoSource;
-            return IsRdpDialogType(videoSource);
+            return IsRdpDialogType(built?.VideoSource);
         }
 
         internal static bool CheckName(RemoteFileSnapshot snapshot, string name, int editedEntryIndex)

@@ -86,8 +86,7 @@ namespace Camera.UI.CustomInputSource
             UseMultipartdemux = httpVideoSource.UseMultipartdemux;
             // Assumes the stored video mode always has an encoding; a null EncodingType makes
             // .Value throw InvalidOperationException.
-            var encoder = httpVideoSource.DefaultVideoMode.EncodingType;
-            Encoder = encoder.Value;
+            Encoder = httpVideoSource.DefaultVideoMode.EncodingType.Value;
             // Runs last, after the HTTP-specific fields are copied, so the shared fields are
             // filled by the base class.
             base.FillWithMediaSource(mediaSource);

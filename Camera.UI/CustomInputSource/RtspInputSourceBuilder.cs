@@ -122,8 +122,7 @@ namespace Camera.UI.CustomInputSource
             EnableRtcp = rtspVideoSource.EnableRtcp;
             // Assumes the stored video mode always has an encoding; a null EncodingType makes
             // .Value throw InvalidOperationException.
-            var encoder = rtspVideoSource.DefaultVideoMode.EncodingType;
-            Encoder = encoder.Value;
+            Encoder = rtspVideoSource.DefaultVideoMode.EncodingType.Value;
             Url = rtspVideoSource.Url;
             Latency = rtspVideoSource.Latency;
             // Runs last, after the RTSP-specific fields are copied, so the shared fields are

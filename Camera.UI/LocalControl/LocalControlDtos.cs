@@ -175,10 +175,9 @@ namespace Camera.UI.LocalControl
                 return;
             }
             sb.Append('"');
-            string s = value;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < value.Length; i++)
             {
-                char c = s[i];
+                char c = value[i];
                 switch (c)
                 {
                     case '"': sb.Append("\\\""); break;

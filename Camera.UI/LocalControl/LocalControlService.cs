@@ -37,13 +37,11 @@ namespace Camera.UI.LocalControl
         public StatusResponse GetStatus()
         {
             var s = launcher.GetStatusSnapshot();
-            var suspended = s.IsSuspended;
-            var rdpReload = s.IsRdpReloadActive;
             return new StatusResponse
             {
                 IsLaunched = s.IsLaunched,
-                Suspended = suspended,
-                RdpReloadActive = rdpReload,
+                Suspended = s.IsSuspended,
+                RdpReloadActive = s.IsRdpReloadActive,
                 Mode = s.Mode,
                 LastOperationError = lastOperationError,
                 LastAttemptId = lastAttemptId,
