@@ -36,17 +36,17 @@ namespace Camera.UI.LocalControl
 
         public StatusResponse GetStatus()
         {
-            var s = launcher.GetStatusSnapshot();
+            var snapshot = launcher.GetStatusSnapshot();
             return new StatusResponse
             {
-                IsLaunched = s.IsLaunched,
-                Suspended = s.IsSuspended,
-                RdpReloadActive = s.IsRdpReloadActive,
-                Mode = s.Mode,
+                IsLaunched = snapshot.IsLaunched,
+                Suspended = snapshot.IsSuspended,
+                RdpReloadActive = snapshot.IsRdpReloadActive,
+                Mode = snapshot.Mode,
                 LastOperationError = lastOperationError,
                 LastAttemptId = lastAttemptId,
                 StartedUtc = InstanceRecord.StartedUtcMs,
-                ConfigVersion = s.ConfigVersion,
+                ConfigVersion = snapshot.ConfigVersion,
                 Endpoints = launcher.GetCameraEndpoints()
             };
         }

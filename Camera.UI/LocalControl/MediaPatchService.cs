@@ -91,57 +91,57 @@ namespace Camera.UI.LocalControl
             patch = new MediaPatch();
             error = null;
             if (string.IsNullOrWhiteSpace(body)) { error = "empty body"; return false; }
-            Dictionary<string, object> o;
+            Dictionary<string, object> fields;
             // Deserialization failures include the serializer's message; a valid JSON value that
             // is not an object, such as an array or number, becomes null through the cast and is
             // rejected below.
-            try { o = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>; }
+            try { fields = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>; }
             catch (Exception ex) { error = "body parse error: " + ex.Message; return false; }
-            if (o == null) { error = "body must be a JSON object"; return false; }
+            if (fields == null) { error = "body must be a JSON object"; return false; }
 
-            object v;
-            if (o.TryGetValue("profileToken", out v))
+            object value;
+            if (fields.TryGetValue("profileToken", out value))
             {
-                string token = v as string;
+                string token = value as string;
                 if (string.IsNullOrWhiteSpace(token)) { error = "profileToken must be a non-empty string"; return false; }
                 patch.HasProfileToken = true;
                 patch.ProfileToken = token;
             }
-            if (o.TryGetValue("enabled", out v))
+            if (fields.TryGetValue("enabled", out value))
             {
                 // Only real JSON booleans are accepted; strings such as "true" or numbers such as
                 // 1 are rejected.
-                if (!(v is bool)) { error = "enabled must be boolean"; return false; }
-                patch.HasEnabled = true; patch.Enabled = (bool)v;
+                if (!(value is bool)) { error = "enabled must be boolean"; return false; }
+                patch.HasEnabled = true; patch.Enabled = (bool)value;
             }
-            if (o.TryGetValue("approved", out v))
+            if (fields.TryGetValue("approved", out value))
             {
-                if (!(v is bool)) { error = "approved must be boolean"; return false; }
-                patch.HasApproved = true; patch.Approved = (bool)v;
+                if (!(value is bool)) { error = "approved must be boolean"; return false; }
+                patch.HasApproved = true; patch.Approved = (bool)value;
             }
-            if (o.TryGetValue("controllerType", out v))
+            if (fields.TryGetValue("controllerType", out value))
             {
-                string controller = v as string;
+                string controller = value as string;
                 if (string.IsNullOrWhiteSpace(controller)) { error = "controllerType must be a non-empty string"; return false; }
                 patch.HasControllerType = true;
                 patch.ControllerType = controller;
             }
             object f;
-            if (o.TryGetValue("fps", out f))
+            if (fields.TryGetValue("fps", out f))
             {
                 int fpsV;
                 if (!TryInt(f, out fpsV)) { error = "fps must be an integer"; return false; }
                 patch.HasFps = true; patch.Fps = fpsV;
             }
             object bVal;
-            if (o.TryGetValue("bitrate", out bVal))
+            if (fields.TryGetValue("bitrate", out bVal))
             {
                 int br;
                 if (!TryInt(bVal, out br)) { error = "bitrate must be an integer"; return false; }
                 patch.HasBitrate = true; patch.Bitrate = br;
             }
             object res;
-            if (o.TryGetValue("resolution", out res))
+            if (fields.TryGetValue("resolution", out res))
             {
                 Dictionary<string, object> r = res as Dictionary<string, object>;
                 if (r == null) { error = "resolution must be an object"; return false; }
@@ -163,15 +163,15 @@ namespace Camera.UI.LocalControl
             return true;
         }
 
-        private static bool TryInt(object v, out int n)
+        private static bool TryInt(object value, out int n)
         {
             n = 0;
             // Booleans and strings are excluded up front because Convert.ToInt32 would otherwise
             // accept true as 1 and "30" as 30.
-            if (v == null || v is bool || v is string) return false;
+            if (value == null || value is bool || value is string) return false;
             // Non-integral numbers are rounded rather than rejected, so 29.97 becomes 30; values
             // outside the int range throw and are turned into a false return.
-            try { n = Convert.ToInt32(v, System.Globalization.CultureInfo.InvariantCulture); return true; }
+            try { n = Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture); return true; }
             catch { return false; }
         }
     }

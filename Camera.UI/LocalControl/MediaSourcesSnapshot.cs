@@ -197,8 +197,8 @@ namespace Camera.UI.LocalControl
         public MediaSourceSnapshot Find(string id)
         {
             if (id == null) return null;
-            foreach (var s in Sources)
-                if (string.Equals(s.VideoSourceName, id, StringComparison.Ordinal)) return s;
+            foreach (var source in Sources)
+                if (string.Equals(source.VideoSourceName, id, StringComparison.Ordinal)) return source;
             return null;
         }
     }

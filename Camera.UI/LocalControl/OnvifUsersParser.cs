@@ -20,22 +20,22 @@ namespace Camera.UI.LocalControl
             input = new OnvifUsersInput();
             error = null;
             if (string.IsNullOrWhiteSpace(body)) { error = "empty body"; return false; }
-            Dictionary<string, object> o;
-            try { o = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>; }
+            Dictionary<string, object> fields;
+            try { fields = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>; }
             catch (Exception ex) { error = "body parse error: " + ex.Message; return false; }
-            if (o == null) { error = "body must be a JSON object"; return false; }
+            if (fields == null) { error = "body must be a JSON object"; return false; }
 
-            object v;
-            IEnumerable users = o.TryGetValue("users", out v) ? v as object[] : null;
+            object value;
+            IEnumerable users = fields.TryGetValue("users", out value) ? value as object[] : null;
             if (users == null) { error = "users must be an array"; return false; }
 
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (object item in users)
             {
-                var u = item as Dictionary<string, object>;
-                if (u == null) { error = "each user must be an object"; return false; }
+                var user = item as Dictionary<string, object>;
+                if (user == null) { error = "each user must be an object"; return false; }
 
-                string username = u.TryGetValue("username", out v) ? v as string : null;
+                string username = user.TryGetValue("username", out value) ? value as string : null;
                 if (string.IsNullOrEmpty(username)) { error = "username is required"; return false; }
                 if (username.Length > MaxUsernameLength) { error = "username is too long: " + username; return false; }
                 foreach (char c in username)
@@ -50,17 +50,17 @@ namespace Camera.UI.LocalControl
                 if (!names.Add(username)) { error = "duplicate username (ignoring case): " + username; return false; }
 
                 var parsed = new OnvifUserInputItem { Username = username, UserLevel = CameraUserLevel.User };
-                if (u.TryGetValue("password", out v) && v != null)
+                if (user.TryGetValue("password", out value) && value != null)
                 {
-                    string password = v as string;
+                    string password = value as string;
                     if (string.IsNullOrEmpty(password)) { error = "password must be a non-empty string"; return false; }
                     parsed.HasPassword = true;
                     parsed.Password = password;
                 }
-                if (u.TryGetValue("user_level", out v) && v != null)
+                if (user.TryGetValue("user_level", out value) && value != null)
                 {
                     CameraUserLevel level;
-                    string text = v as string;
+                    string text = value as string;
                     if (text == null || !Enum.TryParse(text, true, out level) || !Enum.IsDefined(typeof(CameraUserLevel), level))
                     {
                         error = "user_level is not a known level";
