@@ -80,14 +80,14 @@ namespace Camera.UI
             return startedCams.ToArray();
         }
 
-        public void Initialize(Application application1, IBrandingProvider brandingProvider, IConfigSettings configSettings)
+        public void Initialize(Application app, IBrandingProvider brandingProvider, IConfigSettings configSettings)
         {
             MainViewModel viewModel;
 
             if (configSettings.UseInvariantCulture)
                 CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
-            application = application1;
+            application = app;
             appName = brandingProvider.Theme.AppName;
 
             useSoftwareRenderingForUI = configSettings.UseSoftwareRenderingForUI;
@@ -153,9 +153,9 @@ namespace Camera.UI
                 // elsewhere.
                 UpdateCurrentDirectoryIfNeeded();
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                Log.Error("Failed to update the current directory.", exception1);
+                Log.Error("Failed to update the current directory.", exception);
             }
 
             // Default used if the PrivateUrl app setting is missing or unreadable; a missing key
@@ -522,9 +522,9 @@ namespace Camera.UI
                 // tick count.
                 if (remoteServiceProbeTimer != null) return;
                 remoteServiceProbeTicks = 0;
-                var t = new DispatcherTimer();
-                t.Interval = RemoteServiceProbeInterval;
-                remoteServiceProbeTimer = t;
+                var timer = new DispatcherTimer();
+                timer.Interval = RemoteServiceProbeInterval;
+                remoteServiceProbeTimer = timer;
                 remoteServiceProbeTimer.Tick += RemoteServiceProbeTick;
                 remoteServiceProbeTimer.Start();
                 Log.Info("Remote service probe started.");
@@ -838,13 +838,13 @@ namespace Camera.UI
         {
             try
             {
-                var tmp = new ResourceDictionary();
+                var dictionary = new ResourceDictionary();
 
                 // Relative to the application's resource base; the Source setter loads at once, so
                 // a missing file fails here and is rethrown with the file name.
-                tmp.Source = new Uri("Resources/" + fileName, UriKind.Relative);
+                dictionary.Source = new Uri("Resources/" + fileName, UriKind.Relative);
 
-                return tmp;
+                return dictionary;
             }
             catch (Exception exception)
             {

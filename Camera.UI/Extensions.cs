@@ -19,18 +19,18 @@ namespace Camera.UI
                     cameras.Where(item => item.IsStarted).SelectMany(item => item.MediaControllers.Where(
                         controller => controller.StreamingConfiguration?.MediaSource != null)).ToArray();
 
-            var a = controllers.Where(controller => controller.StreamingConfiguration.MediaSource.VideoSource is T);
+            var ofType = controllers.Where(controller => controller.StreamingConfiguration.MediaSource.VideoSource is T);
 
             // A combined source counts when any grouped source is of type T, so one controller can
             // match through a child source.
-            var b = controllers.Where(controller =>
+            var throughCombined = controllers.Where(controller =>
                 controller.StreamingConfiguration.MediaSource.VideoSource is CombinedVideoSource &&
                 ((CombinedVideoSource)controller.StreamingConfiguration.MediaSource.VideoSource)
                 .GroupedVideoSources.Any(source => source is T));
 
             // Union removes controllers that are both of type T and found through a combined
             // source, so each appears once.
-            return a.Union(b).ToArray();
+            return ofType.Union(throughCombined).ToArray();
         }
 
         /// <summary>

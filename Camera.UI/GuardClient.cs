@@ -293,17 +293,17 @@ namespace Camera.UI
 
                     // leaveOpen is true so that disposing the writer flushes it without closing
                     // the pipe, which is still needed for the reply.
-                    StreamWriter client = new StreamWriter(pipe, NoBomUtf8, 1024, true);
-                    client.AutoFlush    = true;
+                    StreamWriter writer = new StreamWriter(pipe, NoBomUtf8, 1024, true);
+                    writer.AutoFlush    = true;
 
                     try
                     {
                         string output = SerializeToJson(msg);
-                        await client.WriteLineAsync(output).ConfigureAwait(false);
+                        await writer.WriteLineAsync(output).ConfigureAwait(false);
                     }
                     finally
                     {
-                        client?.Dispose();
+                        writer?.Dispose();
                     }
 
                     using (var cts = new CancellationTokenSource(ackTimeoutMs))
@@ -355,9 +355,9 @@ namespace Camera.UI
             try { pingTimer.Dispose(); } catch {}
         }
 
-        private static string SerializeToJson(GuardMessage obj)
+        private static string SerializeToJson(GuardMessage message)
         {
-            string fileContent = default;
+            string json = default;
 
             var  jsonSerializer = new DataContractJsonSerializer(typeof(GuardMessage));
             MemoryStream ms = null;
@@ -365,15 +365,15 @@ namespace Camera.UI
             try
             {
                 ms = new MemoryStream();
-                jsonSerializer.WriteObject(ms, obj);
-                fileContent = Encoding.UTF8.GetString(ms.ToArray());
+                jsonSerializer.WriteObject(ms, message);
+                json = Encoding.UTF8.GetString(ms.ToArray());
             }
             finally
             {
                 ms?.Dispose();
             }
 
-            return fileContent;
+            return json;
         }
 
         /// <summary>

@@ -295,11 +295,11 @@ namespace Camera.UI
                 }
 
                 host = authority.Substring(0, endBracket + 1);
-                string rest2 = authority.Substring(endBracket + 1);
-                if (rest2.StartsWith(":", StringComparison.Ordinal))
+                string afterBracket = authority.Substring(endBracket + 1);
+                if (afterBracket.StartsWith(":", StringComparison.Ordinal))
                 {
                     // A non-numeric port after the bracket makes the whole parse fail.
-                    return int.TryParse(rest2.Substring(1), out port);
+                    return int.TryParse(afterBracket.Substring(1), out port);
                 }
 
                 // With no explicit port, https defaults to 443 and every other scheme to 80.

@@ -54,9 +54,9 @@ namespace Camera.UI
 							{
 								pipeServer.WaitForConnection();
 
-								using (var sw = new System.IO.StreamReader(pipeServer))
+								using (var reader = new System.IO.StreamReader(pipeServer))
 								{
-									var action = sw.ReadLine();
+									var action = reader.ReadLine();
 
 									if (action == Command)
 									{

@@ -136,19 +136,19 @@ namespace Camera.UI
                 return false;
             }
 
-            var s = arguments.TrimStart();
+            var remaining = arguments.TrimStart();
 
-            if (!StartsWithToken(s, "http", out s))
+            if (!StartsWithToken(remaining, "http", out remaining))
             {
                 return false;
             }
 
-            if (!StartsWithToken(s, "add", out s))
+            if (!StartsWithToken(remaining, "add", out remaining))
             {
                 return false;
             }
 
-            if (!StartsWithToken(s, "urlacl", out _))
+            if (!StartsWithToken(remaining, "urlacl", out _))
             {
                 return false;
             }
