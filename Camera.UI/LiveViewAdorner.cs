@@ -267,11 +267,11 @@ namespace Camera.UI
                 this.Cursor = _zoomModeCursor;
             };
 
-            var handler = Observable.FromEventPattern<MouseEventArgs>(this, "MouseMove");
+            var mouseMoves = Observable.FromEventPattern<MouseEventArgs>(this, "MouseMove");
             // Moves are sampled every 50 ms to limit how often zoom commands reach the camera.
             // Sample runs off the UI thread, so the handler is marshalled back through the
             // dispatcher.
-            var sampledMoves = handler.Sample(TimeSpan.FromSeconds(0.05));
+            var sampledMoves = mouseMoves.Sample(TimeSpan.FromSeconds(0.05));
             _mouseDragSubscription = sampledMoves.Subscribe(args => Dispatcher.BeginInvoke(new Action(HandleDrag)));
             Loaded += (s, e) =>
             {

@@ -194,7 +194,7 @@ namespace Camera.UI
                     {
                         // Only append a row that is genuinely absent — a failover
                         // re-add must not duplicate rows already in the file.
-                        if (!diskRows.Any(c => SerializeRows(new List<IMediaSource>(new[] { c }), knownTypes)
+                        if (!diskRows.Any(diskRow => SerializeRows(new List<IMediaSource>(new[] { diskRow }), knownTypes)
                                 .SequenceEqual(addBytes)))
                         {
                             diskRows.Add(DeserializeRow(addBytes, knownTypes));

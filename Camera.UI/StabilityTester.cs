@@ -74,7 +74,7 @@ namespace Camera.UI
             this.testClientPath = testClient;
             // The query is deferred and only runs when Task.WhenAll enumerates it. Only running
             // cameras and running profiles are tested.
-            var cams = cameras.Where(cam => cam.IsStarted).SelectMany(
+            var startedProfiles = cameras.Where(cam => cam.IsStarted).SelectMany(
                     camera => camera.MediaControllers)
                         .SelectMany(controller => controller.StreamingConfiguration.StreamingSessionConfiguration.Profiles)
                         .Where(profile => profile.IsStarted);
@@ -84,7 +84,7 @@ namespace Camera.UI
             // the reset after it still runs.
             try
             {
-                await Task.WhenAll(cams.Select(profile => this.TestProfile(profile, cameras, testCancellationTokenSource)));
+                await Task.WhenAll(startedProfiles.Select(profile => this.TestProfile(profile, cameras, testCancellationTokenSource)));
             }
             finally
             {

@@ -15,13 +15,13 @@ namespace Camera.UI.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Non-int input leaves the target unset instead of showing a number.
-            var v = value as int?;
-            if (!v.HasValue)
+            var number = value as int?;
+            if (!number.HasValue)
             {
                 return DependencyProperty.UnsetValue;
             }
 
-            return v.Value + 1;
+            return number.Value + 1;
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {

@@ -13,9 +13,9 @@ namespace Camera.UI.Converters
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            IPAddress r;
+            IPAddress address;
             return 
-                IPAddress.TryParse(value as string, out r)
+                IPAddress.TryParse(value as string, out address)
                 ? new ValidationResult(true, null)
                 : new ValidationResult(false, Resources.IpAddressValidationRuleConverter_Validation_Error_Message);
         }

@@ -13,14 +13,14 @@ namespace Camera.UI.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            int? v = value as int?;
-            if (!v.HasValue)
+            int? number = value as int?;
+            if (!number.HasValue)
             {
                 return DependencyProperty.UnsetValue;
             }
 
             // C# remainder keeps the dividend's sign, so -3 % 2 is -1 and gives false.
-            return v.Value % 2 == 1;
+            return number.Value % 2 == 1;
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {

@@ -26,10 +26,10 @@ namespace Camera.UI.Converters
                 return DependencyProperty.UnsetValue;
             }
 
-            int v = (int)value;
+            int size = (int)value;
 
             // Multiplying in double before dividing keeps fractions: 25 percent of 10 gives 2.5.
-            return percent*v/100;
+            return percent*size/100;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -469,7 +469,7 @@ namespace Camera.UI.CustomInputSource
                     IsValid = true
                 };
             }
-            var text1 = ManyMatchText(matching.Count);
+            var manyText = ManyMatchText(matching.Count);
             // The tooltip lists at most ten matching titles so a broad pattern does not produce a
             // huge tooltip.
             var candidates =
@@ -477,8 +477,8 @@ namespace Camera.UI.CustomInputSource
             return new MatchEvaluation
             {
                 Kind = MatchStatusKind.Warning,
-                Text = text1,
-                ToolTip = text1 + Environment.NewLine + candidates,
+                Text = manyText,
+                ToolTip = manyText + Environment.NewLine + candidates,
                 IsValid = true
             };
         }
@@ -506,11 +506,11 @@ namespace Camera.UI.CustomInputSource
 
         private void UpdateMatchModeOptions()
         {
-            var program = CurrentAppWindow;
+            var window = CurrentAppWindow;
             // A loaded Program mode is kept even when the program name cannot be used now;
             // otherwise a browser or store app window drops back to Automatic.
             if(matchMode == WindowTitleMatchMode.ProgramName
-                && !ProgramNameAvailable(program)
+                && !ProgramNameAvailable(window)
                 && loadedInfo?.MatchMode != WindowTitleMatchMode.ProgramName)
             {
                 matchMode = WindowTitleMatchMode.Automatic;
@@ -541,14 +541,14 @@ namespace Camera.UI.CustomInputSource
                             true);
                         break;
                     case WindowTitleMatchMode.ProgramName:
-                        if(ProgramNameAvailable(program))
+                        if(ProgramNameAvailable(window))
                         {
                             option.Update(
                                 Texts?.AppWindowMatchProgramText,
                                 Texts?.AppWindowMatchProgramHintText,
                                 true);
                         }
-                        else if(AppWindowMatcher.IsStoreApp(program))
+                        else if(AppWindowMatcher.IsStoreApp(window))
                         {
                             option.Update(
                                 Texts?.AppWindowMatchProgramText,

@@ -48,10 +48,10 @@ namespace Camera.UI.CustomInputSource
                     return false;
                 }
 
-                Uri out_url;
+                Uri fileUrl;
                 // The path only has to form an absolute file URI; whether the file exists is not
                 // checked here.
-                return (Width > 0 && Height > 0 && Uri.TryCreate("file://" + FilePath, UriKind.Absolute, out out_url));
+                return (Width > 0 && Height > 0 && Uri.TryCreate("file://" + FilePath, UriKind.Absolute, out fileUrl));
             }
         }
 
@@ -77,17 +77,17 @@ namespace Camera.UI.CustomInputSource
 
         public override MediaSource BuildMediaSource()
         {
-            Uri out_url;
+            Uri fileUrl;
 
             if (!IsReady)
                 throw new InvalidOperationException("Input source is not ready");
             // IsReady has just succeeded with this same string, so out_url is set here.
-            Uri.TryCreate("file://" + FilePath, UriKind.Absolute, out out_url);
+            Uri.TryCreate("file://" + FilePath, UriKind.Absolute, out fileUrl);
                
             var name = InputSourceName.TrimExtraSymbols();
             var mediaSource = new MediaSource(name);
             // The frame rate is fixed at 30; only the width and height come from the user.
-            mediaSource.VideoSource = new UrlVideoSource(name, out_url.ToString(), DeviceType, "", "", MediaExtensions.CreateVideoMode(Width, Height, 30, null), null);
+            mediaSource.VideoSource = new UrlVideoSource(name, fileUrl.ToString(), DeviceType, "", "", MediaExtensions.CreateVideoMode(Width, Height, 30, null), null);
             return mediaSource;
         }
 
@@ -97,11 +97,11 @@ namespace Camera.UI.CustomInputSource
             if (fileSource == null || fileSource.DeviceType != DeviceType)
                 throw new ArgumentException("Invalid input source type", "mediaSource.VideoSource");
 
-            Uri out_url;
-            if (!Uri.TryCreate(fileSource.Url, UriKind.Absolute, out out_url))
+            Uri fileUrl;
+            if (!Uri.TryCreate(fileSource.Url, UriKind.Absolute, out fileUrl))
                 throw new ArgumentException("Invalid file url", "mediaSource.VideoSource");
             // Turns the stored file URI back into a plain local path for editing.
-            FilePath = System.IO.Path.GetFullPath(out_url.LocalPath);
+            FilePath = System.IO.Path.GetFullPath(fileUrl.LocalPath);
 
             // The base fills the shared fields only after the path has been checked and set.
             base.FillWithMediaSource(mediaSource);
@@ -109,14 +109,14 @@ namespace Camera.UI.CustomInputSource
 
         public void SetupFilePath()
         {
-            var op = new OpenFileDialog();
-            op.Multiselect = false;
-            op.Filter = FilesFilter;
+            var dialog = new OpenFileDialog();
+            dialog.Multiselect = false;
+            dialog.Filter = FilesFilter;
 
-            var res = op.ShowDialog();
-            if (res != true) return;
+            var result = dialog.ShowDialog();
+            if (result != true) return;
 
-            FilePath = op.FileName;
+            FilePath = dialog.FileName;
         }
     }
 }

@@ -106,7 +106,7 @@ namespace Camera.UI.CustomInputSource
 			// and 60 fps give 25 fps.
 			WallMaxFps = new[] { Media1, Media2, Media3, Media4 }
 				.Select(source => source.CalculateWall2X2VideoMode(WallResolution))
-				.Select(_ => _.Fps)
+				.Select(mode => mode.Fps)
 				.Min();
 		}
 	}

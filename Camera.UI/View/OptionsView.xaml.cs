@@ -46,10 +46,10 @@ namespace Camera.UI.View
 
     private void UpdateApplicationPageFlag()
     {
-      MainViewModel vm1 = DataContext as MainViewModel;
+      MainViewModel mainViewModel = DataContext as MainViewModel;
       // Same path as ApplicationPageSource, compared case-insensitively; no selection gives false.
-      if (vm1 != null)
-        vm1.IsOptionsApplicationPage = OptionTab.SelectedSource != null && string.Equals(OptionTab.SelectedSource.OriginalString, "/Camera.UI;component/View/Pages/ApplicationOptions.xaml", System.StringComparison.OrdinalIgnoreCase);
+      if (mainViewModel != null)
+        mainViewModel.IsOptionsApplicationPage = OptionTab.SelectedSource != null && string.Equals(OptionTab.SelectedSource.OriginalString, "/Camera.UI;component/View/Pages/ApplicationOptions.xaml", System.StringComparison.OrdinalIgnoreCase);
     }
 
     private void ApplyTranslations(ResourceManager resourceManager)

@@ -145,11 +145,11 @@ namespace Camera.UI.View.Support
             updating = true;
             try
             {
-                var p = passwordBox.Password ?? string.Empty;
+                var password = passwordBox.Password ?? string.Empty;
                 // Comparing first avoids a redundant Text set and its change callback.
-                if (Text != p)
+                if (Text != password)
                 {
-                    Text = p;
+                    Text = password;
                 }
             }
             finally
@@ -168,10 +168,10 @@ namespace Camera.UI.View.Support
             updating = true;
             try
             {
-                var t = textBox.Text ?? string.Empty;
-                if (Text != t)
+                var text = textBox.Text ?? string.Empty;
+                if (Text != text)
                 {
-                    Text = t;
+                    Text = text;
                 }
             }
             finally
@@ -241,9 +241,9 @@ namespace Camera.UI.View.Support
                 if (textBox != null)
                 {
                     textBox.Focus();
-                    var s = textBox.Text;
+                    var text = textBox.Text;
                     // The caret goes after the last character. For example, "abc" gives index 3.
-                    textBox.CaretIndex = s == null ? 0 : s.Length;
+                    textBox.CaretIndex = text == null ? 0 : text.Length;
                 }
             }
             else if (passwordBox != null)
