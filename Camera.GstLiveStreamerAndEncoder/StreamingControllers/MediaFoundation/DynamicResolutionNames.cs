@@ -4,13 +4,13 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
     /// Names of the 10000x10000 pseudo resolutions that stand for "the size the source delivers"
     /// in the Media Foundation controller types' resolution lists.
     /// </summary>
-    internal static class Gs_Cs_MfUwpStreamingControllerType
+    internal static class MfUwpDynamicResolutionNames
     {
         public const string AppDynamicAll = "AppDynamicAll";
         public const string AppDynamicMulOf4 = "AppDynamicMulOf4";
     }
 
-    internal static class Gs_Cs_MfWebcamStreamingControllerType
+    internal static class MfWebcamDynamicResolutionNames
     {
         public const string WebcamDynamicAll = "WebcamDynamicAll";
         public const string AppDynamicMulOf4 = "AppDynamicMulOf4";

@@ -54,7 +54,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 streamSetupParams.DeviceType           = VideoDeviceType.Webcam;
                 // The camera's own H.264 output is used as is, so no software encoder is inserted
                 // below.
-                streamSetupParams.WebcamDevicePath     = webcamVideoSource.AdditionalDevicePaths[__DsDevice.DS_DEVICE_MONIKER_STRING_KEY];
+                streamSetupParams.WebcamDevicePath     = webcamVideoSource.AdditionalDevicePaths[DsDeviceKeys.DS_DEVICE_MONIKER_STRING_KEY];
                 streamSetupParams.RtpAggregateMode     = (int)rtspInformationProvider.AggregationMode;
                 streamSetupParams.WebcamPin            = videoMode.Pin;
                 streamSetupParams.WebcamPinIndex       = videoMode.Index;

@@ -89,8 +89,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
             var isAudioSupported = mediaSource.HasAudio
                                        ? mediaSource.AudioSource.DeviceType == AudioDeviceType.Mic
                                        : true;
-            var isEncodingTypeSupported = videoSource.AdditionalDevicePaths.ContainsKey(__DsDevice.DS_DEVICE_MONIKER_STRING_KEY)
-                                          && videoSource.VideoModes.Cast<VideoModeWebcam>().Any(item => null != item && item.Tag.IsEqual(__DsDevice.DS_DEVICE_MONIKER_STRING_KEY) && EncodingType.H264 == item.EncodingType);
+            var isEncodingTypeSupported = videoSource.AdditionalDevicePaths.ContainsKey(DsDeviceKeys.DS_DEVICE_MONIKER_STRING_KEY)
+                                          && videoSource.VideoModes.Cast<VideoModeWebcam>().Any(item => null != item && item.Tag.IsEqual(DsDeviceKeys.DS_DEVICE_MONIKER_STRING_KEY) && EncodingType.H264 == item.EncodingType);
 
             return isAudioSupported && isEncodingTypeSupported;
         }
@@ -162,7 +162,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
         /// </summary>
         public override VideoModeEx[] GetSupportedConnectionModes(IMediaSource mediaSource)
         {
-            return ((WebcamVideoSource)mediaSource.VideoSource).VideoModes.Cast<VideoModeWebcam>().Where(item => null!= item && item.Tag.IsEqual(__DsDevice.DS_DEVICE_MONIKER_STRING_KEY)).Where(item => EncodingType.H264 == item.EncodingType).Cast<VideoModeEx>().ToArray();
+            return ((WebcamVideoSource)mediaSource.VideoSource).VideoModes.Cast<VideoModeWebcam>().Where(item => null!= item && item.Tag.IsEqual(DsDeviceKeys.DS_DEVICE_MONIKER_STRING_KEY)).Where(item => EncodingType.H264 == item.EncodingType).Cast<VideoModeEx>().ToArray();
         }
         #endregion
     }

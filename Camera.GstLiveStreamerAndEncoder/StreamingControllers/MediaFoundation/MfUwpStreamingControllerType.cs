@@ -78,8 +78,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return appAllVideoResolutions ?? (appAllVideoResolutions = Constants.AllVideoResolutions
                     .Union(new[]
                     {
-                        new VideoResolution(Gs_Cs_MfUwpStreamingControllerType.AppDynamicAll, 10000, 10000, VideoSourceOrientation.Landscape),
-                        new VideoResolution(Gs_Cs_MfUwpStreamingControllerType.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Landscape)
+                        new VideoResolution(MfUwpDynamicResolutionNames.AppDynamicAll, 10000, 10000, VideoSourceOrientation.Landscape),
+                        new VideoResolution(MfUwpDynamicResolutionNames.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Landscape)
                     }).ToArray());
             }
         }

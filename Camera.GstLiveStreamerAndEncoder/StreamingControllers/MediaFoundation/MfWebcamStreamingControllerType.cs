@@ -36,8 +36,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return webcamAllVideoResolutions ?? (webcamAllVideoResolutions = Constants.AllVideoResolutions
                    .Union(new[]
                    {
-                        new VideoResolution(Gs_Cs_MfWebcamStreamingControllerType.WebcamDynamicAll, 10000, 10000, VideoSourceOrientation.Landscape),
-                        new VideoResolution(Gs_Cs_MfWebcamStreamingControllerType.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Landscape)
+                        new VideoResolution(MfWebcamDynamicResolutionNames.WebcamDynamicAll, 10000, 10000, VideoSourceOrientation.Landscape),
+                        new VideoResolution(MfWebcamDynamicResolutionNames.AppDynamicMulOf4, 10000, 10000, VideoSourceOrientation.Landscape)
                    }).ToArray());
             }
         }
