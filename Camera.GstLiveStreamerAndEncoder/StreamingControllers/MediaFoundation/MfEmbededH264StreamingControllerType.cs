@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 using Camera.Common;
 
-using DirectShowAudioDevice = DirectShowLib.DsDevice;
+using DsDevice = DirectShowLib.DsDevice;
 
 
 namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
