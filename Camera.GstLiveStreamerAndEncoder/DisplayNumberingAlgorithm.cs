@@ -215,11 +215,11 @@ namespace Camera.GstLiveStreamerAndEncoder
             foreach (var row in orderedActiveRows)
             {
                 sb.Append("[MonitorNumbering] v4 path table columns: slot, gdi, sourceAdapter, sourceId, x, y, w, h.");
-                var dev = Normalize(row.ViewGdiDeviceName) ?? string.Empty;
+                var gdiName = Normalize(row.ViewGdiDeviceName) ?? string.Empty;
                 sb.AppendFormat(
                     "[MonitorNumbering] v4 path slot={0}, gdi={1}, sourceAdapter=0x{2:X16}, sourceId={3}, x={4}, y={5}, w={6}, h={7}; ",
-                    slotByGdi[dev],
-                    dev,
+                    slotByGdi[gdiName],
+                    gdiName,
                     row.SourceAdapterLuid,
                     row.SourceId,
                     row.X,

@@ -220,25 +220,25 @@ namespace Camera.GstLiveStreamerAndEncoder
     {
       add
       {
-        PropertyChangedEventHandler propertyChangedEventHandler1 = this.propertyChanged;
-        PropertyChangedEventHandler propertyChangedEventHandler2;
+        PropertyChangedEventHandler currentHandler = this.propertyChanged;
+        PropertyChangedEventHandler expectedHandler;
         do
         {
-          propertyChangedEventHandler2 = propertyChangedEventHandler1;
-          propertyChangedEventHandler1 = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.propertyChanged, propertyChangedEventHandler2 + value, propertyChangedEventHandler2);
+          expectedHandler = currentHandler;
+          currentHandler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.propertyChanged, expectedHandler + value, expectedHandler);
         }
-        while (propertyChangedEventHandler1 != propertyChangedEventHandler2);
+        while (currentHandler != expectedHandler);
       }
       remove
       {
-        PropertyChangedEventHandler propertyChangedEventHandler1 = this.propertyChanged;
-        PropertyChangedEventHandler propertyChangedEventHandler2;
+        PropertyChangedEventHandler currentHandler = this.propertyChanged;
+        PropertyChangedEventHandler expectedHandler;
         do
         {
-          propertyChangedEventHandler2 = propertyChangedEventHandler1;
-          propertyChangedEventHandler1 = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.propertyChanged, propertyChangedEventHandler2 - value, propertyChangedEventHandler2);
+          expectedHandler = currentHandler;
+          currentHandler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.propertyChanged, expectedHandler - value, expectedHandler);
         }
-        while (propertyChangedEventHandler1 != propertyChangedEventHandler2);
+        while (currentHandler != expectedHandler);
       }
     }
 

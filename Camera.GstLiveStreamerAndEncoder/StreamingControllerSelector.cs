@@ -21,8 +21,8 @@ namespace Camera.GstLiveStreamerAndEncoder
         VideoSource videoSource = mediaSource.VideoSource;
         // A missing video source becomes an empty nullable; GetValueOrDefault then compares the
         // enum's default value.
-        VideoDeviceType? nullable = videoSource != null ? new VideoDeviceType?(videoSource.DeviceType) : new VideoDeviceType?();
-        if (nullable.GetValueOrDefault() == VideoDeviceType.Other)
+        VideoDeviceType? deviceType = videoSource != null ? new VideoDeviceType?(videoSource.DeviceType) : new VideoDeviceType?();
+        if (deviceType.GetValueOrDefault() == VideoDeviceType.Other)
         {
           IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>((System.Func<IStreamingControllerType, bool>) (controller => controller is GstMFVideoSrcWebcamStreamingControllerType));
           if (webcamController != null)
@@ -33,9 +33,9 @@ namespace Camera.GstLiveStreamerAndEncoder
           string name = mediaSource.VideoSource?.Name;
           // Matching ignores case, so "gst" also counts. A null name gives an empty nullable, and
           // the HasValue check below turns that into no match.
-          int? nullable2 = name != null ? name.IndexOf("GST", System.StringComparison.OrdinalIgnoreCase)  : new int?();
+          int? gstIndex = name != null ? name.IndexOf("GST", System.StringComparison.OrdinalIgnoreCase)  : new int?();
           int num = 0;
-          if (nullable2.GetValueOrDefault() >= num & nullable2.HasValue)
+          if (gstIndex.GetValueOrDefault() >= num & gstIndex.HasValue)
           {
             IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>((System.Func<IStreamingControllerType, bool>) (controller => controller is GstMFVideoSrcWebcamStreamingControllerType));
             if (webcamController != null)

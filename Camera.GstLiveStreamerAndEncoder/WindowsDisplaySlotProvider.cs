@@ -133,13 +133,13 @@ namespace Camera.GstLiveStreamerAndEncoder
                     string.Format("algorithm={0},os={1},flags=0x{2:X}", numbering.Id, os, flags));
             }
 
-            var m = ProjectWithValidation(numbering, rows, screens);
+            var projected = ProjectWithValidation(numbering, rows, screens);
             string logTable = string.Format("algorithm={0},os={1},flags=0x{2:X}", numbering.Id, os, flags);
             // The dictionary is copied with an OrdinalIgnoreCase comparer, so
             // TryResolveConsoleIdentity lookups ignore case whatever comparer the algorithm used.
-            return new DisplaySlotMap(m.Available, m.Reason,
-                m.SlotByGdiName.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase),
-                string.IsNullOrEmpty(m.LogTable) ? logTable : logTable + ";" + m.LogTable);
+            return new DisplaySlotMap(projected.Available, projected.Reason,
+                projected.SlotByGdiName.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase),
+                string.IsNullOrEmpty(projected.LogTable) ? logTable : logTable + ";" + projected.LogTable);
         }
 
         internal static DisplaySlotMap ProjectWithValidation(IDisplayNumberingAlgorithm algorithm,

@@ -369,9 +369,9 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
             return new MediaProfile(sourceProfile, videoEncoderConfiguration, audioEncoderConfiguration);
         }
 
-        protected virtual void OnProfileChanged(string obj)
+        protected virtual void OnProfileChanged(string profileToken)
         {
-            this.ProfileChanged?.Invoke(obj);
+            this.ProfileChanged?.Invoke(profileToken);
         }
         
         /// <summary>
@@ -381,8 +381,8 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
         /// </summary>
         internal static void RestoreStoredAudio(IMediaSource copy, IMediaSource storedRow)
 	    {
-            var _this = (copy as MediaSource);
-            if (_this == null)
+            var copySource = (copy as MediaSource);
+            if (copySource == null)
                 return;
             if (storedRow == null)
                 return;
@@ -392,7 +392,7 @@ namespace Camera.GstLiveStreamerAndEncoder.MediaConfiguration
             var storedItem = ((storedRow.StreamingConfiguration as StreamingConfiguration)?.StreamingSessionConfiguration as StreamingSessionConfiguration);
             if (storedItem == null)
                 return;
-            _this.AudioSource = storedRow.AudioSource;
+            copySource.AudioSource = storedRow.AudioSource;
             // The array reference itself is assigned, so both configurations now share one array.
             configuration.AudioEncoderConfigurations = storedItem.AudioEncoderConfigurations;
 

@@ -140,16 +140,16 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                     continue;
                 }
 
-                var str = profileRuntimeInfo.StreamName;
+                var streamName = profileRuntimeInfo.StreamName;
 
                 // The warning is logged only once per controller instance, so repeated connection
                 // events do not flood the log.
-                if (!IsUsableMountPath(str))
+                if (!IsUsableMountPath(streamName))
                 {
                     if (!this.unusableMountPathLogged)
                     {
                         this.unusableMountPathLogged = true;
-                        this.Log.Warn(string.Concat("Profile ", profile.Token, " is started with stream name ", str, ", but the stream name is not usable as GStreamer mount path."));
+                        this.Log.Warn(string.Concat("Profile ", profile.Token, " is started with stream name ", streamName, ", but the stream name is not usable as GStreamer mount path."));
                     }
                     profileRuntimeInfo.LiveConnections = new IProfileConnection[0];
                 }
@@ -158,7 +158,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
                     // Matching goes through the guarded wrapper so that a malformed RTP-Info
                     // string drops only that client instead of aborting the whole rebuild.
                     var connected = connectedCients.Where(
-                        item => this.IsReaderOfMountGuarded(item.RtpInfoString, str));
+                        item => this.IsReaderOfMountGuarded(item.RtpInfoString, streamName));
                     profileRuntimeInfo.LiveConnections = connected.Select(
                         item => new ProfileConnection(item.IpAddress, item.Port)).Cast<IProfileConnection>().ToArray();
                     allConnections.AddRange(profileRuntimeInfo.LiveConnections);
@@ -439,7 +439,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
             if (profile.HasAudioEncoder)
             {
                 var audioEncoderConfiguration = type.AudioEncoderCapabilities?.FirstOrDefault(
-                        capb => capb.EncodingType == profile.AudioEncoderConfiguration.Encoding);
+                        capability => capability.EncodingType == profile.AudioEncoderConfiguration.Encoding);
                 if (audioEncoderConfiguration == null)
                 {
                     return false;
@@ -453,7 +453,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
             // Find a suitable video setting
             var cap = type.VideoEncoderCapabilities.FirstOrDefault(
-                    capb => capb.EncodingType == profile.VideoEncoderConfiguration.Encoding);
+                    capability => capability.EncodingType == profile.VideoEncoderConfiguration.Encoding);
             if (cap == null)
             {
                 return false;

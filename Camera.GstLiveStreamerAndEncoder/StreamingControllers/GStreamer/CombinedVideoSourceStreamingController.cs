@@ -112,16 +112,16 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 !videoSource.GroupedVideoSources.Any(item => item == null))
             {
                 var mode = StreamingConfiguration.SourceConnectionMode.Resolution;
-                var sa = videoSource.GroupedVideoSources[0];
-                var sb = videoSource.GroupedVideoSources[1];
-                var sc = videoSource.GroupedVideoSources[2];
-                var sd = videoSource.GroupedVideoSources[3];
-                var pipeA = GetRawPipelineFpsAware(sa, MediaExtensions.CalculateWall2X2VideoMode(sa, mode), fps, doTimestamp);
+                var sourceA = videoSource.GroupedVideoSources[0];
+                var sourceB = videoSource.GroupedVideoSources[1];
+                var sourceC = videoSource.GroupedVideoSources[2];
+                var sourceD = videoSource.GroupedVideoSources[3];
+                var pipeA = GetRawPipelineFpsAware(sourceA, MediaExtensions.CalculateWall2X2VideoMode(sourceA, mode), fps, doTimestamp);
 
-                var pipeB = GetRawPipelineFpsAware(sb, MediaExtensions.CalculateWall2X2VideoMode(sb, mode), fps, doTimestamp);
+                var pipeB = GetRawPipelineFpsAware(sourceB, MediaExtensions.CalculateWall2X2VideoMode(sourceB, mode), fps, doTimestamp);
             
-                var pipeC = GetRawPipelineFpsAware(sc, MediaExtensions.CalculateWall2X2VideoMode(sc, mode), fps, doTimestamp);
-                var pipeD = GetRawPipelineFpsAware(sd, MediaExtensions.CalculateWall2X2VideoMode(sd, mode), fps, doTimestamp);
+                var pipeC = GetRawPipelineFpsAware(sourceC, MediaExtensions.CalculateWall2X2VideoMode(sourceC, mode), fps, doTimestamp);
+                var pipeD = GetRawPipelineFpsAware(sourceD, MediaExtensions.CalculateWall2X2VideoMode(sourceD, mode), fps, doTimestamp);
 
                 // Worked example for 1280x720 with a 2 px border: (640-2)=638 wide, (360-2)=358
                 // high. The right and bottom tiles then start at 638+4=642 and 358+4=362, so
@@ -130,23 +130,23 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 var webcamWidth = (mode.Width / 2 - mixerBorderWidth).MakeEven();
                 var webcamHeight = (mode.Height / 2 - mixerBorderWidth).MakeEven();
 
-                var sb1 = new StringBuilder();
+                var sb = new StringBuilder();
 
-                sb1.Append(pipeA + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
-                sb1.Append(pipeB + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
-                sb1.Append(pipeC + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
-                sb1.Append(pipeD + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeA + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeB + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeC + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeD + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
                 // The divider enum value is written as the mixer background number, so the gap
                 // colour follows the divider setting.
-                sb1.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
+                sb.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
                 // Tile order is fixed: sink_0 top-left, sink_1 top-right, sink_2 bottom-left,
                 // sink_3 bottom-right, matching GroupedVideoSources[0..3]. The gap between tiles
                 // is twice the border, and the mixer background shows through it.
-                sb1.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={0} sink_1::xpos={1} sink_1::ypos={2} sink_2::xpos={3} sink_2::ypos={4} sink_3::xpos={5} sink_3::ypos={6} ",
+                sb.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={0} sink_1::xpos={1} sink_1::ypos={2} sink_2::xpos={3} sink_2::ypos={4} sink_3::xpos={5} sink_3::ypos={6} ",
                     0, webcamWidth + 2 * mixerBorderWidth, 0, 0, webcamHeight + 2 * mixerBorderWidth,
                     webcamWidth + 2 * mixerBorderWidth, webcamHeight + 2 * mixerBorderWidth));
-                sb1.Append(@"mixer. ");
-                return sb1.ToString();
+                sb.Append(@"mixer. ");
+                return sb.ToString();
             }
 
             throw new StreamerException(string.Concat("source is not grouped in wall 2x2 video source ", videoSource.Name));
@@ -159,33 +159,33 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 !videoSource.GroupedVideoSources.Any(item => item == null))
             {
                 var mode = StreamingConfiguration.SourceConnectionMode.Resolution;
-                var sa = videoSource.GroupedVideoSources[0];
-                var sb = videoSource.GroupedVideoSources[1];
-                var sc = videoSource.GroupedVideoSources[2];
+                var sourceA = videoSource.GroupedVideoSources[0];
+                var sourceB = videoSource.GroupedVideoSources[1];
+                var sourceC = videoSource.GroupedVideoSources[2];
 
-                var pipeA = GetRawPipelineFpsAware(sa, MediaExtensions.CalculateWall2X1VideoMode(sa, mode, false), fps, doTimestamp);
-                var pipeB = GetRawPipelineFpsAware(sb, MediaExtensions.CalculateWall2X1VideoMode(sb, mode, false), fps, doTimestamp);
+                var pipeA = GetRawPipelineFpsAware(sourceA, MediaExtensions.CalculateWall2X1VideoMode(sourceA, mode, false), fps, doTimestamp);
+                var pipeB = GetRawPipelineFpsAware(sourceB, MediaExtensions.CalculateWall2X1VideoMode(sourceB, mode, false), fps, doTimestamp);
                 // Only the third source is given the full-width flag, because it spans the whole
                 // bottom row.
-                var pipeC = GetRawPipelineFpsAware(sc, MediaExtensions.CalculateWall2X1VideoMode(sc, mode, true), fps, doTimestamp);
+                var pipeC = GetRawPipelineFpsAware(sourceC, MediaExtensions.CalculateWall2X1VideoMode(sourceC, mode, true), fps, doTimestamp);
 
                 var webcamWidth = (mode.Width / 2 - mixerBorderWidth).MakeEven();
                 var webcamHeight = (mode.Height / 2 - mixerBorderWidth).MakeEven();
 
-                var sb1 = new StringBuilder();
+                var sb = new StringBuilder();
 
-                sb1.Append(pipeA + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
-                sb1.Append(pipeB + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeA + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeB + " " + GetVideoScale(webcamWidth, webcamHeight) + @" ! mixer. ");
                 // The bottom tile is scaled to the full output width but to half the height, under
                 // the two top tiles.
-                sb1.Append(pipeC + " " + GetVideoScale(mode.Width, webcamHeight) + @" ! mixer. ");
-                sb1.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
+                sb.Append(pipeC + " " + GetVideoScale(mode.Width, webcamHeight) + @" ! mixer. ");
+                sb.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
                 // sink_0 is top-left, sink_1 is top-right at webcamWidth + 2*border, and sink_2 is
                 // the full-width row starting at webcamHeight + 2*border.
-                sb1.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={1} sink_1::xpos={2} sink_1::ypos={3} sink_2::xpos={4} sink_2::ypos={5} ",
+                sb.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={1} sink_1::xpos={2} sink_1::ypos={3} sink_2::xpos={4} sink_2::ypos={5} ",
                     0, 0, webcamWidth + 2 * mixerBorderWidth, 0, 0, webcamHeight + 2 * mixerBorderWidth));
-                sb1.Append(@"mixer. ");
-                return sb1.ToString();
+                sb.Append(@"mixer. ");
+                return sb.ToString();
             }
             throw new StreamerException(String.Concat("source is not grouped in wall 2x1 video source ", videoSource.Name));
         }
@@ -196,25 +196,25 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 !videoSource.GroupedVideoSources.Any(item => item == null))
             {
                 var mode = StreamingConfiguration.SourceConnectionMode.Resolution;
-                var sa = videoSource.GroupedVideoSources[0];
-                var sb = videoSource.GroupedVideoSources[1];
+                var sourceA = videoSource.GroupedVideoSources[0];
+                var sourceB = videoSource.GroupedVideoSources[1];
 
-                var pipeA = GetRawPipelineFpsAware(sa, MediaExtensions.CalculateWall1X1VideoMode(sa, mode), fps, doTimestamp);
-                var pipeB = GetRawPipelineFpsAware(sb, MediaExtensions.CalculateWall1X1VideoMode(sb, mode), fps, doTimestamp);
+                var pipeA = GetRawPipelineFpsAware(sourceA, MediaExtensions.CalculateWall1X1VideoMode(sourceA, mode), fps, doTimestamp);
+                var pipeB = GetRawPipelineFpsAware(sourceB, MediaExtensions.CalculateWall1X1VideoMode(sourceB, mode), fps, doTimestamp);
 
                 // Horizontal split: two full-width tiles stacked, each about half the height less
                 // the border. For 1280x720 with border 2, that is 1280x358 at y=0 and y=362.
                 var webcamHeight = (mode.Height / 2 - mixerBorderWidth).MakeEven();
 
-                var sb1 = new StringBuilder();
+                var sb = new StringBuilder();
 
-                sb1.Append(pipeA + " " + GetVideoScale(mode.Width, webcamHeight) + @" ! mixer. ");
-                sb1.Append(pipeB + " " + GetVideoScale(mode.Width, webcamHeight) + @" ! mixer. ");
-                sb1.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
-                sb1.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={1} sink_1::xpos={2} sink_1::ypos={3} ",
+                sb.Append(pipeA + " " + GetVideoScale(mode.Width, webcamHeight) + @" ! mixer. ");
+                sb.Append(pipeB + " " + GetVideoScale(mode.Width, webcamHeight) + @" ! mixer. ");
+                sb.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
+                sb.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={1} sink_1::xpos={2} sink_1::ypos={3} ",
                     0, 0, 0, webcamHeight + 2 * mixerBorderWidth));
-                sb1.Append(@"mixer. ");
-                return sb1.ToString();
+                sb.Append(@"mixer. ");
+                return sb.ToString();
             }
             throw new StreamerException(String.Concat("source is not grouped in wall 1x1 video source ", videoSource.Name));
         }
@@ -225,27 +225,27 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 !videoSource.GroupedVideoSources.Any(item => item == null))
             {
                 var mode = StreamingConfiguration.SourceConnectionMode.Resolution;
-                var sa = videoSource.GroupedVideoSources[0];
-                var sb = videoSource.GroupedVideoSources[1];
+                var sourceA = videoSource.GroupedVideoSources[0];
+                var sourceB = videoSource.GroupedVideoSources[1];
 
-                var pipeA = GetRawPipelineFpsAware(sa, MediaExtensions.CalculateWall1X1vVideoMode(sa, mode), fps,
+                var pipeA = GetRawPipelineFpsAware(sourceA, MediaExtensions.CalculateWall1X1vVideoMode(sourceA, mode), fps,
                     doTimestamp);
-                var pipeB = GetRawPipelineFpsAware(sb, MediaExtensions.CalculateWall1X1vVideoMode(sb, mode), fps,
+                var pipeB = GetRawPipelineFpsAware(sourceB, MediaExtensions.CalculateWall1X1vVideoMode(sourceB, mode), fps,
                     doTimestamp);
 
                 // Vertical split: two full-height tiles side by side. For 1280x720 with border 2,
                 // that is 638x720 at x=0 and x=642.
                 var webcamWidth = (mode.Width / 2 - mixerBorderWidth).MakeEven();
 
-                var sb1 = new StringBuilder();
+                var sb = new StringBuilder();
 
-                sb1.Append(pipeA + " " + GetVideoScale(webcamWidth, mode.Height) + @" ! mixer. ");
-                sb1.Append(pipeB + " " + GetVideoScale(webcamWidth, mode.Height) + @" ! mixer. ");
-                sb1.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
-                sb1.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={1} sink_1::xpos={2} sink_1::ypos={3} ",
+                sb.Append(pipeA + " " + GetVideoScale(webcamWidth, mode.Height) + @" ! mixer. ");
+                sb.Append(pipeB + " " + GetVideoScale(webcamWidth, mode.Height) + @" ! mixer. ");
+                sb.Append(String.Format(@"videomixer name=mixer background={0} ", (int)videoSource.Divider));
+                sb.Append(String.Format(@"sink_0::xpos={0} sink_0::ypos={1} sink_1::xpos={2} sink_1::ypos={3} ",
                     0, 0, webcamWidth + 2 * mixerBorderWidth, 0));
-                sb1.Append(@"mixer. ");
-                return sb1.ToString();
+                sb.Append(@"mixer. ");
+                return sb.ToString();
             }
             throw new StreamerException(String.Concat("source is not grouped in wall 1x1V video source ",videoSource.Name));
         }
@@ -379,14 +379,14 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
 
                 case VideoDeviceType.Rtsp:
                 {
-                    var r = (RtspVideoSource) videoSource;
-                    return GPipelineUtils.GetRtspCapturePipeline(r, videoSourceMode,
+                    var rtspSource = (RtspVideoSource) videoSource;
+                    return GPipelineUtils.GetRtspCapturePipeline(rtspSource, videoSourceMode,
                                false, false) +
                            $" ! {GPipelineUtils.GetVideoDecodePipeline(videoSourceMode.EncodingType)}" + $" ! video/x-raw,framerate={fps}/1 ! queue ";
                 }
                 case VideoDeviceType.Http:
-                var s = (HttpVideoSource) videoSource;
-                return GPipelineUtils.GetHttpCapturePipeline(s, videoSourceMode, false, false) +
+                var httpSource = (HttpVideoSource) videoSource;
+                return GPipelineUtils.GetHttpCapturePipeline(httpSource, videoSourceMode, false, false) +
                        $" ! {GPipelineUtils.GetVideoDecodePipeline(videoSourceMode.EncodingType)}" + $" ! video/x-raw,framerate={fps}/1 ! queue ";
 
                 case VideoDeviceType.Image:
@@ -417,13 +417,13 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
             return GetCombinedCapturePipeline(StreamingConfiguration.SourceConnectionMode.Fps, true) ?? "";
         }
 
-        private string SelectWebcamCaptureString(WebcamVideoSource source, IStreamingControllerType t)
+        private string SelectWebcamCaptureString(WebcamVideoSource source, IStreamingControllerType controllerType)
         {
             // Any failure while building the capture string is logged and falls through to the
             // name-based selection below, so one bad tile does not abort the pipeline.
             try
             {
-                switch (t)
+                switch (controllerType)
                 {
                     case DshowWebcamStreamingControllerType _:
                         return DshowWebcamController.CreateCaptureString(source);
@@ -435,9 +435,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                     case EmbededJpegStreamingControllerType _:
                         return KernelWebcamController.CreateCaptureString(source);
                     default:
-                        if (t != null)
+                        if (controllerType != null)
                         {
-                            LogUnsupportedWebcamControllerOnce(source, t);
+                            LogUnsupportedWebcamControllerOnce(source, controllerType);
                         }
 
                         break;
@@ -601,9 +601,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
 
             // Mirrors are disposed outside the lock, so a slow or failing Dispose does not block
             // other threads; each failure is logged and the loop continues.
-            foreach (var m in snapshot)
+            foreach (var mirror in snapshot)
             {
-                try { m.Dispose(); }
+                try { mirror.Dispose(); }
                 catch (Exception exc) { Log.Warn("failed to dispose per-tile ImageFileMirror", exc); }
             }
         }

@@ -64,15 +64,15 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
 
                 // Parameters come from the shared Media Foundation helper; the three flags below
                 // override its defaults for UWP capture.
-                StreamSetupParams sp = MfUtils.CreateMfStreamingParams(StreamingConfiguration.MediaSource, profile, CameraLaunchingSettings, IsTrial);
+                StreamSetupParams setupParams = MfUtils.CreateMfStreamingParams(StreamingConfiguration.MediaSource, profile, CameraLaunchingSettings, IsTrial);
 
                 // Allows a software encoder when Media Foundation has no hardware encoder
                 // available.
-                sp.AllowMfSoftwareEncoder = true;
-                sp.UseUwpForScreenDevice = true;
-                sp.DisableUwpBorders = CameraLaunchingSettings.DisableUwpCaptureBorders;
+                setupParams.AllowMfSoftwareEncoder = true;
+                setupParams.UseUwpForScreenDevice = true;
+                setupParams.DisableUwpBorders = CameraLaunchingSettings.DisableUwpCaptureBorders;
 
-                var errorCode = GstRtspServerWrapper.AddAppsrcStreamSafe(streamName, sp);
+                var errorCode = GstRtspServerWrapper.AddAppsrcStreamSafe(streamName, setupParams);
                 // Code 5 is accepted as a started stream, and the return value then reports it as
                 // not hardware accelerated.
                 if (0 != errorCode && 5 != errorCode)
