@@ -41,13 +41,13 @@ namespace Camera.GstLiveStreamerAndEncoder
             AMMediaType pmtConfig = null;
             IBaseFilter capFilter = null;
             List<DirectShowNotSupportedFormat> formatsNotSupported = null;
-            const int maxFormats = 5;
+            const int maxPinIndex = 5;
 
             List<VideoModeWebcam> videoFormatsSupported = new List<VideoModeWebcam>();
 
             var graphObj = (IFilterGraph2)new FilterGraph();
             graphObj.AddSourceFilterForMoniker(webcamDevice.Mon, null, webcamDevice.Name, out capFilter);
-            int moniker = 0;
+            int pinIndex = 0;
 
             formatsNotSupported = new List<DirectShowNotSupportedFormat>();
 
@@ -56,8 +56,8 @@ namespace Camera.GstLiveStreamerAndEncoder
             // match is used. Because of the post-increment, the loop reads indices 0 to 5, so at
             // most six pins, and it stops at the first index with no pin of any of these
             // categories.
-            while ((pin = DsFindPin.ByCategory(capFilter, PinCategory.Capture, moniker) ?? DsFindPin.ByCategory(capFilter, PinCategory.Still, moniker) ?? DsFindPin.ByCategory(capFilter, PinCategory.Preview, moniker)) != null
-                   && moniker++ <= maxFormats)
+            while ((pin = DsFindPin.ByCategory(capFilter, PinCategory.Capture, pinIndex) ?? DsFindPin.ByCategory(capFilter, PinCategory.Still, pinIndex) ?? DsFindPin.ByCategory(capFilter, PinCategory.Preview, pinIndex)) != null
+                   && pinIndex++ <= maxPinIndex)
             {
                 var streamConfig = pin as IAMStreamConfig;
                 if (streamConfig != null)
@@ -67,14 +67,14 @@ namespace Camera.GstLiveStreamerAndEncoder
                     // One buffer of the size reported by GetNumberOfCapabilities is reused for
                     // every GetStreamCaps call on this pin and is freed only after all
                     // capabilities are read.
-                    var assignedArray = Marshal.AllocCoTaskMem(iSize);
+                    var capsBuffer = Marshal.AllocCoTaskMem(iSize);
                     int format = 0;
                     while (format < iCount)
                     {
                         // Reset so that a call that returns no media type is not mistaken for the
                         // previous one.
                         pmtConfig = null;
-                        streamConfig.GetStreamCaps(format, out pmtConfig, assignedArray);
+                        streamConfig.GetStreamCaps(format, out pmtConfig, capsBuffer);
 
                         if (pmtConfig != null)
                         {
@@ -98,7 +98,7 @@ namespace Camera.GstLiveStreamerAndEncoder
                         format++;
                     }
 
-                    Marshal.FreeCoTaskMem(assignedArray);
+                    Marshal.FreeCoTaskMem(capsBuffer);
                 }
             }
             return new DirectShowWebcamModes(videoFormatsSupported.ToArray(), formatsNotSupported.ToArray());

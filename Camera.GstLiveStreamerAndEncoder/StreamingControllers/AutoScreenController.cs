@@ -87,21 +87,21 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
             {
                 // This is true when any started profile reports Software acceleration. In that
                 // case the Media Foundation and UWP paths are both skipped and only GDI is tried.
-                var hasHwAcceleratedProfile =
+                var hasSoftwareProfile =
                     StreamingConfiguration.StreamingSessionConfiguration.Profiles.Any(
                         item => item != null && item.IsStarted && item.RuntimeInfo.AccelerationType == HwAccelerationType.Software);
 
-                if (!hasHwAcceleratedProfile && _mfController != null)
+                if (!hasSoftwareProfile && _mfController != null)
                 {
                     // A back end is tried only if its own controller type accepts this
                     // controller's media source.
-                    var isSameMediaSource =
+                    var isMediaSourceSupported =
                         new MfScreenFallbackStreamingControllerType().IsMediaSourceSupported(StreamingConfiguration.MediaSource);
 
                     // Media Foundation checks the profile with true, while UWP checks it with
                     // false. Any exception from this path is caught inside, so a failure leaves
                     // result null and the next back end runs.
-                    if (isSameMediaSource && _mfController.IsProfileSupported(profile, true))
+                    if (isMediaSourceSupported && _mfController.IsProfileSupported(profile, true))
                     {
                         result = MfControllerStartStreaming(profile, streamName, rtspInformationProvider);
                     }
@@ -109,12 +109,12 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
                 // UWP is tried only after Media Foundation gave no result, and under the same
                 // acceleration condition.
-                if (result == null && !hasHwAcceleratedProfile && _uwpController != null)
+                if (result == null && !hasSoftwareProfile && _uwpController != null)
                 {
-                    var isSameMediaSource =
+                    var isMediaSourceSupported =
                         new MfUwpStreamingControllerType().IsMediaSourceSupported(StreamingConfiguration.MediaSource);
 
-                    if (isSameMediaSource && _uwpController.IsProfileSupported(profile, false))
+                    if (isMediaSourceSupported && _uwpController.IsProfileSupported(profile, false))
                     {
                         result = UwpControllerStartStreaming(profile, streamName,
                             rtspInformationProvider);
@@ -123,10 +123,10 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
                 if (result == null && _gdiScreenController != null)
                 {
-                    var isSameMediaSource =
+                    var isMediaSourceSupported =
                         new GdiScreenStreamingControllerType().IsMediaSourceSupported(StreamingConfiguration.MediaSource);
 
-                    if (isSameMediaSource && _gdiScreenController.IsProfileSupported(profile, true))
+                    if (isMediaSourceSupported && _gdiScreenController.IsProfileSupported(profile, true))
                     {
                         // GDI is the last resort. It returns directly, and the return releases the
                         // lock. Exceptions from GDI are not caught, so they reach the caller.

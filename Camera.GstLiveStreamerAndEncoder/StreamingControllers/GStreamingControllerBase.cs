@@ -235,11 +235,11 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
                     var streamName = this.CreateStreamName(profile);
 
-                    var profileType = this.StartStreaming(profile, streamName, this.rtspInformationProvider);
+                    var runtimeInfo = this.StartStreaming(profile, streamName, this.rtspInformationProvider);
 
-                    profile.RuntimeInfo = profileType;
+                    profile.RuntimeInfo = runtimeInfo;
                     profile.IsStarted = true;
-                    this.Log.Info("Streaming '" + streamName + "' started with " + profileType?.AccelerationType + "|" + profileType?.ActualStreamingControllerType?.Name);
+                    this.Log.Info("Streaming '" + streamName + "' started with " + runtimeInfo?.AccelerationType + "|" + runtimeInfo?.ActualStreamingControllerType?.Name);
                 }
                 catch
                 {
@@ -438,9 +438,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
             if (profile.HasAudioEncoder)
             {
-                var audioEncoderConfiguration = type.AudioEncoderCapabilities?.FirstOrDefault(
+                var audioCapability = type.AudioEncoderCapabilities?.FirstOrDefault(
                         capability => capability.EncodingType == profile.AudioEncoderConfiguration.Encoding);
-                if (audioEncoderConfiguration == null)
+                if (audioCapability == null)
                 {
                     return false;
                 }
