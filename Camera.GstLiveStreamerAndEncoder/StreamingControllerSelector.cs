@@ -24,7 +24,7 @@ namespace Camera.GstLiveStreamerAndEncoder
         VideoDeviceType? deviceType = videoSource != null ? new VideoDeviceType?(videoSource.DeviceType) : new VideoDeviceType?();
         if (deviceType.GetValueOrDefault() == VideoDeviceType.Other)
         {
-          IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>((System.Func<IStreamingControllerType, bool>) (controller => controller is GstMFVideoSrcWebcamStreamingControllerType));
+          IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>(controller => controller is GstMFVideoSrcWebcamStreamingControllerType);
           if (webcamController != null)
             return webcamController;
         }
@@ -37,7 +37,7 @@ namespace Camera.GstLiveStreamerAndEncoder
           int num = 0;
           if (gstIndex.GetValueOrDefault() >= num & gstIndex.HasValue)
           {
-            IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>((System.Func<IStreamingControllerType, bool>) (controller => controller is GstMFVideoSrcWebcamStreamingControllerType));
+            IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>(controller => controller is GstMFVideoSrcWebcamStreamingControllerType);
             if (webcamController != null)
               return webcamController;
           }

@@ -44,7 +44,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
 
         public override VideoModeEx[] GetSupportedConnectionModes(IMediaSource mediaSource)
         {
-            return ((VideoSource)mediaSource.VideoSource).VideoModes.Cast<VideoModeWebcam>()
+            return mediaSource.VideoSource.VideoModes.Cast<VideoModeWebcam>()
                                                         .Where(item => item is VideoModeWebcam
                                                                       && item.Tag.IsEqual(MJpegTag))
                                                         .Where(item => item.EncodingType == EncodingType.Jpeg)
