@@ -22,8 +22,7 @@ namespace Camera.GstLiveStreamerAndEncoder
             var dshowDevices    = DsDevice.GetDevicesOfCat(Guid.Parse(DShowDeviceCat)).Where(item => item != null && !string.IsNullOrWhiteSpace(item.Name)).ToArray();
             var ksDevices       = DsDevice.GetDevicesOfCat(Guid.Parse(KsDeviceCat)).Where(item => item != null && !string.IsNullOrWhiteSpace(item.Name)).ToArray();
             var videoCameraDevices  = DsDevice.GetDevicesOfCat(Guid.Parse(VideoCameraDeviceCat)).Where(item => item != null && !string.IsNullOrWhiteSpace(item.Name)).ToArray();
-            var combinedDevices = CombineDevices(dshowDevices, ksDevices, videoCameraDevices).Where(item => item.DefaultDsDevice != null).ToArray();
-            return combinedDevices;
+            return CombineDevices(dshowDevices, ksDevices, videoCameraDevices).Where(item => item.DefaultDsDevice != null).ToArray();
         }
 
         public static DsDevice[] GetMics()

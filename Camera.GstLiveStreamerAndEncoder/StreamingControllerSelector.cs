@@ -34,8 +34,7 @@ namespace Camera.GstLiveStreamerAndEncoder
           // Matching ignores case, so "gst" also counts. A null name gives an empty nullable, and
           // the HasValue check below turns that into no match.
           int? gstIndex = name != null ? name.IndexOf("GST", System.StringComparison.OrdinalIgnoreCase)  : new int?();
-          int num = 0;
-          if (gstIndex.GetValueOrDefault() >= num & gstIndex.HasValue)
+          if (gstIndex.GetValueOrDefault() >= 0 & gstIndex.HasValue)
           {
             IStreamingControllerType webcamController = compatibleControllers.FirstOrDefault<IStreamingControllerType>(controller => controller is GstMFVideoSrcWebcamStreamingControllerType);
             if (webcamController != null)

@@ -54,8 +54,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
             {
                 // When encoding is not required, the captured stream is passed through and no
                 // decoder or audio insertion is done.
-                bool shoudEncodePipeline = ShoudEncodePipeline(profile);
-                if (shoudEncodePipeline)
+                if (ShoudEncodePipeline(profile))
                 {
                     // The decoder piece is spliced in at the marker, which ends the captured video
                     // chain; a pass-through pipeline drops the marker instead.
@@ -115,8 +114,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 outputPipe.Append(GPipelineUtils.BuildAudioPipelineString(StreamingConfiguration.MediaSource, profile, CameraLaunchingSettings));
             }
 
-            var pipelineText = outputPipe.ToString();
-            GstRtspServerWrapper.AddStreamSafe(streamName, pipelineText.ToString());
+            GstRtspServerWrapper.AddStreamSafe(streamName, outputPipe.ToString());
             return new MediaProfileRuntimeInfo(streamName, rtspInformationProvider, GetControllerType(), HwAccelerationType);
         }
 

@@ -33,10 +33,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
         /// </summary>
         public static string CreateCaptureString(WebcamVideoSource webcamVideoSource)
         {
-            string result = string.Format("dshowvideosrc name=vidsrc device-path={0} ",
+            return string.Format("dshowvideosrc name=vidsrc device-path={0} ",
                                 FixDevicePath(webcamVideoSource.AdditionalDevicePaths[WebcamStreamingControllerTypeBase.DirectShowDevicePathCleaned]));
-
-            return result;
         }
 
         /// <summary>

@@ -34,10 +34,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer.Webcam
         public static string CreateCaptureString(WebcamVideoSource webcamVideoSource)
         {
             // The trailing space lets the caller append further pipeline text directly.
-            string result = string.Format("ksvideosrc name=vidsrc device-path={0} ",
+            return string.Format("ksvideosrc name=vidsrc device-path={0} ",
                                 FixDevicePath(webcamVideoSource.AdditionalDevicePaths[WebcamStreamingControllerTypeBase.KernelStreamingDevicePath]));
-
-            return result;
         }
 
         /// <summary>
