@@ -332,7 +332,7 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
             var combined = StreamingConfiguration.MediaSource.VideoSource as CombinedVideoSource;
             // Per-tile controller overrides are looked up by tile name; a missing map or missing
             // name leaves tileType null, which triggers the name-based automatic choice.
-            var renderers = combined?.TileControllerTypes;
+            var tileControllerTypes = combined?.TileControllerTypes;
 
             switch (videoSource.DeviceType)
 
@@ -351,9 +351,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.GStreamer
                 {
                     webcamSource = (WebcamVideoSource) videoSource;
 
-                    if (renderers != null && webcamSource.Name != null)
+                    if (tileControllerTypes != null && webcamSource.Name != null)
                     {
-                        renderers.TryGetValue(webcamSource.Name, out tileType);
+                        tileControllerTypes.TryGetValue(webcamSource.Name, out tileType);
                     }
 
                     var selectedWebcamCapture = SelectWebcamCaptureString(webcamSource, tileType);
