@@ -144,41 +144,40 @@ namespace Camera.UI
 
                 try
                 {
-                if (profile.HasVideoEncoder)
-                {
-                    // Only the frame rate changes, to a random value from 20 to 59. The other
-                    // settings are passed back unchanged.
-                    controller.StreamingConfiguration.UpdateVideoEncoderConfiguration(((IMediaConfiguration)profile.VideoEncoderConfiguration).Token, profile.VideoEncoderConfiguration.Bitrate, profile.VideoEncoderConfiguration.Encoding, profile.VideoEncoderConfiguration.EncodingInterval, random.Next(20, 60), profile.VideoEncoderConfiguration.GovLength, profile.VideoEncoderConfiguration.Quality, profile.VideoEncoderConfiguration.Resolution, profile.VideoEncoderConfiguration.RtpTimeout);
-                }
+                    if (profile.HasVideoEncoder)
+                    {
+                        // Only the frame rate changes, to a random value from 20 to 59. The other
+                        // settings are passed back unchanged.
+                        controller.StreamingConfiguration.UpdateVideoEncoderConfiguration(((IMediaConfiguration)profile.VideoEncoderConfiguration).Token, profile.VideoEncoderConfiguration.Bitrate, profile.VideoEncoderConfiguration.Encoding, profile.VideoEncoderConfiguration.EncodingInterval, random.Next(20, 60), profile.VideoEncoderConfiguration.GovLength, profile.VideoEncoderConfiguration.Quality, profile.VideoEncoderConfiguration.Resolution, profile.VideoEncoderConfiguration.RtpTimeout);
+                    }
 
-                if (profile.HasAudioEncoder)
-                {
-                    controller.StreamingConfiguration.UpdateAudioEncoderConfiguration(((IMediaConfiguration)profile.AudioEncoderConfiguration).Token, profile.AudioEncoderConfiguration.Encoding, profile.AudioEncoderConfiguration.Bitrate, profile.AudioEncoderConfiguration.SampleRate, profile.AudioEncoderConfiguration.RtpTimeout);
-                }
+                    if (profile.HasAudioEncoder)
+                    {
+                        controller.StreamingConfiguration.UpdateAudioEncoderConfiguration(((IMediaConfiguration)profile.AudioEncoderConfiguration).Token, profile.AudioEncoderConfiguration.Encoding, profile.AudioEncoderConfiguration.Bitrate, profile.AudioEncoderConfiguration.SampleRate, profile.AudioEncoderConfiguration.RtpTimeout);
+                    }
 
-                await Task.Delay(reconfigurationTimeout);
+                    await Task.Delay(reconfigurationTimeout);
                 }
                 finally
                 {
-
-                // Kill throws if the client has already exited. The catch swallows that, and
-                // Dispose is then skipped for that process.
-                testProcesses.ForEach(item =>
-                    {
-                        try
+                    // Kill throws if the client has already exited. The catch swallows that, and
+                    // Dispose is then skipped for that process.
+                    testProcesses.ForEach(item =>
                         {
-                            item.Kill();
-                            item.Dispose();
-                        }
-                        catch
-                        {
-                            /*already killed or dispose allowd*/
-                        }
-                    });
+                            try
+                            {
+                                item.Kill();
+                                item.Dispose();
+                            }
+                            catch
+                            {
+                                /*already killed or dispose allowd*/
+                            }
+                        });
 
-                // Runs only after the clients are killed, so they do not outlive the stream they
-                // were viewing.
-                controller.Stop(profile);
+                    // Runs only after the clients are killed, so they do not outlive the stream they
+                    // were viewing.
+                    controller.Stop(profile);
                 }
 
                 // One counter is shared by all profile loops, so it counts cycles across every

@@ -106,116 +106,116 @@ namespace KeepAliveGuard
                         handedOff = true;
                         _ = Task.Run(async () =>
                         {
-                        try
-                        {
-                        // If client opened in MESSAGE mode, make sure server reads in MESSAGE mode too.
-                        try { server.ReadMode = PipeTransmissionMode.Message; } catch { }
-
-                        // Protocol: one JSON line / request, one JSON line / response
-                        using (var reader = new StreamReader(server))
-                        using (var writer = new StreamWriter(server) { AutoFlush = true })
-                        {
-                            // One connection may send any number of requests. A null line means
-                            // the client closed.
-                            while (server.IsConnected && !ct.IsCancellationRequested)
+                            try
                             {
-                                var line = await reader.ReadLineAsync().ConfigureAwait(false);
-                                if (line == null) break;
-                                if (string.IsNullOrWhiteSpace(line)) continue;
+                                // If client opened in MESSAGE mode, make sure server reads in MESSAGE mode too.
+                                try { server.ReadMode = PipeTransmissionMode.Message; } catch { }
 
-                                GuardMessage msg = null;
-                                try
+                                // Protocol: one JSON line / request, one JSON line / response
+                                using (var reader = new StreamReader(server))
+                                using (var writer = new StreamWriter(server) { AutoFlush = true })
                                 {
-                                    // The JSON literal null gives an empty message, which is
-                                    // answered as an unknown op.
-                                    msg = DeserializeFromJson(line) ?? new GuardMessage();
-                                }
-                                catch
-                                {
-                                    Log.Warn($"Invalid message received: {line}");
-                                    await writer.WriteLineAsync("{\"ok\":false,\"err\":\"bad json\"}").ConfigureAwait(false);
-                                    continue;
-                                }
-
-                                var op = (msg.Operation ?? string.Empty).ToLowerInvariant();
-
-                                if (op == "register")
-                                {
-                                    // This lock pairs with the monitor's check-and-remove, so a
-                                    // register or ping cannot land between the staleness test and
-                                    // the removal.
-                                    lock (regLock)
+                                    // One connection may send any number of requests. A null line means
+                                    // the client closed.
+                                    while (server.IsConnected && !ct.IsCancellationRequested)
                                     {
-                                        // Registering counts as the first ping, so a new app gets
-                                        // the full tolerance.
-                                        msg.LastPingUtc = DateTime.UtcNow;
-                                        registrations[msg.ExeProcessId] = msg;
-                                    }
-                                    Log.Info($"register from {msg.ExeFullPath}");
-                                    await writer.WriteLineAsync("{\"ok\":true}").ConfigureAwait(false);
-                                    continue;
-                                }
-                                else if (op == "ping")
-                                {
-                                    bool found;
-                                    lock (regLock)
-                                    {
-                                        found = registrations.TryGetValue(msg.ExeProcessId, out var existing);
-                                        if (found)
+                                        var line = await reader.ReadLineAsync().ConfigureAwait(false);
+                                        if (line == null) break;
+                                        if (string.IsNullOrWhiteSpace(line)) continue;
+
+                                        GuardMessage msg = null;
+                                        try
                                         {
-                                            // The stored object is updated in place. A ping's path
-                                            // and arguments are ignored.
-                                            existing.LastPingUtc = DateTime.UtcNow;
+                                            // The JSON literal null gives an empty message, which is
+                                            // answered as an unknown op.
+                                            msg = DeserializeFromJson(line) ?? new GuardMessage();
                                         }
+                                        catch
+                                        {
+                                            Log.Warn($"Invalid message received: {line}");
+                                            await writer.WriteLineAsync("{\"ok\":false,\"err\":\"bad json\"}").ConfigureAwait(false);
+                                            continue;
+                                        }
+
+                                        var op = (msg.Operation ?? string.Empty).ToLowerInvariant();
+
+                                        if (op == "register")
+                                        {
+                                            // This lock pairs with the monitor's check-and-remove, so a
+                                            // register or ping cannot land between the staleness test and
+                                            // the removal.
+                                            lock (regLock)
+                                            {
+                                                // Registering counts as the first ping, so a new app gets
+                                                // the full tolerance.
+                                                msg.LastPingUtc = DateTime.UtcNow;
+                                                registrations[msg.ExeProcessId] = msg;
+                                            }
+                                            Log.Info($"register from {msg.ExeFullPath}");
+                                            await writer.WriteLineAsync("{\"ok\":true}").ConfigureAwait(false);
+                                            continue;
+                                        }
+                                        else if (op == "ping")
+                                        {
+                                            bool found;
+                                            lock (regLock)
+                                            {
+                                                found = registrations.TryGetValue(msg.ExeProcessId, out var existing);
+                                                if (found)
+                                                {
+                                                    // The stored object is updated in place. A ping's path
+                                                    // and arguments are ignored.
+                                                    existing.LastPingUtc = DateTime.UtcNow;
+                                                }
+                                            }
+
+                                            if (found)
+                                            {
+                                                await writer.WriteLineAsync("{\"ok\":true}").ConfigureAwait(false);
+                                                continue;
+                                            }
+
+                                            // An id removed as stale must register again before its pings
+                                            // are accepted.
+                                            Log.Info($"Ping from not registered {(msg.ExeProcessId)}");
+                                            await writer.WriteLineAsync("{\"ok\":false,\"err\":\"not registered process id\"}").ConfigureAwait(false);
+                                            continue;
+                                        }
+                                        else if (op == "unregister")
+                                        {
+                                            lock (regLock)
+                                            {
+                                                registrations.TryRemove(msg.ExeProcessId, out _);
+                                            }
+
+                                            Log.Info($"unregister from {msg.ExeFullPath}");
+
+                                            await writer.WriteLineAsync("{\"ok\":true}").ConfigureAwait(false);
+                                            continue;
+                                        }
+                                        else
+                                        {
+                                            Log.Info($"unknown operation from {msg.ExeFullPath}");
+                                            await writer.WriteLineAsync("{\"ok\":false,\"err\":\"unknown op\"}").ConfigureAwait(false);
+                                        }
+
+                                        msg = null;
                                     }
 
-                                    if (found)
-                                    {
-                                        await writer.WriteLineAsync("{\"ok\":true}").ConfigureAwait(false);
-                                        continue;
-                                    }
-
-                                    // An id removed as stale must register again before its pings
-                                    // are accepted.
-                                    Log.Info($"Ping from not registered {(msg.ExeProcessId)}");
-                                    await writer.WriteLineAsync("{\"ok\":false,\"err\":\"not registered process id\"}").ConfigureAwait(false);
-                                    continue;
+                                    return;
                                 }
-                                else if (op == "unregister")
-                                {
-                                    lock (regLock)
-                                    {
-                                        registrations.TryRemove(msg.ExeProcessId, out _);
-                                    }
-
-                                    Log.Info($"unregister from {msg.ExeFullPath}");
-
-                                    await writer.WriteLineAsync("{\"ok\":true}").ConfigureAwait(false);
-                                    continue;
-                                }
-                                else
-                                {
-                                    Log.Info($"unknown operation from {msg.ExeFullPath}");
-                                    await writer.WriteLineAsync("{\"ok\":false,\"err\":\"unknown op\"}").ConfigureAwait(false);
-                                }
-
-                                msg = null;
                             }
-
-                            return;
-                        }
-                        }
-                        catch (IOException) { }
-                        catch (ObjectDisposedException) { }
-                        catch (Exception ex)
-                        {
-                            Log.Warn($"Error in RunGuardAsync", ex);
-                        }
-                        finally
-                        {
-                            try { ctReg.Dispose(); } catch { }
-                            try { server.Dispose(); } catch { }
-                        }
+                            catch (IOException) { }
+                            catch (ObjectDisposedException) { }
+                            catch (Exception ex)
+                            {
+                                Log.Warn($"Error in RunGuardAsync", ex);
+                            }
+                            finally
+                            {
+                                try { ctReg.Dispose(); } catch { }
+                                try { server.Dispose(); } catch { }
+                            }
                         });
 
                         continue;

@@ -227,18 +227,18 @@ namespace Camera.OnvifProtocol.Communication.Events
 
 			this.states.ToList().ForEach(state => events.AddRange(EventService.GetInitializedEventsForObject(state, this.pullPointEventProperties)));
 			lock (this.pullPointNotificationHolders)
-			events.Where(item => !this.Filters.Any() ||
-				this.Filters.Any(filter => item.TopicName.IsFilterMatched(filter))).ToList().ForEach(eventInfo =>
-				{
-					if (eventInfo != null)
+				events.Where(item => !this.Filters.Any() ||
+					this.Filters.Any(filter => item.TopicName.IsFilterMatched(filter))).ToList().ForEach(eventInfo =>
 					{
-						//queue lenght
-						if (this.pullPointNotificationHolders.Count >= pullPointQueueLenght && this.pullPointNotificationHolders.Count != 0)
-							this.pullPointNotificationHolders.Dequeue();
-						//Create holder and put in queue.
-						this.pullPointNotificationHolders.Enqueue(eventInfo.CreateNotificationHolder());
-					}
-				});
+						if (eventInfo != null)
+						{
+							//queue lenght
+							if (this.pullPointNotificationHolders.Count >= pullPointQueueLenght && this.pullPointNotificationHolders.Count != 0)
+								this.pullPointNotificationHolders.Dequeue();
+							//Create holder and put in queue.
+							this.pullPointNotificationHolders.Enqueue(eventInfo.CreateNotificationHolder());
+						}
+					});
 			// Signalling after queueing lets a waiting PullMessages return the initialized events at once
 			// instead of waiting out its timeout.
 			this.pullPointManualResetEvent.Set();
