@@ -339,12 +339,10 @@ namespace Camera.OnvifProtocol
             if (topicLevels.Length < 2) return false;
             // Each filter level must equal the topic's level there or be a wildcard; wildcard
             // levels may run past the topic's end, as in "tns1:VideoSource/MotionAlarm//.".
-            if (filterLevels.Skip(1)
-                    .Select((level, i) => string.IsNullOrEmpty(level.TrimExtraSymbols().Trim('*')) || i + 1 < topicLevels.Length && topicLevels[i + 1].IsEqual(level))
-                    .All(match => match)) return true;
-
             //Wildcards ("*") are supported as the final topic level
-            return filterLevels.Skip(1).Select(item=>item.TrimExtraSymbols().Trim('*')).All(string.IsNullOrEmpty);
+            return filterLevels.Skip(1)
+                    .Select((level, i) => string.IsNullOrEmpty(level.TrimExtraSymbols().Trim('*')) || i + 1 < topicLevels.Length && topicLevels[i + 1].IsEqual(level))
+                    .All(match => match);
         }
     }
 }
