@@ -44,6 +44,7 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
         [InlineData(typeof(KernelWebcamStreamingControllerType), "webcam", "screen")]
         [InlineData(typeof(DshowWebcamStreamingControllerType), "webcam", "image")]
         [InlineData(typeof(CombinedVideoSourceControllerType), "wall", "screen")]
+        [InlineData(typeof(StreamingControllers.MediaFoundation.MfUwpStreamingControllerType), "screen", "rtsp")]
         public void ControllerTypeTakesItsSourceAndRefusesAnother(System.Type typeClass, string supported, string refused)
         {
             var type = (IStreamingControllerType)System.Activator.CreateInstance(typeClass);
@@ -54,6 +55,20 @@ namespace Camera.GstLiveStreamerAndEncoder.Tests
             var configuration = type.CreateStreamingConfiguration(source, new TestLaunchingSettings());
             Assert.Same(source, configuration.MediaSource);
             Assert.Same(type, configuration.ControllerType);
+        }
+
+        [Fact]
+        public void EmbeddedH264WebcamWithAMicDefaultsToAacAt48kHz()
+        {
+            var h264 = new VideoModeWebcam(MediaExtensions.GetResolution(1280, 720), 30, 0, 0, new System.Guid("8D2D71CB-243F-45E3-B2D8-5FD7967EC09B"), DsDeviceKeys.DS_DEVICE_MONIKER_STRING_KEY);
+            var paths = new System.Collections.Generic.Dictionary<string, string> { { DsDeviceKeys.DS_DEVICE_MONIKER_STRING_KEY, "ds-path" } };
+            var source = new MediaSource("c") { VideoSource = new WebcamVideoSource("c", "c", "ds-path", paths, 0, h264, new[] { h264 }), AudioSource = new MicAudioSource("mic", "mic", "mic-path", 0, 1) };
+            var type = new StreamingControllers.MediaFoundation.MfEmbededH264StreamingControllerType();
+
+            Assert.True(type.IsMediaSourceSupported(source));
+            var audio = type.CreateStreamingConfiguration(source, new TestLaunchingSettings()).StreamingSessionConfiguration.Profiles.Single().AudioEncoderConfiguration;
+            Assert.Equal(AudioEncodingType.AAC, audio.Encoding);
+            Assert.Equal(48, audio.SampleRate);
         }
 
         [Fact]

@@ -31,8 +31,8 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers.MediaFoundation
                 return this.audioEncoderCapabilities ??
                        (this.audioEncoderCapabilities = new[]
                        {
-                           new AudioEncoderCapability(AudioEncodingType.AAC, new[] { 64 }, new[] { 8 }),
-                           new AudioEncoderCapability(AudioEncodingType.G711, new[] { 64 }, new[] { 48 })
+                           new AudioEncoderCapability(AudioEncodingType.AAC, new[] { 64 }, new[] { 48 }),
+                           new AudioEncoderCapability(AudioEncodingType.G711, new[] { 64 }, new[] { 8 })
                        });
             }
         }
