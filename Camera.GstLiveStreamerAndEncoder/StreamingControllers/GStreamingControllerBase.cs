@@ -560,9 +560,9 @@ namespace Camera.GstLiveStreamerAndEncoder.StreamingControllers
 
             int? baseIndex = null;
 
-            // baseIndex is set only for VideoDevice sources. It comes from RemoteDisplayOrdinal,
-            // and a null value leaves it unset.
-            if (videoSource.DeviceType == VideoDeviceType.Webcam)
+            // baseIndex is set only for remote display (screen) sources. It comes from
+            // RemoteDisplayOrdinal, and a null value leaves it unset.
+            if (videoSource.DeviceType == VideoDeviceType.Screen)
             {
                 baseIndex = this.StreamingConfiguration.MediaSource.RemoteDisplayOrdinal;
             }
