@@ -271,7 +271,7 @@ namespace Camera.UI.ViewModel
                 // When any devices were found, the first one overrides the current device selected
                 // on the line above.
                 if (UpnpManager.UpNpDevices?.Any() == true) SelectedUpNpDevice = UpnpManager.UpNpDevices.First();
-                if (!IsAutoExternalIpAddress) await RefreshExternalIpAsync();
+                if (IsAutoExternalIpAddress) await RefreshExternalIpAsync();
                 // The first initialization removes the app's router rules and leaves
                 // IsSettingsChanged true, so the user has to apply again to recreate them. Later
                 // initializations start with nothing pending.
